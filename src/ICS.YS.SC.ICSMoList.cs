@@ -15,7 +15,7 @@ namespace BrilaTro.FromERP.YS
        
         static object key = new object();
         private static log4net.ILog log = log4net.LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {            
             try
             {
@@ -35,6 +35,7 @@ namespace BrilaTro.FromERP.YS
                 // finished normally.
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         public void Execute()
         {            

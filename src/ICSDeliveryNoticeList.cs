@@ -20,7 +20,7 @@ namespace BrilaTro.FromERP.YS
         /// </summary>
         private static ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private static string url = "";
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -38,6 +38,7 @@ namespace BrilaTro.FromERP.YS
                 // Errors are only logged; the scheduler never sees a failed run.
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         public void Execute()
         {

@@ -23,7 +23,7 @@ namespace BrilaTro.FromERP.YS
         /// </summary>
         static object key = new object();
         static ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -40,6 +40,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace BrilaTro.FromERP.YS
         /// 执行任务
         /// </summary>
         /// <param name="context"></param>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -46,6 +46,7 @@ namespace BrilaTro.FromERP.YS
                 // again on its next schedule.
                 log.Error(err.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         #region 定时

@@ -28,7 +28,7 @@ namespace BrilaTro.FromERP.YS
         /// The lock is per class, so this job and ICSMaterialPICKList can still run at the same
         /// time.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -44,6 +44,7 @@ namespace BrilaTro.FromERP.YS
                 log.Error(ex.ToString());
 
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         #endregion
         /// <summary>

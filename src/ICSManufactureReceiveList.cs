@@ -15,7 +15,7 @@ namespace BrilaTro.FromERP.YS
         private static readonly object key = new object();
         static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -35,6 +35,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(err.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
 

@@ -13,7 +13,7 @@ namespace BrilaTro.FromERP.YS
     
         private static object key = new object();
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -31,6 +31,7 @@ namespace BrilaTro.FromERP.YS
                 log.Error(ex.ToString());
 
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         private static string SqlText(string value)
@@ -46,7 +47,7 @@ namespace BrilaTro.FromERP.YS
         public void Execute()
         {
             try{
-            string MITERIAConnectString = ICSHelper.GetMITERIAConnectString();
+            string MITERIAConnectString = ICSHelper.GetCESCConnectString();
                      string SELECTURL = "";
 
                      string token = "";

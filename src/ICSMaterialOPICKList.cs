@@ -19,7 +19,7 @@ namespace BrilaTro.FromERP.YS
         /// Entry point for the scheduler. The static lock lets only one run of this job at a time
         /// in this process, and any exception is logged rather than passed back to the scheduler.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -34,6 +34,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         public void Execute()
         {

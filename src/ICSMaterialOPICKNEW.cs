@@ -47,7 +47,7 @@ namespace BrilaTro.FromERP.YS
         private static object key = new object();
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
  
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             // The lock is static, so two runs of this job in the same process never overlap, even
             // if Quartz creates separate instances.
@@ -62,6 +62,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(e.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
         /// Any exception is logged and stops the remaining rows for this run. Rows already

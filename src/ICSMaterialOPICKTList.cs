@@ -25,7 +25,7 @@ namespace BrilaTro.FromERP.YS
         private static object key = new object();
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         #region oa任务调用
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -41,6 +41,7 @@ namespace BrilaTro.FromERP.YS
                 // Errors are logged and swallowed so Quartz never sees the job as failed.
                 log.Error(e.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         #endregion
         public void Execute()

@@ -28,7 +28,7 @@ namespace BrilaTro.FromERP.YS
         /// Quartz entry point. The static lock means two runs of this job never overlap inside one
         /// process, so they cannot interleave writes to the shared staging table.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -44,6 +44,7 @@ namespace BrilaTro.FromERP.YS
                 log.Error(ex.ToString());
 
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         #endregion
         /// <summary>

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using Newtonsoft.Json;
-using SC.Core.Common;
 using Newtonsoft.Json.Linq;
 using System.Threading;
 using System.Globalization;
@@ -16,7 +15,7 @@ namespace BrilaTro.FromERP.YS
     {
         private static object key = new object();
         private static log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -31,6 +30,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(err.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public void Execute()

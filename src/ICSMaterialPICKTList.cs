@@ -16,7 +16,7 @@ namespace BrilaTro.FromERP.YS
     {
         static object key = new object();
         private static ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -34,6 +34,7 @@ namespace BrilaTro.FromERP.YS
                 // Exceptions are logged and not rethrown, so Quartz sees every run as successful.
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         public void Execute()
         {

@@ -34,7 +34,7 @@ namespace BrilaTro.FromERP.YS
         /// Quartz entry point. Errors are logged and not rethrown, so a failed run does not bubble
         /// up to the scheduler; the next trigger simply tries again.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -49,6 +49,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public void Execute()

@@ -19,7 +19,7 @@ namespace BrilaTro.FromERP.YS
     {
         private static object key = new object();
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
           
             try
@@ -39,6 +39,7 @@ namespace BrilaTro.FromERP.YS
 
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
         /// Work sites come from the ERP database list. Orders come from ICSMoList rows with isin=0.

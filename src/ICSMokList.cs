@@ -18,7 +18,7 @@ namespace BrilaTro.FromERP.YS
     {
         private static readonly object key = new object();
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -37,6 +37,7 @@ namespace BrilaTro.FromERP.YS
                 // the next trigger retries the same window.
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         public void Execute()
         {

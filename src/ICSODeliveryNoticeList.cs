@@ -17,7 +17,7 @@ namespace BrilaTro.FromERP.YS
         private static Object key = new Object();
         private static ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static string url = "";
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -41,6 +41,7 @@ namespace BrilaTro.FromERP.YS
                 // successful.
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
         /// Runs one sync pass for every plant returned by GetERPDB. An exception anywhere is caught

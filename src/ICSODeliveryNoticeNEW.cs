@@ -17,7 +17,7 @@ namespace BrilaTro.FromERP.YS
         /// 任务调度执行方法
         /// </summary>
         /// <param name="context"></param>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -33,6 +33,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public class DYS

@@ -16,7 +16,7 @@ namespace BrilaTro.FromERP.YS
         ///静态变量用static修饰，只与类相关，与对象无关
         private static ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         static string url = "";
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -35,6 +35,7 @@ namespace BrilaTro.FromERP.YS
                 // next trigger.
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         public void Execute()
         {

@@ -12,7 +12,7 @@ namespace BrilaTro.FromERP.YS
     {
         private static object key = new object();
         private static log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -29,6 +29,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         public void Execute()
         {
@@ -191,7 +192,7 @@ update #ICSDelive set Colspan=isNULL(ProjectCode,'')+'~'+isNULL(cBatch,'')+'~'+i
 
                                 sql += " DROP TABLE #ICSDelive   DROP TABLE #TempExtension  update " + CESCDB + ".DBO.ICSODeliveryNoticeTList set isin=1 WHERE OrgCode='" + workcode + "' and ysid='" + SqlText(YSID) + "' ";
                                 sql = string.Format(sql, workcode);
-                                var isd = ICSHelper.ExecuteDate(ConnectString, sql);
+                                ICSHelper.ExecuteDate(ConnectString, sql);
 
                             }
                         }

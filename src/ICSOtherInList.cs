@@ -21,7 +21,7 @@ namespace BrilaTro.FromERP.YS
         private static object key = new object();
         //调用log4net.dll记录日志
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -38,6 +38,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ using System.Security.Policy;
 using System.Threading;
 using System.Web;
 using System.Web.UI;
-using BrilaTro.FromERP.YS.YSl;
 using System.Reflection;
 using log4net;
 using Newtonsoft.Json.Linq;
@@ -34,7 +33,7 @@ namespace BrilaTro.FromERP.YS
         /// <summary>
         /// Quartz entry point. Exceptions are logged here and not rethrown.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -51,6 +50,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(exp.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         #region 方法

@@ -23,7 +23,7 @@ namespace BrilaTro.FromERP.YS
         /// same time and never interleave writes to the shared staging table.
         /// </summary>
         private static object key = new object();
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -42,6 +42,7 @@ namespace BrilaTro.FromERP.YS
                 // schedule.
                 log.Error(err.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
         /// Runs one sync over every plant. Any exception not caught in BulkInsertUsers ends the
@@ -205,7 +206,7 @@ namespace BrilaTro.FromERP.YS
                             // Clears the staging table after each page, so the next page's MERGE
                             // sees only its own rows.
                             string DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                            var Results = ICSHelper.ExecuteDate(CONN, DelTemp);
+                            ICSHelper.ExecuteDate(CONN, DelTemp);
                             // endPageIndex is the last page number. Page 1 has already been
                             // handled, so the loop fetches pages 2 through endPageIndex. For
                             // example, 1,200 records at 500 per page give endPageIndex 3, and the
@@ -229,7 +230,7 @@ namespace BrilaTro.FromERP.YS
                                         Result = JsonConvert.DeserializeObject<List<InvLists>>(oREsult["data"]["recordList"].ToString());
                                         BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
                                         DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                                        Results = ICSHelper.ExecuteDate(CONN, DelTemp);
+                                        ICSHelper.ExecuteDate(CONN, DelTemp);
                                     }
                                 }
                             }
@@ -244,7 +245,7 @@ namespace BrilaTro.FromERP.YS
                         // "{0}" becomes the plant code and "{1}" the plant's ERPDB string in the
                         // SQL built by ICSHelper.Time.
                         SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
-                        var SQLSTR_V_result = ICSHelper.ExecuteDate(CONN, SQLSTR_V);
+                        ICSHelper.ExecuteDate(CONN, SQLSTR_V);
                     }
                     // Each business type triggers its own paged query and its own sync-time
                     // update, all from the same lastTime and TempTime.
@@ -321,7 +322,7 @@ namespace BrilaTro.FromERP.YS
                             // then clear the staging table.
                             BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
                             string DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                            var Results = ICSHelper.ExecuteDate(CONN, DelTemp);
+                            ICSHelper.ExecuteDate(CONN, DelTemp);
                             // Same paging rule: page 1 is already done, and the loop covers pages
                             // 2 through endPageIndex.
                             int pageceshu = Convert.ToInt32(OREsults["data"]["endPageIndex"].ToString());
@@ -340,7 +341,7 @@ namespace BrilaTro.FromERP.YS
                                         Result = JsonConvert.DeserializeObject<List<InvLists>>(OREsults["data"]["recordList"].ToString());
                                         BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
                                         DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                                        Results = ICSHelper.ExecuteDate(CONN, DelTemp);
+                                        ICSHelper.ExecuteDate(CONN, DelTemp);
                                     }
                                 }
                             }
@@ -352,7 +353,7 @@ namespace BrilaTro.FromERP.YS
                         SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempPick");
                         SQLSTR_V += "  DROP TABLE #TempPick ";
                         SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
-                        var SQLSTR_V_result = ICSHelper.ExecuteDate(CONN, SQLSTR_V);
+                        ICSHelper.ExecuteDate(CONN, SQLSTR_V);
 
                     }
 

@@ -9,7 +9,6 @@ using System.Security.Policy;
 using System.Threading;
 using System.Web;
 using System.Web.UI;
-using BrilaTro.FromERP.YS.YSl;
 using System.Reflection;
 using log4net;
 using Newtonsoft.Json.Linq;
@@ -33,7 +32,7 @@ namespace BrilaTro.FromERP.YS
         /// Quartz entry point. Exceptions are logged here and not rethrown, so a failed run never
         /// reaches the scheduler.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -50,6 +49,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(exp.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
         /// The token and base URL are read once per run and reused for every site and receipt.

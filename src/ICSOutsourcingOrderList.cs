@@ -26,7 +26,7 @@ namespace BrilaTro.FromERP.YS
         /// cannot interleave staging and merge on the shared staging table; exceptions are logged
         /// and never returned to the scheduler.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -41,6 +41,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace BrilaTro.FromERP.YS
         /// Exceptions are logged here and never rethrown, so a failed run does not reach the
         /// scheduler. The next firing starts again from the last recorded sync time.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -39,6 +39,7 @@ namespace BrilaTro.FromERP.YS
                 log.Error(ex.ToString());
             }
 
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public void Execute()

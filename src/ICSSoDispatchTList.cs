@@ -15,7 +15,7 @@ namespace BrilaTro.FromERP.YS
     {
         private static object key = new object();
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -32,6 +32,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(ex.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
         /// 同步销售退货单

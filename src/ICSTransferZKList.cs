@@ -20,7 +20,7 @@ namespace BrilaTro.FromERP.YS
 	{
 		static object key = new object();
 		private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-		public void Execute(IJobExecutionContext context)
+		public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
 		{
 			try
 			{
@@ -35,6 +35,7 @@ namespace BrilaTro.FromERP.YS
 			{
 				log.Error(ex.ToString());
 			}
+			return System.Threading.Tasks.Task.CompletedTask;
 		}
 		public void Execute()
 		{

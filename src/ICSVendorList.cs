@@ -23,7 +23,7 @@ namespace BrilaTro.FromERP.YS
         /// staging table ICSVendorLists.
         /// </summary>
         private static object key = new object();
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -38,6 +38,7 @@ namespace BrilaTro.FromERP.YS
             {
                 log.Error(err.ToString());
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
         /// Runs one sync over every plant. An uncaught exception stops the rest of the plants for
@@ -122,7 +123,7 @@ namespace BrilaTro.FromERP.YS
                         BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
                         // Clears the staging table so the next page is merged on its own.
                         string DelTemp = " delete " + TPSConnString + ".DBO.ICSVendorLists ";
-                        var Results = ICSHelper.ExecuteDate(CONN, DelTemp);
+                        ICSHelper.ExecuteDate(CONN, DelTemp);
                         int pageceshu = Convert.ToInt32(REsults["data"]["endPageIndex"].ToString());
                         if (Convert.ToInt32(REsults["data"]["endPageIndex"].ToString()) > 1)
                         {
@@ -141,7 +142,7 @@ namespace BrilaTro.FromERP.YS
                                     // bulk copy, and the rows from this page remain there after
                                     // the merge.
                                     DelTemp = " delete " + TPSConnString + ".DBO.ICSVendorLists ";
-                                    Results = ICSHelper.ExecuteDate(CONN, DelTemp);
+                                    ICSHelper.ExecuteDate(CONN, DelTemp);
                                     BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
                                 }
                             }
@@ -155,7 +156,7 @@ namespace BrilaTro.FromERP.YS
                     SQLSTR_V += "  DROP TABLE #TempVendor ";
                     // "{0}" becomes the plant code and "{1}" the plant's ERPDB string.
                     SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
-                    var SQLSTR_V_result = ICSHelper.ExecuteDate(CONN, SQLSTR_V);
+                    ICSHelper.ExecuteDate(CONN, SQLSTR_V);
                 }
             }
             catch (Exception err)

@@ -19,7 +19,7 @@ namespace BrilaTro.FromERP.YS
     {
         private static object key = new object();
         private static log4net.ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -37,6 +37,7 @@ namespace BrilaTro.FromERP.YS
                 log.Error(ex.ToString());
             }
 
+            return System.Threading.Tasks.Task.CompletedTask;
         }
         public void Execute()
         {
@@ -180,7 +181,7 @@ namespace BrilaTro.FromERP.YS
                             WHERE b.ID IS NULL and a.WorkPoint='" + workcode + @"' ";
                                     sql += @" DROP TABLE #TempPick   DROP TABLE #TempExtension  update " + CESCDB + ".DBO.ICSMaterialPICKList set isin=1 WHERE OrgCode='" + workcode + "' and ysid='" + SqlText(YSID) + "' ";
                                     sql = string.Format(sql, workcode);
-                                    var isd = ICSHelper.ExecuteDate(ConnectString, sql);
+                                    ICSHelper.ExecuteDate(ConnectString, sql);
                                 }
                             }
 

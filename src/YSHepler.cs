@@ -98,6 +98,13 @@ namespace BrilaTro.FromERP.YS
             }
         }
         /// <summary>
+        /// appSettings YSURL, the open API's address; https://api.diwork.com when it is absent.
+        /// </summary>
+        public static string YSAddress()
+        {
+            return GetConfig().AppSettings.Settings["YSURL"]?.Value ?? "https://api.diwork.com";
+        }
+        /// <summary>
         /// Works in two steps. It first looks up the tenant's token URL, then requests a token
         /// signed with HMAC-SHA256 over "appKey{AppKey}timestamp{ms}". It returns an empty string
         /// if either step's code is not "00000".
@@ -107,7 +114,7 @@ namespace BrilaTro.FromERP.YS
             string strToken = "";
             try
             {
-                string UrlA = "https://api.diwork.com/open-auth/dataCenter/getGatewayAddress?tenantId=" + GetConfigString("ZH");
+                string UrlA = YSAddress() + "/open-auth/dataCenter/getGatewayAddress?tenantId=" + GetConfigString("ZH");
                 Dictionary<string, string> dicparA = new Dictionary<string, string>();
                 string strResult = PostByTokenGet(UrlA, dicparA, "");
                 Newtonsoft.Json.Linq.JObject authConfig = new JObject();
@@ -142,7 +149,7 @@ namespace BrilaTro.FromERP.YS
             string strToken = "";
             try
             {
-                string UrlA = "https://api.diwork.com/open-auth/dataCenter/getGatewayAddress?tenantId=" + GetConfigString("ZH");
+                string UrlA = YSAddress() + "/open-auth/dataCenter/getGatewayAddress?tenantId=" + GetConfigString("ZH");
                 Dictionary<string, string> dicparA = new Dictionary<string, string>();
                 string strResult = PostByTokenGet(UrlA, dicparA, "");
                 Newtonsoft.Json.Linq.JObject authConfig = new JObject();
@@ -162,7 +169,7 @@ namespace BrilaTro.FromERP.YS
         /// The token argument is not used, because callers put access_token in the URL. Non-2xx
         /// responses are rethrown with the response body as the message.
         /// </summary>
-        public static string HttpPost(string url, string body, string token, string MethodType)
+        public static string HttpPost(string url, string body, string token = "", string MethodType = "POST")
         {
 
             try
