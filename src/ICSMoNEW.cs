@@ -146,7 +146,7 @@ namespace BrilaTro.FromERP.YS
                                         string aaa = $@"
         select '{MODetailID}' as ID,'{MOCODE}' as MOCODE,'{Sequence}' as Sequence,'{InvCode}' as InvCode,
                                         '{Quantity}' as Quantity,'{CreatePerson}' as CreatePerson,'{CreateDateTime}' as CreateDateTime,
-                                        '{Amount}' as Amount,'0' as RCVQuantity,'{SqlEscape(DepCode)}' as DepCode,'' as WHCode,'2' as MOStatus,'' as MOMemo,'2' as ERPStatus,
+                                        '{Amount}' as Amount,'0' as RCVQuantity,'{SqlEscape(DepCode1)}' as DepCode,'' as WHCode,'2' as MOStatus,'' as MOMemo,'2' as ERPStatus,
                                         '{StartDate}' as StartDate,'{DueDate}' as DueDate,'{MoId}' as MOID,'{MODetailID}' as MODetailID,
                                         '{MOType}' MOType,'{CreateDateTime}' as MTIME,'' ProjectCode,'' cBatch, '' version ,'' brand,
                                         '' as cFree1,'' as cFree2,'' as cFree3,'' as cFree4,'' as cFree5,'' as cFree6,'' as cFree7,'' as cFree8,'' as cFree9,

@@ -112,7 +112,7 @@ namespace BrilaTro.FromERP.YS
                             {
                                 if (jsonparDDETAIL["data"]["_emptyResult"] != null)
                                 {
-                                    SelectSql = SelectSql + " DELETE " + CESCconnectString + ".DBO.ICSODeliveryNotice " +
+                                    SelectSql = SelectSql + " DELETE " + CESCconnectString + ".DBO.ICSODeliveryNoticeList " +
                                        " WHERE OrgCode='" + SqlText(VendorWorkPoint) + "' and ysid='" + SqlText(YSID) + "' ";
                                     ICSHelper.ExecuteDate(ERPconnectString, SelectSql);
                                     continue;

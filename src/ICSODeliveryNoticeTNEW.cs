@@ -78,15 +78,15 @@ namespace BrilaTro.FromERP.YS
                                 ICSHelper.ExecuteDate(ConnectString, sql);
                                 continue;
                             }
+                            if (bodylistJosnobjx["data"]["_emptyResult"] != null)
+                            {
+                                    sql += " DELETE " + CESCDB + ".DBO.ICSODeliveryNoticeTList  WHERE OrgCode='" + workcode + "' and ysid='" + SqlText(YSID) + "' ";
+                                    ICSHelper.ExecuteDate(ConnectString, sql);
+                                    continue;
+                                            
+                            }
                             foreach (JObject Lines in bodylistJosnobjx["data"]["osmArriveOrderProduct"])
                             {
-                                if (bodylistJosnobjx["data"]["_emptyResult"] != null)
-                                {
-                                        sql += " DELETE " + CESCDB + ".DBO.ICSODeliveryNotice  WHERE OrgCode='" + workcode + "' and ysid='" + SqlText(YSID) + "' ";
-                                        ICSHelper.ExecuteDate(ConnectString, sql);
-                                        continue;
-                                                
-                                }
 
                                 string ysNoticenumber = (bodylistJosnobjx["data"]["code"] != null) ? (bodylistJosnobjx["data"]["code"]).ToString() : "";
                                 if (ysNoticenumber.Contains("WWDH"))

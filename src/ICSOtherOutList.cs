@@ -239,7 +239,7 @@ namespace BrilaTro.FromERP.YS
                         // means documents changed during this run are fetched again next time
                         // rather than lost.
                         string SQLSTR_V = "select '" + TempTime + "' MTIME into  #TempPick";
-                        SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSManufactureReceiveLists ";
+                        SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
                         SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempPick");
                         SQLSTR_V += "  DROP TABLE #TempPick ";
                         // "{0}" becomes the plant code and "{1}" the plant's ERPDB string in the
@@ -349,7 +349,7 @@ namespace BrilaTro.FromERP.YS
                         // The cursor is written once per business type. Every write stores the
                         // same TempTime.
                         var SQLSTR_V = "select '" + TempTime + "' MTIME into  #TempPick";
-                        SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSManufactureReceiveLists ";
+                        SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
                         SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempPick");
                         SQLSTR_V += "  DROP TABLE #TempPick ";
                         SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
