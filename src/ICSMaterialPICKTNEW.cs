@@ -120,8 +120,7 @@ namespace BrilaTro.FromERP.YS
                                     SQL = "";
 
                                     // Each pass overwrites SQL, so only the last detail line's
-                                    // warehouse code ends up on the header. With an empty detail
-                                    // array SQL stays empty, and the batch has no #TempMO.
+                                    // warehouse code ends up on the header.
                                     foreach (JObject itemM
                                         in reOps["data"]["requisitionDetail"])
                                     {
@@ -434,7 +433,7 @@ from  #TempBOM
 
                                         // Reached only when the detail array is empty. The entry
                                         // is marked done without a detail pass.
-                                        SQL = SQL + @"   update " + ICSMag + @".DBO.ICSMaterialPICKTList set isin = 1 WHERE OrgCode = '" + nyOrg + "' and ysid = '" + SqlText(YSID) + "' ";
+                                        SQL = @"   update " + ICSMag + @".DBO.ICSMaterialPICKTList set isin = 1 WHERE OrgCode = '" + nyOrg + "' and ysid = '" + SqlText(YSID) + "' ";
 
 
                                         ICSHelper.ExecuteDate(connstring, SQL);
