@@ -1,0 +1,97 @@
+using System;
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Quartz;
+using Xunit;
+using static BrilaTro.FromERP.YS.Tests.StandIns;
+
+namespace BrilaTro.FromERP.YS.Tests
+{
+    // ICSPOList and ICSPONEW through IJob.Execute, as the scheduler calls them.
+    [Collection("stand-ins")]
+    public class PurchaseOrderJobTests
+    {
+        public static void Run(IJob job)
+        {
+            job.Execute(null).Wait();
+        }
+
+        private static JObject Order(string id, string auditTime)
+        {
+            return new JObject
+            {
+                ["id"] = id, ["code"] = "CG-" + id, ["vendor"] = "V1", ["org"] = OrgId, ["status"] = "1", ["bustype"] = "BT1",
+                ["auditTime"] = auditTime, ["modifyTime"] = auditTime, ["vendor_name"] = "供应商一", ["currency_name"] = "人民币",
+                ["creator"] = "张三", ["modifier"] = "李四", ["createTime"] = "2026-01-05 09:00:00",
+                ["purchaseOrderDefineCharacter"] = new JObject { ["XSDDH"] = "SO-1" },
+                ["purchaseOrders"] = new JArray(
+                    new JObject { ["id"] = id + "-1", ["lineno"] = 10, ["qty"] = 5, ["subQty"] = 5, ["product_cCode"] = "M001", ["natUnitPrice"] = 1.5, ["recieveDate"] = "2026-02-01 00:00:00" },
+                    new JObject { ["id"] = id + "-2", ["lineno"] = 20, ["qty"] = 2.25, ["subQty"] = 2.25, ["product_cCode"] = "M002", ["natUnitPrice"] = 3, ["recieveDate"] = "2026-02-02 00:00:00" }),
+            };
+        }
+
+        private static void Serve(params JObject[] orders)
+        {
+            Ys(new JObject
+            {
+                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
+                    { ""id"": ""T00"", ""name"": ""采购"", ""children"": [ { ""id"": ""TT-PO"", ""name"": ""采购订单"" } ] } ] }]"),
+                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT1"", ""path"": ""TT-PO"", ""name"": { ""zh_CN"": ""普通采购"" }, ""enable"": ""1"" },
+                    { ""id"": ""BT2"", ""path"": ""TT-PO"", ""name"": { ""zh_CN"": ""委外采购"" }, ""enable"": ""1"" }]"),
+                ["scm/purchaseorder"] = new JArray(orders),
+                ["digitalModel/vendor"] = JArray.Parse(@"[{ ""id"": ""V1"", ""code"": ""VEN001"" }]"),
+            });
+        }
+
+        [Fact]
+        public void PoListStagesTheOrdersAuditedSinceTheLastSync()
+        {
+            Reset("ICSPOList", "采购订单", "普通采购", Middle + ".DBO.ICSPOList", Middle + ".DBO.ICSPOLists");
+            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSPOList6000', '6000', '2026-01-10 00:00:00')");
+            Exec(Middle, "INSERT INTO ICSPOList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('PO2', '" + OrgId + "', '6000', 'V1', 'CG-PO2', 1)");
+            JObject otherType = Order("PO4", "2026-02-03 00:00:00");
+            otherType["bustype"] = "BT2";
+            Serve(Order("PO1", "2026-02-01 00:00:00"), Order("PO2", "2026-02-02 00:00:00"), Order("PO3", "2026-01-09 00:00:00"), otherType);
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSPOList());
+
+            DataTable staged = Rows(Middle, "SELECT YSID, Org, OrgCode, Vendor, CODE, ISIN FROM ICSPOList ORDER BY YSID");
+            Assert.Equal(new[] { "PO1|ORG6000|6000|V1|CG-PO1|0", "PO2|ORG6000|6000|V1|CG-PO2|0" },
+                staged.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSPOLists").Rows.Count);
+            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSPOList6000'").Rows[0][0];
+            Assert.True(synced >= before, synced.ToString("s"));
+        }
+
+        [Fact]
+        public void PoNewWritesOneRowPerOrderLineAndMarksTheOrderDone()
+        {
+            Reset("ICSPONEW", tables: new[] { "ICSPurchaseOrder", Middle + ".DBO.ICSPOList" });
+            Exec(Middle, "INSERT INTO ICSPOList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('PO1', '" + OrgId + "', '6000', 'V1', 'CG-PO1', 0)");
+            Serve(Order("PO1", "2026-02-01 00:00:00"));
+
+            Run(new ICSPONEW());
+
+            DataTable lines = Rows(Main, "SELECT POCode, Sequence, VenCode, InvCode, Quantity, UnitPrice, POID, PODetailID, WorkPoint, ExtensionID FROM ICSPurchaseOrder ORDER BY Sequence");
+            Assert.Equal(new[] { "CG-PO1|10|VEN001|M001|5.000000|1.500000|PO1|PO1-1|6000", "CG-PO1|20|VEN001|M002|2.250000|3.000000|PO1|PO1-2|6000" },
+                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(9))));
+            Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'").Rows.Count);
+            Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSPOList WHERE YSID='PO1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void PoNewDeletesAnOrderThatIsNoLongerThere()
+        {
+            Reset("ICSPONEW", tables: new[] { "ICSPurchaseOrder", Middle + ".DBO.ICSPOList" });
+            Exec(Middle, "INSERT INTO ICSPOList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('PO9', '" + OrgId + "', '6000', 'V1', 'CG-PO9', 0)");
+            Serve();
+
+            Run(new ICSPONEW());
+
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSPOList").Rows.Count);
+            Assert.Equal(0, Rows(Main, "SELECT * FROM ICSPurchaseOrder").Rows.Count);
+        }
+    }
+}
