@@ -2,3 +2,15 @@
 -- and the YSJY transaction-type settings that the jobs read through ICSHelper.getYS.
 INSERT INTO Sys_WorkPoint (WorkPointCode, WorkPointName) VALUES ('6000', N'演示工厂');
 INSERT INTO Sys_SRM_Items (F_Id, F_EnCode, F_FullName, F_EnabledMark) VALUES ('YSJY', 'YSJY', N'YS单据类型', '1');
+
+-- Per job family: the YSJY settings and other rows the jobs read.
+INSERT INTO Sys_SRM_ItemsDetail (F_Id, F_ItemId, F_ItemCode, F_ItemName, F_Define1, F_Define2, F_EnabledMark) VALUES ('ICSPOList', 'YSJY', 'ICSPOList', N'采购订单', N'采购订单', N'普通采购', '1');
+-- Issue 7 (ICSVendorList, ICSInventoryList, ICSWarehouseList, ICSUserList): these jobs read no YSJY settings and no other
+-- main-database rows than the work point; nothing to add.
+-- Issue 9 (ICSMOIssueList, ICSMOIssueNEW): these jobs read no YSJY settings and no other main-database rows than the
+-- work point; nothing to add.
+INSERT INTO Sys_SRM_ItemsDetail (F_Id, F_ItemId, F_ItemCode, F_ItemName, F_Define1, F_Define2, F_EnabledMark) VALUES ('ICSOtherInList', 'YSJY', 'ICSOtherInList', N'其他入库', N'其他入库', N'普通其他入库', '1');
+INSERT INTO Sys_SRM_ItemsDetail (F_Id, F_ItemId, F_ItemCode, F_ItemName, F_Define1, F_Define2, F_EnabledMark) VALUES ('ICSOtherOutList', 'YSJY', 'ICSOtherOutList', N'其他出库', N'其他出库', N'普通其他出库', '1');
+INSERT INTO Sys_SRM_ItemsDetail (F_Id, F_ItemId, F_ItemCode, F_ItemName, F_Define1, F_Define2, F_EnabledMark) VALUES ('ICSTransferZKList', 'YSJY', 'ICSTransferZKList', N'调拨订单', N'调拨订单', N'直接调拨', '1');
+INSERT INTO Sys_SRM_ItemsDetail (F_Id, F_ItemId, F_ItemCode, F_ItemName, F_Define1, F_Define2, F_EnabledMark) VALUES ('ICSManufactureReceiveList', 'YSJY', 'ICSManufactureReceiveList', N'完工报告', N'完工报告', N'普通完工', '1');
+INSERT INTO Sys_SRM_ItemsDetail (F_Id, F_ItemId, F_ItemCode, F_ItemName, F_Define1, F_Define2, F_EnabledMark) VALUES ('ICSSoDispatchTList', 'YSJY', 'ICSSoDispatchTList', N'销售退货', N'销售退货', N'普通退货', '1');

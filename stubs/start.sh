@@ -2,7 +2,7 @@
 # Starts this machine's stand-ins, each only if it is not already up:
 #   PostgreSQL 15 (a cluster in a temporary folder, on 127.0.0.1:55432), which stores the data;
 #   stubs/SqlServer, the SQL Server stand-in (TDS on 127.0.0.1:1433), with db/main.sql and the demo
-#   rows of example/demo.sql loaded into WMS and db/middle.sql into YSMiddle;
+#   rows of example/demo.sql loaded into WMS and db/middle.sql with example/demo-middle.sql into YSMiddle;
 #   stubs/YsApi, the YS open API's replacement (HTTP on 127.0.0.1:8089), serving example/ys-data.json.
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -37,7 +37,7 @@ fi
 for db in WMS:main YSMiddle:middle; do
     if ! as_pg "$PG/psql" -h 127.0.0.1 -p 55432 -U postgres -d sqlserver -tAc "SELECT 1 FROM pg_namespace WHERE nspname=lower('${db%%:*}')" | grep -q 1; then
         $SQLSERVER load "${db%%:*}" "db/${db##*:}.sql"
-        [ "${db%%:*}" = WMS ] && $SQLSERVER load WMS example/demo.sql
+        if [ "${db%%:*}" = WMS ]; then $SQLSERVER load WMS example/demo.sql; else $SQLSERVER load YSMiddle example/demo-middle.sql; fi
     fi
 done
 

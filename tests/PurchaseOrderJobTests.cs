@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Quartz;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
 
@@ -12,11 +11,6 @@ namespace BrilaTro.FromERP.YS.Tests
     [Collection("stand-ins")]
     public class PurchaseOrderJobTests
     {
-        public static void Run(IJob job)
-        {
-            job.Execute(null).Wait();
-        }
-
         private static JObject Order(string id, string auditTime)
         {
             return new JObject

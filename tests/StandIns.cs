@@ -6,6 +6,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -91,6 +92,12 @@ namespace BrilaTro.FromERP.YS.Tests
             };
             File.WriteAllText(DataFile + ".new", data.ToString());
             File.Copy(DataFile + ".new", DataFile, true);
+        }
+
+        /// <summary>Runs a job as the scheduler does.</summary>
+        public static void Run(IJob job)
+        {
+            job.Execute(null).Wait();
         }
 
         /// <summary>Runs a batch on a test database; a failing statement throws.</summary>

@@ -9,7 +9,7 @@ namespace SqlServerStandIn
 {
     static class PgSetup
     {
-        const string Version = "sqlserver-standin 1";
+        const string Version = "sqlserver-standin 3";
         static readonly ConcurrentDictionary<string, bool> Done = new ConcurrentDictionary<string, bool>();
 
         public static void Ensure(NpgsqlConnection conn)
@@ -149,8 +149,9 @@ EXCEPTION WHEN others THEN
   RETURN NULL;
 END $$;
 
--- OBJECT_ID('[db].[dbo].[T]') and DB_ID('db'): the PostgreSQL oid, or NULL
-CREATE OR REPLACE FUNCTION tsql.object_id(name text, cur_schema text, kind text DEFAULT NULL) RETURNS bigint
+-- OBJECT_ID('[db].[dbo].[T]'): the PostgreSQL oid, or NULL
+DROP FUNCTION IF EXISTS tsql.object_id(text, text, text);   -- an earlier signature
+CREATE OR REPLACE FUNCTION tsql.object_id(name text, cur_schema text) RETURNS bigint
 LANGUAGE plpgsql STABLE AS $$
 DECLARE p text[] := string_to_array(regexp_replace(name, '[][""]', '', 'g'), '.');
         n int := array_length(p, 1);
@@ -162,17 +163,6 @@ BEGIN
   END IF;
   RETURN to_regclass(quote_ident(s) || '.' || quote_ident(t))::oid::bigint;
 END $$;
--- after SET IDENTITY_INSERT t OFF: identity sequences continue after the largest value
-CREATE OR REPLACE FUNCTION tsql.resync_identity(rel text) RETURNS void LANGUAGE plpgsql AS $$
-DECLARE c record; m bigint;
-BEGIN
-  FOR c IN SELECT attname FROM pg_attribute WHERE attrelid = to_regclass(rel) AND attidentity <> '' LOOP
-    EXECUTE format('SELECT max(%I) FROM %s', c.attname, rel) INTO m;
-    IF m IS NOT NULL THEN PERFORM setval(pg_get_serial_sequence(rel, c.attname), m); END IF;
-  END LOOP;
-END $$;
-CREATE OR REPLACE FUNCTION tsql.db_id(name text) RETURNS bigint LANGUAGE sql STABLE AS
-$$ SELECT oid::bigint FROM pg_namespace WHERE nspname = lower(name) $$;
 ";
     }
 }

@@ -8,7 +8,6 @@
 // identifiers are folded to lower case and quoted; #temp tables are pg_temp."#temp".
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
@@ -52,8 +51,6 @@ namespace SqlServerStandIn
             string db = so.DatabaseIdentifier?.Value;
             if (table.StartsWith("#") || string.Equals(db, "tempdb", StringComparison.OrdinalIgnoreCase))
                 return "pg_temp." + Q(table);
-            if (db == null && string.Equals(so.SchemaIdentifier?.Value, "information_schema", StringComparison.OrdinalIgnoreCase))
-                return "information_schema." + Q(table);
             return Q(db ?? schema) + "." + Q(table);
         }
 
@@ -70,31 +67,22 @@ namespace SqlServerStandIn
             {
                 case "varchar": case "nvarchar": case "char": case "nchar":
                     return p0 == "max" ? "text" : "varchar(" + (p0 ?? (forCast ? "30" : "1")) + ")";
-                case "text": case "ntext": case "xml": return "text";
-                case "sysname": return "varchar(128)";
                 case "int": return "integer";
                 case "bigint": return "bigint";
                 case "smallint": case "tinyint": return "smallint";
                 case "bit": return "boolean";
                 case "decimal": case "numeric": return "numeric(" + (p0 ?? "18") + "," + (p1 ?? "0") + ")";
-                case "money": return "numeric(19,4)";
-                case "smallmoney": return "numeric(10,4)";
                 case "float": return "double precision";
-                case "real": return "real";
-                case "datetime": case "smalldatetime": return "timestamp(3)";
-                case "datetime2": return "timestamp(" + Math.Min(int.Parse(p0 ?? "6", CultureInfo.InvariantCulture), 6) + ")";
+                case "datetime": return "timestamp(3)";
                 case "date": return "date";
-                case "time": return "time";
-                case "datetimeoffset": return "timestamptz";
                 case "uniqueidentifier": return "uuid";
-                case "varbinary": case "binary": case "image": case "rowversion": case "timestamp": return "bytea";
+                case "varbinary": return "bytea";
             }
             throw new TSqlException("Column, parameter, or variable: Cannot find data type " + name + ".", 2715);
         }
 
         static bool IsStringType(DataTypeReference dt) =>
-            new[] { "varchar", "nvarchar", "char", "nchar", "text", "ntext", "sysname" }
-                .Contains(dt.Name.BaseIdentifier.Value.ToLowerInvariant());
+            new[] { "varchar", "nvarchar", "char", "nchar" }.Contains(dt.Name.BaseIdentifier.Value.ToLowerInvariant());
 
         // ---- rendering -----------------------------------------------------------------------------
 
@@ -201,32 +189,23 @@ namespace SqlServerStandIn
             Add(top, () => " ");
         }
 
-        public override void Visit(ParameterlessCall node)
-        {
-            if (node.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp) Add(node, () => GetDate);
-        }
-
         const string GetDate = "(statement_timestamp()::timestamp(3))";
 
         public override void Visit(FunctionCall node)
         {
             if (node.CallTarget != null) return;
             var ps = node.Parameters;
-            string A(int i) => Render(ps[i]);
             string All() => string.Join(", ", ps.Select(Render));
             switch (node.FunctionName.Value.ToUpperInvariant())
             {
                 case "ISNULL": Add(node, () => "COALESCE(" + All() + ")"); return;
-                case "GETDATE": case "SYSDATETIME": Add(node, () => GetDate); return;
-                case "GETUTCDATE": case "SYSUTCDATETIME":
-                    Add(node, () => "((statement_timestamp() AT TIME ZONE 'UTC')::timestamp(3))"); return;
+                case "GETDATE": Add(node, () => GetDate); return;
                 case "NEWID": Add(node, () => "gen_random_uuid()"); return;
-                case "LEN": Add(node, () => "length(rtrim(CAST(" + A(0) + " AS text)))"); return;
-                case "OBJECT_ID": Add(node, () => "tsql.object_id(" + All() + (ps.Count == 1 ? ", " : ", NULL, ") + Lit(schema) + ")"); return;
-                case "DB_ID": Add(node, () => "tsql.db_id(" + All() + ")"); return;
-                case "CHARINDEX": Add(node, () => "strpos(" + A(1) + ", " + A(0) + ")"); return;
-                default: Add(node.FunctionName, () => node.FunctionName.Value.ToLowerInvariant()); return;
+                case "OBJECT_ID": Add(node, () => "tsql.object_id(" + Render(ps[0]) + ", " + Lit(schema) + ")"); return;   // type argument ignored
             }
+            Add(node.FunctionName, () => node.FunctionName.Value.ToLowerInvariant());
+            if (node.FunctionName.Value.Equals("COUNT", StringComparison.OrdinalIgnoreCase))
+                Add(node, () => "CAST(" + Render(node) + " AS integer)");   // COUNT is int in SQL Server
         }
 
         string CastText(ScalarExpression value, DataTypeReference type, ScalarExpression style)
@@ -237,17 +216,16 @@ namespace SqlServerStandIn
             return "CAST(" + Render(value) + " AS " + t + ")";
         }
 
-        string TryCastText(ScalarExpression value, DataTypeReference type, ScalarExpression style)
+        string TryCastText(ScalarExpression value, DataTypeReference type)
         {
-            if (IsStringType(type)) return CastText(value, type, style);
+            if (IsStringType(type)) return CastText(value, type, null);
             string t = PgType(type, true);
             return "CAST(tsql.try_cast(CAST(" + Render(value) + " AS text), NULL::" + t + ") AS " + t + ")";
         }
 
         public override void Visit(CastCall node) => Add(node, () => CastText(node.Parameter, node.DataType, null));
         public override void Visit(ConvertCall node) => Add(node, () => CastText(node.Parameter, node.DataType, node.Style));
-        public override void Visit(TryCastCall node) => Add(node, () => TryCastText(node.Parameter, node.DataType, null));
-        public override void Visit(TryConvertCall node) => Add(node, () => TryCastText(node.Parameter, node.DataType, node.Style));
+        public override void Visit(TryCastCall node) => Add(node, () => TryCastText(node.Parameter, node.DataType));
 
         // ---- statements ------------------------------------------------------------------------------
 
@@ -273,26 +251,13 @@ namespace SqlServerStandIn
             {
                 var sv = e as SelectSetVariable ?? throw new TSqlException(
                     "A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.", 141);
-                string value = Render(sv.Expression);
                 if (sv.AssignmentKind != AssignmentKind.Equals)
-                    value = variable(sv.Variable.Name) + " " + OpOf(sv.AssignmentKind) + " (" + value + ")";
-                parts.Add("CAST((" + value + ") AS " + typeOf(sv.Variable.Name) + ")");
+                    throw new TSqlException("SQL Server stand-in: compound assignment is not supported.");
+                parts.Add("CAST((" + Render(sv.Expression) + ") AS " + typeOf(sv.Variable.Name) + ")");
             }
             string rest = Render(q.SelectElements.Last().LastTokenIndex + 1, s.LastTokenIndex);
             return "SELECT " + string.Join(", ", parts) + " " + rest +
                    (q.TopRowFilter != null ? " LIMIT (" + Render(q.TopRowFilter.Expression) + ")" : "");
-        }
-
-        static string OpOf(AssignmentKind k)
-        {
-            switch (k)
-            {
-                case AssignmentKind.AddEquals: return "+";
-                case AssignmentKind.SubtractEquals: return "-";
-                case AssignmentKind.MultiplyEquals: return "*";
-                case AssignmentKind.DivideEquals: return "/";
-                default: throw new TSqlException("SQL Server stand-in: compound assignment " + k + " is not supported.");
-            }
         }
 
         public string Insert(InsertSpecification s)
@@ -319,11 +284,9 @@ namespace SqlServerStandIn
         string SetClause(SetClause sc)
         {
             var a = sc as AssignmentSetClause;
-            if (a == null || a.Column == null)
+            if (a == null || a.Column == null || a.AssignmentKind != AssignmentKind.Equals)
                 throw new TSqlException("SQL Server stand-in: this SET clause is not supported.");
-            string col = ColumnName(a.Column);
-            string value = Render(a.NewValue);
-            return col + " = " + (a.AssignmentKind == AssignmentKind.Equals ? value : col + " " + OpOf(a.AssignmentKind) + " (" + value + ")");
+            return ColumnName(a.Column) + " = " + Render(a.NewValue);
         }
 
         static void Flatten(TableReference t, List<TableReference> tables, List<BooleanExpression> conditions)
@@ -335,15 +298,7 @@ namespace SqlServerStandIn
                     Flatten(j.SecondTableReference, tables, conditions);
                     conditions.Add(j.SearchCondition);
                     break;
-                case UnqualifiedJoin u when u.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin:
-                    Flatten(u.FirstTableReference, tables, conditions);
-                    Flatten(u.SecondTableReference, tables, conditions);
-                    break;
-                case JoinParenthesisTableReference p:
-                    Flatten(p.Join, tables, conditions);
-                    break;
                 case NamedTableReference _:
-                case QueryDerivedTable _:
                     tables.Add(t);
                     break;
                 default:
@@ -371,8 +326,11 @@ namespace SqlServerStandIn
                 match = tables.OfType<NamedTableReference>().FirstOrDefault(t =>
                     t.Alias != null && string.Equals(t.Alias.Value, name, StringComparison.OrdinalIgnoreCase));
             if (match == null)
-                match = tables.OfType<NamedTableReference>().FirstOrDefault(t =>
-                    t.Alias == null && TableName(t.SchemaObject) == TableName(so));
+            {
+                // "UPDATE T ... FROM a JOIN T b": the one reference to T in FROM is the target, aliased or not.
+                var same = tables.OfType<NamedTableReference>().Where(t => TableName(t.SchemaObject) == TableName(so)).ToList();
+                if (same.Count == 1) match = same[0];
+            }
             string result;
             if (match != null)
             {
@@ -394,7 +352,7 @@ namespace SqlServerStandIn
             var others = new List<string>();
             var conditions = new List<string>();
             string target = Target(s.Target, s.FromClause, others, conditions);
-            if (s.WhereClause != null) conditions.Add("(" + WhereText(s.WhereClause) + ")");
+            if (s.WhereClause != null) conditions.Add("(" + Render(s.WhereClause.SearchCondition) + ")");
             return "UPDATE " + target + " SET " + string.Join(", ", s.SetClauses.Select(SetClause)) +
                    (others.Count > 0 ? " FROM " + string.Join(", ", others) : "") + Where(conditions);
         }
@@ -406,14 +364,8 @@ namespace SqlServerStandIn
             var others = new List<string>();
             var conditions = new List<string>();
             string target = Target(s.Target, s.FromClause, others, conditions);
-            if (s.WhereClause != null) conditions.Add("(" + WhereText(s.WhereClause) + ")");
+            if (s.WhereClause != null) conditions.Add("(" + Render(s.WhereClause.SearchCondition) + ")");
             return "DELETE FROM " + target + (others.Count > 0 ? " USING " + string.Join(", ", others) : "") + Where(conditions);
-        }
-
-        string WhereText(WhereClause w)
-        {
-            if (w.Cursor != null) throw new TSqlException("SQL Server stand-in: WHERE CURRENT OF is not supported.");
-            return Render(w.SearchCondition);
         }
 
         /// <summary>
@@ -495,9 +447,6 @@ namespace SqlServerStandIn
                         items.Add((u.IsPrimaryKey ? "PRIMARY KEY (" : "UNIQUE (") +
                                   string.Join(", ", u.Columns.Select(x => ColumnName(x.Column))) + ")");
                         break;
-                    case CheckConstraintDefinition ck:
-                        items.Add("CHECK (" + Render(ck.CheckCondition) + ")");
-                        break;
                 }
             }
             var result = new List<string> { "CREATE " + (temp ? "TEMP " : "") + "TABLE " + name + " (" + string.Join(", ", items) + ")" };
@@ -511,41 +460,9 @@ namespace SqlServerStandIn
             {
                 case NullableConstraintDefinition n: return n.Nullable ? " NULL" : " NOT NULL";
                 case UniqueConstraintDefinition u: return u.IsPrimaryKey ? " PRIMARY KEY" : " UNIQUE";
-                case CheckConstraintDefinition ck: return " CHECK (" + Render(ck.CheckCondition) + ")";
-                case DefaultConstraintDefinition d: return " DEFAULT " + Render(d.Expression);
-                default: return "";   // foreign keys are left out
+                default: return "";   // foreign keys and checks are left out
             }
         }
-
-        /// <summary>ALTER TABLE t ADD [CONSTRAINT x] DEFAULT v FOR c / PRIMARY KEY (...) / UNIQUE (...).</summary>
-        public List<string> AlterTableAdd(AlterTableAddTableElementStatement a)
-        {
-            string name = TableName(a.SchemaObjectName);
-            var result = new List<string>();
-            foreach (var k in a.Definition.TableConstraints)
-            {
-                switch (k)
-                {
-                    case DefaultConstraintDefinition d:
-                        result.Add("ALTER TABLE " + name + " ALTER COLUMN " + Q(d.Column.Value) + " SET DEFAULT " + Render(d.Expression));
-                        break;
-                    case UniqueConstraintDefinition u:
-                        result.Add("ALTER TABLE " + name + " ADD " + (u.IsPrimaryKey ? "PRIMARY KEY (" : "UNIQUE (") +
-                                   string.Join(", ", u.Columns.Select(x => ColumnName(x.Column))) + ")");
-                        break;
-                    case CheckConstraintDefinition ck:
-                        result.Add("ALTER TABLE " + name + " ADD CHECK (" + Render(ck.CheckCondition) + ")");
-                        break;
-                }
-            }
-            if (a.Definition.ColumnDefinitions.Count > 0)
-                throw new TSqlException("SQL Server stand-in: ALTER TABLE ADD <column> is not supported.");
-            return result;
-        }
-
-        public string CreateIndex(CreateIndexStatement c) =>
-            "CREATE " + (c.Unique ? "UNIQUE " : "") + "INDEX ON " + TableName(c.OnName) + " (" +
-            string.Join(", ", c.Columns.Select(x => ColumnName(x.Column))) + ")";
 
         public IEnumerable<string> DropTable(DropTableStatement d) =>
             d.Objects.Select(o => "DROP TABLE " + (d.IsIfExists ? "IF EXISTS " : "") + TableName(o));

@@ -1,0 +1,140 @@
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static BrilaTro.FromERP.YS.Tests.StandIns;
+
+namespace BrilaTro.FromERP.YS.Tests
+{
+    // ICSDeliveryNoticeList, ICSDeliveryNoticeTList, ICSDeliveryNoticeNEW and ICSDeliveryNoticeTNEW
+    // through IJob.Execute, as the scheduler calls them.
+    [Collection("stand-ins")]
+    public class DeliveryNoticeJobTests
+    {
+        private static JObject Arrival(string id, string busType, string pubts)
+        {
+            return new JObject
+            {
+                ["id"] = id, ["code"] = "DH-" + id, ["vendor"] = "V1", ["org"] = OrgId, ["status"] = "1", ["busType"] = busType,
+                ["pubts"] = pubts, ["modifyTime"] = pubts, ["currency_name"] = "人民币", ["creator"] = "张三", ["createTime"] = "2026-02-01 09:00:00",
+                ["arrivalOrders"] = new JArray(
+                    new JObject { ["id"] = id + "-1", ["lineno"] = 10, ["qty"] = 5, ["subQty"] = 5, ["valuationAcceptQty"] = 4, ["valuationRefuseQty"] = 1,
+                        ["batchno"] = "B01", ["product_cCode"] = "M001", ["natUnitPrice"] = 1.5, ["sourceid"] = "PO1", ["sourceautoid"] = "PO1-1", ["producedate"] = "2026-01-20" },
+                    new JObject { ["id"] = id + "-2", ["lineno"] = 20, ["qty"] = -2, ["subQty"] = -2,
+                        ["batchno"] = "", ["product_cCode"] = "M002", ["natUnitPrice"] = 3, ["sourceid"] = "PO1", ["sourceautoid"] = "PO1-2" }),
+            };
+        }
+
+        private static JObject Receipt(string id, string bustype, string pubts)
+        {
+            return new JObject
+            {
+                ["id"] = id, ["code"] = "RK-" + id, ["vendor"] = "V1", ["org"] = OrgId, ["status"] = "0", ["bustype"] = bustype,
+                ["pubts"] = pubts, ["modifyTime"] = pubts, ["warehouse"] = "W1", ["currency_name"] = "人民币", ["creator"] = "张三", ["createTime"] = "2026-02-03 09:00:00",
+                ["purInRecords"] = new JArray(
+                    new JObject { ["id"] = id + "-1", ["lineno"] = 10, ["qty"] = -5, ["subQty"] = -5, ["product_cCode"] = "M001", ["natUnitPrice"] = 1.5,
+                        ["sourceid"] = "DH-A1", ["sourceautoid"] = "A1-1", ["batchno"] = "B01" }),
+            };
+        }
+
+        private static void Serve(JObject[] arrivals, JObject[] receipts)
+        {
+            Ys(new JObject
+            {
+                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
+                    { ""id"": ""T00"", ""name"": ""采购"", ""children"": [ { ""id"": ""TT-DH"", ""name"": ""到货单"" }, { ""id"": ""TT-RK"", ""name"": ""采购入库"" } ] } ] }]"),
+                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-DH1"", ""path"": ""TT-DH"", ""name"": { ""zh_CN"": ""普通到货"" }, ""enable"": ""1"" },
+                    { ""id"": ""BT-DH2"", ""path"": ""TT-DH"", ""name"": { ""zh_CN"": ""委外到货"" }, ""enable"": ""1"" },
+                    { ""id"": ""BT-RK1"", ""path"": ""TT-RK"", ""name"": { ""zh_CN"": ""普通入库"" }, ""enable"": ""1"" }]"),
+                ["scm/arrivalorder"] = new JArray(arrivals),
+                ["scm/purinrecord"] = new JArray(receipts),
+                ["digitalModel/vendor"] = JArray.Parse(@"[{ ""id"": ""V1"", ""code"": ""VEN001"" }]"),
+                ["digitalModel/warehouse"] = JArray.Parse(@"[{ ""id"": ""W1"", ""code"": ""WH01"" }]"),
+            });
+        }
+
+        private static string[] Joined(DataTable table)
+        {
+            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
+        }
+
+        [Fact]
+        public void DeliveryNoticeListStagesTheArrivalsOfTheTypePublishedSinceTheLastSync()
+        {
+            Reset("ICSDeliveryNoticeList", "到货单", "普通到货", Middle + ".DBO.ICSDeliveryNoticeList", Middle + ".DBO.ICSDeliveryNoticeLists");
+            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSDeliveryNoticeList6000', '6000', '2026-01-10 00:00:00')");
+            Serve(new[] { Arrival("A1", "BT-DH1", "2026-02-01 00:00:00"), Arrival("A2", "BT-DH2", "2026-02-02 00:00:00"), Arrival("A3", "BT-DH1", "2026-01-09 00:00:00") },
+                new JObject[0]);
+
+            Run(new ICSDeliveryNoticeList());
+
+            Assert.Equal(new[] { "A1|ORG6000|6000|V1|DH-A1|0" },
+                Joined(Rows(Middle, "SELECT YSID, Org, OrgCode, Vendor, CODE, ISIN FROM ICSDeliveryNoticeList ORDER BY YSID")));
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSDeliveryNoticeLists").Rows.Count);
+        }
+
+        [Fact]
+        public void DeliveryNoticeTListStagesTheUnauditedReceiptsOfTheTypePublishedSinceTheLastSync()
+        {
+            Reset("ICSDeliveryNoticeTList", "采购入库", "普通入库", Middle + ".DBO.ICSDeliveryNoticeTList", Middle + ".DBO.ICSDeliveryNoticeTLists");
+            JObject audited = Receipt("R2", "BT-RK1", "2026-02-02 00:00:00");
+            audited["status"] = "1";
+            Serve(new JObject[0], new[] { Receipt("R1", "BT-RK1", "2026-02-01 00:00:00"), audited });
+
+            Run(new ICSDeliveryNoticeTList());
+
+            Assert.Equal(new[] { "R1|ORG6000|6000|V1|RK-R1|0" },
+                Joined(Rows(Middle, "SELECT YSID, Org, OrgCode, Vendor, CODE, ISIN FROM ICSDeliveryNoticeTList ORDER BY YSID")));
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSDeliveryNoticeTLists").Rows.Count);
+        }
+
+        [Fact]
+        public void DeliveryNoticeNewWritesOneNoticePerArrivalLineAndMarksTheArrivalDone()
+        {
+            Reset("ICSDeliveryNoticeNEW", tables: new[] { "ICSDeliveryNotice", Middle + ".DBO.ICSDeliveryNoticeList" });
+            Exec(Middle, "INSERT INTO ICSDeliveryNoticeList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('A1', '" + OrgId + "', '6000', 'V1', 'DH-A1', 0)");
+            Serve(new[] { Arrival("A1", "BT-DH1", "2026-02-01 00:00:00") }, new JObject[0]);
+
+            Run(new ICSDeliveryNoticeNEW());
+
+            DataTable lines = Rows(Main, "SELECT n.DNCode, n.Sequence, n.DNType, n.VenCode, n.InvCode, n.Quantity, n.Amount, n.UnitPrice, n.Currency, n.Status, n.DNID, n.DNDetailID, "
+                + "n.POID, n.PODetailID, n.EATTRIBUTE9, n.EATTRIBUTE10, n.EATTRIBUTE11, n.RCVQuantity, n.WorkPoint, e.BatchCode "
+                + "FROM ICSDeliveryNotice n JOIN ICSExtension e ON e.ID = n.ExtensionID ORDER BY n.Sequence");
+            Assert.Equal(new[]
+            {
+                "DH-A1|10|1|VEN001|M001|5.000000|5.000000|1.500000|人民币|2|A1|A1-1|PO1|PO1-1|4|1|2026-01-20|0.000000|6000|B01",
+                "DH-A1|20|2|VEN001|M002|2.000000|-2.000000|3.000000|人民币|2|A1|A1-2|PO1|PO1-2|0|0||0.000000|6000|",
+            }, Joined(lines));
+            Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSDeliveryNoticeList WHERE YSID='A1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void DeliveryNoticeNewDeletesAnArrivalThatIsNoLongerThere()
+        {
+            Reset("ICSDeliveryNoticeNEW", tables: new[] { "ICSDeliveryNotice", Middle + ".DBO.ICSDeliveryNoticeList" });
+            Exec(Middle, "INSERT INTO ICSDeliveryNoticeList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('A9', '" + OrgId + "', '6000', 'V1', 'DH-A9', 0)");
+            Serve(new JObject[0], new JObject[0]);
+
+            Run(new ICSDeliveryNoticeNEW());
+
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSDeliveryNoticeList").Rows.Count);
+            Assert.Equal(0, Rows(Main, "SELECT * FROM ICSDeliveryNotice").Rows.Count);
+        }
+
+        [Fact]
+        public void DeliveryNoticeTNewWritesOnePurchaseReceiveLinePerReceiptLineAndMarksTheReceiptDone()
+        {
+            Reset("ICSDeliveryNoticeTNEW", tables: new[] { "ICSPurchaseReceive", Middle + ".DBO.ICSDeliveryNoticeTList" });
+            Exec(Middle, "INSERT INTO ICSDeliveryNoticeTList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('R1', '" + OrgId + "', '6000', 'V1', 'RK-R1', 0)");
+            Serve(new JObject[0], new[] { Receipt("R1", "BT-RK1", "2026-02-01 00:00:00") });
+
+            Run(new ICSDeliveryNoticeTNEW());
+
+            DataTable lines = Rows(Main, "SELECT r.RCVCode, r.Sequence, r.Type, r.InvCode, r.Quantity, r.Amount, r.Status, r.WHCode, r.RCVID, r.RCVDetailID, "
+                + "r.SourceCode, r.SourceSequence, r.RCVQuantity, r.CreatePerson, r.WorkPoint, e.BatchCode "
+                + "FROM ICSPurchaseReceive r JOIN ICSExtension e ON e.ID = r.ExtensionID");
+            Assert.Equal(new[] { "RK-R1|10|2|M001|5.000000|5.000000|1|WH01|R1|R1-1|DH-A1|A1-1|0.000000|张三|6000|B01" }, Joined(lines));
+            Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSDeliveryNoticeTList WHERE YSID='R1'").Rows[0][0]);
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static BrilaTro.FromERP.YS.Tests.StandIns;
+
+namespace BrilaTro.FromERP.YS.Tests
+{
+    // ICSManufactureReceiveList and ICSManufactureReceiveNEW through IJob.Execute, as the scheduler calls them.
+    [Collection("stand-ins")]
+    public class ManufactureReceiveJobTests
+    {
+        private static JObject Report(string id, string pubts, string transTypeId)
+        {
+            return new JObject
+            {
+                ["id"] = id, ["code"] = "WG-" + id, ["orgId"] = OrgId, ["status"] = "1", ["transTypeId"] = transTypeId,
+                ["pubts"] = pubts, ["creator"] = "张三", ["createTime"] = "2026-02-01 09:00:00",
+                ["finishedReportDetail"] = new JArray(
+                    new JObject { ["id"] = id + "-1", ["lineNo"] = 10, ["materialCode"] = "P001", ["quantity"] = 8, ["auxiliaryQuantity"] = 8, ["upsourcecode"] = "MO-1", ["upsourceautocode"] = "1" },
+                    new JObject { ["id"] = id + "-2", ["lineNo"] = 20, ["materialCode"] = "P002", ["quantity"] = -2, ["auxiliaryQuantity"] = -2, ["upsourcecode"] = "MO-1", ["upsourceautocode"] = "2" }),
+            };
+        }
+
+        private static void Serve(params JObject[] reports)
+        {
+            Ys(new JObject
+            {
+                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""生产制造"", ""children"": [
+                    { ""id"": ""T01"", ""name"": ""生产"", ""children"": [ { ""id"": ""TT-MR"", ""name"": ""完工报告"" } ] } ] }]"),
+                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-MR1"", ""path"": ""TT-MR"", ""name"": { ""zh_CN"": ""普通完工"" }, ""enable"": ""1"" },
+                    { ""id"": ""BT-MR2"", ""path"": ""TT-MR"", ""name"": { ""zh_CN"": ""返工完工"" }, ""enable"": ""1"" }]"),
+                ["mfg/finishedreport"] = new JArray(reports),
+            });
+        }
+
+        [Fact]
+        public void ManufactureReceiveListStagesTheReportsChangedSinceTheLastSync()
+        {
+            Reset("ICSManufactureReceiveList", "完工报告", "普通完工", Middle + ".DBO.ICSManufactureReceiveList", Middle + ".DBO.ICSManufactureReceiveLists");
+            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSManufactureReceiveList6000', '6000', '2026-01-10 00:00:00')");
+            Exec(Middle, "INSERT INTO ICSManufactureReceiveList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('MR2', '" + OrgId + "', '6000', 'WG-MR2', 1)");
+            Serve(Report("MR1", "2026-02-01 00:00:00", "BT-MR1"), Report("MR2", "2026-02-02 00:00:00", "BT-MR1"),
+                Report("MR3", "2026-01-09 00:00:00", "BT-MR1"), Report("MR4", "2026-02-03 00:00:00", "BT-MR2"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSManufactureReceiveList());
+
+            DataTable staged = Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSManufactureReceiveList ORDER BY YSID");
+            Assert.Equal(new[] { "MR1|ORG6000|6000|WG-MR1|0", "MR2|ORG6000|6000|WG-MR2|0" },
+                staged.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSManufactureReceiveLists").Rows.Count);
+            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSManufactureReceiveList6000'").Rows[0][0];
+            Assert.True(synced >= before, synced.ToString("s"));
+        }
+
+        [Fact]
+        public void ManufactureReceiveNewWritesOneRowPerLineAndMarksTheReportDone()
+        {
+            Reset("ICSManufactureReceiveNEW", tables: new[] { "ICSManufactureReceive", Middle + ".DBO.ICSManufactureReceiveList" });
+            Exec(Middle, "INSERT INTO ICSManufactureReceiveList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('MR1', '" + OrgId + "', '6000', 'WG-MR1', 0)");
+            Serve(Report("MR1", "2026-02-01 10:00:00", "BT-MR1"));
+
+            Run(new ICSManufactureReceiveNEW());
+
+            DataTable lines = Rows(Main, "SELECT RCVCode, Sequence, SourceCode, SourceSequence, InvCode, Quantity, Amount, Type, Status, CreatePerson, RCVID, RCVDetailID, WorkPoint, ExtensionID FROM ICSManufactureReceive ORDER BY Sequence");
+            Assert.Equal(new[] { "WG-MR1|10|MO-1|1|P001|8.000000|8.000000|1|1|张三|MR1|MR1-1|6000", "WG-MR1|20|MO-1|2|P002|2.000000|-2.000000|2|1|张三|MR1|MR1-2|6000" },
+                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(13))));
+            Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "' AND Colspan='" + new string('~', 13) + "'").Rows.Count);
+            Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSManufactureReceiveList WHERE YSID='MR1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void ManufactureReceiveNewDeletesAReportThatIsNoLongerThere()
+        {
+            Reset("ICSManufactureReceiveNEW", tables: new[] { "ICSManufactureReceive", Middle + ".DBO.ICSManufactureReceiveList" });
+            Exec(Middle, "INSERT INTO ICSManufactureReceiveList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('MR9', '" + OrgId + "', '6000', 'WG-MR9', 0)");
+            Serve();
+
+            Run(new ICSManufactureReceiveNEW());
+
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSManufactureReceiveList").Rows.Count);
+            Assert.Equal(0, Rows(Main, "SELECT * FROM ICSManufactureReceive").Rows.Count);
+        }
+    }
+}

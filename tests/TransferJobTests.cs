@@ -1,0 +1,93 @@
+using System;
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static BrilaTro.FromERP.YS.Tests.StandIns;
+
+namespace BrilaTro.FromERP.YS.Tests
+{
+    // ICSTransferZKList and ICSTransferZKNEW through IJob.Execute, as the scheduler calls them.
+    [Collection("stand-ins")]
+    public class TransferJobTests
+    {
+        private static JObject Transfer(string id, string createTime, string businesstype)
+        {
+            return new JObject
+            {
+                ["id"] = id, ["code"] = "DB-" + id, ["org_name"] = OrgId, ["status"] = "0", ["businesstype"] = businesstype,
+                ["createTime"] = createTime, ["pubts"] = "2026-02-05 08:00:00", ["creator"] = "张三",
+                ["outWarehouse"] = "WH1", ["inWarehouse"] = "WH2",
+                ["details"] = new JArray(
+                    new JObject { ["id"] = id + "-1", ["lineno"] = 10, ["qty"] = 5, ["subQty"] = 5, ["product_cCode"] = "M001", ["memo"] = "备注一" },
+                    new JObject { ["id"] = id + "-2", ["lineno"] = 20, ["qty"] = 2.5, ["subQty"] = 2.5, ["product_cCode"] = "M002", ["memo"] = "备注二" }),
+            };
+        }
+
+        private static void Serve(params JObject[] transfers)
+        {
+            Ys(new JObject
+            {
+                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
+                    { ""id"": ""T01"", ""name"": ""库存"", ""children"": [ { ""id"": ""TT-TR"", ""name"": ""调拨订单"" } ] } ] }]"),
+                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-TR1"", ""path"": ""TT-TR"", ""name"": { ""zh_CN"": ""直接调拨"" }, ""enable"": ""1"" },
+                    { ""id"": ""BT-TR2"", ""path"": ""TT-TR"", ""name"": { ""zh_CN"": ""借用调拨"" }, ""enable"": ""1"" }]"),
+                ["scm/storetransfer"] = new JArray(transfers),
+                ["digitalModel/warehouse"] = JArray.Parse(@"[{ ""id"": ""WH1"", ""code"": ""WHC01"" }, { ""id"": ""WH2"", ""code"": ""WHC02"" }]"),
+            });
+        }
+
+        [Fact]
+        public void TransferListStagesTheTransfersCreatedSinceTheLastSync()
+        {
+            Reset("ICSTransferZKList", "调拨订单", "直接调拨", Middle + ".DBO.ICSTransferZKList", Middle + ".DBO.ICSTransferZKLists");
+            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSTransferZKList6000', '6000', '2026-01-10 00:00:00')");
+            Exec(Middle, "INSERT INTO ICSTransferZKList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('TR2', '" + OrgId + "', '6000', 'DB-TR2', 1)");
+            Serve(Transfer("TR1", "2026-02-01 00:00:00", "BT-TR1"), Transfer("TR2", "2026-02-02 00:00:00", "BT-TR1"),
+                Transfer("TR3", "2026-01-09 00:00:00", "BT-TR1"), Transfer("TR4", "2026-02-03 00:00:00", "BT-TR2"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSTransferZKList());
+
+            DataTable staged = Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSTransferZKList ORDER BY YSID");
+            Assert.Equal(new[] { "TR1|ORG6000|6000|DB-TR1|0", "TR2|ORG6000|6000|DB-TR2|0" },
+                staged.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSTransferZKLists").Rows.Count);
+            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSTransferZKList6000'").Rows[0][0];
+            Assert.True(synced >= before, synced.ToString("s"));
+        }
+
+        [Fact]
+        public void TransferNewWritesOneRowPerLineWithBothWarehousesAndMarksTheTransferDone()
+        {
+            Reset("ICSTransferZKNEW", tables: new[] { "ICSTransfer", Middle + ".DBO.ICSTransferZKList" });
+            Exec(Middle, "INSERT INTO ICSTransferZKList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('TR1', '" + OrgId + "', '6000', 'DB-TR1', 0)");
+            Serve(Transfer("TR1", "2026-02-01 09:00:00", "BT-TR1"));
+
+            Run(new ICSTransferZKNEW());
+
+            DataTable lines = Rows(Main, "SELECT TransferNO, Sequence, FromWarehouseCode, ToWarehouseCode, InvCode, Quantity, Amount, TransferQuantity, Type, Status, Memo, CreatePerson, CreateDateTime, TransferID, TransferDetailID, MTIME, WorkPoint, ExtensionID FROM ICSTransfer ORDER BY Sequence");
+            Assert.Equal(new[]
+                {
+                    "DB-TR1|10|WHC01|WHC02|M001|5.000000|5.000000|0.000000|1|1|备注一|张三|2026-02-01 09:00:00|TR1|TR1-1|2026-02-05 08:00:00|6000",
+                    "DB-TR1|20|WHC01|WHC02|M002|2.500000|2.500000|0.000000|1|1|备注二|张三|2026-02-01 09:00:00|TR1|TR1-2|2026-02-05 08:00:00|6000",
+                },
+                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(17).Select(v => v is DateTime t ? t.ToString("yyyy-MM-dd HH:mm:ss") : v))));
+            Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "' AND Colspan='" + new string('~', 13) + "'").Rows.Count);
+            Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSTransferZKList WHERE YSID='TR1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void TransferNewDeletesATransferThatIsNoLongerThere()
+        {
+            Reset("ICSTransferZKNEW", tables: new[] { "ICSTransfer", Middle + ".DBO.ICSTransferZKList" });
+            Exec(Middle, "INSERT INTO ICSTransferZKList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('TR9', '" + OrgId + "', '6000', 'DB-TR9', 0)");
+            Serve();
+
+            Run(new ICSTransferZKNEW());
+
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSTransferZKList").Rows.Count);
+            Assert.Equal(0, Rows(Main, "SELECT * FROM ICSTransfer").Rows.Count);
+        }
+    }
+}
