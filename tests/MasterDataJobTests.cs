@@ -1,0 +1,103 @@
+using System;
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static BrilaTro.FromERP.YS.Tests.StandIns;
+
+namespace BrilaTro.FromERP.YS.Tests
+{
+    // ICSVendorList, ICSInventoryList, ICSWarehouseList and ICSUserList through IJob.Execute, as the scheduler calls them.
+    [Collection("stand-ins")]
+    public class MasterDataJobTests
+    {
+        private static void Synced(string job, string time)
+        {
+            Reset(job, tables: new[] { Middle + ".DBO." + job, Middle + ".DBO." + job + "s" });
+            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', '" + job + "6000', '6000', '" + time + "')");
+        }
+
+        private static JObject Doc(string id, string code, params object[] more)
+        {
+            JObject doc = new JObject { ["id"] = id, ["code"] = code };
+            for (int i = 0; i < more.Length; i += 2)
+                doc[(string)more[i]] = JToken.FromObject(more[i + 1]);
+            return doc;
+        }
+
+        /// <summary>The staged rows of the job's list, and checks that the staging table is empty and the sync time is now.</summary>
+        private static string[] Staged(string job, string columns, DateTime before)
+        {
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM " + job + "s").Rows.Count);
+            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + "6000'").Rows[0][0];
+            Assert.True(synced >= before, synced.ToString("s"));
+            return Rows(Middle, "SELECT " + columns + " FROM " + job + " ORDER BY YSID").Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
+        }
+
+        [Fact]
+        public void VendorListStagesTheVendorsChangedSinceTheLastSync()
+        {
+            Synced("ICSVendorList", "2026-01-10 00:00:00");
+            Ys(new JObject { ["digitalModel/vendor"] = new JArray(Doc("V1", "VEN001", "pubts", "2026-02-01 00:00:00"), Doc("V2", "VEN002", "pubts", "2026-02-02 00:00:00")) });
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSVendorList());
+
+            Assert.Equal(new[] { "V1|ORG6000|6000|VEN001|0", "V2|ORG6000|6000|VEN002|0" }, Staged("ICSVendorList", "YSID, Org, OrgCode, CODE, ISIN", before));
+        }
+
+        [Fact]
+        public void VendorListStagesNothingWhenEveryVendorIsOlderThanTheLastSync()
+        {
+            Synced("ICSVendorList", "2026-01-10 00:00:00");
+            Ys(new JObject { ["digitalModel/vendor"] = new JArray(Doc("V1", "VEN001", "pubts", "2026-01-09 00:00:00")) });
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSVendorList());
+
+            Assert.Empty(Staged("ICSVendorList", "YSID", before));
+        }
+
+        [Fact]
+        public void InventoryListStagesTheProductsChangedSinceTheLastSync()
+        {
+            Synced("ICSInventoryList", "2026-01-10 00:00:00");
+            Ys(new JObject { ["digitalModel/product/integration"] = new JArray(
+                Doc("P1", "M001", "createOrgId", "ORG6000", "pubts", "2026-02-01 00:00:00"), Doc("P2", "M002", "createOrgId", "ORG0001", "pubts", "2026-02-02 00:00:00")) });
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSInventoryList());
+
+            Assert.Equal(new[] { "P1|ORG6000|6000|ORG6000|M001|0", "P2|ORG6000|6000|ORG0001|M002|0" },
+                Staged("ICSInventoryList", "YSID, Org, OrgCode, CreateOrg, CODE, ISIN", before));
+        }
+
+        [Fact]
+        public void WarehouseListStagesTheEnabledWarehousesOfTheOrgCreatedSinceTheLastSync()
+        {
+            Synced("ICSWarehouseList", "2026-01-10 00:00:00");
+            Ys(new JObject { ["digitalModel/warehouse"] = new JArray(
+                Doc("W1", "WH01", "org", OrgId, "iUsed", "enable", "createTime", "2026-02-01 00:00:00"),
+                Doc("W2", "WH02", "org", OrgId, "iUsed", "enable", "createTime", "2026-02-02 00:00:00")) });
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSWarehouseList());
+
+            Assert.Equal(new[] { "W1|ORG6000|6000|WH01|0", "W2|ORG6000|6000|WH02|0" }, Staged("ICSWarehouseList", "YSID, Org, OrgCode, CODE, ISIN", before));
+        }
+
+        [Fact]
+        public void UserListStagesTheEnabledStaffOfTheOrgChangedSinceTheLastSync()
+        {
+            Synced("ICSUserList", "2026-01-10 00:00:00");
+            Ys(new JObject { ["hrcloud/staff"] = new JArray(
+                Doc("U1", "E001", "name", "张三", "orgVid", OrgId, "enable", 1, "pubts", "2026-02-01 00:00:00"),
+                Doc("U2", "E002", "name", "李四", "orgVid", OrgId, "enable", 1, "pubts", "2026-02-02 00:00:00")) });
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSUserList());
+
+            Assert.Equal(new[] { "U1|ORG6000|6000|E001|张三|0", "U2|ORG6000|6000|E002|李四|0" }, Staged("ICSUserList", "YSID, Org, OrgCode, CODE, NAME, ISIN", before));
+        }
+    }
+}

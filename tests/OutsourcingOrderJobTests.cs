@@ -1,0 +1,119 @@
+using System;
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static BrilaTro.FromERP.YS.Tests.StandIns;
+
+namespace BrilaTro.FromERP.YS.Tests
+{
+    // ICSOutsourcingOrderList and ICSOutsourcingOrderNEW through IJob.Execute, as the scheduler calls them.
+    [Collection("stand-ins")]
+    public class OutsourcingOrderJobTests
+    {
+        private static JObject Order(string id, string bustype, string pubts)
+        {
+            return new JObject
+            {
+                ["id"] = id, ["code"] = "WW-" + id, ["orgId"] = OrgId, ["status"] = "1", ["bustype"] = bustype, ["pubts"] = pubts,
+                ["modifyTime"] = pubts, ["modifier"] = "李四", ["creator"] = "张三", ["createTime"] = "2026-01-05 09:00:00", ["tcIdName"] = "人民币",
+                ["orderSubcontract"] = new JObject { ["subcontractVendorId"] = "V1" },
+                ["orderProduct"] = new JArray(
+                    new JObject
+                    {
+                        ["id"] = id + "-1", ["lineNo"] = 10, ["productCode"] = "P001", ["mrpQuantity"] = 6,
+                        ["orderSubcontractProduct"] = new JObject { ["natTaxUnitPrice"] = 4.5, ["deliveryDate"] = "2026-02-20 00:00:00" },
+                        ["orderMaterial"] = new JArray(
+                            new JObject { ["id"] = id + "-1-1", ["lineNo"] = 10, ["materialCode"] = "M001", ["supplyType"] = "0", ["recipientQuantity"] = 12, ["warehouseId"] = "W1" },
+                            new JObject { ["id"] = id + "-1-2", ["lineNo"] = 20, ["materialCode"] = "M002", ["supplyType"] = "1", ["recipientQuantity"] = 1.5 }),
+                    },
+                    new JObject
+                    {
+                        ["id"] = id + "-2", ["lineNo"] = 20, ["productCode"] = "P002", ["mrpQuantity"] = 2,
+                        ["orderSubcontractProduct"] = new JObject { ["natTaxUnitPrice"] = 10, ["deliveryDate"] = "2026-02-21 00:00:00" },
+                    }),
+            };
+        }
+
+        private static void Serve(params JObject[] orders)
+        {
+            Ys(new JObject
+            {
+                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""生产制造"", ""children"": [
+                    { ""id"": ""T00"", ""name"": ""委外"", ""children"": [ { ""id"": ""TT-OO"", ""name"": ""委外订单"" } ] } ] }]"),
+                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""OT1"", ""path"": ""TT-OO"", ""name"": { ""zh_CN"": ""标准委外"" }, ""enable"": ""1"" },
+                    { ""id"": ""OT2"", ""path"": ""TT-OO"", ""name"": { ""zh_CN"": ""返工委外"" }, ""enable"": ""1"" }]"),
+                ["mfg/subcontractorder"] = new JArray(orders),
+                ["digitalModel/vendor"] = JArray.Parse(@"[{ ""id"": ""V1"", ""code"": ""VEN001"", ""name"": { ""zh_CN"": ""委外商一"" } }]"),
+            });
+        }
+
+        private static void Pending(string id)
+        {
+            Reset("ICSOutsourcingOrderNEW", tables: new[] { "ICSOutsourcingOrder", "ICSOOPick", "ICSWarehouse", Middle + ".DBO.ICSOutsourcingOrderList" });
+            Exec(Main, "INSERT INTO ICSWarehouse (ID, WarehouseCode, WarehouseName, ERPID, WorkPoint) VALUES ('1', 'WH01', N'原料仓', 'W1', '6000')");
+            Exec(Middle, "INSERT INTO ICSOutsourcingOrderList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'WW-" + id + "', 0)");
+        }
+
+        [Fact]
+        public void OutsourcingOrderListStagesTheOrdersOfItsTypeChangedSinceTheLastSync()
+        {
+            Reset("ICSOutsourcingOrderList", "委外订单", "标准委外", Middle + ".DBO.ICSOutsourcingOrderList", Middle + ".DBO.ICSOutsourcingOrderLists");
+            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSOutsourcingOrderList6000', '6000', '2026-01-10 00:00:00')");
+            Exec(Middle, "INSERT INTO ICSOutsourcingOrderList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('OO2', '" + OrgId + "', '6000', 'WW-OO2', 1)");
+            Serve(Order("OO1", "OT1", "2026-02-01 00:00:00"), Order("OO2", "OT1", "2026-02-02 00:00:00"),
+                Order("OO3", "OT1", "2026-01-09 00:00:00"), Order("OO4", "OT2", "2026-02-03 00:00:00"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSOutsourcingOrderList());
+
+            DataTable staged = Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSOutsourcingOrderList ORDER BY YSID");
+            Assert.Equal(new[] { "OO1|ORG6000|6000|WW-OO1|0", "OO2|ORG6000|6000|WW-OO2|0" },
+                staged.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSOutsourcingOrderLists").Rows.Count);
+            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSOutsourcingOrderList6000'").Rows[0][0];
+            Assert.True(synced >= before, synced.ToString("s"));
+        }
+
+        [Fact]
+        public void OutsourcingOrderNewWritesProductAndMaterialLinesAndMarksTheOrderDone()
+        {
+            Pending("OO1");
+            Serve(Order("OO1", "OT1", "2026-02-01 00:00:00"));
+
+            Run(new ICSOutsourcingOrderNEW());
+
+            DataTable lines = Rows(Main, "SELECT OOCode, Sequence, Type, VenCode, PersonCode, InvCode, Quantity, Amount, UnitPrice, Currency, Status, ReleaseState, PlanArriveDate, OOID, OODetailID, WorkPoint, ExtensionID FROM ICSOutsourcingOrder ORDER BY Sequence");
+            Assert.Equal(new[]
+            {
+                "WW-OO1|10|1|VEN001|李四|P001|6.000000|6.000000|4.500000|人民币|1|1|2026-02-20|OO1|OO1-1|6000",
+                "WW-OO1|20|1|VEN001|李四|P002|2.000000|2.000000|10.000000|人民币|1|1|2026-02-21|OO1|OO1-2|6000",
+            }, lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(16).Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd") : v.ToString()))));
+            DataTable picks = Rows(Main, "SELECT OODetailID, PickID, Sequence, InvCode, Quantity, Amount, IssueQuantity, WHCode, SupplyType, WorkPoint FROM ICSOOPick ORDER BY PickID");
+            Assert.Equal(new[] { "OO1-1|OO1-1-1|1|M001|12.000000|0.000000|0.000000|WH01|3|6000", "OO1-1|OO1-1-2|2|M002|1.500000|0.000000|0.000000||1|6000" },
+                picks.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'").Rows.Count);
+            Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSOutsourcingOrderList WHERE YSID='OO1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void OutsourcingOrderNewMarksAnOrderDoneWithTheMessageWhenTheDetailIsRefused()
+        {
+            Pending("OO9");
+            Serve(Order("OO9", "OT1", "2026-02-01 00:00:00"));
+            try
+            {
+                WriteConfig("wrong-secret"); // no token: the detail call answers code "401"
+                Run(new ICSOutsourcingOrderNEW());
+            }
+            finally
+            {
+                WriteConfig("test-app-secret");
+            }
+
+            Assert.Equal("1|access_token is missing, unknown or expired",
+                string.Join("|", Rows(Middle, "SELECT ISIN, MSG FROM ICSOutsourcingOrderList WHERE YSID='OO9'").Rows[0].ItemArray));
+            Assert.Equal(0, Rows(Main, "SELECT * FROM ICSOutsourcingOrder").Rows.Count);
+        }
+    }
+}

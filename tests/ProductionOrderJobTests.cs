@@ -1,0 +1,124 @@
+using System;
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static BrilaTro.FromERP.YS.Tests.StandIns;
+
+namespace BrilaTro.FromERP.YS.Tests
+{
+    // ICSMoList, ICSMokList and ICSMoNEW through IJob.Execute, as the scheduler calls them.
+    [Collection("stand-ins")]
+    public class ProductionOrderJobTests
+    {
+        private static JObject Order(string id, string status, string transType, string auditTime)
+        {
+            return new JObject
+            {
+                ["id"] = id, ["code"] = "SC-" + id, ["orgId"] = OrgId, ["status"] = status, ["transTypeId"] = transType,
+                ["transTypeName"] = "标准生产", ["productionDepartmentId"] = "D1", ["auditTime"] = auditTime,
+                ["creator"] = "张三", ["createTime"] = "2026-01-05 09:00:00",
+                ["orderProduct"] = new JArray(
+                    new JObject
+                    {
+                        ["id"] = id + "-1", ["lineNo"] = 10, ["productCode"] = "P001", ["quantity"] = 8, ["auxiliaryQuantity"] = 8,
+                        ["startDate"] = "2026-02-01 00:00:00", ["finishDate"] = "2026-02-10 00:00:00",
+                        ["orderMaterial"] = new JArray(
+                            new JObject { ["id"] = id + "-1-1", ["lineNo"] = 1, ["productCode"] = "M001", ["recipientQuantity"] = 16, ["auxiliaryRecipientQuantity"] = 16 },
+                            new JObject { ["id"] = id + "-1-2", ["lineNo"] = 2, ["productCode"] = "M002", ["recipientQuantity"] = 2.5, ["auxiliaryRecipientQuantity"] = 2.5 }),
+                    },
+                    new JObject
+                    {
+                        ["id"] = id + "-2", ["lineNo"] = 20, ["productCode"] = "P002", ["quantity"] = 3, ["auxiliaryQuantity"] = 3,
+                        ["startDate"] = "2026-02-02 00:00:00", ["finishDate"] = "2026-02-12 00:00:00",
+                    }),
+            };
+        }
+
+        private static void Serve(params JObject[] orders)
+        {
+            Ys(new JObject
+            {
+                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""生产制造"", ""children"": [
+                    { ""id"": ""T00"", ""name"": ""生产"", ""children"": [ { ""id"": ""TT-MO"", ""name"": ""生产订单"" } ] } ] }]"),
+                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""MT1"", ""path"": ""TT-MO"", ""name"": { ""zh_CN"": ""标准生产"" }, ""enable"": ""1"" },
+                    { ""id"": ""MT2"", ""path"": ""TT-MO"", ""name"": { ""zh_CN"": ""返工生产"" }, ""enable"": ""1"" }]"),
+                ["mfg/productionorder"] = new JArray(orders),
+                ["digitalModel/admindept"] = JArray.Parse(@"[{ ""id"": ""D1"", ""code"": ""DEP01"" }]"),
+            });
+        }
+
+        // Stages the orders of the job's status and type audited since the last sync; returns the staged rows.
+        private static string[] RunList(Quartz.IJob job, string status)
+        {
+            string other = status == "1" ? "5" : "1";
+            Reset(job.GetType().Name, "生产订单", "标准生产", Middle + ".DBO.ICSMoList", Middle + ".DBO.ICSMoLists");
+            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', '" + job.GetType().Name + "6000', '6000', '2026-01-10 00:00:00')");
+            Exec(Middle, "INSERT INTO ICSMoList (YSID, Org, OrgCode, DepCode, CODE, ISIN) VALUES ('MO2', '" + OrgId + "', '6000', 'D1', 'SC-MO2', 1)");
+            Serve(Order("MO1", status, "MT1", "2026-02-01 00:00:00"), Order("MO2", status, "MT1", "2026-02-02 00:00:00"),
+                Order("MO3", status, "MT1", "2026-01-09 00:00:00"), Order("MO4", status, "MT2", "2026-02-03 00:00:00"),
+                Order("MO5", other, "MT1", "2026-02-04 00:00:00"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(job);
+
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSMoLists").Rows.Count);
+            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job.GetType().Name + "6000'").Rows[0][0];
+            Assert.True(synced >= before, synced.ToString("s"));
+            return Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, DepCode, ISIN FROM ICSMoList ORDER BY YSID")
+                .Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
+        }
+
+        [Fact]
+        public void MoListStagesTheApprovedOrdersOfItsTypeWithTheirDepartment()
+        {
+            Assert.Equal(new[] { "MO1|ORG6000|6000|SC-MO1|D1|0", "MO2|ORG6000|6000|SC-MO2|D1|0" }, RunList(new ICSMoList(), "1"));
+        }
+
+        [Fact]
+        public void MokListStagesTheOrdersOfStatus5OfItsTypeWithTheirDepartment()
+        {
+            Assert.Equal(new[] { "MO1|ORG6000|6000|SC-MO1|D1|0", "MO2|ORG6000|6000|SC-MO2|D1|0" }, RunList(new ICSMokList(), "5"));
+        }
+
+        [Fact]
+        public void MoNewWritesProductAndMaterialLinesWithTheDepartmentCodeAndMarksTheOrderDone()
+        {
+            Reset("ICSMoNEW", tables: new[] { "ICSMO", "icsMOPick", Middle + ".DBO.ICSMoList" });
+            Exec(Middle, "INSERT INTO ICSMoList (YSID, Org, OrgCode, DepCode, CODE, ISIN) VALUES ('MO1', '" + OrgId + "', '6000', 'D1', 'SC-MO1', 0)");
+            Serve(Order("MO1", "1", "MT1", "2026-02-01 00:00:00"));
+
+            Run(new ICSMoNEW());
+
+            DataTable mo = Rows(Main, "SELECT MOCODE, Sequence, InvCode, Quantity, Amount, DepCode, MOID, MODetailID, MOType, StartDate, DueDate, MOStatus, WorkPoint, ExtensionID FROM ICSMO ORDER BY Sequence");
+            Assert.Equal(new[]
+            {
+                "SC-MO1|10|P001|8.000000|8.000000|DEP01|MO1|MO1-1|标准生产|2026-02-01 00:00|2026-02-10 00:00|2|6000",
+                "SC-MO1|20|P002|3.000000|3.000000|DEP01|MO1|MO1-2|标准生产|2026-02-02 00:00|2026-02-12 00:00|2|6000",
+            }, mo.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(13).Select(Text))));
+            DataTable picks = Rows(Main, "SELECT MODetailID, PickID, Sequence, InvCode, Quantity, Amount, SupplyType, WorkPoint FROM icsMOPick ORDER BY PickID");
+            Assert.Equal(new[] { "MO1-1|MO1-1-1|1|M001|16.000000|16.000000|3|6000", "MO1-1|MO1-1-2|2|M002|2.500000|2.500000|3|6000" },
+                picks.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + mo.Rows[0]["ExtensionID"] + "'").Rows.Count);
+            Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSMoList WHERE YSID='MO1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void MoNewDeletesAnOrderThatIsNoLongerThere()
+        {
+            Reset("ICSMoNEW", tables: new[] { "ICSMO", "icsMOPick", Middle + ".DBO.ICSMoList" });
+            Exec(Middle, "INSERT INTO ICSMoList (YSID, Org, OrgCode, DepCode, CODE, ISIN) VALUES ('MO9', '" + OrgId + "', '6000', 'D1', 'SC-MO9', 0)");
+            Serve();
+
+            Run(new ICSMoNEW());
+
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSMoList").Rows.Count);
+            Assert.Equal(0, Rows(Main, "SELECT * FROM ICSMO").Rows.Count);
+        }
+
+        private static string Text(object value)
+        {
+            return value is DateTime d ? d.ToString("yyyy-MM-dd HH:mm") : value.ToString();
+        }
+    }
+}
