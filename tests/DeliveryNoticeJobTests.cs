@@ -1,5 +1,4 @@
 using System.Data;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
@@ -41,11 +40,8 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
-                    { ""id"": ""T00"", ""name"": ""采购"", ""children"": [ { ""id"": ""TT-DH"", ""name"": ""到货单"" }, { ""id"": ""TT-RK"", ""name"": ""采购入库"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-DH1"", ""path"": ""TT-DH"", ""name"": { ""zh_CN"": ""普通到货"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-DH2"", ""path"": ""TT-DH"", ""name"": { ""zh_CN"": ""委外到货"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-RK1"", ""path"": ""TT-RK"", ""name"": { ""zh_CN"": ""普通入库"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "采购供应", "T00", "采购", "TT-DH", "到货单", "TT-RK", "采购入库"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT-DH1", "TT-DH", "普通到货"), TransType("BT-DH2", "TT-DH", "委外到货"), TransType("BT-RK1", "TT-RK", "普通入库")),
                 ["scm/arrivalorder"] = new JArray(arrivals),
                 ["scm/purinrecord"] = new JArray(receipts),
                 ["digitalModel/vendor"] = JArray.Parse(@"[{ ""id"": ""V1"", ""code"": ""VEN001"" }]"),
@@ -53,24 +49,17 @@ namespace BrilaTro.FromERP.YS.Tests
             });
         }
 
-        private static string[] Joined(DataTable table)
-        {
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
-        }
-
         [Fact]
         public void DeliveryNoticeListStagesTheArrivalsOfTheTypePublishedSinceTheLastSync()
         {
             Reset("ICSDeliveryNoticeList", "到货单", "普通到货", Middle + ".DBO.ICSDeliveryNoticeList", Middle + ".DBO.ICSDeliveryNoticeLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSDeliveryNoticeList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSDeliveryNoticeList", "2026-01-10 00:00:00");
             Serve(new[] { Arrival("A1", "BT-DH1", "2026-02-01 00:00:00"), Arrival("A2", "BT-DH2", "2026-02-02 00:00:00"), Arrival("A3", "BT-DH1", "2026-01-09 00:00:00") },
                 new JObject[0]);
 
             Run(new ICSDeliveryNoticeList());
 
-            Assert.Equal(new[] { "A1|ORG6000|6000|V1|DH-A1|0" },
-                Joined(Rows(Middle, "SELECT YSID, Org, OrgCode, Vendor, CODE, ISIN FROM ICSDeliveryNoticeList ORDER BY YSID")));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSDeliveryNoticeLists").Rows.Count);
+            AssertStaged("ICSDeliveryNoticeList", "YSID, Org, OrgCode, Vendor, CODE, ISIN", new[] { "A1|ORG6000|6000|V1|DH-A1|0" });
         }
 
         [Fact]
@@ -83,9 +72,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSDeliveryNoticeTList());
 
-            Assert.Equal(new[] { "R1|ORG6000|6000|V1|RK-R1|0" },
-                Joined(Rows(Middle, "SELECT YSID, Org, OrgCode, Vendor, CODE, ISIN FROM ICSDeliveryNoticeTList ORDER BY YSID")));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSDeliveryNoticeTLists").Rows.Count);
+            AssertStaged("ICSDeliveryNoticeTList", "YSID, Org, OrgCode, Vendor, CODE, ISIN", new[] { "R1|ORG6000|6000|V1|RK-R1|0" });
         }
 
         [Fact]

@@ -27,10 +27,8 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""生产制造"", ""children"": [
-                    { ""id"": ""T01"", ""name"": ""生产"", ""children"": [ { ""id"": ""TT-MR"", ""name"": ""完工报告"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-MR1"", ""path"": ""TT-MR"", ""name"": { ""zh_CN"": ""普通完工"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-MR2"", ""path"": ""TT-MR"", ""name"": { ""zh_CN"": ""返工完工"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "生产制造", "T01", "生产", "TT-MR", "完工报告"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT-MR1", "TT-MR", "普通完工"), TransType("BT-MR2", "TT-MR", "返工完工")),
                 ["mfg/finishedreport"] = new JArray(reports),
             });
         }
@@ -39,7 +37,7 @@ namespace BrilaTro.FromERP.YS.Tests
         public void ManufactureReceiveListStagesTheReportsChangedSinceTheLastSync()
         {
             Reset("ICSManufactureReceiveList", "完工报告", "普通完工", Middle + ".DBO.ICSManufactureReceiveList", Middle + ".DBO.ICSManufactureReceiveLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSManufactureReceiveList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSManufactureReceiveList", "2026-01-10 00:00:00");
             Exec(Middle, "INSERT INTO ICSManufactureReceiveList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('MR2', '" + OrgId + "', '6000', 'WG-MR2', 1)");
             Serve(Report("MR1", "2026-02-01 00:00:00", "BT-MR1"), Report("MR2", "2026-02-02 00:00:00", "BT-MR1"),
                 Report("MR3", "2026-01-09 00:00:00", "BT-MR1"), Report("MR4", "2026-02-03 00:00:00", "BT-MR2"));
@@ -47,12 +45,8 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSManufactureReceiveList());
 
-            DataTable staged = Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSManufactureReceiveList ORDER BY YSID");
-            Assert.Equal(new[] { "MR1|ORG6000|6000|WG-MR1|0", "MR2|ORG6000|6000|WG-MR2|0" },
-                staged.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSManufactureReceiveLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSManufactureReceiveList6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
+            AssertStaged("ICSManufactureReceiveList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "MR1|ORG6000|6000|WG-MR1|0", "MR2|ORG6000|6000|WG-MR2|0" },
+                "ICSManufactureReceiveList", before);
         }
 
         [Fact]

@@ -1,6 +1,4 @@
 using System;
-using System.Data;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
@@ -14,7 +12,7 @@ namespace BrilaTro.FromERP.YS.Tests
         private static void Synced(string job, string time)
         {
             Reset(job, tables: new[] { Middle + ".DBO." + job, Middle + ".DBO." + job + "s" });
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', '" + job + "6000', '6000', '" + time + "')");
+            SeedSyncTime(job, time);
         }
 
         private static JObject Doc(string id, string code, params object[] more)
@@ -23,15 +21,6 @@ namespace BrilaTro.FromERP.YS.Tests
             for (int i = 0; i < more.Length; i += 2)
                 doc[(string)more[i]] = JToken.FromObject(more[i + 1]);
             return doc;
-        }
-
-        /// <summary>The staged rows of the job's list, and checks that the staging table is empty and the sync time is now.</summary>
-        private static string[] Staged(string job, string columns, DateTime before)
-        {
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM " + job + "s").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + "6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
-            return Rows(Middle, "SELECT " + columns + " FROM " + job + " ORDER BY YSID").Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
         }
 
         [Fact]
@@ -43,7 +32,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSVendorList());
 
-            Assert.Equal(new[] { "V1|ORG6000|6000|VEN001|0", "V2|ORG6000|6000|VEN002|0" }, Staged("ICSVendorList", "YSID, Org, OrgCode, CODE, ISIN", before));
+            AssertStaged("ICSVendorList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "V1|ORG6000|6000|VEN001|0", "V2|ORG6000|6000|VEN002|0" }, "ICSVendorList", before);
         }
 
         [Fact]
@@ -55,7 +44,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSVendorList());
 
-            Assert.Empty(Staged("ICSVendorList", "YSID", before));
+            AssertStaged("ICSVendorList", "YSID", new string[0], "ICSVendorList", before);
         }
 
         [Fact]
@@ -68,8 +57,8 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSInventoryList());
 
-            Assert.Equal(new[] { "P1|ORG6000|6000|ORG6000|M001|0", "P2|ORG6000|6000|ORG0001|M002|0" },
-                Staged("ICSInventoryList", "YSID, Org, OrgCode, CreateOrg, CODE, ISIN", before));
+            AssertStaged("ICSInventoryList", "YSID, Org, OrgCode, CreateOrg, CODE, ISIN", new[] { "P1|ORG6000|6000|ORG6000|M001|0", "P2|ORG6000|6000|ORG0001|M002|0" },
+                "ICSInventoryList", before);
         }
 
         [Fact]
@@ -83,7 +72,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSWarehouseList());
 
-            Assert.Equal(new[] { "W1|ORG6000|6000|WH01|0", "W2|ORG6000|6000|WH02|0" }, Staged("ICSWarehouseList", "YSID, Org, OrgCode, CODE, ISIN", before));
+            AssertStaged("ICSWarehouseList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "W1|ORG6000|6000|WH01|0", "W2|ORG6000|6000|WH02|0" }, "ICSWarehouseList", before);
         }
 
         [Fact]
@@ -97,7 +86,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSUserList());
 
-            Assert.Equal(new[] { "U1|ORG6000|6000|E001|张三|0", "U2|ORG6000|6000|E002|李四|0" }, Staged("ICSUserList", "YSID, Org, OrgCode, CODE, NAME, ISIN", before));
+            AssertStaged("ICSUserList", "YSID, Org, OrgCode, CODE, NAME, ISIN", new[] { "U1|ORG6000|6000|E001|张三|0", "U2|ORG6000|6000|E002|李四|0" }, "ICSUserList", before);
         }
     }
 }

@@ -36,18 +36,11 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
-                    { ""id"": ""T00"", ""name"": ""库存"", ""children"": [ { ""id"": ""TT-PK"", ""name"": ""领料申请"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-PK"", ""path"": ""TT-PK"", ""name"": { ""zh_CN"": ""生产领料"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-PKT"", ""path"": ""TT-PK"", ""name"": { ""zh_CN"": ""生产退料"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "采购供应", "T00", "库存", "TT-PK", "领料申请"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT-PK", "TT-PK", "生产领料"), TransType("BT-PKT", "TT-PK", "生产退料")),
                 ["scm/pickingrequisition"] = new JArray(requisitions),
                 ["digitalModel/warehouse"] = JArray.Parse(@"[{ ""id"": ""WH1"", ""code"": ""WH01"" }]"),
             });
-        }
-
-        private static string[] Text(string database, string sql)
-        {
-            return Rows(database, sql).Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
         }
 
         private static void Queue(string table, string id)
@@ -60,31 +53,28 @@ namespace BrilaTro.FromERP.YS.Tests
         public void PickListStagesTheRequisitionsOfItsTypeAuditedSinceTheLastSync()
         {
             Reset("ICSMaterialPICKList", "领料申请", "生产领料", Middle + ".DBO.ICSMaterialPICKList", Middle + ".DBO.ICSMaterialPICKLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSMaterialPICKList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSMaterialPICKList", "2026-01-10 00:00:00");
             Serve(Requisition("PK1", "BT-PK", "2026-02-01 00:00:00"), Requisition("PK2", "BT-PK", "2026-01-09 00:00:00"),
                 Requisition("PK3", "BT-PKT", "2026-02-01 00:00:00"));
             DateTime before = DateTime.Now.AddSeconds(-1);
 
             Run(new ICSMaterialPICKList());
 
-            Assert.Equal(new[] { "PK1|ORG6000|6000|LL-PK1|0" }, Text(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSMaterialPICKList"));
-            Assert.Empty(Text(Middle, "SELECT * FROM ICSMaterialPICKLists"));
-            Assert.True((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSMaterialPICKList6000'").Rows[0][0] >= before);
+            AssertStaged("ICSMaterialPICKList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "PK1|ORG6000|6000|LL-PK1|0" }, "ICSMaterialPICKList", before);
         }
 
         [Fact]
         public void PickTListStagesTheReturnRequisitionsIntoBothQueues()
         {
             Reset("ICSMaterialPICKTList", "领料申请", "生产退料", Middle + ".DBO.ICSMaterialPICKList", Middle + ".DBO.ICSMaterialPICKTList");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSMaterialPICKTList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSMaterialPICKTList", "2026-01-10 00:00:00");
             Serve(Requisition("PKT1", "BT-PKT", "2026-02-01 00:00:00"), Requisition("PKT2", "BT-PKT", "2026-01-09 00:00:00"),
                 Requisition("PK1", "BT-PK", "2026-02-01 00:00:00"));
 
             Run(new ICSMaterialPICKTList());
 
-            Assert.Equal(new[] { "PKT1|ORG6000|6000|LL-PKT1|0" }, Text(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSMaterialPICKTList"));
-            Assert.Equal(new[] { "PKT1|ORG6000|6000|LL-PKT1|0" }, Text(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSMaterialPICKList"));
-            Assert.Empty(Text(Middle, "SELECT YSID FROM ICSMaterialPICKTLists UNION ALL SELECT YSID FROM ICSMaterialPICKLists"));
+            AssertStaged("ICSMaterialPICKTList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "PKT1|ORG6000|6000|LL-PKT1|0" });
+            AssertStaged("ICSMaterialPICKList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "PKT1|ORG6000|6000|LL-PKT1|0" });
         }
 
         [Fact]
@@ -99,8 +89,8 @@ namespace BrilaTro.FromERP.YS.Tests
             DataTable apply = Rows(Main, "SELECT ApplyID, ApplyCode, ApplyDetailID, Sequence, SourceCode, SourceSequence, InvCode, Quantity, Amount, IssueQuantity, WHCode, Type, Status, CreatePerson, MUSER, WorkPoint, ExtensionID FROM ICSMOApply");
             Assert.Equal(new[] { "PK1|LL-PK1|PK1-1|10|MO-1|R10|M001|5.000000|10.000000|5.000000|WH01|1|2|张三|张三|6000" },
                 apply.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(16))));
-            Assert.Single(Text(Main, "SELECT * FROM ICSExtension WHERE ID='" + apply.Rows[0]["ExtensionID"] + "'"));
-            Assert.Equal(new[] { "1" }, Text(Middle, "SELECT ISIN FROM ICSMaterialPICKList WHERE YSID='PK1'"));
+            Assert.Single(Joined(Main, "SELECT * FROM ICSExtension WHERE ID='" + apply.Rows[0]["ExtensionID"] + "'"));
+            Assert.Equal(new[] { "1" }, Joined(Middle, "SELECT ISIN FROM ICSMaterialPICKList WHERE YSID='PK1'"));
         }
 
         [Fact]
@@ -112,8 +102,8 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSMaterialPICKNEW());
 
-            Assert.Empty(Text(Middle, "SELECT * FROM ICSMaterialPICKList"));
-            Assert.Empty(Text(Main, "SELECT * FROM ICSMOApply"));
+            Assert.Empty(Joined(Middle, "SELECT * FROM ICSMaterialPICKList"));
+            Assert.Empty(Joined(Main, "SELECT * FROM ICSMOApply"));
         }
 
         [Fact]
@@ -128,8 +118,8 @@ namespace BrilaTro.FromERP.YS.Tests
             DataTable lines = Rows(Main, "SELECT ReplenishmentID, ReplenishmentCode, ReplenishmentDetailID, Sequence, SourceCode, SourceSequence, InvCode, Quantity, Amount, IssueQuantity, WHCode, Type, Status, CreatePerson, MUSER, WorkPoint, ExtensionID FROM ICSMOReplenishment");
             Assert.Equal(new[] { "PK1|LL-PK1|PK1-2|20|MO-1|2|M002|2.500000|5.000000|2.500000|WH01|1|2|张三|张三|6000" },
                 lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(16))));
-            Assert.Single(Text(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'"));
-            Assert.Equal(new[] { "1" }, Text(Middle, "SELECT ISIN FROM ICSMaterialPICKList WHERE YSID='PK1'"));
+            Assert.Single(Joined(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'"));
+            Assert.Equal(new[] { "1" }, Joined(Middle, "SELECT ISIN FROM ICSMaterialPICKList WHERE YSID='PK1'"));
         }
 
         [Fact]
@@ -142,11 +132,11 @@ namespace BrilaTro.FromERP.YS.Tests
             Run(new ICSMaterialPICKTNEW());
 
             Assert.Equal(new[] { "PKT1|LL-PKT1|WH01|2|2|张三|job|6000" },
-                Text(Main, "SELECT ID, ApplyNegCode, WHCode, Type, Status, CreatePerson, MUSER, WorkPoint FROM ICSMOApplyNeg"));
+                Joined(Main, "SELECT ID, ApplyNegCode, WHCode, Type, Status, CreatePerson, MUSER, WorkPoint FROM ICSMOApplyNeg"));
             Assert.Equal(new[] { "PKT1-1|LL-PKT1|10|SG-PKT1-1|M001|5.000000|10.000000|-5.000000|6000|1", "PKT1-2|LL-PKT1|20|SG-PKT1-2|M002|2.500000|5.000000|-2.500000|6000|1" },
-                Text(Main, "SELECT d.ID, d.ApplyNegCode, d.Sequence, d.SourceDetailID, d.InvCode, d.Quantity, d.Amount, d.IssueNegQuantity, d.WorkPoint, COUNT(e.ID) FROM ICSMOApplyNegDetail d "
+                Joined(Main, "SELECT d.ID, d.ApplyNegCode, d.Sequence, d.SourceDetailID, d.InvCode, d.Quantity, d.Amount, d.IssueNegQuantity, d.WorkPoint, COUNT(e.ID) FROM ICSMOApplyNegDetail d "
                     + "LEFT JOIN ICSExtension e ON e.ID=d.ExtensionID AND e.BatchCode='B1' GROUP BY d.ID, d.ApplyNegCode, d.Sequence, d.SourceDetailID, d.InvCode, d.Quantity, d.Amount, d.IssueNegQuantity, d.WorkPoint ORDER BY d.ID"));
-            Assert.Equal(new[] { "1" }, Text(Middle, "SELECT ISIN FROM ICSMaterialPICKTList WHERE YSID='PKT1'"));
+            Assert.Equal(new[] { "1" }, Joined(Middle, "SELECT ISIN FROM ICSMaterialPICKTList WHERE YSID='PKT1'"));
         }
     }
 }

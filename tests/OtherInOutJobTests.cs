@@ -34,28 +34,20 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
-                    { ""id"": ""T01"", ""name"": ""库存"", ""children"": [ { ""id"": ""TT-OI"", ""name"": ""其他入库"" }, { ""id"": ""TT-OO"", ""name"": ""其他出库"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-OI1"", ""path"": ""TT-OI"", ""name"": { ""zh_CN"": ""普通其他入库"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-OI2"", ""path"": ""TT-OI"", ""name"": { ""zh_CN"": ""盘盈入库"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-OO1"", ""path"": ""TT-OO"", ""name"": { ""zh_CN"": ""普通其他出库"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-OO2"", ""path"": ""TT-OO"", ""name"": { ""zh_CN"": ""盘亏出库"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "采购供应", "T01", "库存", "TT-OI", "其他入库", "TT-OO", "其他出库"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT-OI1", "TT-OI", "普通其他入库"), TransType("BT-OI2", "TT-OI", "盘盈入库"),
+                    TransType("BT-OO1", "TT-OO", "普通其他出库"), TransType("BT-OO2", "TT-OO", "盘亏出库")),
                 ["scm/othinrecord"] = new JArray(ins),
                 ["scm/othoutrecord"] = new JArray(outs),
                 ["digitalModel/warehouse"] = JArray.Parse(@"[{ ""id"": ""WH1"", ""code"": ""WHC01"" }]"),
             });
         }
 
-        private static string[] Lines(DataTable table)
-        {
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
-        }
-
         [Fact]
         public void OtherInListStagesTheReceiptsChangedSinceTheLastSync()
         {
             Reset("ICSOtherInList", "其他入库", "普通其他入库", Middle + ".DBO.ICSOtherInList", Middle + ".DBO.ICSOtherInLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSOtherInList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSOtherInList", "2026-01-10 00:00:00");
             Exec(Middle, "INSERT INTO ICSOtherInList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('OI2', '" + OrgId + "', '6000', 'QT-OI2', 1)");
             Serve(new[] { Record("OI1", "2026-02-01 00:00:00", "BT-OI1"), Record("OI2", "2026-02-02 00:00:00", "BT-OI1"),
                 Record("OI3", "2026-01-09 00:00:00", "BT-OI1"), Record("OI4", "2026-02-03 00:00:00", "BT-OI2") }, new JObject[0]);
@@ -63,11 +55,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSOtherInList());
 
-            Assert.Equal(new[] { "OI1|ORG6000|6000|QT-OI1|0", "OI2|ORG6000|6000|QT-OI2|0" },
-                Lines(Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSOtherInList ORDER BY YSID")));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSOtherInLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSOtherInList6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
+            AssertStaged("ICSOtherInList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "OI1|ORG6000|6000|QT-OI1|0", "OI2|ORG6000|6000|QT-OI2|0" }, "ICSOtherInList", before);
         }
 
         [Fact]
@@ -82,7 +70,7 @@ namespace BrilaTro.FromERP.YS.Tests
             DataTable lines = Rows(Main, "SELECT InCode, Sequence, WHCode, InvCode, Quantity, Amount, Type, EATTRIBUTE2, InID, InDetailID, TransferID, TransferDetailID, CreatePerson, WorkPoint, ExtensionID FROM ICSOtherIn ORDER BY Sequence");
             Assert.Equal(new[] { "QT-OI1|10|WHC01|M001|5.000000|5.000000|1|1|OI1|OI1-1|S1|S1-1|张三|6000", "QT-OI1|20|WHC01|M002|3.000000|-3.000000|2|2|OI1|OI1-2|S1|S1-2|张三|6000" },
                 lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(14))));
-            Assert.Equal(new[] { "B1|~B1" + new string('~', 12) + "|6000" }, Lines(Rows(Main, "SELECT BatchCode, Colspan, WorkPoint FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'")));
+            Assert.Equal(new[] { "B1|~B1" + new string('~', 12) + "|6000" }, Joined(Main, "SELECT BatchCode, Colspan, WorkPoint FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'"));
             Assert.Equal(lines.Rows[0]["ExtensionID"], lines.Rows[1]["ExtensionID"]);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSOtherInList WHERE YSID='OI1'").Rows[0][0]);
         }
@@ -104,7 +92,7 @@ namespace BrilaTro.FromERP.YS.Tests
         public void OtherOutListStagesTheIssuesChangedSinceTheLastSyncAndEmptiesItsOwnStagingTable()
         {
             Reset("ICSOtherOutList", "其他出库", "普通其他出库", Middle + ".DBO.ICSOtherOutList", Middle + ".DBO.ICSOtherOutLists", Middle + ".DBO.ICSManufactureReceiveLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSOtherOutList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSOtherOutList", "2026-01-10 00:00:00");
             Exec(Middle, "INSERT INTO ICSOtherOutList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('OO2', '" + OrgId + "', '6000', 'QT-OO2', 1) "
                 + "INSERT INTO ICSManufactureReceiveLists (YSID, Org, OrgCode, CODE, ISIN) VALUES ('MR1', '" + OrgId + "', '6000', 'WG-MR1', 0)");
             Serve(new JObject[0], new[] { Record("OO1", "2026-02-01 00:00:00", "BT-OO1"), Record("OO2", "2026-02-02 00:00:00", "BT-OO1"),
@@ -113,12 +101,8 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSOtherOutList());
 
-            Assert.Equal(new[] { "OO1|ORG6000|6000|QT-OO1|0", "OO2|ORG6000|6000|QT-OO2|0" },
-                Lines(Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSOtherOutList ORDER BY YSID")));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSOtherOutLists").Rows.Count);
+            AssertStaged("ICSOtherOutList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "OO1|ORG6000|6000|QT-OO1|0", "OO2|ORG6000|6000|QT-OO2|0" }, "ICSOtherOutList", before);
             Assert.Equal(1, Rows(Middle, "SELECT * FROM ICSManufactureReceiveLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSOtherOutList6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
         }
 
         [Fact]
@@ -133,7 +117,7 @@ namespace BrilaTro.FromERP.YS.Tests
             DataTable lines = Rows(Main, "SELECT OutCode, Sequence, WHCode, InvCode, Quantity, Amount, Type, EATTRIBUTE2, OutID, OutDetailID, TransferID, TransferDetailID, CreatePerson, WorkPoint, ExtensionID FROM ICSOtherOut ORDER BY Sequence");
             Assert.Equal(new[] { "QT-OO1|10|WHC01|M001|5.000000|5.000000|1|1|OO1|OO1-1|S1|S1-1|张三|6000", "QT-OO1|20|WHC01|M002|3.000000|-3.000000|2|2|OO1|OO1-2|S1|S1-2|张三|6000" },
                 lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(14))));
-            Assert.Equal(new[] { "|" + new string('~', 13) + "|6000" }, Lines(Rows(Main, "SELECT BatchCode, Colspan, WorkPoint FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'")));
+            Assert.Equal(new[] { "|" + new string('~', 13) + "|6000" }, Joined(Main, "SELECT BatchCode, Colspan, WorkPoint FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'"));
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSOtherOutList WHERE YSID='OO1'").Rows[0][0]);
         }
     }

@@ -1,5 +1,3 @@
-using System.Data;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
@@ -28,18 +26,11 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T1"", ""name"": ""生产制造"", ""children"": [
-                    { ""id"": ""T10"", ""name"": ""委外"", ""children"": [ { ""id"": ""TT-WW"", ""name"": ""委外到货"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-WWDH"", ""path"": ""TT-WW"", ""name"": { ""zh_CN"": ""普通委外到货"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-WWTH"", ""path"": ""TT-WW"", ""name"": { ""zh_CN"": ""委外退货"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T1", "生产制造", "T10", "委外", "TT-WW", "委外到货"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT-WWDH", "TT-WW", "普通委外到货"), TransType("BT-WWTH", "TT-WW", "委外退货")),
                 ["mfg/arriveorder"] = new JArray(arrivals),
                 ["digitalModel/vendor"] = JArray.Parse(@"[{ ""id"": ""V1"", ""code"": ""VEN001"" }]"),
             });
-        }
-
-        private static string[] Joined(DataTable table)
-        {
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
         }
 
         private const string Lines = "SELECT n.ODNCode, n.Sequence, n.ODNType, n.VenCode, n.InvCode, n.Quantity, n.Amount, n.UnitPrice, n.Currency, n.Status, n.ODNID, n.ODNDetailID, "
@@ -54,9 +45,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSODeliveryNoticeList());
 
-            Assert.Equal(new[] { "OA1|ORG6000|6000|V1|WWDH-1|0" },
-                Joined(Rows(Middle, "SELECT YSID, Org, OrgCode, Vendor, CODE, ISIN FROM ICSODeliveryNoticeList ORDER BY YSID")));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSODeliveryNoticeLists").Rows.Count);
+            AssertStaged("ICSODeliveryNoticeList", "YSID, Org, OrgCode, Vendor, CODE, ISIN", new[] { "OA1|ORG6000|6000|V1|WWDH-1|0" });
         }
 
         [Fact]
@@ -68,9 +57,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSODeliveryNoticeTList());
 
-            Assert.Equal(new[] { "OT1|ORG6000|6000|V1|WWTH-1|0" },
-                Joined(Rows(Middle, "SELECT YSID, Org, OrgCode, Vendor, CODE, ISIN FROM ICSODeliveryNoticeTList ORDER BY YSID")));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSODeliveryNoticeTLists").Rows.Count);
+            AssertStaged("ICSODeliveryNoticeTList", "YSID, Org, OrgCode, Vendor, CODE, ISIN", new[] { "OT1|ORG6000|6000|V1|WWTH-1|0" });
         }
 
         [Fact]
@@ -83,7 +70,7 @@ namespace BrilaTro.FromERP.YS.Tests
             Run(new ICSODeliveryNoticeNEW());
 
             Assert.Equal(new[] { "WWDH-1|10|1|VEN001|M001|6.000000|6.000000|2.500000|人民币|2|OA1|OA1-1|OO1|OO1-1|5|1|0.000000|6000|B01" },
-                Joined(Rows(Main, Lines)));
+                Joined(Main, Lines));
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSODeliveryNoticeList WHERE YSID='OA1'").Rows[0][0]);
         }
 
@@ -97,7 +84,7 @@ namespace BrilaTro.FromERP.YS.Tests
             Run(new ICSODeliveryNoticeTNEW());
 
             Assert.Equal(new[] { "WWTH-1|10|2|VEN001|M001|6.000000|6.000000|2.500000|人民币|1|OT1|OT1-1|OO1|OO1-1|||0.000000|6000|B01" },
-                Joined(Rows(Main, Lines)));
+                Joined(Main, Lines));
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSODeliveryNoticeTList WHERE YSID='OT1'").Rows[0][0]);
         }
 

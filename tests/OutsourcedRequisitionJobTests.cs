@@ -1,6 +1,4 @@
 using System;
-using System.Data;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
@@ -35,18 +33,11 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
-                    { ""id"": ""T00"", ""name"": ""委外"", ""children"": [ { ""id"": ""TT-OPK"", ""name"": ""委外领料申请"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-OPK"", ""path"": ""TT-OPK"", ""name"": { ""zh_CN"": ""委外领料"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-OPKT"", ""path"": ""TT-OPK"", ""name"": { ""zh_CN"": ""委外退料"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "采购供应", "T00", "委外", "TT-OPK", "委外领料申请"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT-OPK", "TT-OPK", "委外领料"), TransType("BT-OPKT", "TT-OPK", "委外退料")),
                 ["scm/pickingrequisition"] = new JArray(requisitions),
                 ["digitalModel/warehouse"] = JArray.Parse(@"[{ ""id"": ""WH2"", ""code"": ""WH02"" }]"),
             });
-        }
-
-        private static string[] Text(string database, string sql)
-        {
-            return Rows(database, sql).Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
         }
 
         private static void Queue(string table, string id)
@@ -59,31 +50,28 @@ namespace BrilaTro.FromERP.YS.Tests
         public void OPickListStagesTheRequisitionsOfItsTypeChangedSinceTheLastSync()
         {
             Reset("ICSMaterialOPICKList", "委外领料申请", "委外领料", Middle + ".DBO.ICSMaterialOPICKList", Middle + ".DBO.ICSMaterialOPICKLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSMaterialOPICKList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSMaterialOPICKList", "2026-01-10 00:00:00");
             Serve(Requisition("OPK1", "BT-OPK", "2026-02-01 00:00:00"), Requisition("OPK2", "BT-OPK", "2026-01-09 00:00:00"),
                 Requisition("OPK3", "BT-OPKT", "2026-02-01 00:00:00"));
             DateTime before = DateTime.Now.AddSeconds(-1);
 
             Run(new ICSMaterialOPICKList());
 
-            Assert.Equal(new[] { "OPK1|ORG6000|6000|WWLL-OPK1|0" }, Text(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSMaterialOPICKList"));
-            Assert.Empty(Text(Middle, "SELECT * FROM ICSMaterialOPICKLists"));
-            Assert.True((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSMaterialOPICKList6000'").Rows[0][0] >= before);
+            AssertStaged("ICSMaterialOPICKList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "OPK1|ORG6000|6000|WWLL-OPK1|0" }, "ICSMaterialOPICKList", before);
         }
 
         [Fact]
         public void OPickTListStagesTheReturnRequisitionsIntoBothQueues()
         {
             Reset("ICSMaterialOPICKTList", "委外领料申请", "委外退料", Middle + ".DBO.ICSMaterialOPICKList", Middle + ".DBO.ICSMaterialOPICKTList");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSMaterialOPICKTList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSMaterialOPICKTList", "2026-01-10 00:00:00");
             Serve(Requisition("OPKT1", "BT-OPKT", "2026-02-01 00:00:00"), Requisition("OPKT2", "BT-OPKT", "2026-01-09 00:00:00"),
                 Requisition("OPK1", "BT-OPK", "2026-02-01 00:00:00"));
 
             Run(new ICSMaterialOPICKTList());
 
-            Assert.Equal(new[] { "OPKT1|ORG6000|6000|WWLL-OPKT1|0" }, Text(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSMaterialOPICKTList"));
-            Assert.Equal(new[] { "OPKT1|ORG6000|6000|WWLL-OPKT1|0" }, Text(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSMaterialOPICKList"));
-            Assert.Empty(Text(Middle, "SELECT YSID FROM ICSMaterialOPICKTLists UNION ALL SELECT YSID FROM ICSMaterialOPICKLists"));
+            AssertStaged("ICSMaterialOPICKTList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "OPKT1|ORG6000|6000|WWLL-OPKT1|0" });
+            AssertStaged("ICSMaterialOPICKList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "OPKT1|ORG6000|6000|WWLL-OPKT1|0" });
         }
 
         [Fact]
@@ -97,9 +85,9 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Assert.Equal(new[] { "OPK1|WWLL-OPK1|OPK1-1|10|WW-1|1|M001|5.000000|10.000000|5.000000|WH02|1|2|王五|王五|6000|1",
                     "OPK1|WWLL-OPK1|OPK1-2|20|WW-1|2|M002|2.500000|5.000000|2.500000|WH02|1|2|王五|王五|6000|1" },
-                Text(Main, "SELECT a.ApplyID, a.ApplyCode, a.ApplyDetailID, a.Sequence, a.SourceCode, a.SourceSequence, a.InvCode, a.Quantity, a.Amount, a.IssueQuantity, a.WHCode, a.Type, a.Status, a.CreatePerson, a.MUSER, a.WorkPoint, "
+                Joined(Main, "SELECT a.ApplyID, a.ApplyCode, a.ApplyDetailID, a.Sequence, a.SourceCode, a.SourceSequence, a.InvCode, a.Quantity, a.Amount, a.IssueQuantity, a.WHCode, a.Type, a.Status, a.CreatePerson, a.MUSER, a.WorkPoint, "
                     + "(SELECT COUNT(*) FROM ICSExtension e WHERE e.ID=a.ExtensionID) FROM ICSOApply a ORDER BY a.ApplyDetailID"));
-            Assert.Equal(new[] { "1" }, Text(Middle, "SELECT ISIN FROM ICSMaterialOPICKList WHERE YSID='OPK1'"));
+            Assert.Equal(new[] { "1" }, Joined(Middle, "SELECT ISIN FROM ICSMaterialOPICKList WHERE YSID='OPK1'"));
         }
 
         [Fact]
@@ -111,8 +99,8 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSMaterialOPICKNEW());
 
-            Assert.Empty(Text(Middle, "SELECT * FROM ICSMaterialOPICKList"));
-            Assert.Empty(Text(Main, "SELECT * FROM ICSOApply"));
+            Assert.Empty(Joined(Middle, "SELECT * FROM ICSMaterialOPICKList"));
+            Assert.Empty(Joined(Main, "SELECT * FROM ICSOApply"));
         }
 
         [Fact]
@@ -125,12 +113,12 @@ namespace BrilaTro.FromERP.YS.Tests
             Run(new ICSMaterialOPICKTNEW());
 
             Assert.Equal(new[] { "OPKT1|WWLL-OPKT1|WH02|2|2|王五|王五|6000" },
-                Text(Main, "SELECT ID, OApplyNegCode, WHCode, Type, Status, CreatePerson, MUSER, WorkPoint FROM ICSOApplyNeg"));
+                Joined(Main, "SELECT ID, OApplyNegCode, WHCode, Type, Status, CreatePerson, MUSER, WorkPoint FROM ICSOApplyNeg"));
             Assert.Equal(new[] { "OPKT1-1|WWLL-OPKT1|10|SG-OPKT1-1|M001|5.000000|10.000000|5.000000|王五|6000|1",
                     "OPKT1-2|WWLL-OPKT1|20|SG-OPKT1-2|M002|2.500000|5.000000|2.500000|王五|6000|1" },
-                Text(Main, "SELECT d.ID, d.OApplyNegCode, d.Sequence, d.SourceDetailID, d.InvCode, d.Quantity, d.Amount, d.IssueNegQuantity, d.MUSER, d.WorkPoint, "
+                Joined(Main, "SELECT d.ID, d.OApplyNegCode, d.Sequence, d.SourceDetailID, d.InvCode, d.Quantity, d.Amount, d.IssueNegQuantity, d.MUSER, d.WorkPoint, "
                     + "(SELECT COUNT(*) FROM ICSExtension e WHERE e.ID=d.ExtensionID AND e.BatchCode='B2') FROM ICSOApplyNegDetail d ORDER BY d.ID"));
-            Assert.Equal(new[] { "1" }, Text(Middle, "SELECT ISIN FROM ICSMaterialOPICKTList WHERE YSID='OPKT1'"));
+            Assert.Equal(new[] { "1" }, Joined(Middle, "SELECT ISIN FROM ICSMaterialOPICKTList WHERE YSID='OPKT1'"));
         }
     }
 }

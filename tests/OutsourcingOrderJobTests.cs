@@ -39,10 +39,8 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""生产制造"", ""children"": [
-                    { ""id"": ""T00"", ""name"": ""委外"", ""children"": [ { ""id"": ""TT-OO"", ""name"": ""委外订单"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""OT1"", ""path"": ""TT-OO"", ""name"": { ""zh_CN"": ""标准委外"" }, ""enable"": ""1"" },
-                    { ""id"": ""OT2"", ""path"": ""TT-OO"", ""name"": { ""zh_CN"": ""返工委外"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "生产制造", "T00", "委外", "TT-OO", "委外订单"),
+                ["digitalModel/transtype"] = new JArray(TransType("OT1", "TT-OO", "标准委外"), TransType("OT2", "TT-OO", "返工委外")),
                 ["mfg/subcontractorder"] = new JArray(orders),
                 ["digitalModel/vendor"] = JArray.Parse(@"[{ ""id"": ""V1"", ""code"": ""VEN001"", ""name"": { ""zh_CN"": ""委外商一"" } }]"),
             });
@@ -59,7 +57,7 @@ namespace BrilaTro.FromERP.YS.Tests
         public void OutsourcingOrderListStagesTheOrdersOfItsTypeChangedSinceTheLastSync()
         {
             Reset("ICSOutsourcingOrderList", "委外订单", "标准委外", Middle + ".DBO.ICSOutsourcingOrderList", Middle + ".DBO.ICSOutsourcingOrderLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSOutsourcingOrderList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSOutsourcingOrderList", "2026-01-10 00:00:00");
             Exec(Middle, "INSERT INTO ICSOutsourcingOrderList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('OO2', '" + OrgId + "', '6000', 'WW-OO2', 1)");
             Serve(Order("OO1", "OT1", "2026-02-01 00:00:00"), Order("OO2", "OT1", "2026-02-02 00:00:00"),
                 Order("OO3", "OT1", "2026-01-09 00:00:00"), Order("OO4", "OT2", "2026-02-03 00:00:00"));
@@ -67,12 +65,8 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSOutsourcingOrderList());
 
-            DataTable staged = Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSOutsourcingOrderList ORDER BY YSID");
-            Assert.Equal(new[] { "OO1|ORG6000|6000|WW-OO1|0", "OO2|ORG6000|6000|WW-OO2|0" },
-                staged.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSOutsourcingOrderLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSOutsourcingOrderList6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
+            AssertStaged("ICSOutsourcingOrderList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "OO1|ORG6000|6000|WW-OO1|0", "OO2|ORG6000|6000|WW-OO2|0" },
+                "ICSOutsourcingOrderList", before);
         }
 
         [Fact]
@@ -91,7 +85,7 @@ namespace BrilaTro.FromERP.YS.Tests
             }, lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(16).Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd") : v.ToString()))));
             DataTable picks = Rows(Main, "SELECT OODetailID, PickID, Sequence, InvCode, Quantity, Amount, IssueQuantity, WHCode, SupplyType, WorkPoint FROM ICSOOPick ORDER BY PickID");
             Assert.Equal(new[] { "OO1-1|OO1-1-1|1|M001|12.000000|0.000000|0.000000|WH01|3|6000", "OO1-1|OO1-1-2|2|M002|1.500000|0.000000|0.000000||1|6000" },
-                picks.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+                Joined(picks));
             Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'").Rows.Count);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSOutsourcingOrderList WHERE YSID='OO1'").Rows[0][0]);
         }
@@ -101,15 +95,7 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Pending("OO9");
             Serve(Order("OO9", "OT1", "2026-02-01 00:00:00"));
-            try
-            {
-                WriteConfig("wrong-secret"); // no token: the detail call answers code "401"
-                Run(new ICSOutsourcingOrderNEW());
-            }
-            finally
-            {
-                WriteConfig("test-app-secret");
-            }
+            RunWithWrongSecret(new ICSOutsourcingOrderNEW()); // no token: the detail call answers code "401"
 
             Assert.Equal("1|access_token is missing, unknown or expired",
                 string.Join("|", Rows(Middle, "SELECT ISIN, MSG FROM ICSOutsourcingOrderList WHERE YSID='OO9'").Rows[0].ItemArray));

@@ -35,17 +35,13 @@ namespace BrilaTro.FromERP.YS.Tests
         public void MoIssueListStagesTheProductionIssuesCreatedSinceTheLastSync()
         {
             Reset("ICSMOIssueList", tables: new[] { Middle + ".DBO.ICSMOIssueList", Middle + ".DBO.ICSMOIssueLists" });
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSMOIssueList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSMOIssueList", "2026-01-10 00:00:00");
             Ys(new JObject { ["scm/materialout"] = new JArray(Issue("MI1", "2026-02-01 00:00:00"), Issue("MI2", "2026-01-09 00:00:00"), Issue("MI3", "2026-02-02 00:00:00", 2)) });
             DateTime before = DateTime.Now.AddSeconds(-1);
 
             Run(new ICSMOIssueList());
 
-            Assert.Equal(new[] { "MI1|ORG6000|6000|SCLL-MI1|0" },
-                Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSMOIssueList").Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSMOIssueLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSMOIssueList6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
+            AssertStaged("ICSMOIssueList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "MI1|ORG6000|6000|SCLL-MI1|0" }, "ICSMOIssueList", before);
         }
 
         [Fact]
@@ -72,15 +68,7 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Pending("MI9");
             Ys(new JObject { ["scm/materialout"] = new JArray(Issue("MI9", "2026-02-01 09:00:00")) });
-            try
-            {
-                WriteConfig("wrong-secret"); // no token: every YS call answers code "401"
-                Run(new ICSMOIssueNEW());
-            }
-            finally
-            {
-                WriteConfig("test-app-secret");
-            }
+            RunWithWrongSecret(new ICSMOIssueNEW());
 
             DataRow row = Rows(Middle, "SELECT ISIN, MSG FROM ICSMOIssueList WHERE YSID='MI9'").Rows[0];
             Assert.Equal(1, (int)row["ISIN"]);

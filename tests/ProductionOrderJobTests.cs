@@ -39,21 +39,19 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""生产制造"", ""children"": [
-                    { ""id"": ""T00"", ""name"": ""生产"", ""children"": [ { ""id"": ""TT-MO"", ""name"": ""生产订单"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""MT1"", ""path"": ""TT-MO"", ""name"": { ""zh_CN"": ""标准生产"" }, ""enable"": ""1"" },
-                    { ""id"": ""MT2"", ""path"": ""TT-MO"", ""name"": { ""zh_CN"": ""返工生产"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "生产制造", "T00", "生产", "TT-MO", "生产订单"),
+                ["digitalModel/transtype"] = new JArray(TransType("MT1", "TT-MO", "标准生产"), TransType("MT2", "TT-MO", "返工生产")),
                 ["mfg/productionorder"] = new JArray(orders),
                 ["digitalModel/admindept"] = JArray.Parse(@"[{ ""id"": ""D1"", ""code"": ""DEP01"" }]"),
             });
         }
 
-        // Stages the orders of the job's status and type audited since the last sync; returns the staged rows.
-        private static string[] RunList(Quartz.IJob job, string status)
+        // Stages the orders of the job's status and type audited since the last sync; checks the staged rows are the expected ones.
+        private static void RunList(Quartz.IJob job, string status, string[] expected)
         {
             string other = status == "1" ? "5" : "1";
             Reset(job.GetType().Name, "生产订单", "标准生产", Middle + ".DBO.ICSMoList", Middle + ".DBO.ICSMoLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', '" + job.GetType().Name + "6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime(job.GetType().Name, "2026-01-10 00:00:00");
             Exec(Middle, "INSERT INTO ICSMoList (YSID, Org, OrgCode, DepCode, CODE, ISIN) VALUES ('MO2', '" + OrgId + "', '6000', 'D1', 'SC-MO2', 1)");
             Serve(Order("MO1", status, "MT1", "2026-02-01 00:00:00"), Order("MO2", status, "MT1", "2026-02-02 00:00:00"),
                 Order("MO3", status, "MT1", "2026-01-09 00:00:00"), Order("MO4", status, "MT2", "2026-02-03 00:00:00"),
@@ -62,23 +60,19 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(job);
 
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSMoLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job.GetType().Name + "6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
-            return Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, DepCode, ISIN FROM ICSMoList ORDER BY YSID")
-                .Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
+            AssertStaged("ICSMoList", "YSID, Org, OrgCode, CODE, DepCode, ISIN", expected, job.GetType().Name, before);
         }
 
         [Fact]
         public void MoListStagesTheApprovedOrdersOfItsTypeWithTheirDepartment()
         {
-            Assert.Equal(new[] { "MO1|ORG6000|6000|SC-MO1|D1|0", "MO2|ORG6000|6000|SC-MO2|D1|0" }, RunList(new ICSMoList(), "1"));
+            RunList(new ICSMoList(), "1", new[] { "MO1|ORG6000|6000|SC-MO1|D1|0", "MO2|ORG6000|6000|SC-MO2|D1|0" });
         }
 
         [Fact]
         public void MokListStagesTheOrdersOfStatus5OfItsTypeWithTheirDepartment()
         {
-            Assert.Equal(new[] { "MO1|ORG6000|6000|SC-MO1|D1|0", "MO2|ORG6000|6000|SC-MO2|D1|0" }, RunList(new ICSMokList(), "5"));
+            RunList(new ICSMokList(), "5", new[] { "MO1|ORG6000|6000|SC-MO1|D1|0", "MO2|ORG6000|6000|SC-MO2|D1|0" });
         }
 
         [Fact]
@@ -98,7 +92,7 @@ namespace BrilaTro.FromERP.YS.Tests
             }, mo.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(13).Select(Text))));
             DataTable picks = Rows(Main, "SELECT MODetailID, PickID, Sequence, InvCode, Quantity, Amount, SupplyType, WorkPoint FROM icsMOPick ORDER BY PickID");
             Assert.Equal(new[] { "MO1-1|MO1-1-1|1|M001|16.000000|16.000000|3|6000", "MO1-1|MO1-1-2|2|M002|2.500000|2.500000|3|6000" },
-                picks.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+                Joined(picks));
             Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + mo.Rows[0]["ExtensionID"] + "'").Rows.Count);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSMoList WHERE YSID='MO1'").Rows[0][0]);
         }

@@ -29,10 +29,8 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
-                    { ""id"": ""T00"", ""name"": ""采购"", ""children"": [ { ""id"": ""TT-PO"", ""name"": ""采购订单"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT1"", ""path"": ""TT-PO"", ""name"": { ""zh_CN"": ""普通采购"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT2"", ""path"": ""TT-PO"", ""name"": { ""zh_CN"": ""委外采购"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "采购供应", "T00", "采购", "TT-PO", "采购订单"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT1", "TT-PO", "普通采购"), TransType("BT2", "TT-PO", "委外采购")),
                 ["scm/purchaseorder"] = new JArray(orders),
                 ["digitalModel/vendor"] = JArray.Parse(@"[{ ""id"": ""V1"", ""code"": ""VEN001"" }]"),
             });
@@ -42,7 +40,7 @@ namespace BrilaTro.FromERP.YS.Tests
         public void PoListStagesTheOrdersAuditedSinceTheLastSync()
         {
             Reset("ICSPOList", "采购订单", "普通采购", Middle + ".DBO.ICSPOList", Middle + ".DBO.ICSPOLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSPOList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSPOList", "2026-01-10 00:00:00");
             Exec(Middle, "INSERT INTO ICSPOList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('PO2', '" + OrgId + "', '6000', 'V1', 'CG-PO2', 1)");
             JObject otherType = Order("PO4", "2026-02-03 00:00:00");
             otherType["bustype"] = "BT2";
@@ -51,12 +49,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSPOList());
 
-            DataTable staged = Rows(Middle, "SELECT YSID, Org, OrgCode, Vendor, CODE, ISIN FROM ICSPOList ORDER BY YSID");
-            Assert.Equal(new[] { "PO1|ORG6000|6000|V1|CG-PO1|0", "PO2|ORG6000|6000|V1|CG-PO2|0" },
-                staged.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSPOLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSPOList6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
+            AssertStaged("ICSPOList", "YSID, Org, OrgCode, Vendor, CODE, ISIN", new[] { "PO1|ORG6000|6000|V1|CG-PO1|0", "PO2|ORG6000|6000|V1|CG-PO2|0" }, "ICSPOList", before);
         }
 
         [Fact]

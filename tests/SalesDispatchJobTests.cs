@@ -72,15 +72,7 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Pending("ICSSoDispatchNEW", "ICSSoDispatchList", "SD9");
             Serve("sd/voucherdelivery", Voucher("SD9", "deliveryDetails", Line("SD9-1", 10, 5)));
-            try
-            {
-                WriteConfig("wrong-secret"); // no token: every YS call answers code "401"
-                Run(new ICSSoDispatchNEW());
-            }
-            finally
-            {
-                WriteConfig("test-app-secret");
-            }
+            RunWithWrongSecret(new ICSSoDispatchNEW());
 
             DataRow row = Rows(Middle, "SELECT ISIN, MSG FROM ICSSoDispatchList WHERE YSID='SD9'").Rows[0];
             Assert.Equal(1, (int)row["ISIN"]);
@@ -92,27 +84,21 @@ namespace BrilaTro.FromERP.YS.Tests
         public void SoDispatchTListStagesTheConfirmedReturnsOfTheTypeChangedSinceTheLastSync()
         {
             Reset("ICSSoDispatchTList", "销售退货", "普通退货", Middle + ".DBO.ICSSoDispatchTList", Middle + ".DBO.ICSSoDispatchTLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSSoDispatchTList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSSoDispatchTList", "2026-01-10 00:00:00");
             JObject older = Voucher("SR2", "saleReturnDetails"), otherType = Voucher("SR3", "saleReturnDetails");
             older["pubts"] = "2026-01-09 00:00:00";
             otherType["transactionTypeId"] = "BT2";
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""销售服务"", ""children"": [
-                    { ""id"": ""T00"", ""name"": ""销售"", ""children"": [ { ""id"": ""TT-SR"", ""name"": ""销售退货"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT1"", ""path"": ""TT-SR"", ""name"": { ""zh_CN"": ""普通退货"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT2"", ""path"": ""TT-SR"", ""name"": { ""zh_CN"": ""样品退货"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "销售服务", "T00", "销售", "TT-SR", "销售退货"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT1", "TT-SR", "普通退货"), TransType("BT2", "TT-SR", "样品退货")),
                 ["sd/vouchersalereturn"] = new JArray(Voucher("SR1", "saleReturnDetails"), older, otherType),
             });
             DateTime before = DateTime.Now.AddSeconds(-1);
 
             Run(new ICSSoDispatchTList());
 
-            Assert.Equal(new[] { "SR1|ORG6000|6000|XS-SR1|0" },
-                Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSSoDispatchTList").Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSSoDispatchTLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSSoDispatchTList6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
+            AssertStaged("ICSSoDispatchTList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "SR1|ORG6000|6000|XS-SR1|0" }, "ICSSoDispatchTList", before);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -100,6 +101,20 @@ namespace BrilaTro.FromERP.YS.Tests
             job.Execute(null).Wait();
         }
 
+        /// <summary>Runs a job as the scheduler does, but with a wrong AppSecret: the YS stand-in gives it no token, so every YS call answers code "401". Restores the secret after.</summary>
+        public static void RunWithWrongSecret(IJob job)
+        {
+            try
+            {
+                WriteConfig("wrong-secret");
+                Run(job);
+            }
+            finally
+            {
+                WriteConfig("test-app-secret");
+            }
+        }
+
         /// <summary>Runs a batch on a test database; a failing statement throws.</summary>
         public static void Exec(string database, string sql)
         {
@@ -120,6 +135,55 @@ namespace BrilaTro.FromERP.YS.Tests
                 adapter.Fill(table);
                 return table;
             }
+        }
+
+        /// <summary>The rows of a table, each with its values joined by "|".</summary>
+        public static string[] Joined(DataTable table)
+        {
+            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
+        }
+
+        /// <summary>The rows a query on a test database returns, each with its values joined by "|".</summary>
+        public static string[] Joined(string database, string sql)
+        {
+            return Joined(Rows(database, sql));
+        }
+
+        /// <summary>The ICSERPTime row of a List job: the time it last synced up to at the work point.</summary>
+        public static void SeedSyncTime(string job, string time)
+        {
+            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', '" + job + WorkPoint + "', '" + WorkPoint + "', '" + time + "')");
+        }
+
+        /// <summary>Checks what a List job staged: the columns of the list's rows (by YSID, joined by "|") and that its staging table (the list's name and "s") is empty.</summary>
+        public static void AssertStaged(string list, string columns, string[] expected)
+        {
+            Assert.Equal(expected, Joined(Middle, "SELECT " + columns + " FROM " + list + " ORDER BY YSID"));
+            Assert.Equal(0, Rows(Middle, "SELECT * FROM " + list + "s").Rows.Count);
+        }
+
+        /// <summary>Checks what a List job staged, as above, and that the ICSERPTime DateTime of the job's class is at or after before (taken before the run).</summary>
+        public static void AssertStaged(string list, string columns, string[] expected, string syncClass, DateTime before)
+        {
+            AssertStaged(list, columns, expected);
+            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + syncClass + WorkPoint + "'").Rows[0][0];
+            Assert.True(synced >= before, synced.ToString("s"));
+        }
+
+        /// <summary>A digitalModel/transtype/tree answer: one root with one child, whose leaves are the pairs of id and name in leaves.</summary>
+        public static JArray TransTypeTree(string rootId, string rootName, string childId, string childName, params string[] leaves)
+        {
+            JArray leafNodes = new JArray();
+            for (int i = 0; i < leaves.Length; i += 2)
+                leafNodes.Add(new JObject { ["id"] = leaves[i], ["name"] = leaves[i + 1] });
+            JObject child = new JObject { ["id"] = childId, ["name"] = childName, ["children"] = leafNodes };
+            return new JArray(new JObject { ["id"] = rootId, ["name"] = rootName, ["children"] = new JArray(child) });
+        }
+
+        /// <summary>An enabled entry of digitalModel/transtype: a transaction type under the tree's leaf path.</summary>
+        public static JObject TransType(string id, string path, string name)
+        {
+            return new JObject { ["id"] = id, ["path"] = path, ["name"] = new JObject { ["zh_CN"] = name }, ["enable"] = "1" };
         }
 
         /// <summary>One work point with its YSJY settings row for the job (F_Define1..4), and empty tables.</summary>

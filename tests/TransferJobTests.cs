@@ -28,10 +28,8 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Ys(new JObject
             {
-                ["digitalModel/transtype/tree"] = JArray.Parse(@"[{ ""id"": ""T0"", ""name"": ""采购供应"", ""children"": [
-                    { ""id"": ""T01"", ""name"": ""库存"", ""children"": [ { ""id"": ""TT-TR"", ""name"": ""调拨订单"" } ] } ] }]"),
-                ["digitalModel/transtype"] = JArray.Parse(@"[{ ""id"": ""BT-TR1"", ""path"": ""TT-TR"", ""name"": { ""zh_CN"": ""直接调拨"" }, ""enable"": ""1"" },
-                    { ""id"": ""BT-TR2"", ""path"": ""TT-TR"", ""name"": { ""zh_CN"": ""借用调拨"" }, ""enable"": ""1"" }]"),
+                ["digitalModel/transtype/tree"] = TransTypeTree("T0", "采购供应", "T01", "库存", "TT-TR", "调拨订单"),
+                ["digitalModel/transtype"] = new JArray(TransType("BT-TR1", "TT-TR", "直接调拨"), TransType("BT-TR2", "TT-TR", "借用调拨")),
                 ["scm/storetransfer"] = new JArray(transfers),
                 ["digitalModel/warehouse"] = JArray.Parse(@"[{ ""id"": ""WH1"", ""code"": ""WHC01"" }, { ""id"": ""WH2"", ""code"": ""WHC02"" }]"),
             });
@@ -41,7 +39,7 @@ namespace BrilaTro.FromERP.YS.Tests
         public void TransferListStagesTheTransfersCreatedSinceTheLastSync()
         {
             Reset("ICSTransferZKList", "调拨订单", "直接调拨", Middle + ".DBO.ICSTransferZKList", Middle + ".DBO.ICSTransferZKLists");
-            Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', 'ICSTransferZKList6000', '6000', '2026-01-10 00:00:00')");
+            SeedSyncTime("ICSTransferZKList", "2026-01-10 00:00:00");
             Exec(Middle, "INSERT INTO ICSTransferZKList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('TR2', '" + OrgId + "', '6000', 'DB-TR2', 1)");
             Serve(Transfer("TR1", "2026-02-01 00:00:00", "BT-TR1"), Transfer("TR2", "2026-02-02 00:00:00", "BT-TR1"),
                 Transfer("TR3", "2026-01-09 00:00:00", "BT-TR1"), Transfer("TR4", "2026-02-03 00:00:00", "BT-TR2"));
@@ -49,12 +47,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSTransferZKList());
 
-            DataTable staged = Rows(Middle, "SELECT YSID, Org, OrgCode, CODE, ISIN FROM ICSTransferZKList ORDER BY YSID");
-            Assert.Equal(new[] { "TR1|ORG6000|6000|DB-TR1|0", "TR2|ORG6000|6000|DB-TR2|0" },
-                staged.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
-            Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSTransferZKLists").Rows.Count);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSTransferZKList6000'").Rows[0][0];
-            Assert.True(synced >= before, synced.ToString("s"));
+            AssertStaged("ICSTransferZKList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "TR1|ORG6000|6000|DB-TR1|0", "TR2|ORG6000|6000|DB-TR2|0" }, "ICSTransferZKList", before);
         }
 
         [Fact]

@@ -14,7 +14,7 @@
 //   anything else             data = [documents that match the body]; e.g. digitalModel/queryOrgFuncList,
 //                             digitalModel/transtype/tree, and merchant/newBatchDetail (key digitalModel/merchant)
 // Body filters (query-string parameters other than access_token count as body keys too):
-//   simpleVOs [{field, op, value1[, value2]}]  op eq neq gt egt lt elt between in like; a field may be a dotted path
+//   simpleVOs [{field, op, value1}]            op eq or gt; a field may be a dotted path
 //                                              through objects and arrays ("materOuts.materialReqType"); a document
 //                                              without the field does not match
 //   simple {"f": v}                            f > v when v is a date ("changed after"), else f == v;
@@ -258,19 +258,11 @@ namespace YsApiStandIn
         {
             string field = Scalar(vo["field"]) ?? throw new BadRequest("a simpleVO has no field");
             string op = (Scalar(vo["op"]) ?? "eq").ToLowerInvariant();
-            JsonNode v1 = vo["value1"], v2 = vo["value2"];
+            JsonNode v1 = vo["value1"];
             return Values(doc, field).Any(x => op switch
             {
                 "eq" => Compare(x, v1) == 0,
-                "neq" => Compare(x, v1) is int c && c != 0,
                 "gt" => Compare(x, v1) > 0,
-                "egt" => Compare(x, v1) >= 0,
-                "lt" => Compare(x, v1) < 0,
-                "elt" => Compare(x, v1) <= 0,
-                "between" => Compare(x, v1) >= 0 && Compare(x, v2) <= 0,
-                "in" => (v1 is JsonArray a ? a.ToList() : (Scalar(v1) ?? "").Split(',').Select(s => (JsonNode)s.Trim()).ToList())
-                        .Any(w => Compare(x, w) == 0),
-                "like" => Scalar(x)?.Contains(Scalar(v1) ?? "") == true,
                 _ => throw new BadRequest($"unsupported simpleVO op '{op}'"),
             });
         }
