@@ -6,14 +6,14 @@ using System.Collections.Generic;
 namespace SqlServerStandIn
 {
     /// <summary>SQL Server column types that the stand-in sends and receives.</summary>
-    public enum SqlKind { NVarChar, VarChar, Int, BigInt, SmallInt, TinyInt, Bit, Decimal, Float, DateTime, UniqueIdentifier, VarBinary }
+    public enum SqlKind { NVarChar, Int, BigInt, Bit, Decimal, DateTime, UniqueIdentifier, VarBinary }
 
     /// <summary>One column of a result set or of a table.</summary>
     public sealed class ColumnInfo
     {
         public string Name;
         public SqlKind Kind;
-        /// <summary>Characters for NVarChar/VarChar (-1 = max), bytes for VarBinary.</summary>
+        /// <summary>Characters for NVarChar (-1 = max), bytes for VarBinary.</summary>
         public int MaxLength = 4000;
         public byte Precision = 38;
         public byte Scale = 10;
@@ -24,7 +24,7 @@ namespace SqlServerStandIn
     /// <summary>What a batch produces, in order.</summary>
     public interface IResultSink
     {
-        /// <summary>A result set. Values: null, string, int, long, short, byte, bool, decimal, double, DateTime, Guid, byte[].</summary>
+        /// <summary>A result set. Values: null, string, int, long, bool, decimal, DateTime, Guid.</summary>
         void ResultSet(IList<ColumnInfo> columns, IEnumerable<object[]> rows);
         /// <summary>A statement without a result set that touched rows (INSERT, UPDATE, DELETE, MERGE, SELECT INTO).</summary>
         void RowCount(long count);
@@ -34,11 +34,9 @@ namespace SqlServerStandIn
     public sealed class TSqlException : Exception
     {
         public int Number;
-        public byte Class;
-        public TSqlException(string message, int number = 50000, byte @class = 16) : base(message)
+        public TSqlException(string message, int number = 50000) : base(message)
         {
             Number = number;
-            Class = @class;
         }
     }
 }

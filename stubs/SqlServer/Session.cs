@@ -1,12 +1,11 @@
 // SQL Server stand-in, T-SQL side. This program is a development and test replacement for SQL
 // Server, not SQL Server: it runs the T-SQL that the jobs send on PostgreSQL 15. A Session is one
 // client connection: it parses each batch with ScriptDom, runs the control flow (IF, BEGIN/END,
-// RETURN, DECLARE/SET/SELECT @v) itself, and sends every other statement, translated by
+// RETURN, DECLARE/SELECT @v) itself, and sends every other statement, translated by
 // Translator, to PostgreSQL over one NpgsqlConnection. Each SQL Server database is a PostgreSQL
 // schema of the same name in lower case; #temp tables are PostgreSQL temp tables.
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -27,55 +26,36 @@ namespace SqlServerStandIn
         }
 
         readonly NpgsqlConnection conn;
-        readonly string loginDatabase;
         NpgsqlTransaction tx;
         readonly Dictionary<string, Variable> variables = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
-        bool fmtOnly, noCount;
-        long lastRowCount;
+        bool fmtOnly;
 
         public Session(string pgConnectionString, string database)
         {
             conn = new NpgsqlConnection(pgConnectionString);
             conn.Open();
-            try
-            {
-                PgSetup.Ensure(conn);
-                try { Run("SET TimeZone = " + Translator.Lit(TimeZoneInfo.Local.Id)); } catch (TSqlException) { }
-                loginDatabase = string.IsNullOrEmpty(database) ? "master" : database;
-                Use(loginDatabase);
-            }
-            catch
-            {
-                conn.Dispose();
-                throw;
-            }
-        }
-
-        public string Database { get; private set; }
-        public bool InTransaction => tx != null;
-        string Schema => Database.ToLowerInvariant();
-
-        void Use(string database)
-        {
+            PgSetup.Ensure(conn);
+            Run("SET TimeZone = " + Translator.Lit(TimeZoneInfo.Local.Id));
             string s = Translator.Q(database);
-            try { Run("CREATE SCHEMA IF NOT EXISTS " + s); }
-            catch (TSqlException) when (tx == null && Scalar("SELECT to_regnamespace(" + Translator.Lit(s) + ")") != null) { }   // created meanwhile
+            Run("CREATE SCHEMA IF NOT EXISTS " + s);
             Run("SET search_path TO " + s + ", tsql");
             Database = database;
         }
+
+        public string Database { get; }
+        public bool InTransaction => tx != null;
+        string Schema => Database.ToLowerInvariant();
 
         // ---- transactions ------------------------------------------------------------------------
 
         public void BeginTransaction()
         {
-            if (tx == null) tx = conn.BeginTransaction();
+            tx = conn.BeginTransaction();
         }
 
         public void Commit()
         {
-            if (tx == null) return;
             try { tx.Commit(); }
-            catch (PostgresException e) { throw Error(e); }
             finally { tx.Dispose(); tx = null; }
         }
 
@@ -89,14 +69,11 @@ namespace SqlServerStandIn
         {
             Rollback();
             Run("DISCARD TEMP");
-            variables.Clear();
-            fmtOnly = noCount = false;
-            if (Database != loginDatabase) Use(loginDatabase);
+            fmtOnly = false;
         }
 
         public void Dispose()
         {
-            try { tx?.Dispose(); } catch (Exception) { }
             conn.Dispose();
         }
 
@@ -112,7 +89,7 @@ namespace SqlServerStandIn
             TSqlFragment script;
             IList<ParseError> errors;
             using (var reader = new StringReader(sql)) script = parser.Parse(reader, out errors);
-            if (errors.Count > 0) throw new TSqlException(errors[0].Message, 102, 15);
+            if (errors.Count > 0) throw new TSqlException(errors[0].Message, 102);
             try
             {
                 foreach (var batch in ((TSqlScript)script).Batches)
@@ -120,7 +97,6 @@ namespace SqlServerStandIn
                         if (!Execute(statement)) return;
             }
             catch (PostgresException e) { throw Error(e); }
-            catch (NpgsqlException e) { throw new TSqlException("SQL Server stand-in: PostgreSQL connection failed: " + e.Message, 50000, 20); }
         }
 
         /// <summary>Runs one statement; false when it was RETURN (the batch ends).</summary>
@@ -142,51 +118,35 @@ namespace SqlServerStandIn
                 case DeclareVariableStatement d:
                     foreach (var v in d.Declarations)
                     {
-                        var variable = new Variable { Type = Translator.PgType(v.DataType, false) };
+                        var variable = new Variable { Type = Translator.PgType(v.DataType) };
                         if (v.Value != null) variable.Value = Evaluate(v.Value, variable.Type);
                         variables[v.VariableName.Value] = variable;
                     }
                     return true;
-                case SetVariableStatement sv:
-                    {
-                        var variable = Var(sv.Variable.Name);
-                        if (sv.Expression == null) throw new TSqlException("SQL Server stand-in: this SET form is not supported.");
-                        if (sv.AssignmentKind != AssignmentKind.Equals)
-                            throw new TSqlException("SQL Server stand-in: compound SET is not supported.");
-                        variable.Value = Evaluate(sv.Expression, variable.Type);
-                        return true;
-                    }
                 case SelectStatement sel:
                     Select(sel);
                     return true;
-                case PredicateSetStatement p:
-                    if ((p.Options & SetOptions.FmtOnly) != 0) fmtOnly = p.IsOn;
-                    if ((p.Options & SetOptions.NoCount) != 0) noCount = p.IsOn;
-                    return true;
-                case UseStatement u:
-                    Use(u.DatabaseName.Value);
+                case PredicateSetStatement p:   // SET FMTONLY ON/OFF (SqlBulkCopy)
+                    fmtOnly = p.IsOn;
                     return true;
                 case ExecuteStatement e:
                     ExecuteProcedure(e);
                     return true;
-                case SetOnOffStatement _:
-                    return true;   // session options without meaning here (ANSI_NULLS, QUOTED_IDENTIFIER, ...)
             }
-            if (fmtOnly) return true;   // FMTONLY: only SELECTs answer, with metadata
             var tr = new Translator(s, Schema, VariableLiteral, Global);
             switch (s)
             {
                 case InsertStatement ins:
-                    Count(NonQuery(tr.Insert(ins.InsertSpecification)));
+                    sink.RowCount(NonQuery(tr.Insert(ins.InsertSpecification)));
                     break;
                 case UpdateStatement up:
-                    Count(NonQuery(tr.Update(up.UpdateSpecification)));
+                    sink.RowCount(NonQuery(tr.Update(up.UpdateSpecification)));
                     break;
                 case DeleteStatement del:
-                    Count(NonQuery(tr.Delete(del.DeleteSpecification)));
+                    sink.RowCount(NonQuery(tr.Delete(del.DeleteSpecification)));
                     break;
                 case MergeStatement m:
-                    Count(NonQuery(tr.Merge(m.MergeSpecification)));
+                    sink.RowCount(NonQuery(tr.Merge(m.MergeSpecification)));
                     break;
                 case CreateTableStatement ct:
                     foreach (var q in tr.CreateTable(ct)) NonQuery(q);
@@ -194,33 +154,28 @@ namespace SqlServerStandIn
                 case DropTableStatement dt:
                     foreach (var q in tr.DropTable(dt)) NonQuery(q);
                     break;
-                default:
-                    NonQuery(tr.Plain(s));
-                    break;
             }
             return true;
         }
 
-        void Count(long n)
-        {
-            lastRowCount = Math.Max(n, 0);
-            if (!noCount) sink.RowCount(lastRowCount);
-        }
-
         void Select(SelectStatement sel)
         {
-            var q = sel.QueryExpression as QuerySpecification;
+            var q = sel.QueryExpression as QuerySpecification;   // not for SELECT ... UNION ALL ... INTO
             var tr = new Translator(sel, Schema, VariableLiteral, Global);
+            if (fmtOnly)
+            {
+                // FMTONLY SELECT * FROM <table> (SqlBulkCopy): the table's real columns
+                var nt = (NamedTableReference)q.FromClause.TableReferences[0];
+                sink.ResultSet(TableColumns(tr.TableName(nt.SchemaObject), null), new List<object[]>());
+                return;
+            }
             if (q != null && q.SelectElements.Any(e => e is SelectSetVariable))
             {
-                if (fmtOnly) return;
-                var assigned = q.SelectElements.Cast<SelectSetVariable>().Select(e => Var(e.Variable.Name)).ToList();
+                var assigned = q.SelectElements.Cast<SelectSetVariable>().Select(e => variables[e.Variable.Name]).ToList();
                 object[] last = null;
-                Read(tr.SelectAssign(sel, n => Var(n).Type), false, (cols, r) =>
+                Read(tr.SelectAssign(sel, n => variables[n].Type), (cols, r) =>
                 {
-                    long n = 0;
-                    while (r.Read()) { last = new object[r.FieldCount]; r.GetValues(last); n++; }
-                    lastRowCount = n;
+                    while (r.Read()) { last = new object[r.FieldCount]; r.GetValues(last); }
                 });
                 if (last != null)
                     for (int i = 0; i < assigned.Count; i++) assigned[i].Value = last[i] is DBNull ? null : last[i];
@@ -228,19 +183,10 @@ namespace SqlServerStandIn
             }
             if (sel.Into != null)
             {
-                if (fmtOnly) return;
-                Count(NonQuery(tr.SelectInto(sel)));
+                sink.RowCount(NonQuery(tr.SelectInto(sel)));
                 return;
             }
-            // FMTONLY SELECT * FROM <table> (SqlBulkCopy): the table's real columns
-            if (fmtOnly && q != null && q.SelectElements.Count == 1 && q.SelectElements[0] is SelectStarExpression star &&
-                star.Qualifier == null && q.FromClause?.TableReferences.Count == 1 &&
-                q.FromClause.TableReferences[0] is NamedTableReference nt && q.WhereClause == null)
-            {
-                sink.ResultSet(TableColumns(tr.TableName(nt.SchemaObject), null), new List<object[]>());
-                return;
-            }
-            Read(tr.Plain(sel), fmtOnly, (cols, r) =>
+            Read(tr.Render(sel), (cols, r) =>
             {
                 var rows = new List<object[]>();
                 while (r.Read())
@@ -250,7 +196,6 @@ namespace SqlServerStandIn
                     rows.Add(row);
                 }
                 sink.ResultSet(cols, rows);
-                lastRowCount = rows.Count;
             });
         }
 
@@ -263,95 +208,52 @@ namespace SqlServerStandIn
         object Evaluate(ScalarExpression e, string type)
         {
             var t = new Translator(e, Schema, VariableLiteral, Global);
-            string value = t.Render(e);
-            if (e is StringLiteral) value = "CAST(" + value + " AS text)";   // '' -> 0, 1900-01-01 as in SQL Server
-            return Scalar("SELECT CAST((" + value + ") AS " + type + ")");
+            return Scalar("SELECT CAST((" + t.Render(e) + ") AS " + type + ")");
         }
 
-        Variable Var(string name) => variables.TryGetValue(name, out var v) ? v
-            : throw new TSqlException("Must declare the scalar variable \"" + name + "\".", 137, 15);
-
+        /// <summary>A variable (all the jobs' variables are datetime) as a typed literal.</summary>
         string VariableLiteral(string name)
         {
-            var v = Var(name);
-            return "CAST(" + (v.Value == null ? "NULL" : ValueLiteral(v.Value)) + " AS " + v.Type + ")";
+            var v = variables[name];
+            string value = v.Value == null ? "NULL" : "'" + ((DateTime)v.Value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFF", CultureInfo.InvariantCulture) + "'";
+            return "CAST(" + value + " AS " + v.Type + ")";
         }
 
-        static string ValueLiteral(object value)
-        {
-            switch (value)
-            {
-                case DateTime d: return "'" + d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFF", CultureInfo.InvariantCulture) + "'";
-                case DateOnly d: return "'" + d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'";
-                case bool b: return b ? "'true'" : "'false'";
-                case byte[] bytes: return "'\\x" + Convert.ToHexString(bytes) + "'";
-                case IFormattable f: return "'" + f.ToString(null, CultureInfo.InvariantCulture) + "'";
-                default: return Translator.Lit(value.ToString());
-            }
-        }
-
-        string Global(string name)
-        {
-            switch (name.ToUpperInvariant())
-            {
-                case "@@TRANCOUNT": return InTransaction ? "1" : "0";
-                case "@@ROWCOUNT": return lastRowCount.ToString(CultureInfo.InvariantCulture);
-                default: throw new TSqlException("SQL Server stand-in: " + name + " is not supported.");
-            }
-        }
+        /// <summary>@@TRANCOUNT, which SqlBulkCopy asks for.</summary>
+        string Global(string name) => InTransaction ? "1" : "0";
 
         // ---- procedures ----------------------------------------------------------------------------
 
         void ExecuteProcedure(ExecuteStatement e)
         {
-            var proc = (e.ExecuteSpecification.ExecutableEntity as ExecutableProcedureReference)?.ProcedureReference?.ProcedureReference?.Name
-                ?? throw new TSqlException("SQL Server stand-in: only EXEC <procedure> is supported.");
-            string name = proc.BaseIdentifier.Value.ToLowerInvariant();
-            var args = e.ExecuteSpecification.ExecutableEntity.Parameters;
-            if (name == "sp_tablecollations_100" || name == "sp_tablecollations_90")
+            var entity = (ExecutableProcedureReference)e.ExecuteSpecification.ExecutableEntity;
+            var proc = entity.ProcedureReference.ProcedureReference.Name;
+            if (!proc.BaseIdentifier.Value.Equals("sp_tablecollations_100", StringComparison.OrdinalIgnoreCase))
+                throw new TSqlException("Could not find stored procedure '" + proc.BaseIdentifier.Value + "'.", 2812);
+            // SqlBulkCopy reads column 3 (collation_name) of row i for column i of the table.
+            var cols = TableColumns(Relation(((StringLiteral)entity.Parameters[0].ParameterValue).Value), null);
+            var shape = new List<ColumnInfo>
             {
-                // SqlBulkCopy reads column 3 (collation_name) of row i for column i of the table.
-                string arg = (args.Count > 0 ? args[0].ParameterValue as StringLiteral : null)?.Value
-                    ?? throw new TSqlException("sp_tablecollations needs the table name.");
-                var cols = TableColumns(Relation(arg, proc.DatabaseIdentifier?.Value), null);
-                var shape = new List<ColumnInfo>
-                {
-                    new ColumnInfo { Name = "colid", Kind = SqlKind.Int },
-                    new ColumnInfo { Name = "name", Kind = SqlKind.NVarChar, MaxLength = 128 },
-                    new ColumnInfo { Name = "tds_collation", Kind = SqlKind.VarBinary, MaxLength = 5 },
-                    new ColumnInfo { Name = "collation_name", Kind = SqlKind.NVarChar, MaxLength = 128 },
-                };
-                var rows = cols.Select((c, i) => new object[]
-                {
-                    i + 1, c.Name, null,
-                    c.Kind == SqlKind.NVarChar || c.Kind == SqlKind.VarChar ? "SQL_Latin1_General_CP1_CI_AS" : null
-                }).ToList();
-                sink.ResultSet(shape, rows);
-                return;
-            }
-            throw new TSqlException("Could not find stored procedure '" + proc.BaseIdentifier.Value + "'.", 2812);
+                new ColumnInfo { Name = "colid", Kind = SqlKind.Int },
+                new ColumnInfo { Name = "name", Kind = SqlKind.NVarChar, MaxLength = 128 },
+                new ColumnInfo { Name = "tds_collation", Kind = SqlKind.VarBinary, MaxLength = 5 },
+                new ColumnInfo { Name = "collation_name", Kind = SqlKind.NVarChar, MaxLength = 128 },
+            };
+            var rows = cols.Select((c, i) => new object[]
+            {
+                i + 1, c.Name, null,
+                c.Kind == SqlKind.NVarChar ? "SQL_Latin1_General_CP1_CI_AS" : null
+            }).ToList();
+            sink.ResultSet(shape, rows);
         }
 
         // ---- PostgreSQL access ------------------------------------------------------------------------
 
-        /// <summary>STANDIN_TRACE_SQL=1 writes every PostgreSQL statement to stderr.</summary>
-        static readonly bool TraceSql = Environment.GetEnvironmentVariable("STANDIN_TRACE_SQL") == "1";
-
-        void Trace(string sql)
-        {
-            if (TraceSql && sql.Length > 0) Console.Error.WriteLine("[pg " + Database + "] " + sql);
-        }
-
-        NpgsqlCommand Command(string sql)
-        {
-            Trace(sql);
-            return new NpgsqlCommand(sql, conn, tx) { CommandTimeout = 0 };
-        }
+        NpgsqlCommand Command(string sql) => new NpgsqlCommand(sql, conn, tx) { CommandTimeout = 0 };
 
         void Run(string sql)
         {
-            try { using (var c = Command(sql)) c.ExecuteNonQuery(); }
-            catch (PostgresException e) { throw Error(e); }
+            using (var c = Command(sql)) c.ExecuteNonQuery();
         }
 
         /// <summary>Runs one statement; the rows it touched (also for CREATE TABLE AS, whose tag is SELECT n).</summary>
@@ -359,7 +261,6 @@ namespace SqlServerStandIn
         {
             try
             {
-                Trace(sql);
                 using (var b = new NpgsqlBatch(conn, tx) { Timeout = 0 })
                 {
                     var c = new NpgsqlBatchCommand(sql);
@@ -384,12 +285,12 @@ namespace SqlServerStandIn
             catch (PostgresException e) { throw Error(e, sql); }
         }
 
-        void Read(string sql, bool schemaOnly, Action<List<ColumnInfo>, NpgsqlDataReader> body)
+        void Read(string sql, Action<List<ColumnInfo>, NpgsqlDataReader> body)
         {
             try
             {
                 using (var c = Command(sql))
-                using (var r = c.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default))
+                using (var r = c.ExecuteReader())
                 {
                     var cols = new List<ColumnInfo>();
                     for (int i = 0; i < r.FieldCount; i++)
@@ -404,26 +305,24 @@ namespace SqlServerStandIn
             catch (PostgresException e) { throw Error(e, sql); }
         }
 
+        /// <summary>The SQL Server error for the PostgreSQL errors the jobs' SQL can run into, e.g. with unexpected data.</summary>
         static TSqlException Error(PostgresException e, string sql = null)
         {
             int number;
             string message = e.MessageText;
             switch (e.SqlState)
             {
-                case "42P01": case "3F000":           // Invalid object name
+                case "42P01":                         // Invalid object name
                     number = 208;
                     var m = Regex.Match(message, "\"([^\"]+)\" does not exist");
                     if (m.Success) message = "Invalid object name '" + m.Groups[1].Value.Split('.').Last() + "'.";
                     break;
-                case "42703": number = 207; break;    // Invalid column name
-                case "42P07": number = 2714; break;   // There is already an object named ...
                 case "23505": number = 2627; break;   // Violation of PRIMARY KEY / UNIQUE
                 case "23502": number = 515; break;    // Cannot insert the value NULL
                 case "22P02": case "22007": case "22008": number = 245; break;   // Conversion failed
                 case "22003": number = 8115; break;   // Arithmetic overflow
                 case "22001": number = 8152; break;   // String or binary data would be truncated
                 case "21000": number = 8672; break;   // MERGE matched a target row more than once
-                case "42601": number = 102; break;    // syntax
                 default: number = 50000; break;
             }
             string where = sql == null ? "" : " [PostgreSQL: " + (sql.Length > 300 ? sql.Substring(0, 300) + "..." : sql) + "]";
@@ -446,18 +345,14 @@ namespace SqlServerStandIn
             {
                 case "integer": c.Kind = SqlKind.Int; break;
                 case "bigint": c.Kind = SqlKind.BigInt; break;
-                case "smallint": c.Kind = SqlKind.SmallInt; break;
                 case "boolean": c.Kind = SqlKind.Bit; break;
                 case "numeric":
                     c.Kind = SqlKind.Decimal;
                     if (p0 > 0) { c.Precision = (byte)Math.Min(p0, 38); c.Scale = (byte)Math.Min(p1, c.Precision); }
                     break;
-                case "double precision": case "real": c.Kind = SqlKind.Float; break;
-                case "timestamp without time zone": case "timestamp with time zone": case "date":
-                    c.Kind = SqlKind.DateTime; break;
+                case "timestamp without time zone": c.Kind = SqlKind.DateTime; break;
                 case "uuid": c.Kind = SqlKind.UniqueIdentifier; break;
-                case "bytea": c.Kind = SqlKind.VarBinary; c.MaxLength = -1; break;
-                case "character varying": case "character":
+                case "character varying":
                     c.Kind = SqlKind.NVarChar; c.MaxLength = p0 > 0 && p0 <= 4000 ? p0 : -1; break;
                 default: c.Kind = SqlKind.NVarChar; c.MaxLength = -1; break;
             }
@@ -474,12 +369,6 @@ namespace SqlServerStandIn
                     try { d = r.GetDecimal(i); }
                     catch (OverflowException) { d = (decimal)r.GetDouble(i); }
                     return col.Precision == 38 && col.Scale == 10 ? Math.Round(d, 10) : d;
-                case SqlKind.Float: return Convert.ToDouble(r.GetValue(i), CultureInfo.InvariantCulture);
-                case SqlKind.DateTime:
-                    object t = r.GetValue(i);
-                    if (t is DateOnly day) return day.ToDateTime(TimeOnly.MinValue);
-                    var dt = (DateTime)t;
-                    return dt.Kind == DateTimeKind.Utc ? dt.ToLocalTime() : dt;
                 case SqlKind.NVarChar:
                     object s = r.GetValue(i);
                     return s as string ?? Convert.ToString(s, CultureInfo.InvariantCulture);
@@ -489,47 +378,10 @@ namespace SqlServerStandIn
 
         // ---- tables: metadata and bulk copy ---------------------------------------------------------------
 
-        /// <summary>Parts of "[DB].[dbo].[T]", "DB..T", "T"; brackets and quotes removed.</summary>
-        static List<string> SplitName(string name)
-        {
-            var parts = new List<string>();
-            var sb = new StringBuilder();
-            for (int i = 0; i < name.Length; i++)
-            {
-                char ch = name[i];
-                if (ch == '[' || ch == '"')
-                {
-                    char close = ch == '[' ? ']' : '"';
-                    for (i++; i < name.Length; i++)
-                    {
-                        if (name[i] == close)
-                        {
-                            if (i + 1 < name.Length && name[i + 1] == close) { sb.Append(close); i++; }
-                            else break;
-                        }
-                        else sb.Append(name[i]);
-                    }
-                }
-                else if (ch == '.') { parts.Add(sb.ToString()); sb.Clear(); }
-                else sb.Append(ch);
-            }
-            parts.Add(sb.ToString().Trim());
-            return parts;
-        }
-
-        /// <summary>The PostgreSQL relation for a SQL Server table name, e.g. "cesc"."icspolists".</summary>
-        string Relation(string tableName, string database = null)
-        {
-            var parts = SplitName(tableName.Trim());
-            string table = parts[parts.Count - 1];
-            string db = parts.Count >= 3 && parts[parts.Count - 3] != "" ? parts[parts.Count - 3]
-                : string.IsNullOrEmpty(database) ? Database : database;
-            if (table.StartsWith("#") || string.Equals(db, "tempdb", StringComparison.OrdinalIgnoreCase))
-                return "pg_temp." + Translator.Q(table);
-            return Translator.Q(db) + "." + Translator.Q(table);
-        }
-
-        public IList<ColumnInfo> GetTableColumns(string tableName) => TableColumns(Relation(tableName), null);
+        /// <summary>The PostgreSQL relation for a table name of the current database as SqlBulkCopy writes it,
+        /// e.g. "ICSPOLists" or ".[ICSPOLists]": "ysmiddle"."icspolists".</summary>
+        string Relation(string tableName) =>
+            Translator.Q(Database) + "." + Translator.Q(tableName.Substring(tableName.LastIndexOf('.') + 1).Trim().Trim('[', ']'));
 
         /// <summary>
         /// A table's columns: names as written in CREATE TABLE (kept as column comments; SqlBulkCopy
@@ -544,28 +396,22 @@ namespace SqlServerStandIn
                  WHERE a.attrelid = to_regclass($1) AND a.attnum > 0 AND NOT a.attisdropped
                  ORDER BY a.attnum";
             var result = new List<ColumnInfo>();
-            try
+            using (var c = Command(sql))
             {
-                using (var c = Command(sql))
-                {
-                    c.Parameters.Add(new NpgsqlParameter { Value = relation });
-                    using (var r = c.ExecuteReader())
-                        while (r.Read())
-                        {
-                            string pgName = r.GetString(0);
-                            string written = r.IsDBNull(1) ? null : r.GetString(1);
-                            var col = MapType(r.GetString(2));
-                            col.Name = written != null && written.ToLowerInvariant() == pgName ? written : pgName;
-                            col.Nullable = r.GetBoolean(3);
-                            col.Identity = r.GetBoolean(4);
-                            result.Add(col);
-                            pgNames?.Add(pgName);
-                        }
-                }
+                c.Parameters.Add(new NpgsqlParameter { Value = relation });
+                using (var r = c.ExecuteReader())
+                    while (r.Read())
+                    {
+                        string pgName = r.GetString(0);
+                        string written = r.IsDBNull(1) ? null : r.GetString(1);
+                        var col = MapType(r.GetString(2));
+                        col.Name = written != null && written.ToLowerInvariant() == pgName ? written : pgName;
+                        col.Nullable = r.GetBoolean(3);
+                        col.Identity = r.GetBoolean(4);
+                        result.Add(col);
+                        pgNames?.Add(pgName);
+                    }
             }
-            catch (PostgresException e) { throw Error(e); }
-            if (result.Count == 0)
-                throw new TSqlException("Invalid object name '" + relation.Substring(relation.LastIndexOf('.') + 1).Replace("\"", "") + "'.", 208);
             return result;
         }
 
@@ -575,12 +421,8 @@ namespace SqlServerStandIn
             var pgNames = new List<string>();
             var cols = TableColumns(relation, pgNames);
             var names = columns.Select(name =>
-            {
-                int i = cols.FindIndex(c => string.Equals(c.Name, SplitName(name).Last(), StringComparison.OrdinalIgnoreCase));
-                if (i < 0) throw new TSqlException("Invalid column name '" + name + "'.", 207);
-                return Translator.Q(pgNames[i]);
-            }).ToList();
-            if (rows.Count == 0 || names.Count == 0) return 0;
+                Translator.Q(pgNames[cols.FindIndex(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))])).ToList();
+            if (rows.Count == 0) return 0;
             int perCommand = Math.Max(1, 30000 / names.Count);
             long total = 0;
             for (int start = 0; start < rows.Count; start += perCommand)
@@ -594,13 +436,12 @@ namespace SqlServerStandIn
                         sb.Append(r == 0 ? "(" : ", (");
                         for (int k = 0; k < names.Count; k++)
                         {
-                            c.Parameters.Add(Parameter(k < chunk[r].Length ? chunk[r][k] : null));
+                            c.Parameters.Add(Parameter(chunk[r][k]));
                             sb.Append(k == 0 ? "$" : ", $").Append(c.Parameters.Count);
                         }
                         sb.Append(")");
                     }
                     c.CommandText = sb.ToString();
-                    Trace(c.CommandText);
                     try { total += c.ExecuteNonQuery(); }
                     catch (PostgresException e) { throw Error(e); }
                 }
@@ -608,13 +449,14 @@ namespace SqlServerStandIn
             return total;
         }
 
+        /// <summary>A bulk value (string, int, long, bool, decimal, DateTime, Guid or NULL) as a parameter;
+        /// PostgreSQL converts it to the column's type on insert.</summary>
         static NpgsqlParameter Parameter(object v)
         {
             switch (v)
             {
-                case null: case DBNull _: return new NpgsqlParameter { Value = DBNull.Value };
+                case null: return new NpgsqlParameter { Value = DBNull.Value };
                 case DateTime d: return new NpgsqlParameter { Value = DateTime.SpecifyKind(d, DateTimeKind.Unspecified), NpgsqlDbType = NpgsqlDbType.Timestamp };
-                case byte b: return new NpgsqlParameter { Value = (short)b };
                 default: return new NpgsqlParameter { Value = v };
             }
         }
@@ -625,32 +467,21 @@ namespace SqlServerStandIn
     {
         public static int Run(string pgConnectionString, string database, string file)
         {
-            string text;
-            try { text = File.ReadAllText(file); }
-            catch (Exception e) { Console.Error.WriteLine(file + ": " + e.Message); return 1; }
-            var batches = Regex.Split(text, @"^[ \t]*GO[ \t]*(?:--[^\r\n]*)?\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            var batches = Regex.Split(File.ReadAllText(file), @"^[ \t]*GO[ \t]*(?:--[^\r\n]*)?\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
             int failed = 0;
-            try
+            using (var session = new Session(pgConnectionString, database))
             {
-                using (var session = new Session(pgConnectionString, database))
+                var sink = new NullSink();
+                for (int i = 0; i < batches.Length; i++)
                 {
-                    var sink = new NullSink();
-                    for (int i = 0; i < batches.Length; i++)
+                    if (batches[i].Trim().Length == 0) continue;
+                    try { session.ExecuteBatch(batches[i], sink); }
+                    catch (TSqlException e)
                     {
-                        if (batches[i].Trim().Length == 0) continue;
-                        try { session.ExecuteBatch(batches[i], sink); }
-                        catch (TSqlException e)
-                        {
-                            failed++;
-                            Console.Error.WriteLine(file + ": batch " + (i + 1) + ": Msg " + e.Number + ": " + e.Message);
-                        }
+                        failed++;
+                        Console.Error.WriteLine(file + ": batch " + (i + 1) + ": Msg " + e.Number + ": " + e.Message);
                     }
                 }
-            }
-            catch (Exception e)
-            {
-                Console.Error.WriteLine(file + ": " + e.Message);
-                return 1;
             }
             return failed == 0 ? 0 : 1;
         }

@@ -11,13 +11,11 @@ namespace SqlServerStandIn
     {
         readonly int _port;
         readonly string _pg;
-        readonly bool _trace;
 
-        public TdsServer(int port, string pgConnectionString, bool trace)
+        public TdsServer(int port, string pgConnectionString)
         {
             _port = port;
             _pg = pgConnectionString;
-            _trace = trace;
         }
 
         public void Run()
@@ -29,7 +27,7 @@ namespace SqlServerStandIn
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                var connection = new TdsConnection(client, _pg, Interlocked.Increment(ref next), _trace);
+                var connection = new TdsConnection(client, _pg, Interlocked.Increment(ref next));
                 new Thread(connection.Run) { IsBackground = true, Name = "tds-" + next }.Start();
             }
         }

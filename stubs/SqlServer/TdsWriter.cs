@@ -9,21 +9,14 @@ using System.Text;
 
 namespace SqlServerStandIn
 {
-    /// <summary>The client went away while we were writing to it.</summary>
-    sealed class TdsClientGoneException : Exception
-    {
-        public TdsClientGoneException(Exception inner) : base("client disconnected", inner) { }
-    }
-
     static class TdsToken
     {
-        public const byte ColMetadata = 0x81, Error = 0xAA, Info = 0xAB, LoginAck = 0xAD, Row = 0xD1, NbcRow = 0xD2,
-            EnvChange = 0xE3, ReturnStatus = 0x79, Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
+        public const byte ColMetadata = 0x81, Error = 0xAA, LoginAck = 0xAD, Row = 0xD1, EnvChange = 0xE3, Done = 0xFD;
     }
 
     static class TdsDone
     {
-        public const ushort Final = 0x00, More = 0x01, Error = 0x02, InXact = 0x04, Count = 0x10, Attn = 0x20;
+        public const ushort Final = 0x00, More = 0x01, Error = 0x02, Count = 0x10, Attn = 0x20;
         // DONE CurCmd values: SqlClient only adds a DONE's count to RecordsAffected when CurCmd is not SELECT.
         public const ushort CmdSelect = 0xC1, CmdInsert = 0xC3, CmdBulkInsert = 0xF0;
     }
@@ -31,13 +24,8 @@ namespace SqlServerStandIn
     /// <summary>Data types of the TDS TYPE_INFO.</summary>
     static class TdsType
     {
-        public const byte Null = 0x1F, Image = 0x22, Text = 0x23, Guid = 0x24, VarBinary = 0x25, IntN = 0x26, VarChar = 0x27,
-            DateN = 0x28, TimeN = 0x29, DateTime2N = 0x2A, DateTimeOffsetN = 0x2B, Binary = 0x2D, Char = 0x2F,
-            Int1 = 0x30, Bit = 0x32, Int2 = 0x34, Decimal = 0x37, Int4 = 0x38, DateTim4 = 0x3A, Flt4 = 0x3B, Money = 0x3C,
-            DateTime = 0x3D, Flt8 = 0x3E, Numeric = 0x3F, SsVariant = 0x62, NText = 0x63, BitN = 0x68, DecimalN = 0x6A,
-            NumericN = 0x6C, FltN = 0x6D, MoneyN = 0x6E, DateTimN = 0x6F, Money4 = 0x7A, Int8 = 0x7F,
-            BigVarBinary = 0xA5, BigVarChar = 0xA7, BigBinary = 0xAD, BigChar = 0xAF, NVarChar = 0xE7, NChar = 0xEF,
-            Udt = 0xF0, Xml = 0xF1;
+        public const byte Guid = 0x24, IntN = 0x26, BitN = 0x68, DecimalN = 0x6A, NumericN = 0x6C, DateTimN = 0x6F,
+            BigVarBinary = 0xA5, BigVarChar = 0xA7, NVarChar = 0xE7;
     }
 
     sealed class TdsWriter
@@ -63,8 +51,7 @@ namespace SqlServerStandIn
         /// <summary>Negotiated packet size; takes effect with the next message.</summary>
         public int PacketSize
         {
-            get { return _packet.Length; }
-            set { if (_pos != 8) throw new InvalidOperationException("packet size changed mid-message"); _packet = new byte[value]; }
+            set { _packet = new byte[value]; }
         }
 
         // ---- raw bytes ----
@@ -75,10 +62,9 @@ namespace SqlServerStandIn
             _packet[_pos++] = b;
         }
 
-        public void WriteBytes(byte[] data) { WriteBytes(data, 0, data.Length); }
-
-        public void WriteBytes(byte[] data, int offset, int count)
+        public void WriteBytes(byte[] data)
         {
+            int offset = 0, count = data.Length;
             while (count > 0)
             {
                 if (_pos == _packet.Length) SendPacket(false);
@@ -91,25 +77,6 @@ namespace SqlServerStandIn
         public void WriteUInt16(int v) { WriteByte((byte)v); WriteByte((byte)(v >> 8)); }
         public void WriteInt32(int v) { for (int i = 0; i < 4; i++) WriteByte((byte)(v >> (8 * i))); }
         public void WriteInt64(long v) { for (int i = 0; i < 8; i++) WriteByte((byte)(v >> (8 * i))); }
-        public void WriteUnicode(string s) { WriteBytes(Encoding.Unicode.GetBytes(s)); }
-
-        /// <summary>B_VARCHAR: one byte of character count, then UTF-16LE.</summary>
-        public void WriteBVarChar(string s)
-        {
-            s = s ?? "";
-            if (s.Length > 255) s = s.Substring(0, 255);
-            WriteByte((byte)s.Length);
-            WriteUnicode(s);
-        }
-
-        /// <summary>US_VARCHAR: two bytes of character count, then UTF-16LE.</summary>
-        public void WriteUsVarChar(string s)
-        {
-            s = s ?? "";
-            if (s.Length > 65535) s = s.Substring(0, 65535);
-            WriteUInt16(s.Length);
-            WriteUnicode(s);
-        }
 
         /// <summary>Sends what is buffered as the last packet of the message.</summary>
         public void EndMessage() { SendPacket(true); }
@@ -124,13 +91,8 @@ namespace SqlServerStandIn
             _packet[5] = (byte)_spid;
             _packet[6] = _packetId++;
             _packet[7] = 0;
-            try
-            {
-                _stream.Write(_packet, 0, _pos);
-                if (last) _stream.Flush();
-            }
-            catch (IOException e) { throw new TdsClientGoneException(e); }
-            catch (ObjectDisposedException e) { throw new TdsClientGoneException(e); }
+            _stream.Write(_packet, 0, _pos);
+            if (last) _stream.Flush();
             _pos = 8;
         }
 
@@ -150,10 +112,9 @@ namespace SqlServerStandIn
             WriteBytes(body);
         }
 
+        /// <summary>B_VARCHAR: one byte of character count, then UTF-16LE.</summary>
         static byte[] BVarCharBytes(string s)
         {
-            s = s ?? "";
-            if (s.Length > 255) s = s.Substring(0, 255);
             var b = new byte[1 + 2 * s.Length];
             b[0] = (byte)s.Length;
             Encoding.Unicode.GetBytes(s, 0, s.Length, b, 1);
@@ -167,7 +128,7 @@ namespace SqlServerStandIn
             return ms.ToArray();
         }
 
-        /// <summary>ENVCHANGE whose values are B_VARCHAR (database 1, language 2, packet size 4).</summary>
+        /// <summary>ENVCHANGE whose values are B_VARCHAR (database 1, packet size 4).</summary>
         public void EnvChangeString(byte type, string newValue, string oldValue)
         {
             WriteTokenWithLength(TdsToken.EnvChange, Concat(new[] { type }, BVarCharBytes(newValue), BVarCharBytes(oldValue)));
@@ -190,37 +151,29 @@ namespace SqlServerStandIn
                 new[] { major, minor, (byte)(build >> 8), (byte)build }));
         }
 
-        /// <summary>ERROR (0xAA) or INFO (0xAB).</summary>
-        public void Message(byte token, int number, byte state, byte @class, string text, string procName, int line)
+        /// <summary>ERROR (0xAA) of class 16.</summary>
+        public void Error(int number, string text)
         {
-            text = text ?? "";
-            if (text.Length > 32000) text = text.Substring(0, 32000);
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
             w.Write(number);
-            w.Write(state);
-            w.Write(@class);
+            w.Write((byte)1);  // state
+            w.Write((byte)16); // class
             w.Write((ushort)text.Length);
             w.Write(Encoding.Unicode.GetBytes(text));
             w.Write(BVarCharBytes(ServerName));
-            w.Write(BVarCharBytes(procName));
-            w.Write(line);
+            w.Write(BVarCharBytes(""));  // procedure
+            w.Write(1);                  // line
             w.Flush();
-            WriteTokenWithLength(token, ms.ToArray());
+            WriteTokenWithLength(TdsToken.Error, ms.ToArray());
         }
 
-        public void Done(byte token, ushort status, ushort curCmd, long rowCount)
+        public void Done(ushort status, ushort curCmd, long rowCount)
         {
-            WriteByte(token);
+            WriteByte(TdsToken.Done);
             WriteUInt16(status);
             WriteUInt16(curCmd);
             WriteInt64(rowCount);
-        }
-
-        public void ReturnStatus(int value)
-        {
-            WriteByte(TdsToken.ReturnStatus);
-            WriteInt32(value);
         }
 
         // ---- result sets ----
@@ -233,9 +186,6 @@ namespace SqlServerStandIn
 
         public void ColMetadata(IList<ColumnInfo> columns)
         {
-            foreach (var c in columns) // check before writing: a half-written token would garble the stream
-                if (c == null || !Enum.IsDefined(typeof(SqlKind), c.Kind))
-                    throw new NotSupportedException("result column type " + (c == null ? "null" : c.Kind.ToString()));
             WriteByte(TdsToken.ColMetadata);
             WriteUInt16(columns.Count);
             foreach (var c in columns)
@@ -248,15 +198,12 @@ namespace SqlServerStandIn
                 switch (c.Kind)
                 {
                     case SqlKind.NVarChar:
-                    case SqlKind.VarChar:
                         WriteByte(TdsType.NVarChar);
                         WriteUInt16(IsMax(c) ? 0xFFFF : Math.Max(1, c.MaxLength) * 2);
                         WriteBytes(Collation);
                         break;
                     case SqlKind.Int: WriteByte(TdsType.IntN); WriteByte(4); break;
                     case SqlKind.BigInt: WriteByte(TdsType.IntN); WriteByte(8); break;
-                    case SqlKind.SmallInt: WriteByte(TdsType.IntN); WriteByte(2); break;
-                    case SqlKind.TinyInt: WriteByte(TdsType.IntN); WriteByte(1); break;
                     case SqlKind.Bit: WriteByte(TdsType.BitN); WriteByte(1); break;
                     case SqlKind.Decimal:
                         WriteByte(TdsType.DecimalN);
@@ -264,16 +211,14 @@ namespace SqlServerStandIn
                         WriteByte(DecimalPrecision(c));
                         WriteByte(DecimalScale(c));
                         break;
-                    case SqlKind.Float: WriteByte(TdsType.FltN); WriteByte(8); break;
                     case SqlKind.DateTime: WriteByte(TdsType.DateTimN); WriteByte(8); break;
                     case SqlKind.UniqueIdentifier: WriteByte(TdsType.Guid); WriteByte(16); break;
                     case SqlKind.VarBinary:
                         WriteByte(TdsType.BigVarBinary);
                         WriteUInt16(IsMax(c) ? 0xFFFF : Math.Max(1, c.MaxLength));
                         break;
-                    default: throw new NotSupportedException("column type " + c.Kind);
                 }
-                WriteBVarChar(c.Name ?? "");
+                WriteBytes(BVarCharBytes(c.Name));
             }
         }
 
@@ -286,50 +231,25 @@ namespace SqlServerStandIn
         {
             var coerced = new object[columns.Count];
             for (int i = 0; i < columns.Count; i++)
-            {
-                object v = values != null && i < values.Length ? values[i] : null;
-                try { coerced[i] = v == null || v is DBNull ? null : Coerce(columns[i], v); }
-                catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException || e is ArgumentException || e is SqlTypeException)
-                {
-                    throw new TSqlException(string.Format("Conversion failed when converting the value '{0}' ({1}) of column '{2}' to {3}.",
-                        v, v.GetType().Name, columns[i].Name, columns[i].Kind), 245, 16);
-                }
-            }
+                coerced[i] = values[i] == null ? null : Coerce(columns[i], values[i]);
             WriteByte(TdsToken.Row);
             for (int i = 0; i < columns.Count; i++) WriteValue(columns[i], coerced[i]);
         }
 
         /// <summary>The value as what WriteValue writes for the column's kind: byte[] (UTF-16 for strings), long,
-        /// bool, double, SqlDecimal, DateTime, Guid.</summary>
+        /// bool, SqlDecimal, DateTime, Guid.</summary>
         static object Coerce(ColumnInfo c, object v)
         {
-            var inv = CultureInfo.InvariantCulture;
             switch (c.Kind)
             {
-                case SqlKind.NVarChar:
-                case SqlKind.VarChar:
-                    {
-                        string s = v as string ?? (v is DateTime dt ? dt.ToString("yyyy-MM-dd HH:mm:ss.fff", inv)
-                            : v is byte[] raw ? Encoding.UTF8.GetString(raw) : Convert.ToString(v, inv));
-                        if (!IsMax(c) && s.Length > 4000) s = s.Substring(0, 4000); // a non-max value has a USHORT byte length
-                        return Encoding.Unicode.GetBytes(s);
-                    }
-                case SqlKind.VarBinary:
-                    {
-                        var bytes = v as byte[] ?? (v is Guid g ? g.ToByteArray() : Encoding.UTF8.GetBytes(Convert.ToString(v, inv)));
-                        if (!IsMax(c) && bytes.Length > 8000) Array.Resize(ref bytes, 8000);
-                        return bytes;
-                    }
-                case SqlKind.Int: return (long)Convert.ToInt32(v, inv);
-                case SqlKind.BigInt: return Convert.ToInt64(v, inv);
-                case SqlKind.SmallInt: return (long)Convert.ToInt16(v, inv);
-                case SqlKind.TinyInt: return (long)Convert.ToByte(v, inv);
-                case SqlKind.Bit: return ToBool(v);
-                case SqlKind.Float: return Convert.ToDouble(v, inv);
-                case SqlKind.Decimal: return ToSqlDecimal(c, v);
-                case SqlKind.DateTime: return v is DateTimeOffset dto ? dto.DateTime : Convert.ToDateTime(v, inv);
-                case SqlKind.UniqueIdentifier: return v is Guid gg ? gg : v is byte[] gb ? new Guid(gb) : Guid.Parse(Convert.ToString(v, inv));
-                default: throw new NotSupportedException("column type " + c.Kind);
+                case SqlKind.NVarChar: return Encoding.Unicode.GetBytes((string)v);
+                case SqlKind.VarBinary: return (byte[])v;
+                case SqlKind.Int:
+                case SqlKind.BigInt: return Convert.ToInt64(v, CultureInfo.InvariantCulture);
+                case SqlKind.Bit: return (bool)v;
+                case SqlKind.Decimal: return ToSqlDecimal(c, (decimal)v);
+                case SqlKind.UniqueIdentifier: return (Guid)v;
+                default: return (DateTime)v;
             }
         }
 
@@ -338,7 +258,6 @@ namespace SqlServerStandIn
             switch (c.Kind)
             {
                 case SqlKind.NVarChar:
-                case SqlKind.VarChar:
                 case SqlKind.VarBinary:
                     {
                         var bytes = (byte[])v;
@@ -357,10 +276,7 @@ namespace SqlServerStandIn
             {
                 case SqlKind.Int: WriteByte(4); WriteInt32((int)(long)v); return;
                 case SqlKind.BigInt: WriteByte(8); WriteInt64((long)v); return;
-                case SqlKind.SmallInt: WriteByte(2); WriteUInt16((int)(long)v); return;
-                case SqlKind.TinyInt: WriteByte(1); WriteByte((byte)(long)v); return;
                 case SqlKind.Bit: WriteByte(1); WriteByte((byte)((bool)v ? 1 : 0)); return;
-                case SqlKind.Float: WriteByte(8); WriteInt64(BitConverter.DoubleToInt64Bits((double)v)); return;
                 case SqlKind.Decimal:
                     {
                         var sd = (SqlDecimal)v;
@@ -381,20 +297,11 @@ namespace SqlServerStandIn
                         return;
                     }
                 case SqlKind.UniqueIdentifier: WriteByte(16); WriteBytes(((Guid)v).ToByteArray()); return;
-                default: throw new NotSupportedException("column type " + c.Kind);
             }
         }
 
-        static bool ToBool(object v)
+        static SqlDecimal ToSqlDecimal(ColumnInfo c, decimal d)
         {
-            if (v is bool b) return b;
-            if (v is string s) return s.Trim() == "1" || s.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
-            return Convert.ToDecimal(v, CultureInfo.InvariantCulture) != 0;
-        }
-
-        static SqlDecimal ToSqlDecimal(ColumnInfo c, object v)
-        {
-            decimal d = v is decimal dd ? dd : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
             byte p = DecimalPrecision(c), s = DecimalScale(c);
             try { return SqlDecimal.ConvertToPrecScale(new SqlDecimal(d), p, s); }
             catch (Exception e) when (e is SqlTypeException || e is OverflowException)

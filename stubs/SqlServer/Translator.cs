@@ -1,7 +1,7 @@
 // SQL Server stand-in, T-SQL side: turns one parsed T-SQL statement (ScriptDom) into PostgreSQL
 // SQL. Most text is copied token by token; fragments that differ are replaced by "edits" (a
 // token range and a function that renders its replacement), registered by visiting the
-// statement. Statements whose shape differs (SELECT INTO, UPDATE/DELETE ... FROM, MERGE, CREATE
+// statement. Statements whose shape differs (SELECT INTO, UPDATE ... FROM, MERGE, CREATE
 // TABLE) are rebuilt from their parts, each part rendered the same way.
 //
 // Names: every SQL Server database is a PostgreSQL schema of the same name in lower case;
@@ -45,44 +45,31 @@ namespace SqlServerStandIn
 
         public string TableName(SchemaObjectName so)
         {
-            if (so.ServerIdentifier != null)
-                throw new TSqlException("SQL Server stand-in: linked servers are not supported.");
             string table = so.BaseIdentifier.Value;
-            string db = so.DatabaseIdentifier?.Value;
-            if (table.StartsWith("#") || string.Equals(db, "tempdb", StringComparison.OrdinalIgnoreCase))
-                return "pg_temp." + Q(table);
-            return Q(db ?? schema) + "." + Q(table);
+            if (table.StartsWith("#")) return "pg_temp." + Q(table);
+            return Q(so.DatabaseIdentifier?.Value ?? schema) + "." + Q(table);
         }
 
-        static string ParamText(IList<Literal> ps, int i) =>
-            ps == null || ps.Count <= i ? null : ps[i] is MaxLiteral ? "max" : ps[i].Value;
-
-        /// <summary>PostgreSQL type for a T-SQL type. forCast: CAST/CONVERT (varchar = varchar(30)).</summary>
-        public static string PgType(DataTypeReference dt, bool forCast)
+        /// <summary>PostgreSQL type for a T-SQL type: the ones db/, CREATE TABLE and the jobs' SQL declare,
+        /// always with their length or precision.</summary>
+        public static string PgType(DataTypeReference dt)
         {
             string name = dt.Name.BaseIdentifier.Value.ToLowerInvariant();
             var ps = (dt as ParameterizedDataTypeReference)?.Parameters;
-            string p0 = ParamText(ps, 0), p1 = ParamText(ps, 1);
             switch (name)
             {
-                case "varchar": case "nvarchar": case "char": case "nchar":
-                    return p0 == "max" ? "text" : "varchar(" + (p0 ?? (forCast ? "30" : "1")) + ")";
+                case "varchar": case "nvarchar":
+                    return ps[0] is MaxLiteral ? "text" : "varchar(" + ps[0].Value + ")";
                 case "int": return "integer";
                 case "bigint": return "bigint";
-                case "smallint": case "tinyint": return "smallint";
                 case "bit": return "boolean";
-                case "decimal": case "numeric": return "numeric(" + (p0 ?? "18") + "," + (p1 ?? "0") + ")";
+                case "decimal": return "numeric(" + ps[0].Value + "," + ps[1].Value + ")";
                 case "float": return "double precision";
                 case "datetime": return "timestamp(3)";
-                case "date": return "date";
                 case "uniqueidentifier": return "uuid";
-                case "varbinary": return "bytea";
             }
             throw new TSqlException("Column, parameter, or variable: Cannot find data type " + name + ".", 2715);
         }
-
-        static bool IsStringType(DataTypeReference dt) =>
-            new[] { "varchar", "nvarchar", "char", "nchar" }.Contains(dt.Name.BaseIdentifier.Value.ToLowerInvariant());
 
         // ---- rendering -----------------------------------------------------------------------------
 
@@ -163,9 +150,7 @@ namespace SqlServerStandIn
 
         public override void Visit(GlobalVariableExpression node) => Add(node, () => global(node.Name));
 
-        public override void Visit(SqlDataTypeReference node) => Add(node, () => PgType(node, true));
-
-        public override void Visit(UserDataTypeReference node) => Add(node, () => PgType(node, true));
+        public override void Visit(SqlDataTypeReference node) => Add(node, () => PgType(node));
 
         public override void Visit(SelectScalarExpression node)
         {
@@ -184,7 +169,6 @@ namespace SqlServerStandIn
         {
             var top = node.TopRowFilter;
             if (top == null) return;
-            if (top.Percent || top.WithTies) throw new TSqlException("SQL Server stand-in: TOP PERCENT / WITH TIES is not supported.");
             Add(node, () => Render(node) + " LIMIT (" + Render(top.Expression) + ")");
             Add(top, () => " ");
         }
@@ -193,33 +177,23 @@ namespace SqlServerStandIn
 
         public override void Visit(FunctionCall node)
         {
-            if (node.CallTarget != null) return;
-            var ps = node.Parameters;
-            string All() => string.Join(", ", ps.Select(Render));
             switch (node.FunctionName.Value.ToUpperInvariant())
             {
-                case "ISNULL": Add(node, () => "COALESCE(" + All() + ")"); return;
+                case "ISNULL": Add(node, () => "COALESCE(" + string.Join(", ", node.Parameters.Select(Render)) + ")"); return;
                 case "GETDATE": Add(node, () => GetDate); return;
                 case "NEWID": Add(node, () => "gen_random_uuid()"); return;
-                case "OBJECT_ID": Add(node, () => "tsql.object_id(" + Render(ps[0]) + ", " + Lit(schema) + ")"); return;   // type argument ignored
+                case "COUNT": Add(node, () => "CAST(" + Render(node) + " AS integer)"); break;   // COUNT is int in SQL Server
             }
             Add(node.FunctionName, () => node.FunctionName.Value.ToLowerInvariant());
-            if (node.FunctionName.Value.Equals("COUNT", StringComparison.OrdinalIgnoreCase))
-                Add(node, () => "CAST(" + Render(node) + " AS integer)");   // COUNT is int in SQL Server
         }
 
-        string CastText(ScalarExpression value, DataTypeReference type, ScalarExpression style)
-        {
-            string t = PgType(type, true);
-            if (IsStringType(type))
-                return "CAST(tsql.style(" + Render(value) + ", " + (style == null ? "0" : Render(style)) + ") AS " + t + ")";
-            return "CAST(" + Render(value) + " AS " + t + ")";
-        }
+        /// <summary>CAST/CONVERT to varchar/nvarchar, the only targets the jobs use.</summary>
+        string CastText(ScalarExpression value, DataTypeReference type, ScalarExpression style) =>
+            "CAST(tsql.style(" + Render(value) + ", " + (style == null ? "0" : Render(style)) + ") AS " + PgType(type) + ")";
 
         string TryCastText(ScalarExpression value, DataTypeReference type)
         {
-            if (IsStringType(type)) return CastText(value, type, null);
-            string t = PgType(type, true);
+            string t = PgType(type);
             return "CAST(tsql.try_cast(CAST(" + Render(value) + " AS text), NULL::" + t + ") AS " + t + ")";
         }
 
@@ -229,92 +203,59 @@ namespace SqlServerStandIn
 
         // ---- statements ------------------------------------------------------------------------------
 
-        /// <summary>A statement copied as it is, with the edits applied.</summary>
-        public string Plain(TSqlFragment f) => Render(f);
-
-        /// <summary>SELECT ... INTO t: CREATE [TEMP] TABLE t AS SELECT ...</summary>
+        /// <summary>SELECT ... INTO #t: CREATE TEMP TABLE "#t" AS SELECT ...</summary>
         public string SelectInto(SelectStatement s)
         {
             int into = PrevToken(s.Into.FirstTokenIndex);
             Add(into, s.Into.LastTokenIndex, () => " ");
-            bool temp = s.Into.BaseIdentifier.Value.StartsWith("#");
-            return "CREATE " + (temp ? "TEMP TABLE " + Q(s.Into.BaseIdentifier.Value) : "TABLE " + TableName(s.Into)) + " AS " + Render(s);
+            return "CREATE TEMP TABLE " + Q(s.Into.BaseIdentifier.Value) + " AS " + Render(s);
         }
 
         /// <summary>SELECT @a = x, @b = y FROM ...: SELECT CAST(x AS ta), CAST(y AS tb) FROM ...</summary>
         public string SelectAssign(SelectStatement s, Func<string, string> typeOf)
         {
-            var q = s.QueryExpression as QuerySpecification
-                ?? throw new TSqlException("SQL Server stand-in: variable assignment needs a simple SELECT.");
-            var parts = new List<string>();
-            foreach (var e in q.SelectElements)
-            {
-                var sv = e as SelectSetVariable ?? throw new TSqlException(
-                    "A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.", 141);
-                if (sv.AssignmentKind != AssignmentKind.Equals)
-                    throw new TSqlException("SQL Server stand-in: compound assignment is not supported.");
-                parts.Add("CAST((" + Render(sv.Expression) + ") AS " + typeOf(sv.Variable.Name) + ")");
-            }
+            var q = (QuerySpecification)s.QueryExpression;
+            var parts = q.SelectElements.Cast<SelectSetVariable>().Select(sv =>
+                "CAST((" + Render(sv.Expression) + ") AS " + typeOf(sv.Variable.Name) + ")");
             string rest = Render(q.SelectElements.Last().LastTokenIndex + 1, s.LastTokenIndex);
-            return "SELECT " + string.Join(", ", parts) + " " + rest +
-                   (q.TopRowFilter != null ? " LIMIT (" + Render(q.TopRowFilter.Expression) + ")" : "");
+            return "SELECT " + string.Join(", ", parts) + " " + rest;
         }
 
         public string Insert(InsertSpecification s)
         {
-            var target = s.Target as NamedTableReference
-                ?? throw new TSqlException("SQL Server stand-in: INSERT needs a table name.");
-            if (s.OutputClause != null || s.OutputIntoClause != null || s.TopRowFilter != null)
-                throw new TSqlException("SQL Server stand-in: INSERT with OUTPUT or TOP is not supported.");
-            var sb = new StringBuilder("INSERT INTO " + TableName(target.SchemaObject));
-            if (s.Columns.Count > 0)
-                sb.Append(" (" + string.Join(", ", s.Columns.Select(ColumnName)) + ")");
-            switch (s.InsertSource)
-            {
-                case ValuesInsertSource v when v.IsDefaultValues: sb.Append(" DEFAULT VALUES"); break;
-                case ValuesInsertSource v: sb.Append(" " + Render(v)); break;
-                case SelectInsertSource sel: sb.Append(" " + Render(sel.Select)); break;
-                default: throw new TSqlException("SQL Server stand-in: INSERT ... EXEC is not supported.");
-            }
-            return sb.ToString();
+            var target = (NamedTableReference)s.Target;
+            string source = s.InsertSource is SelectInsertSource sel ? Render(sel.Select) : Render(s.InsertSource);
+            return "INSERT INTO " + TableName(target.SchemaObject) + " (" + string.Join(", ", s.Columns.Select(ColumnName)) + ") " + source;
         }
 
         static string ColumnName(ColumnReferenceExpression c) => Q(c.MultiPartIdentifier.Identifiers.Last().Value);
 
         string SetClause(SetClause sc)
         {
-            var a = sc as AssignmentSetClause;
-            if (a == null || a.Column == null || a.AssignmentKind != AssignmentKind.Equals)
-                throw new TSqlException("SQL Server stand-in: this SET clause is not supported.");
+            var a = (AssignmentSetClause)sc;
             return ColumnName(a.Column) + " = " + Render(a.NewValue);
         }
 
+        /// <summary>The tables and ON conditions of a FROM clause of inner joins.</summary>
         static void Flatten(TableReference t, List<TableReference> tables, List<BooleanExpression> conditions)
         {
-            switch (t)
+            if (t is QualifiedJoin j)
             {
-                case QualifiedJoin j when j.QualifiedJoinType == QualifiedJoinType.Inner:
-                    Flatten(j.FirstTableReference, tables, conditions);
-                    Flatten(j.SecondTableReference, tables, conditions);
-                    conditions.Add(j.SearchCondition);
-                    break;
-                case NamedTableReference _:
-                    tables.Add(t);
-                    break;
-                default:
-                    throw new TSqlException("SQL Server stand-in: UPDATE/DELETE ... FROM supports only inner joins.");
+                Flatten(j.FirstTableReference, tables, conditions);
+                Flatten(j.SecondTableReference, tables, conditions);
+                conditions.Add(j.SearchCondition);
             }
+            else tables.Add(t);
         }
 
         /// <summary>
-        /// The UPDATE/DELETE target and the rest of the FROM clause. T-SQL's "UPDATE b ... FROM a JOIN T b
+        /// The UPDATE target and the rest of the FROM clause. T-SQL's "UPDATE b ... FROM a JOIN T b
         /// ON c" names the target by its alias inside FROM; PostgreSQL wants "UPDATE T AS b ... FROM a
         /// WHERE c", so the inner joins are flattened into a table list and conditions.
         /// </summary>
         string Target(TableReference tr, FromClause from, List<string> others, List<string> conditions)
         {
-            var target = tr as NamedTableReference
-                ?? throw new TSqlException("SQL Server stand-in: UPDATE/DELETE needs a table name.");
+            var target = (NamedTableReference)tr;
             if (from == null) return Render(target);
             var tables = new List<TableReference>();
             var conds = new List<BooleanExpression>();
@@ -347,8 +288,6 @@ namespace SqlServerStandIn
 
         public string Update(UpdateSpecification s)
         {
-            if (s.OutputClause != null || s.OutputIntoClause != null || s.TopRowFilter != null)
-                throw new TSqlException("SQL Server stand-in: UPDATE with OUTPUT or TOP is not supported.");
             var others = new List<string>();
             var conditions = new List<string>();
             string target = Target(s.Target, s.FromClause, others, conditions);
@@ -357,114 +296,61 @@ namespace SqlServerStandIn
                    (others.Count > 0 ? " FROM " + string.Join(", ", others) : "") + Where(conditions);
         }
 
-        public string Delete(DeleteSpecification s)
-        {
-            if (s.OutputClause != null || s.OutputIntoClause != null || s.TopRowFilter != null)
-                throw new TSqlException("SQL Server stand-in: DELETE with OUTPUT or TOP is not supported.");
-            var others = new List<string>();
-            var conditions = new List<string>();
-            string target = Target(s.Target, s.FromClause, others, conditions);
-            if (s.WhereClause != null) conditions.Add("(" + Render(s.WhereClause.SearchCondition) + ")");
-            return "DELETE FROM " + target + (others.Count > 0 ? " USING " + string.Join(", ", others) : "") + Where(conditions);
-        }
+        public string Delete(DeleteSpecification s) =>
+            "DELETE FROM " + Render(s.Target) + (s.WhereClause != null ? " WHERE " + Render(s.WhereClause.SearchCondition) : "");
 
         /// <summary>
-        /// MERGE: PostgreSQL 15 has no "BY TARGET" and no qualified SET targets, and no
-        /// WHEN NOT MATCHED BY SOURCE.
+        /// MERGE as the List jobs write it: MERGE INTO T AS Target USING S AS Source ON ... WHEN MATCHED
+        /// THEN UPDATE ... WHEN NOT MATCHED BY TARGET THEN INSERT ... PostgreSQL 15 has no "BY TARGET"
+        /// and no qualified SET targets.
         /// </summary>
         public string Merge(MergeSpecification m)
         {
-            var target = m.Target as NamedTableReference
-                ?? throw new TSqlException("SQL Server stand-in: MERGE needs a table name.");
-            if (m.OutputClause != null || m.OutputIntoClause != null || m.TopRowFilter != null)
-                throw new TSqlException("SQL Server stand-in: MERGE with OUTPUT or TOP is not supported.");
-            var alias = m.TableAlias ?? target.Alias;
-            var sb = new StringBuilder("MERGE INTO " + TableName(target.SchemaObject));
-            if (alias != null) sb.Append(" AS " + Q(alias.Value));
+            var target = (NamedTableReference)m.Target;
+            var sb = new StringBuilder("MERGE INTO " + TableName(target.SchemaObject) + " AS " + Q(m.TableAlias.Value));
             sb.Append(" USING " + Render(m.TableReference) + " ON " + Render(m.SearchCondition));
             foreach (var c in m.ActionClauses)
             {
-                switch (c.Condition)
-                {
-                    case MergeCondition.Matched: sb.Append(" WHEN MATCHED"); break;
-                    case MergeCondition.NotMatched:
-                    case MergeCondition.NotMatchedByTarget: sb.Append(" WHEN NOT MATCHED"); break;
-                    default: throw new TSqlException("SQL Server stand-in: WHEN NOT MATCHED BY SOURCE is not supported.");
-                }
-                if (c.SearchCondition != null) sb.Append(" AND " + Render(c.SearchCondition));
-                sb.Append(" THEN ");
                 switch (c.Action)
                 {
                     case UpdateMergeAction u:
-                        sb.Append("UPDATE SET " + string.Join(", ", u.SetClauses.Select(SetClause)));
-                        break;
-                    case DeleteMergeAction _:
-                        sb.Append("DELETE");
+                        sb.Append(" WHEN MATCHED THEN UPDATE SET " + string.Join(", ", u.SetClauses.Select(SetClause)));
                         break;
                     case InsertMergeAction i:
-                        sb.Append("INSERT");
-                        if (i.Columns.Count > 0) sb.Append(" (" + string.Join(", ", i.Columns.Select(ColumnName)) + ")");
-                        sb.Append(i.Source.IsDefaultValues ? " DEFAULT VALUES" :
-                            " VALUES (" + string.Join(", ", i.Source.RowValues[0].ColumnValues.Select(Render)) + ")");
+                        sb.Append(" WHEN NOT MATCHED THEN INSERT (" + string.Join(", ", i.Columns.Select(ColumnName)) + ") VALUES (" +
+                                  string.Join(", ", i.Source.RowValues[0].ColumnValues.Select(Render)) + ")");
                         break;
                 }
             }
             return sb.ToString();
         }
 
-        /// <summary>CREATE TABLE, then COMMENT ON COLUMN with each column's name as written.</summary>
+        /// <summary>CREATE TABLE (db/), then COMMENT ON COLUMN with each column's name as written.</summary>
         public List<string> CreateTable(CreateTableStatement c)
         {
-            if (c.SelectStatement != null || c.Definition == null)
-                throw new TSqlException("SQL Server stand-in: this CREATE TABLE form is not supported.");
-            bool temp = c.SchemaObjectName.BaseIdentifier.Value.StartsWith("#");
-            string name = temp ? Q(c.SchemaObjectName.BaseIdentifier.Value) : TableName(c.SchemaObjectName);
+            string name = TableName(c.SchemaObjectName);
             var items = new List<string>();
             var comments = new List<string>();
             foreach (var cd in c.Definition.ColumnDefinitions)
             {
-                if (cd.ComputedColumnExpression != null)
-                    throw new TSqlException("SQL Server stand-in: computed columns are not supported.");
                 string col = Q(cd.ColumnIdentifier.Value);
-                var sb = new StringBuilder(col + " " + PgType(cd.DataType, false));
+                var sb = new StringBuilder(col + " " + PgType(cd.DataType));
                 if (cd.IdentityOptions != null)
-                {
-                    sb.Append(" GENERATED BY DEFAULT AS IDENTITY");
-                    if (cd.IdentityOptions.IdentitySeed != null)
-                        sb.Append(" (START WITH " + Render(cd.IdentityOptions.IdentitySeed) + " INCREMENT BY " +
-                                  Render(cd.IdentityOptions.IdentityIncrement) + ")");
-                }
+                    sb.Append(" GENERATED BY DEFAULT AS IDENTITY (START WITH " + Render(cd.IdentityOptions.IdentitySeed) +
+                              " INCREMENT BY " + Render(cd.IdentityOptions.IdentityIncrement) + ")");
                 if (cd.DefaultConstraint != null) sb.Append(" DEFAULT " + Render(cd.DefaultConstraint.Expression));
-                foreach (var k in cd.Constraints) sb.Append(ColumnConstraint(k));
+                foreach (var k in cd.Constraints)   // NULL / NOT NULL / PRIMARY KEY
+                    sb.Append(k is NullableConstraintDefinition n ? (n.Nullable ? " NULL" : " NOT NULL") : " PRIMARY KEY");
                 items.Add(sb.ToString());
                 comments.Add("COMMENT ON COLUMN " + name + "." + col + " IS " + Lit(cd.ColumnIdentifier.Value));
             }
-            foreach (var k in c.Definition.TableConstraints)
-            {
-                switch (k)
-                {
-                    case UniqueConstraintDefinition u:
-                        items.Add((u.IsPrimaryKey ? "PRIMARY KEY (" : "UNIQUE (") +
-                                  string.Join(", ", u.Columns.Select(x => ColumnName(x.Column))) + ")");
-                        break;
-                }
-            }
-            var result = new List<string> { "CREATE " + (temp ? "TEMP " : "") + "TABLE " + name + " (" + string.Join(", ", items) + ")" };
+            foreach (UniqueConstraintDefinition k in c.Definition.TableConstraints)   // PRIMARY KEY (...)
+                items.Add("PRIMARY KEY (" + string.Join(", ", k.Columns.Select(x => ColumnName(x.Column))) + ")");
+            var result = new List<string> { "CREATE TABLE " + name + " (" + string.Join(", ", items) + ")" };
             result.AddRange(comments);
             return result;
         }
 
-        string ColumnConstraint(ConstraintDefinition k)
-        {
-            switch (k)
-            {
-                case NullableConstraintDefinition n: return n.Nullable ? " NULL" : " NOT NULL";
-                case UniqueConstraintDefinition u: return u.IsPrimaryKey ? " PRIMARY KEY" : " UNIQUE";
-                default: return "";   // foreign keys and checks are left out
-            }
-        }
-
-        public IEnumerable<string> DropTable(DropTableStatement d) =>
-            d.Objects.Select(o => "DROP TABLE " + (d.IsIfExists ? "IF EXISTS " : "") + TableName(o));
+        public IEnumerable<string> DropTable(DropTableStatement d) => d.Objects.Select(o => "DROP TABLE " + TableName(o));
     }
 }
