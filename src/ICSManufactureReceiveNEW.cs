@@ -188,6 +188,7 @@ namespace BrilaTro.FromERP.YS
                                 fieldpara.Add("MUSERName", "'job'");
                                 fieldpara.Add("WorkPoint", "'" + WorkPoint + "'");
                                 fieldpara.Add("ID", "NewID()");
+                                fieldpara.Add("RCVQuantity", "a.RCVQuantity");
                                 sql += @"
 ";
                                 sql += ICSHelper.InsertSQL("ICSManufactureReceive", fieldpara) + $@"  #TempMFR a

@@ -54,13 +54,15 @@ namespace BrilaTro.FromERP.YS.Tests
         {
             Reset("ICSManufactureReceiveNEW", tables: new[] { "ICSManufactureReceive", Middle + ".DBO.ICSManufactureReceiveList" });
             Exec(Middle, "INSERT INTO ICSManufactureReceiveList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('MR1', '" + OrgId + "', '6000', 'WG-MR1', 0)");
+            // The second line is already in WMS with 3 received: the job updates it and keeps that quantity.
+            Exec(Main, "INSERT INTO ICSManufactureReceive (ID, RCVID, RCVDetailID, RCVQuantity, WorkPoint) VALUES ('old-line', 'MR1', 'MR1-2', 3, '6000')");
             Serve(Report("MR1", "2026-02-01 10:00:00", "BT-MR1"));
 
             Run(new ICSManufactureReceiveNEW());
 
-            DataTable lines = Rows(Main, "SELECT RCVCode, Sequence, SourceCode, SourceSequence, InvCode, Quantity, Amount, Type, Status, CreatePerson, RCVID, RCVDetailID, WorkPoint, ExtensionID FROM ICSManufactureReceive ORDER BY Sequence");
-            Assert.Equal(new[] { "WG-MR1|10|MO-1|1|P001|8.000000|8.000000|1|1|张三|MR1|MR1-1|6000", "WG-MR1|20|MO-1|2|P002|2.000000|-2.000000|2|1|张三|MR1|MR1-2|6000" },
-                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(13))));
+            DataTable lines = Rows(Main, "SELECT RCVCode, Sequence, SourceCode, SourceSequence, InvCode, Quantity, Amount, Type, Status, CreatePerson, RCVID, RCVDetailID, WorkPoint, RCVQuantity, ExtensionID FROM ICSManufactureReceive ORDER BY Sequence");
+            Assert.Equal(new[] { "WG-MR1|10|MO-1|1|P001|8.000000|8.000000|1|1|张三|MR1|MR1-1|6000|0.000000", "WG-MR1|20|MO-1|2|P002|2.000000|-2.000000|2|1|张三|MR1|MR1-2|6000|3.000000" },
+                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(14))));
             Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "' AND Colspan='" + new string('~', 13) + "'").Rows.Count);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSManufactureReceiveList WHERE YSID='MR1'").Rows[0][0]);
         }
