@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
@@ -62,7 +61,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             DataTable lines = Rows(Main, "SELECT RCVCode, Sequence, SourceCode, SourceSequence, InvCode, Quantity, Amount, Type, Status, CreatePerson, RCVID, RCVDetailID, WorkPoint, RCVQuantity, ExtensionID FROM ICSManufactureReceive ORDER BY Sequence");
             Assert.Equal(new[] { "WG-MR1|10|MO-1|1|P001|8.000000|8.000000|1|1|张三|MR1|MR1-1|6000|0.000000", "WG-MR1|20|MO-1|2|P002|2.000000|-2.000000|2|1|张三|MR1|MR1-2|6000|3.000000" },
-                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(14))));
+                Joined(lines, 14));
             Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "' AND Colspan='" + new string('~', 13) + "'").Rows.Count);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSManufactureReceiveList WHERE YSID='MR1'").Rows[0][0]);
         }

@@ -88,7 +88,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             DataTable apply = Rows(Main, "SELECT ApplyID, ApplyCode, ApplyDetailID, Sequence, SourceCode, SourceSequence, InvCode, Quantity, Amount, IssueQuantity, WHCode, Type, Status, CreatePerson, MUSER, WorkPoint, ExtensionID FROM ICSMOApply");
             Assert.Equal(new[] { "PK1|LL-PK1|PK1-1|10|MO-1|R10|M001|5.000000|10.000000|5.000000|WH01|1|2|张三|张三|6000" },
-                apply.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(16))));
+                Joined(apply, 16));
             Assert.Single(Joined(Main, "SELECT * FROM ICSExtension WHERE ID='" + apply.Rows[0]["ExtensionID"] + "'"));
             Assert.Equal(new[] { "1" }, Joined(Middle, "SELECT ISIN FROM ICSMaterialPICKList WHERE YSID='PK1'"));
         }
@@ -117,7 +117,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             DataTable lines = Rows(Main, "SELECT ReplenishmentID, ReplenishmentCode, ReplenishmentDetailID, Sequence, SourceCode, SourceSequence, InvCode, Quantity, Amount, IssueQuantity, WHCode, Type, Status, CreatePerson, MUSER, WorkPoint, ExtensionID FROM ICSMOReplenishment");
             Assert.Equal(new[] { "PK1|LL-PK1|PK1-2|20|MO-1|2|M002|2.500000|5.000000|2.500000|WH01|1|2|张三|张三|6000" },
-                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(16))));
+                Joined(lines, 16));
             Assert.Single(Joined(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'"));
             Assert.Equal(new[] { "1" }, Joined(Middle, "SELECT ISIN FROM ICSMaterialPICKList WHERE YSID='PK1'"));
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
@@ -69,7 +68,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             DataTable lines = Rows(Main, "SELECT InCode, Sequence, WHCode, InvCode, Quantity, Amount, Type, EATTRIBUTE2, InID, InDetailID, TransferID, TransferDetailID, CreatePerson, WorkPoint, ExtensionID FROM ICSOtherIn ORDER BY Sequence");
             Assert.Equal(new[] { "QT-OI1|10|WHC01|M001|5.000000|5.000000|1|1|OI1|OI1-1|S1|S1-1|张三|6000", "QT-OI1|20|WHC01|M002|3.000000|-3.000000|2|2|OI1|OI1-2|S1|S1-2|张三|6000" },
-                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(14))));
+                Joined(lines, 14));
             Assert.Equal(new[] { "B1|~B1" + new string('~', 12) + "|6000" }, Joined(Main, "SELECT BatchCode, Colspan, WorkPoint FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'"));
             Assert.Equal(lines.Rows[0]["ExtensionID"], lines.Rows[1]["ExtensionID"]);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSOtherInList WHERE YSID='OI1'").Rows[0][0]);
@@ -116,7 +115,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             DataTable lines = Rows(Main, "SELECT OutCode, Sequence, WHCode, InvCode, Quantity, Amount, Type, EATTRIBUTE2, OutID, OutDetailID, TransferID, TransferDetailID, CreatePerson, WorkPoint, ExtensionID FROM ICSOtherOut ORDER BY Sequence");
             Assert.Equal(new[] { "QT-OO1|10|WHC01|M001|5.000000|5.000000|1|1|OO1|OO1-1|S1|S1-1|张三|6000", "QT-OO1|20|WHC01|M002|3.000000|-3.000000|2|2|OO1|OO1-2|S1|S1-2|张三|6000" },
-                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(14))));
+                Joined(lines, 14));
             Assert.Equal(new[] { "|" + new string('~', 13) + "|6000" }, Joined(Main, "SELECT BatchCode, Colspan, WorkPoint FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'"));
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSOtherOutList WHERE YSID='OO1'").Rows[0][0]);
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
@@ -63,7 +62,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             DataTable lines = Rows(Main, "SELECT POCode, Sequence, VenCode, InvCode, Quantity, UnitPrice, POID, PODetailID, WorkPoint, ExtensionID FROM ICSPurchaseOrder ORDER BY Sequence");
             Assert.Equal(new[] { "CG-PO1|10|VEN001|M001|5.000000|1.500000|PO1|PO1-1|6000", "CG-PO1|20|VEN001|M002|2.250000|3.000000|PO1|PO1-2|6000" },
-                lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(9))));
+                Joined(lines, 9));
             Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'").Rows.Count);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSPOList WHERE YSID='PO1'").Rows[0][0]);
         }

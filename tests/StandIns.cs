@@ -137,10 +137,10 @@ namespace BrilaTro.FromERP.YS.Tests
             }
         }
 
-        /// <summary>The rows of a table, each with its values joined by "|".</summary>
-        public static string[] Joined(DataTable table)
+        /// <summary>The rows of a table, each with its values (the first columns of them when given) joined by "|".</summary>
+        public static string[] Joined(DataTable table, int columns = int.MaxValue)
         {
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
+            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(columns))).ToArray();
         }
 
         /// <summary>The rows a query on a test database returns, each with its values joined by "|".</summary>
