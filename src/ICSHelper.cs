@@ -179,8 +179,8 @@ namespace BrilaTro.FromERP.YS
 
         /// <summary>
         /// Wraps sql in a batch that keeps the ICSERPTime row for one Namespace/Class/WorkPoint
-        /// current. sql must fill TempTableName with an MTIME column and at least one row. With no
-        /// rows, MAX yields NULL and that NULL is stored as DateTime.
+        /// current. sql must fill TempTableName with an MTIME column. With no rows, the stored time
+        /// stays as it was.
         /// </summary>
         public static string Time(string Namespace, string Class, string WorkPoint, string sql, string TempTableName)
         {
@@ -203,7 +203,7 @@ namespace BrilaTro.FromERP.YS
                                             --从临时表取出最后修改日期
                                             SELECT @LastTime=MAX(MTIME) FROM {4} --where mtime<CONVERT(CHAR(23),DATEADD(m,1,DATEADD(dd,-DAY(GETDATE())+1,GETDATE())),111)
                                             --更新时间表同步日期
-                                            UPDATE ICSERPTime SET Date=CONVERT(VARCHAR(10),@LastTime,23),Time=CONVERT(VARCHAR(10),@LastTime,24),DateTime=@LastTime,MTIME=GETDATE()  WHERE Namespace='{0}' AND Class='{1}' AND WorkPoint='{2}'
+                                            UPDATE ICSERPTime SET Date=CONVERT(VARCHAR(10),@LastTime,23),Time=CONVERT(VARCHAR(10),@LastTime,24),DateTime=@LastTime,MTIME=GETDATE()  WHERE Namespace='{0}' AND Class='{1}' AND WorkPoint='{2}' AND @LastTime IS NOT NULL
                                             ", Namespace, Class, WorkPoint, sql, TempTableName);
                 return sqlTime;
             }
@@ -303,9 +303,8 @@ namespace BrilaTro.FromERP.YS
 
                                 try
                                 {
-                                    // A failing batch is rolled back and logged with its SQL but
-                                    // not rethrown, so callers carry on as if it succeeded. Only
-                                    // connection errors reach them.
+                                    // A failing batch is rolled back, logged with its SQL and
+                                    // rethrown, so the caller sees the failure.
                                     command.ExecuteNonQuery();
                                     sqlTransaction.Commit();
                                 }
@@ -314,6 +313,7 @@ namespace BrilaTro.FromERP.YS
                                     // Attempt to roll back the transaction. 
                                     sqlTransaction.Rollback();
                                     log.Error(e.ToString() + System.Environment.NewLine + "异常SQL：" + System.Environment.NewLine + sql);
+                                    throw;
                                 }
                             }
 
@@ -379,6 +379,7 @@ namespace BrilaTro.FromERP.YS
             // Encoding.Default is the machine's ANSI code page, so the result depends on the
             // system locale.
             array = System.Text.Encoding.Default.GetBytes(c);
+            if (array.Length < 2) return "*";
 
             // The first two bytes are read as one big-endian number and compared against ascending
             // bounds. The first bound it falls below picks the letter. A value below the lowest

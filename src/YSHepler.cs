@@ -56,9 +56,9 @@ namespace BrilaTro.FromERP.YS
                 request.Method = "Get";
                 request.ContentType = "application/json;charset=UTF-8";
                 request.ContentLength = data.Length;
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                StreamReader sr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
-                return sr.ReadToEnd();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
+                    return sr.ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -203,9 +203,11 @@ namespace BrilaTro.FromERP.YS
             catch (WebException ex)
             {
                 HttpWebResponse response = (HttpWebResponse)ex.Response;
+                if (response == null)
+                    throw;
                 StringBuilder sb = new StringBuilder();
-                StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-                sb.Append(sr.ReadToEnd());
+                using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    sb.Append(sr.ReadToEnd());
                 throw new Exception(sb.ToString()); ;
 
 

@@ -15,7 +15,7 @@ namespace BrilaTro.FromERP.YS.Tests
             int read = sql.IndexOf("SELECT @LastTime=DateTime FROM ICSERPTime WHERE Namespace='NS' AND Class='ICSPOList6000' AND WorkPoint='6000'");
             int job = sql.IndexOf("select '2026-01-02 03:04:05' MTIME into #TempPO");
             int max = sql.IndexOf("SELECT @LastTime=MAX(MTIME) FROM #TempPO");
-            int store = sql.IndexOf("UPDATE ICSERPTime SET Date=CONVERT(VARCHAR(10),@LastTime,23),Time=CONVERT(VARCHAR(10),@LastTime,24),DateTime=@LastTime,MTIME=GETDATE()  WHERE Namespace='NS' AND Class='ICSPOList6000' AND WorkPoint='6000'");
+            int store = sql.IndexOf("UPDATE ICSERPTime SET Date=CONVERT(VARCHAR(10),@LastTime,23),Time=CONVERT(VARCHAR(10),@LastTime,24),DateTime=@LastTime,MTIME=GETDATE()  WHERE Namespace='NS' AND Class='ICSPOList6000' AND WorkPoint='6000' AND @LastTime IS NOT NULL");
             Assert.True(seed >= 0 && seed < read && read < job && job < max && max < store, sql);
             Assert.Contains("DECLARE @LastTime datetime='2000-01-01'", sql);
         }
@@ -34,6 +34,12 @@ namespace BrilaTro.FromERP.YS.Tests
             Assert.Equal("UPDATE b SET A=a.A FROM ", ICSHelper.UpdateSQL("b", new Dictionary<string, string> { { "A", "a.A" } }));
             Assert.Equal("UPDATE b SET A=a.A,B='job' FROM ", ICSHelper.UpdateSQL("b", new Dictionary<string, string> { { "A", "a.A" }, { "B", "'job'" } }));
             Assert.Equal("", ICSHelper.UpdateSQL("b", new Dictionary<string, string>()));
+        }
+
+        [Fact]
+        public void PinyinKeepsPrintableAsciiAndStarsASpace()
+        {
+            Assert.Equal("a*b", ICSHelper.GetPYString("a b"));
         }
 
         [Fact]

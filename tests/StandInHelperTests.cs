@@ -51,13 +51,17 @@ namespace BrilaTro.FromERP.YS.Tests
             Assert.Equal(new DateTime(2026, 6, 7, 8, 9, 10), (DateTime)stored.Rows[0]["DateTime"]);
             Assert.Equal("2026-06-07", stored.Rows[0]["Date"]);
             Assert.Equal("08:09:10", stored.Rows[0]["Time"]);
+
+            // A run whose temp table has no row keeps the stored time.
+            ICSHelper.ExecuteDate(Wms, ICSHelper.Time("NS", "ICSPOList6000", "6000", "select MTIME into #TempPO from ICSERPTime where 1=0", "#TempPO") + " DROP TABLE #TempPO ");
+            Assert.Equal(new DateTime(2026, 6, 7, 8, 9, 10), (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSPOList6000'").Rows[0][0]);
         }
 
         [Fact]
-        public void ExecuteDateCommitsAGoodBatchAndRollsBackAFailingOne()
+        public void ExecuteDateCommitsAGoodBatchAndRollsBackAndRethrowsAFailingOne()
         {
             ICSHelper.ExecuteDate(Wms, "INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('7000') INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('8000')");
-            ICSHelper.ExecuteDate(Wms, "INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('9000') INSERT INTO NoSuchTable (A) VALUES (1)");
+            Assert.ThrowsAny<Exception>(() => ICSHelper.ExecuteDate(Wms, "INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('9000') INSERT INTO NoSuchTable (A) VALUES (1)"));
 
             Assert.Equal(new[] { "6000", "7000", "8000" }, Rows(Main, "SELECT WorkPointCode FROM Sys_WorkPoint").Rows.Cast<DataRow>().Select(r => r[0].ToString()).OrderBy(c => c));
         }
@@ -88,6 +92,12 @@ namespace BrilaTro.FromERP.YS.Tests
             {
                 WriteConfig("test-app-secret");
             }
+        }
+
+        [Fact]
+        public void HttpPostToAServerThatIsNotThereThrowsTheNetworkError()
+        {
+            Assert.Throws<System.Net.WebException>(() => YSHepler.HttpPost("http://127.0.0.1:9/", "{}"));
         }
     }
 }
