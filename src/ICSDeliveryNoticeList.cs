@@ -55,221 +55,110 @@ namespace BrilaTro.FromERP.YS
 
                 foreach (DataRow rowCom in ICSHelper.GetERPDB(ERPconnectString).Rows)
                 {
-                    string url = "";
-                    string token = "";
-                    token = YSHepler.GetToken();
-                    url = YSHepler.GetSELECTURL();
-                    string distime = "";
-                    // The ERPDB setting is a format string; the plant code replaces {0} in it.
-                    distime = ICSHelper.GetConfigString()["ERPDB"];
-                    string WorkPointCode = rowCom["WorkPointCode"].ToString();
-
-
-                    string YSDATA = "";
-                    ORG org = new ORG();
-
-                    org.includeDisabled = true;
-                    org.code = new string[] { WorkPointCode };
-                    string param = JsonConvert.SerializeObject(org);
-
-                    JObject jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, param,"" ,"POST"));
-                    // If the org lookup does not return code 200, YSDATA stays empty and the
-                    // notice queries below filter on an empty org id.
-                    if (jo["code"].ToString() == "200")
+                    try
                     {
-                        YSDATA = jo["data"][0]["orgId"].ToString();
-                    }
-                    // The job name plus plant code gives each plant its own stored last time.
-                    string className = this.GetType().Name + WorkPointCode;
-                    distime = String.Format(distime, WorkPointCode);
+                        string url = "";
+                        string token = "";
+                        token = YSHepler.GetToken();
+                        url = YSHepler.GetSELECTURL();
+                        string distime = "";
+                        // The ERPDB setting is a format string; the plant code replaces {0} in it.
+                        distime = ICSHelper.GetConfigString()["ERPDB"];
+                        string WorkPointCode = rowCom["WorkPointCode"].ToString();
 
-                    // lasttime is the stored time of the previous run for this job and plant; it
-                    // feeds the "pubts gt" filter below, so only notices published after that
-                    // moment are requested.
-                    string lasttime = ICSHelper.GetlastTime(ERPconnectString, path, className, WorkPointCode, "", "#ICSDelive").Rows[0]["DateTime"].ToString();
-                    param = "";
 
-                    string transTypeId = "";
-                    DataTable dt = ICSHelper.getYS(ERPconnectString, this.GetType().Name);
-                    jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/tree?access_token=" + token, param, "", "POST"));
-                    if (jo["code"].ToString() == "200")
-                    {
+                        string YSDATA = "";
+                        ORG org = new ORG();
 
-                        foreach (var data in jo["data"])
+                        org.includeDisabled = true;
+                        org.code = new string[] { WorkPointCode };
+                        string param = JsonConvert.SerializeObject(org);
+
+                        JObject jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, param,"" ,"POST"));
+                        // If the org lookup does not return code 200, the plant is skipped and its
+                        // stored time stays.
+                        if (jo["code"].ToString() == "200")
                         {
-                            if (data["name"].ToString() == "采购供应")
+                            YSDATA = jo["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(jo.ToString());
+                        // The job name plus plant code gives each plant its own stored last time.
+                        string className = this.GetType().Name + WorkPointCode;
+                        distime = String.Format(distime, WorkPointCode);
+
+                        // lasttime is the stored time of the previous run for this job and plant; it
+                        // feeds the "pubts gt" filter below, so only notices published after that
+                        // moment are requested.
+                        string lasttime = ICSHelper.GetlastTime(ERPconnectString, path, className, WorkPointCode, "", "#ICSDelive").Rows[0]["DateTime"].ToString();
+                        param = "";
+
+                        string transTypeId = "";
+                        DataTable dt = ICSHelper.getYS(ERPconnectString, this.GetType().Name);
+                        jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/tree?access_token=" + token, param, "", "POST"));
+                        if (jo["code"].ToString() == "200")
+                        {
+
+                            foreach (var data in jo["data"])
                             {
-                                foreach (var datas in data["children"])
+                                if (data["name"].ToString() == "采购供应")
                                 {
-                                    foreach (var datass in datas["children"])
+                                    foreach (var datas in data["children"])
                                     {
-                                        // Only the first configured row's F_Define1 picks the
-                                        // business type, and when several children share that name
-                                        // the last match wins; if none match, transTypeId stays
-                                        // empty and is sent as the path in the transtype list
-                                        // request.
-                                        if (datass["name"].ToString() == dt.Rows[0]["F_Define1"].ToString())
+                                        foreach (var datass in datas["children"])
                                         {
-                                            transTypeId = datass["id"].ToString();
+                                            // Only the first configured row's F_Define1 picks the
+                                            // business type, and when several children share that name
+                                            // the last match wins; if none match, transTypeId stays
+                                            // empty and is sent as the path in the transtype list
+                                            // request.
+                                            if (dt.Rows.Count > 0 && datass["name"].ToString() == dt.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                transTypeId = datass["id"].ToString();
+                                            }
                                         }
                                     }
                                 }
                             }
                         }
-                    }
-                    List<string> Codes = new List<string>();
-                    foreach (DataRow dr in dt.Rows)
-                    {
-                        if (dr["F_Define2"].ToString() != "")
+                        List<string> Codes = new List<string>();
+                        foreach (DataRow dr in dt.Rows)
                         {
-                            Codes.Add(dr["F_Define2"].ToString());
-                        }
-                        if (dr["F_Define3"].ToString() != "")
-                        {
-                            Codes.Add(dr["F_Define3"].ToString());
-                        }
-                        if (dr["F_Define4"].ToString() != "")
-                        {
-                            Codes.Add(dr["F_Define4"].ToString());
-                        }
-                    }
-                    // With no business type codes configured, one unfiltered query is made per
-                    // plant; otherwise one query per code, each adding a busType filter.
-                    if (Codes.Count == 0)
-                    {
-                        DYS Dys = new DYS();
-                        List<DYSs> DYSs = new List<DYSs>();
-                        List<DYSq> DYSq = new List<DYSq>();
-                        Dys.pageSize = 200;
-                        Dys.pageIndex = 1;
-                        Dys.isSum = true;
-
-                        DYSs DYSss = new DYSs();
-                        DYSss.field = "pubts";
-                        DYSss.op = "gt";
-                        // lasttime is parsed and rewritten in a fixed format because the filter
-                        // value is compared as a timestamp string.
-                        DYSss.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
-                        DYSs.Add(DYSss);
-                        DYSs DYSss1 = new DYSs();
-                        DYSss1.field = "status";
-                        DYSss1.op = "eq";
-                        // Only notices with status 1 are requested.
-                        DYSss1.value1 = "1";
-                        DYSs.Add(DYSss1);
-
-                        DYSs DYSss2 = new DYSs();
-                        DYSss2.field = "org";
-                        DYSss2.op = "eq";
-                        DYSss2.value1 = YSDATA;
-                        DYSs.Add(DYSss2);
-
-                        DYSq DYSs1 = new DYSq();
-                        DYSs1.field = "modifyTime";
-                        DYSs1.order = "desc";
-                        DYSq.Add(DYSs1);
-                        Dys.simpleVOs = DYSs;
-                        Dys.queryOrders = DYSq;
-                        param = JsonConvert.SerializeObject(Dys);
-
-                        JObject joS = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/arrivalorder/list?access_token=" + token, param, "", "POST"));
-                        if (joS["code"].ToString() == "200")
-                        {
-
-                            // Records are deduplicated by id before insert, keeping the first
-                            // occurrence, so a repeated id on one page is staged once for that
-                            // page's merge.
-                            BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(
-                                joS["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), YSDATA, WorkPointCode);
-                            // The staging table is emptied after each page's merge; if rows were
-                            // left in it, the next page's bulk copy would add to them and the next
-                            // merge would process them again.
-                            String info = " delete " + connectcesc + ".DBO.ICSDeliveryNoticeLists ";
-                            ICSHelper.ExecuteDate(ERPconnectString, info);
-                            // endPageIndex is the last page number; for example, 450 records at
-                            // 200 per page give pages 1 to 3, so the loop fetches pages 2 and 3. A
-                            // page whose response is not 200 is skipped without retrying.
-                            int InvMaxpageIndex = Convert.ToInt32(joS["data"]["endPageIndex"].ToString());
-                            if (InvMaxpageIndex > 1)
+                            if (dr["F_Define2"].ToString() != "")
                             {
-                                for (int i = 2; i <= InvMaxpageIndex; i++)
-                                {
-                                    Dys.pageIndex = i;
-                                    param = JsonConvert.SerializeObject(Dys);
-                                    joS = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/arrivalorder/list?access_token=" + token, param, "", "POST"));
-
-                                    if (joS["code"].ToString() == "200")
-                                    {
-                                        BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(
-                                            joS["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), YSDATA, WorkPointCode);
-                                        info = " delete " + connectcesc + ".DBO.ICSDeliveryNoticeLists ";
-                                        ICSHelper.ExecuteDate(ERPconnectString, info);
-                                    }
-                                }
+                                Codes.Add(dr["F_Define2"].ToString());
+                            }
+                            if (dr["F_Define3"].ToString() != "")
+                            {
+                                Codes.Add(dr["F_Define3"].ToString());
+                            }
+                            if (dr["F_Define4"].ToString() != "")
+                            {
+                                Codes.Add(dr["F_Define4"].ToString());
                             }
                         }
-                        string strtime;
-                        // The run time is placed into the temp table #ICSDelive, which
-                        // ICSHelper.Time turns into the statement that records it; the table is
-                        // dropped in the same batch so the next execution can create it again.
-                        strtime = "select '" + nowtime + "' MTIME into  #ICSDelive" +
-                                 "   delete " + connectcesc + ".DBO.ICSDeliveryNoticeLists ";
-                        strtime = ICSHelper.Time(path, className, WorkPointCode, strtime, "#ICSDelive");
-                        strtime = strtime + "  DROP TABLE #ICSDelive ";
-                        // string.Format fills {0} with the plant code and {1} with distime in
-                        // whatever ICSHelper.Time returned, so literal braces in that text would
-                        // break the format call.
-                        strtime = string.Format(strtime, WorkPointCode, distime);
-                        ICSHelper.ExecuteDate(ERPconnectString, strtime);
-                    }
-                    else
-                    {
-                        // The run time is recorded after every code rather than once after all of
-                        // them, so if a later code fails, earlier codes are still marked done and
-                        // a rerun starts from the new time for all of them.
-                        foreach (string str in Codes)
+                        // With no business type codes configured, one unfiltered query is made per
+                        // plant; otherwise one query per code, each adding a busType filter.
+                        if (Codes.Count == 0)
                         {
-                            string IMPORT = "";
-                            
-                            Date date = new Date();
-
-                            date.path = transTypeId;
-                            YSHepler.page page = new YSHepler.page();
-                            // A single page of up to 500 business types is read, so a match beyond
-                            // that page is not found.
-                            page.pageSize = 500;
-                            page.pageIndex = 1;
-                            date.page = page;
-                            param = JsonConvert.SerializeObject(date);
-                            jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/list?access_token=" + token, param, "", "POST"));
-                            if (jo["code"].ToString() == "200")
-                            {
-                                foreach (var data in jo["data"]["recordList"])
-                                {
-                                    // A business type matches only if its Chinese name equals the
-                                    // code and it is enabled; if nothing matches, IMPORT stays
-                                    // empty and the busType filter is sent with an empty value.
-                                    if (data["name"]["zh_CN"].ToString() == str
-                                        & data["enable"].ToString() == "1")
-                                    {
-                                        IMPORT = data["id"].ToString();
-                                    }
-                                }
-                            }
                             DYS Dys = new DYS();
                             List<DYSs> DYSs = new List<DYSs>();
                             List<DYSq> DYSq = new List<DYSq>();
                             Dys.pageSize = 200;
                             Dys.pageIndex = 1;
                             Dys.isSum = true;
+
                             DYSs DYSss = new DYSs();
                             DYSss.field = "pubts";
                             DYSss.op = "gt";
+                            // lasttime is parsed and rewritten in a fixed format because the filter
+                            // value is compared as a timestamp string.
                             DYSss.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
                             DYSs.Add(DYSss);
                             DYSs DYSss1 = new DYSs();
                             DYSss1.field = "status";
                             DYSss1.op = "eq";
+                            // Only notices with status 1 are requested.
                             DYSss1.value1 = "1";
                             DYSs.Add(DYSss1);
 
@@ -279,11 +168,6 @@ namespace BrilaTro.FromERP.YS
                             DYSss2.value1 = YSDATA;
                             DYSs.Add(DYSss2);
 
-                            DYSs DYSss3 = new DYSs();
-                            DYSss3.field = "busType";
-                            DYSss3.op = "eq";
-                            DYSss3.value1 = IMPORT;
-                            DYSs.Add(DYSss3);
                             DYSq DYSs1 = new DYSq();
                             DYSs1.field = "modifyTime";
                             DYSs1.order = "desc";
@@ -296,10 +180,19 @@ namespace BrilaTro.FromERP.YS
                             if (joS["code"].ToString() == "200")
                             {
 
+                                // Records are deduplicated by id before insert, keeping the first
+                                // occurrence, so a repeated id on one page is staged once for that
+                                // page's merge.
                                 BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(
                                     joS["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), YSDATA, WorkPointCode);
+                                // The staging table is emptied after each page's merge; if rows were
+                                // left in it, the next page's bulk copy would add to them and the next
+                                // merge would process them again.
                                 String info = " delete " + connectcesc + ".DBO.ICSDeliveryNoticeLists ";
                                 ICSHelper.ExecuteDate(ERPconnectString, info);
+                                // endPageIndex is the last page number; for example, 450 records at
+                                // 200 per page give pages 1 to 3, so the loop fetches pages 2 and 3. A
+                                // page whose response is not 200 skips the plant's run time.
                                 int InvMaxpageIndex = Convert.ToInt32(joS["data"]["endPageIndex"].ToString());
                                 if (InvMaxpageIndex > 1)
                                 {
@@ -316,8 +209,131 @@ namespace BrilaTro.FromERP.YS
                                             info = " delete " + connectcesc + ".DBO.ICSDeliveryNoticeLists ";
                                             ICSHelper.ExecuteDate(ERPconnectString, info);
                                         }
+                                        else
+                                            throw new Exception(joS.ToString());
                                     }
                                 }
+                            }
+                            else
+                                throw new Exception(joS.ToString());
+                            string strtime;
+                            // The run time is placed into the temp table #ICSDelive, which
+                            // ICSHelper.Time turns into the statement that records it; the table is
+                            // dropped in the same batch so the next execution can create it again.
+                            strtime = "select '" + nowtime + "' MTIME into  #ICSDelive" +
+                                     "   delete " + connectcesc + ".DBO.ICSDeliveryNoticeLists ";
+                            strtime = ICSHelper.Time(path, className, WorkPointCode, strtime, "#ICSDelive");
+                            strtime = strtime + "  DROP TABLE #ICSDelive ";
+                            // string.Format fills {0} with the plant code and {1} with distime in
+                            // whatever ICSHelper.Time returned, so literal braces in that text would
+                            // break the format call.
+                            strtime = string.Format(strtime, WorkPointCode, distime);
+                            ICSHelper.ExecuteDate(ERPconnectString, strtime);
+                        }
+                        else
+                        {
+                            // The run time is recorded once after all codes, so if a later code fails,
+                            // a rerun starts from the old time for all of them.
+                            foreach (string str in Codes)
+                            {
+                                string IMPORT = "";
+                            
+                                Date date = new Date();
+
+                                date.path = transTypeId;
+                                YSHepler.page page = new YSHepler.page();
+                                // A single page of up to 500 business types is read, so a match beyond
+                                // that page is not found.
+                                page.pageSize = 500;
+                                page.pageIndex = 1;
+                                date.page = page;
+                                param = JsonConvert.SerializeObject(date);
+                                jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/list?access_token=" + token, param, "", "POST"));
+                                if (jo["code"].ToString() == "200")
+                                {
+                                    foreach (var data in jo["data"]["recordList"])
+                                    {
+                                        // A business type matches only if its Chinese name equals the
+                                        // code and it is enabled; if nothing matches, the plant is
+                                        // skipped and its run time stays.
+                                        if (data["name"]["zh_CN"].ToString() == str
+                                            & data["enable"].ToString() == "1")
+                                        {
+                                            IMPORT = data["id"].ToString();
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(jo.ToString());
+                                if (IMPORT == "")
+                                    throw new Exception("未找到交易类型：" + str);
+                                DYS Dys = new DYS();
+                                List<DYSs> DYSs = new List<DYSs>();
+                                List<DYSq> DYSq = new List<DYSq>();
+                                Dys.pageSize = 200;
+                                Dys.pageIndex = 1;
+                                Dys.isSum = true;
+                                DYSs DYSss = new DYSs();
+                                DYSss.field = "pubts";
+                                DYSss.op = "gt";
+                                DYSss.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
+                                DYSs.Add(DYSss);
+                                DYSs DYSss1 = new DYSs();
+                                DYSss1.field = "status";
+                                DYSss1.op = "eq";
+                                DYSss1.value1 = "1";
+                                DYSs.Add(DYSss1);
+
+                                DYSs DYSss2 = new DYSs();
+                                DYSss2.field = "org";
+                                DYSss2.op = "eq";
+                                DYSss2.value1 = YSDATA;
+                                DYSs.Add(DYSss2);
+
+                                DYSs DYSss3 = new DYSs();
+                                DYSss3.field = "busType";
+                                DYSss3.op = "eq";
+                                DYSss3.value1 = IMPORT;
+                                DYSs.Add(DYSss3);
+                                DYSq DYSs1 = new DYSq();
+                                DYSs1.field = "modifyTime";
+                                DYSs1.order = "desc";
+                                DYSq.Add(DYSs1);
+                                Dys.simpleVOs = DYSs;
+                                Dys.queryOrders = DYSq;
+                                param = JsonConvert.SerializeObject(Dys);
+
+                                JObject joS = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/arrivalorder/list?access_token=" + token, param, "", "POST"));
+                                if (joS["code"].ToString() == "200")
+                                {
+
+                                    BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(
+                                        joS["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), YSDATA, WorkPointCode);
+                                    String info = " delete " + connectcesc + ".DBO.ICSDeliveryNoticeLists ";
+                                    ICSHelper.ExecuteDate(ERPconnectString, info);
+                                    int InvMaxpageIndex = Convert.ToInt32(joS["data"]["endPageIndex"].ToString());
+                                    if (InvMaxpageIndex > 1)
+                                    {
+                                        for (int i = 2; i <= InvMaxpageIndex; i++)
+                                        {
+                                            Dys.pageIndex = i;
+                                            param = JsonConvert.SerializeObject(Dys);
+                                            joS = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/arrivalorder/list?access_token=" + token, param, "", "POST"));
+
+                                            if (joS["code"].ToString() == "200")
+                                            {
+                                                BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(
+                                                    joS["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), YSDATA, WorkPointCode);
+                                                info = " delete " + connectcesc + ".DBO.ICSDeliveryNoticeLists ";
+                                                ICSHelper.ExecuteDate(ERPconnectString, info);
+                                            }
+                                            else
+                                                throw new Exception(joS.ToString());
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(joS.ToString());
                             }
                             string strtime;
                             strtime = "select '" + nowtime + "' MTIME into  #ICSDelive" +
@@ -328,13 +344,17 @@ namespace BrilaTro.FromERP.YS
                             ICSHelper.ExecuteDate(ERPconnectString, strtime);
                         }
                     }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
+                    }
                 }
 
             }
             catch (Exception ex)
             {
-                // A failure for one plant ends the whole loop, so later plants are skipped until
-                // the next run, and their stored time is left unchanged.
+                // A failure of one plant is logged in the loop, and the other plants go on; only a
+                // failure outside the plants ends here.
                 log.Error(ex.ToString());
             }
         }
@@ -364,6 +384,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(connectcesc))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSDeliveryNoticeLists", connection))
+                        clear.ExecuteNonQuery();
 
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
@@ -396,10 +418,10 @@ namespace BrilaTro.FromERP.YS
             }
             catch (Exception ex)
             {
-                // Bulk copy or merge errors are logged and swallowed, so the caller still deletes
-                // the staging table and records the run time, and the notices in that batch are
-                // not requested again.
+                // Bulk copy or merge errors are logged and rethrown, so the caller does not record
+                // the run time and the notices in that batch are requested again.
                 log.Error(ex.ToString());
+                throw;
             }
         }
         /// <summary>

@@ -74,191 +74,94 @@ namespace BrilaTro.FromERP.YS
 
                 foreach (DataRow item in employeeTable1.Rows)
                 {
-                    string sql;
-                    sql = ICSHelper.GetConfigString()["ERPDB"];
-                    string WorkPoint = item["WorkPointCode"].ToString();
-                    string Service = GetType().Name + WorkPoint;
-                    // The configured ERPDB text is formatted with the plant code here and is
-                    // passed again as argument {1} when the sync-time statement is formatted.
-                    sql = string.Format(sql, WorkPoint);
-
-                    string path = "";
-                    string tokenkey = "";
-                    tokenkey = YSHepler.GetToken();
-                    path = YSHepler.GetSELECTURL();
-                    string ItemID = "";
-                    YSHepler.ORG org = new YSHepler.ORG();
-                    org.includeDisabled = true;
-                    org.code = new string[] { WorkPoint };
-                    string orgData = JsonConvert.SerializeObject(org);
-                    JObject orgObj = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + tokenkey, orgData, "", "POST"));
-                    // If the organisation lookup does not return 200, ItemID stays empty and the
-                    // receipt queries go out with an empty org_id.
-                    if (orgObj["code"].ToString() == "200")
+                    try
                     {
-                        ItemID = orgObj["data"][0]["orgId"].ToString();
-                    }
-                    // This expects GetlastTime to return at least one row; an empty table throws,
-                    // and the catch below then skips every remaining plant.
-                    string LastTime = ICSHelper.GetlastTime(Conn, Method, Service, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
-                    string BUSINESSTYPE = "";
-                    DataTable dt1 = ICSHelper.getYS(Conn, GetType().Name);
+                        string sql;
+                        sql = ICSHelper.GetConfigString()["ERPDB"];
+                        string WorkPoint = item["WorkPointCode"].ToString();
+                        string Service = GetType().Name + WorkPoint;
+                        // The configured ERPDB text is formatted with the plant code here and is
+                        // passed again as argument {1} when the sync-time statement is formatted.
+                        sql = string.Format(sql, WorkPoint);
 
-                    string APIURL = path + "/yonbip/digitalModel/transtype/tree?access_token=" + tokenkey;
-                    string BodyData1 = "";
-                    string returnstr1 = YSHepler.HttpPost(APIURL, BodyData1, "", "POST");
-
-                    JObject jsonObj1 = JObject.Parse(returnstr1);
-                    string code1 = jsonObj1["code"].ToString();
-                    if (code1 == "200")
-                    {
-                        foreach (JToken jtok in jsonObj1["data"])
+                        string path = "";
+                        string tokenkey = "";
+                        tokenkey = YSHepler.GetToken();
+                        path = YSHepler.GetSELECTURL();
+                        string ItemID = "";
+                        YSHepler.ORG org = new YSHepler.ORG();
+                        org.includeDisabled = true;
+                        org.code = new string[] { WorkPoint };
+                        string orgData = JsonConvert.SerializeObject(org);
+                        JObject orgObj = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + tokenkey, orgData, "", "POST"));
+                        // If the organisation lookup does not return 200, the plant is skipped and its
+                        // sync time stays.
+                        if (orgObj["code"].ToString() == "200")
                         {
-                            if (jtok["name"].ToString() == "采购供应")
+                            ItemID = orgObj["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(orgObj.ToString());
+                        // This expects GetlastTime to return at least one row; an empty table throws,
+                        // and the catch below then skips this plant.
+                        string LastTime = ICSHelper.GetlastTime(Conn, Method, Service, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
+                        string BUSINESSTYPE = "";
+                        DataTable dt1 = ICSHelper.getYS(Conn, GetType().Name);
+
+                        string APIURL = path + "/yonbip/digitalModel/transtype/tree?access_token=" + tokenkey;
+                        string BodyData1 = "";
+                        string returnstr1 = YSHepler.HttpPost(APIURL, BodyData1, "", "POST");
+
+                        JObject jsonObj1 = JObject.Parse(returnstr1);
+                        string code1 = jsonObj1["code"].ToString();
+                        if (code1 == "200")
+                        {
+                            foreach (JToken jtok in jsonObj1["data"])
                             {
-                                foreach (JToken t1 in jtok["children"])
+                                if (jtok["name"].ToString() == "采购供应")
                                 {
-                                    foreach (JToken t2 in t1["children"])
+                                    foreach (JToken t1 in jtok["children"])
                                     {
-                                        // Only the first configuration row's F_Define1 selects the
-                                        // transaction-type tree node. If several nodes have that
-                                        // name, the last one wins.
-                                        if (t2["name"].ToString() == dt1.Rows[0]["F_Define1"].ToString())
+                                        foreach (JToken t2 in t1["children"])
                                         {
-                                            BUSINESSTYPE = t2["id"].ToString();
+                                            // Only the first configuration row's F_Define1 selects the
+                                            // transaction-type tree node. If several nodes have that
+                                            // name, the last one wins.
+                                            if (dt1.Rows.Count > 0 && t2["name"].ToString() == dt1.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                BUSINESSTYPE = t2["id"].ToString();
+                                            }
                                         }
                                     }
                                 }
                             }
                         }
-                    }
 
-                    List<string> li = new List<string>();
-                    // F_Define2 to F_Define4 of every configuration row are collected as
-                    // transaction-type names. Blank values are skipped, and a repeated name is
-                    // queried again.
-                    foreach (DataRow da1 in dt1.Rows)
-                    {
-                        if (da1["F_Define2"].ToString() != "")
+                        List<string> li = new List<string>();
+                        // F_Define2 to F_Define4 of every configuration row are collected as
+                        // transaction-type names. Blank values are skipped, and a repeated name is
+                        // queried again.
+                        foreach (DataRow da1 in dt1.Rows)
                         {
-                            li.Add(da1["F_Define2"].ToString());
-                        }
-                        if (da1["F_Define3"].ToString() != "")
-                        {
-                            li.Add(da1["F_Define3"].ToString());
-                        }
-                        if (da1["F_Define4"].ToString() != "")
-                        {
-                            li.Add(da1["F_Define4"].ToString());
-                        }
-                    }
-
-                    // With no type names configured, receipts of all types are fetched, filtered
-                    // only by publish time and status.
-                    if (li.Count == 0)
-                    {
-                        List<string> li1 = new List<string>();
-                        YSHepler.Date d = new YSHepler.Date();
-                        d.path = BUSINESSTYPE;
-                        YSHepler.page p = new YSHepler.page();
-                        p.pageSize = 500;
-                        p.pageIndex = 1;
-                        d.page = p;
-                        string data = JsonConvert.SerializeObject(d);
-                        JObject jsonObj = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/digitalModel/transtype/list?access_token=" + tokenkey, data, "", "POST"));
-                        if (jsonObj["code"].ToString() == "200")
-                        {
-                            foreach (var item1 in jsonObj["data"]["recordList"])
+                            if (da1["F_Define2"].ToString() != "")
                             {
-                                if (item1["enable"].ToString() == "1")
-                                {
-                                    li1.Add(item1["id"].ToString());
-                                }
+                                li.Add(da1["F_Define2"].ToString());
                             }
-                        }
-                        DYS sa = new DYS();
-                        sa.pageSize = 500;
-                        sa.pageIndex = 1;
-                        sa.isSum = true;
-                        sa.org_id = ItemID;
-                        List<DYSs> oSimpleVO = new List<DYSs>();
-                        List<DYSq> oSimpleVOq = new List<DYSq>();
-                        DYSs s = new DYSs();
-                        s.field = "pubts";
-                        s.op = "gt";
-                        // Parsing and reformatting LastTime gives the API a fixed "yyyy-MM-dd
-                        // HH:mm:ss" form whatever format the stored value had. A value that cannot
-                        // be parsed throws.
-                        s.value1 = Convert.ToDateTime(LastTime).ToString("yyyy-MM-dd HH:mm:ss");
-                        oSimpleVO.Add(s);
-                        DYSs n = new DYSs();
-                        n.field = "status";
-                        n.op = "eq";
-                        // Status 0 limits the query to unaudited receipts.
-                        n.value1 = "0";
-                        oSimpleVO.Add(n);
-                        DYSq ss = new DYSq();
-                        ss.field = "modifyTime";
-                        // Results are ordered by modify time, newest first, so the page contents
-                        // follow that order.
-                        ss.order = "desc";
-                        oSimpleVOq.Add(ss);
-                        sa.simpleVOs = oSimpleVO;
-                        sa.queryOrders = oSimpleVOq;
-
-                        string httpBodyParams = JsonConvert.SerializeObject(sa);
-                        JObject json = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/scm/purinrecord/list?access_token=" + tokenkey, httpBodyParams, "", "POST"));
-                        if (json["code"].ToString() == "200")
-                        {
-                            // Duplicate ids within one page are reduced to their first record, so
-                            // each id yields only one staging row for the MERGE.
-                            BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), ItemID, WorkPoint);
-                            // The staging table is emptied after each page's bulk insert and
-                            // merge. The next page's MERGE then sees only that page's rows.
-                            string sql1 = " delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
-                            ICSHelper.ExecuteDate(Conn, sql1);
-                            // endPageIndex from the first response gives the page count for the
-                            // same filter. For example, 1200 records at 500 per page give 3, so
-                            // pages 2 and 3 are fetched next.
-                            int Count = Convert.ToInt32(json["data"]["endPageIndex"].ToString());
-                            if (Count > 1)
+                            if (da1["F_Define3"].ToString() != "")
                             {
-                                for (int iCount = 2; iCount <= Count; iCount++)
-                                {
-                                    sa.pageIndex = iCount;
-                                    httpBodyParams = JsonConvert.SerializeObject(sa);
-                                    json = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/scm/purinrecord/list?access_token=" + tokenkey, httpBodyParams, "", "POST"));
-                                    // A page that does not return 200 is skipped without a retry,
-                                    // and the loop moves on to the next page.
-                                    if (json["code"].ToString() == "200")
-                                    {
-                                        BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), ItemID, WorkPoint);
-                                        sql1 = " delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
-                                        ICSHelper.ExecuteDate(Conn, sql1);
-                                    }
-                                }
+                                li.Add(da1["F_Define3"].ToString());
+                            }
+                            if (da1["F_Define4"].ToString() != "")
+                            {
+                                li.Add(da1["F_Define4"].ToString());
                             }
                         }
 
-                        string sqll = "";
-
-                        // The run time goes into the temp table #ICSDelive, which ICSHelper.Time
-                        // uses to build the sync-time update. The staging table is cleared once
-                        // more in the same batch.
-                        sqll = "select '" + Time + "' MTIME into  #ICSDelive   delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
-                        sqll = ICSHelper.Time(Method, Service, WorkPoint, sqll, "#ICSDelive");
-                        sqll = sqll + " " + " DROP TABLE #ICSDelive ";
-                        // {0} is filled with the plant code and {1} with the formatted ERPDB text.
-                        sqll = string.Format(sqll, WorkPoint, sql);
-                        ICSHelper.ExecuteDate(Conn, sqll);
-                    }
-                    else
-                    {
-                        foreach (string xx in li)
+                        // With no type names configured, receipts of all types are fetched, filtered
+                        // only by publish time and status.
+                        if (li.Count == 0)
                         {
-                            // If no enabled type has this name, the id stays empty and the query
-                            // filters on an empty bustype.
-                            string BUSINESSTYPEID = "";
+                            List<string> li1 = new List<string>();
                             YSHepler.Date d = new YSHepler.Date();
                             d.path = BUSINESSTYPE;
                             YSHepler.page p = new YSHepler.page();
@@ -271,14 +174,14 @@ namespace BrilaTro.FromERP.YS
                             {
                                 foreach (var item1 in jsonObj["data"]["recordList"])
                                 {
-                                    // Names are compared against the zh_CN text only, and of
-                                    // several enabled matches the last one wins.
-                                    if (item1["name"]["zh_CN"].ToString() == xx && item1["enable"].ToString() == "1")
+                                    if (item1["enable"].ToString() == "1")
                                     {
-                                        BUSINESSTYPEID = item1["id"].ToString();
+                                        li1.Add(item1["id"].ToString());
                                     }
                                 }
                             }
+                            else
+                                throw new Exception(jsonObj.ToString());
                             DYS sa = new DYS();
                             sa.pageSize = 500;
                             sa.pageIndex = 1;
@@ -289,33 +192,40 @@ namespace BrilaTro.FromERP.YS
                             DYSs s = new DYSs();
                             s.field = "pubts";
                             s.op = "gt";
+                            // Parsing and reformatting LastTime gives the API a fixed "yyyy-MM-dd
+                            // HH:mm:ss" form whatever format the stored value had. A value that cannot
+                            // be parsed throws.
                             s.value1 = Convert.ToDateTime(LastTime).ToString("yyyy-MM-dd HH:mm:ss");
                             oSimpleVO.Add(s);
                             DYSs n = new DYSs();
-                            n.field = "bustype";
+                            n.field = "status";
                             n.op = "eq";
-                            n.value1 = BUSINESSTYPEID;
+                            // Status 0 limits the query to unaudited receipts.
+                            n.value1 = "0";
                             oSimpleVO.Add(n);
-                            DYSs nn = new DYSs();
-                            nn.field = "status";
-                            nn.op = "eq";
-                            nn.value1 = "0";
-                            oSimpleVO.Add(nn);
                             DYSq ss = new DYSq();
                             ss.field = "modifyTime";
+                            // Results are ordered by modify time, newest first, so the page contents
+                            // follow that order.
                             ss.order = "desc";
                             oSimpleVOq.Add(ss);
                             sa.simpleVOs = oSimpleVO;
                             sa.queryOrders = oSimpleVOq;
 
-
                             string httpBodyParams = JsonConvert.SerializeObject(sa);
                             JObject json = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/scm/purinrecord/list?access_token=" + tokenkey, httpBodyParams, "", "POST"));
                             if (json["code"].ToString() == "200")
                             {
+                                // Duplicate ids within one page are reduced to their first record, so
+                                // each id yields only one staging row for the MERGE.
                                 BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), ItemID, WorkPoint);
+                                // The staging table is emptied after each page's bulk insert and
+                                // merge. The next page's MERGE then sees only that page's rows.
                                 string sql1 = " delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
                                 ICSHelper.ExecuteDate(Conn, sql1);
+                                // endPageIndex from the first response gives the page count for the
+                                // same filter. For example, 1200 records at 500 per page give 3, so
+                                // pages 2 and 3 are fetched next.
                                 int Count = Convert.ToInt32(json["data"]["endPageIndex"].ToString());
                                 if (Count > 1)
                                 {
@@ -324,18 +234,127 @@ namespace BrilaTro.FromERP.YS
                                         sa.pageIndex = iCount;
                                         httpBodyParams = JsonConvert.SerializeObject(sa);
                                         json = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/scm/purinrecord/list?access_token=" + tokenkey, httpBodyParams, "", "POST"));
+                                        // A page that does not return 200 skips the plant, and its sync
+                                        // time stays.
                                         if (json["code"].ToString() == "200")
                                         {
                                             BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), ItemID, WorkPoint);
                                             sql1 = " delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
                                             ICSHelper.ExecuteDate(Conn, sql1);
                                         }
+                                        else
+                                            throw new Exception(json.ToString());
                                     }
                                 }
                             }
+                            else
+                                throw new Exception(json.ToString());
 
-                            // The sync time is written after every configured type under the same
-                            // Service key. The time recorded last covers the whole plant.
+                            string sqll = "";
+
+                            // The run time goes into the temp table #ICSDelive, which ICSHelper.Time
+                            // uses to build the sync-time update. The staging table is cleared once
+                            // more in the same batch.
+                            sqll = "select '" + Time + "' MTIME into  #ICSDelive   delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
+                            sqll = ICSHelper.Time(Method, Service, WorkPoint, sqll, "#ICSDelive");
+                            sqll = sqll + " " + " DROP TABLE #ICSDelive ";
+                            // {0} is filled with the plant code and {1} with the formatted ERPDB text.
+                            sqll = string.Format(sqll, WorkPoint, sql);
+                            ICSHelper.ExecuteDate(Conn, sqll);
+                        }
+                        else
+                        {
+                            foreach (string xx in li)
+                            {
+                                // If no enabled type has this name, the plant is skipped and its sync
+                                // time stays.
+                                string BUSINESSTYPEID = "";
+                                YSHepler.Date d = new YSHepler.Date();
+                                d.path = BUSINESSTYPE;
+                                YSHepler.page p = new YSHepler.page();
+                                p.pageSize = 500;
+                                p.pageIndex = 1;
+                                d.page = p;
+                                string data = JsonConvert.SerializeObject(d);
+                                JObject jsonObj = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/digitalModel/transtype/list?access_token=" + tokenkey, data, "", "POST"));
+                                if (jsonObj["code"].ToString() == "200")
+                                {
+                                    foreach (var item1 in jsonObj["data"]["recordList"])
+                                    {
+                                        // Names are compared against the zh_CN text only, and of
+                                        // several enabled matches the last one wins.
+                                        if (item1["name"]["zh_CN"].ToString() == xx && item1["enable"].ToString() == "1")
+                                        {
+                                            BUSINESSTYPEID = item1["id"].ToString();
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(jsonObj.ToString());
+                                if (BUSINESSTYPEID == "")
+                                    throw new Exception("未找到交易类型：" + xx);
+                                DYS sa = new DYS();
+                                sa.pageSize = 500;
+                                sa.pageIndex = 1;
+                                sa.isSum = true;
+                                sa.org_id = ItemID;
+                                List<DYSs> oSimpleVO = new List<DYSs>();
+                                List<DYSq> oSimpleVOq = new List<DYSq>();
+                                DYSs s = new DYSs();
+                                s.field = "pubts";
+                                s.op = "gt";
+                                s.value1 = Convert.ToDateTime(LastTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                oSimpleVO.Add(s);
+                                DYSs n = new DYSs();
+                                n.field = "bustype";
+                                n.op = "eq";
+                                n.value1 = BUSINESSTYPEID;
+                                oSimpleVO.Add(n);
+                                DYSs nn = new DYSs();
+                                nn.field = "status";
+                                nn.op = "eq";
+                                nn.value1 = "0";
+                                oSimpleVO.Add(nn);
+                                DYSq ss = new DYSq();
+                                ss.field = "modifyTime";
+                                ss.order = "desc";
+                                oSimpleVOq.Add(ss);
+                                sa.simpleVOs = oSimpleVO;
+                                sa.queryOrders = oSimpleVOq;
+
+
+                                string httpBodyParams = JsonConvert.SerializeObject(sa);
+                                JObject json = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/scm/purinrecord/list?access_token=" + tokenkey, httpBodyParams, "", "POST"));
+                                if (json["code"].ToString() == "200")
+                                {
+                                    BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), ItemID, WorkPoint);
+                                    string sql1 = " delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
+                                    ICSHelper.ExecuteDate(Conn, sql1);
+                                    int Count = Convert.ToInt32(json["data"]["endPageIndex"].ToString());
+                                    if (Count > 1)
+                                    {
+                                        for (int iCount = 2; iCount <= Count; iCount++)
+                                        {
+                                            sa.pageIndex = iCount;
+                                            httpBodyParams = JsonConvert.SerializeObject(sa);
+                                            json = JObject.Parse(YSHepler.HttpPost(path + "/yonbip/scm/purinrecord/list?access_token=" + tokenkey, httpBodyParams, "", "POST"));
+                                            if (json["code"].ToString() == "200")
+                                            {
+                                                BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), ItemID, WorkPoint);
+                                                sql1 = " delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
+                                                ICSHelper.ExecuteDate(Conn, sql1);
+                                            }
+                                            else
+                                                throw new Exception(json.ToString());
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(json.ToString());
+                            }
+
+                            // The sync time is written once, after every configured type succeeded,
+                            // under the same Service key. It covers the whole plant.
                             string sqll = "";
 
                             sqll = "select '" + Time + "' MTIME into  #ICSDelive   delete " + connerpdb + ".DBO.ICSDeliveryNoticeTLists ";
@@ -345,12 +364,16 @@ namespace BrilaTro.FromERP.YS
                             ICSHelper.ExecuteDate(Conn, sqll);
                         }
                     }
+                    catch (Exception err)
+                    {
+                        log.Error(err.ToString());
+                    }
                 }
             }
             catch (Exception err)
             {
-                // An exception here ends the loop, so the plants after the failing one are not
-                // synced on this run.
+                // A failing plant is logged in the loop and the plants after it are still synced;
+                // only an exception outside the plants ends here.
                 log.Error(err.ToString());
             }
         }
@@ -423,11 +446,12 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(connString))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSDeliveryNoticeTLists", connection))
+                        clear.ExecuteNonQuery();
 
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
-                        // Bulk copy appends to the staging table. Rows still left from an earlier
-                        // call are merged again with this batch.
+                        // The staging table was cleared above, so only this batch is merged.
                         bulkCopy.DestinationTableName = "ICSDeliveryNoticeTLists";
 
                         // 配置列映射（根据需要）
@@ -460,9 +484,10 @@ namespace BrilaTro.FromERP.YS
             }
             catch (Exception err)
             {
-                // Errors are only logged. The caller still deletes the staging table afterwards,
-                // so the rows from a failed merge are dropped.
+                // Errors are logged and rethrown, so the caller skips the plant's sync time and
+                // the rows are fetched again next run.
                 log.Error(err.ToString());
+                throw;
             }
         }
     }

@@ -91,53 +91,55 @@ namespace BrilaTro.FromERP.YS
                 {
                     foreach (DataRow drc in capacity.Rows)
                     {
-                        string code5 = drc["YSID"].ToString();
-                        string code5cc = drc["Vendor"].ToString();
-                        string code5ic = drc["Org"].ToString();
-                        Thread.Sleep(1000);
-                        string code5dd = JObject.Parse(YSHepler.PostByTokenGet(SELECTURL + "/yonbip/digitalModel/vendor/detail?access_token=" + stoken + "&id=" + code5cc + "&orgId=" + code5ic, data, ""))["data"]["code"].ToString();
-                        var supplierOName = JObject.Parse(YSHepler.PostByTokenGet(SELECTURL + "/yonbip/scm/purinrecord/detail?access_token=" + stoken + "&id=" + code5, data, ""));
-                        if (supplierOName["code"].ToString() == "200")
+                        try
                         {
-                            if (supplierOName["data"]["_emptyResult"] != null)
+                            string code5 = drc["YSID"].ToString();
+                            string code5cc = drc["Vendor"].ToString();
+                            string code5ic = drc["Org"].ToString();
+                            Thread.Sleep(1000);
+                            string code5dd = JObject.Parse(YSHepler.PostByTokenGet(SELECTURL + "/yonbip/digitalModel/vendor/detail?access_token=" + stoken + "&id=" + code5cc + "&orgId=" + code5ic, data, ""))["data"]["code"].ToString();
+                            var supplierOName = JObject.Parse(YSHepler.PostByTokenGet(SELECTURL + "/yonbip/scm/purinrecord/detail?access_token=" + stoken + "&id=" + code5, data, ""));
+                            if (supplierOName["code"].ToString() == "200")
                             {
-                                selsq += " DELETE " + cescc + ".DBO.ICSDeliveryNoticeTList  WHERE OrgCode='" + workcode + "' and ysid='" + ToSqlValue(code5) + "' ";
-                                ICSHelper.ExecuteDate(constr, selsq);
-                                continue;
-                            }
-                            else
-                            {
-                                foreach (var item in supplierOName["data"]["purInRecords"])
+                                if (supplierOName["data"]["_emptyResult"] != null)
                                 {
-                                    JObject job = (JObject)item;
-                                    string RCVCode = supplierOName["data"]["code"] != null ? supplierOName["data"]["code"].ToString() : "";
-                                    string Sequence = job["lineno"] != null ? job["lineno"].ToString() : "";
-                                    string VenName = supplierOName["data"]["vendor_name"] != null ? supplierOName["data"]["vendor_name"].ToString() : "";
-                                    string PersonName = supplierOName["data"]["modifier"] != null ? supplierOName["data"]["modifier"].ToString() : "";
-                                    string Quantity = job["qty"] != null ? job["qty"].ToString() : "0";
-                                    string Amount = job["subQty"] != null ? job["subQty"].ToString() : "0";
-                                    string InvCode = job["product_cCode"] != null ? job["product_cCode"].ToString() : "";
-                                    string Currency = supplierOName["data"]["currency_name"] != null ? supplierOName["data"]["currency_name"].ToString() : "";
-                                    string UnitPrice = job["natUnitPrice"] != null ? job["natUnitPrice"].ToString() : "";
-                                    string Creator = supplierOName["data"]["creator"] != null ? supplierOName["data"]["creator"].ToString() : "";
-                                    string CreateTime = supplierOName["data"]["createTime"] != null ? supplierOName["data"]["createTime"].ToString() : "";
-                                    string recieveDate = job["recieveDate"] != null ? job["recieveDate"].ToString() : "";
-                                    //订单ID
-                                    string POID = supplierOName["data"]["id"] != null ? supplierOName["data"]["id"].ToString() : "";
-                                    //物料行ID
-                                    string PODetailID = job["id"] != null ? job["id"].ToString() : "";
-                                    string SourceCode = job["sourceid"] != null ? job["sourceid"].ToString() : "";
-                                    string SourceSequence = job["sourceautoid"] != null ? job["sourceautoid"].ToString() : "";
-                                    string warehouse = supplierOName["data"]["warehouse"] != null ? supplierOName["data"]["warehouse"].ToString() : "";
-                                    string batchno = job["batchno"] != null ? job["batchno"].ToString() : "";
-
-                                    string WHCode = "";
-                                    if (warehouse != "")
+                                    selsq = " DELETE " + cescc + ".DBO.ICSDeliveryNoticeTList  WHERE OrgCode='" + workcode + "' and ysid='" + ToSqlValue(code5) + "' ";
+                                    ICSHelper.ExecuteDate(constr, selsq);
+                                    continue;
+                                }
+                                else
+                                {
+                                    foreach (var item in supplierOName["data"]["purInRecords"])
                                     {
-                                        WHCode = JObject.Parse(YSHepler.PostByTokenGet(SELECTURL + "/yonbip/digitalModel/warehouse/detail?access_token=" + stoken + "&id=" + supplierOName["data"]["warehouse"].ToString(), data, ""))["data"]["code"].ToString();
-                                    }
-                                    selsq = "select '" + ToSqlValue(RCVCode) + "' RCVCode,'" + ToSqlValue(Sequence) + "' Sequence,'" + ToSqlValue(code5dd) + "' VenCode,'' DepCode,ABS(" + ToSqlNumber(Quantity) + ") Quantity,ABS(" + ToSqlNumber(Amount) + ") Amount,'2' DNType,'" + ToSqlValue(InvCode) + "'InvCode, '" + ToSqlValue(Currency) + "' Currency,'" + ToSqlValue(UnitPrice) + "' UnitPrice,'1' Status,'" + ToSqlValue(Creator) + "' CreatePerson,'" + ToSqlValue(CreateTime) + "' CreateDateTime,'" + ToSqlValue(CreateTime) + "' MTIME,'" + ToSqlValue(POID) + "' RCVID,'" + ToSqlValue(PODetailID) + "' RCVDetailID,'" + ToSqlValue(SourceCode) + "' SourceCode,'" + ToSqlValue(SourceSequence) + "' SourceSequence,'' ProjectCode,'" + ToSqlValue(batchno) + "' cBatch,'' version ,'' brand,'' as cFree1,'' as cFree2,'' as cFree3,'' as cFree4,'' as cFree5,'' as cFree6,'' as cFree7,'' as cFree8,'' as cFree9,'' as cFree10,CAST('' AS NVARCHAR(500)) as Colspan,'" + ToSqlValue(WHCode) + "' WHCode,'" + workcode + "' WorkPoint  INTO #ICSDelive      ";
-                                    selsq = selsq + @"       
+                                        JObject job = (JObject)item;
+                                        string RCVCode = supplierOName["data"]["code"] != null ? supplierOName["data"]["code"].ToString() : "";
+                                        string Sequence = job["lineno"] != null ? job["lineno"].ToString() : "";
+                                        string VenName = supplierOName["data"]["vendor_name"] != null ? supplierOName["data"]["vendor_name"].ToString() : "";
+                                        string PersonName = supplierOName["data"]["modifier"] != null ? supplierOName["data"]["modifier"].ToString() : "";
+                                        string Quantity = job["qty"] != null ? job["qty"].ToString() : "0";
+                                        string Amount = job["subQty"] != null ? job["subQty"].ToString() : "0";
+                                        string InvCode = job["product_cCode"] != null ? job["product_cCode"].ToString() : "";
+                                        string Currency = supplierOName["data"]["currency_name"] != null ? supplierOName["data"]["currency_name"].ToString() : "";
+                                        string UnitPrice = job["natUnitPrice"] != null ? job["natUnitPrice"].ToString() : "";
+                                        string Creator = supplierOName["data"]["creator"] != null ? supplierOName["data"]["creator"].ToString() : "";
+                                        string CreateTime = supplierOName["data"]["createTime"] != null ? supplierOName["data"]["createTime"].ToString() : "";
+                                        string recieveDate = job["recieveDate"] != null ? job["recieveDate"].ToString() : "";
+                                        //订单ID
+                                        string POID = supplierOName["data"]["id"] != null ? supplierOName["data"]["id"].ToString() : "";
+                                        //物料行ID
+                                        string PODetailID = job["id"] != null ? job["id"].ToString() : "";
+                                        string SourceCode = job["sourceid"] != null ? job["sourceid"].ToString() : "";
+                                        string SourceSequence = job["sourceautoid"] != null ? job["sourceautoid"].ToString() : "";
+                                        string warehouse = supplierOName["data"]["warehouse"] != null ? supplierOName["data"]["warehouse"].ToString() : "";
+                                        string batchno = job["batchno"] != null ? job["batchno"].ToString() : "";
+
+                                        string WHCode = "";
+                                        if (warehouse != "")
+                                        {
+                                            WHCode = JObject.Parse(YSHepler.PostByTokenGet(SELECTURL + "/yonbip/digitalModel/warehouse/detail?access_token=" + stoken + "&id=" + supplierOName["data"]["warehouse"].ToString(), data, ""))["data"]["code"].ToString();
+                                        }
+                                        selsq = "select '" + ToSqlValue(RCVCode) + "' RCVCode,'" + ToSqlValue(Sequence) + "' Sequence,'" + ToSqlValue(code5dd) + "' VenCode,'' DepCode,ABS(" + ToSqlNumber(Quantity) + ") Quantity,ABS(" + ToSqlNumber(Amount) + ") Amount,'2' DNType,'" + ToSqlValue(InvCode) + "'InvCode, '" + ToSqlValue(Currency) + "' Currency,'" + ToSqlValue(UnitPrice) + "' UnitPrice,'1' Status,'" + ToSqlValue(Creator) + "' CreatePerson,'" + ToSqlValue(CreateTime) + "' CreateDateTime,'" + ToSqlValue(CreateTime) + "' MTIME,'" + ToSqlValue(POID) + "' RCVID,'" + ToSqlValue(PODetailID) + "' RCVDetailID,'" + ToSqlValue(SourceCode) + "' SourceCode,'" + ToSqlValue(SourceSequence) + "' SourceSequence,'' ProjectCode,'" + ToSqlValue(batchno) + "' cBatch,'' version ,'' brand,'' as cFree1,'' as cFree2,'' as cFree3,'' as cFree4,'' as cFree5,'' as cFree6,'' as cFree7,'' as cFree8,'' as cFree9,'' as cFree10,CAST('' AS NVARCHAR(500)) as Colspan,'" + ToSqlValue(WHCode) + "' WHCode,'" + workcode + "' WorkPoint  INTO #ICSDelive      ";
+                                        selsq = selsq + @"       
                               update #ICSDelive set Colspan=isNULL(ProjectCode,'')+'~'+isNULL(cBatch,'')+'~'+isNULL(Version,'')+'~'+isNULL(Brand,'')+'~'+isNULL(cFree1,'')+'~'+isnull(cFree2,'')+'~'+isnull(cFree3,'')+'~'+isnull(cFree4,'')+'~'+isnull(cFree5,'')+'~'+isnull(cFree6,'')+'~'+isnull(cFree7,'')+'~'+isnull(cFree8,'')+'~'+isnull(cFree9,'')+'~'+isnull(cFree10,'')
                                 select distinct
                                 Colspan,ProjectCode,cFree1,cFree2,cFree3,cFree4,cFree5,cFree6,cFree7,cFree8,cFree9,cFree10,WorkPoint,cBatch,version ,brand
@@ -145,79 +147,85 @@ namespace BrilaTro.FromERP.YS
                                 from  #ICSDelive
                                         IF NOT EXISTS(SELECT * FROM #ICSDelive)
                                         RETURN   ";
-                                    Dictionary<string, string> keyValues = new Dictionary<string, string>();
-                                    keyValues.Add("ID", "NEWID()");
-                                    keyValues.Add("BatchCode", "a.cBatch");
-                                    keyValues.Add("version", "a.version");
-                                    keyValues.Add("brand", "a.brand");
-                                    keyValues.Add("ProjectCode", "a.ProjectCode");
-                                    keyValues.Add("cFree1", "a.cFree1");
-                                    keyValues.Add("cFree2", "a.cFree2");
-                                    keyValues.Add("cFree3", "a.cFree3");
-                                    keyValues.Add("cFree4", "a.cFree4");
-                                    keyValues.Add("cFree5", "a.cFree5");
-                                    keyValues.Add("cFree6", "a.cFree6");
-                                    keyValues.Add("cFree7", "a.cFree7");
-                                    keyValues.Add("cFree8", "a.cFree8");
-                                    keyValues.Add("cFree9", "a.cFree9");
-                                    keyValues.Add("cFree10", "a.cFree10");
-                                    keyValues.Add("Colspan", "a.Colspan");
-                                    keyValues.Add("MTIME", "GETDATE()");
-                                    keyValues.Add("MUSER", "'job'");
-                                    keyValues.Add("MUSERName", "'job'");
-                                    keyValues.Add("WorkPoint", "'" + workcode + "'");
-                                    selsq = selsq + ICSHelper.InsertSQL("ICSExtension", keyValues) + @"#TempExtension a
+                                        Dictionary<string, string> keyValues = new Dictionary<string, string>();
+                                        keyValues.Add("ID", "NEWID()");
+                                        keyValues.Add("BatchCode", "a.cBatch");
+                                        keyValues.Add("version", "a.version");
+                                        keyValues.Add("brand", "a.brand");
+                                        keyValues.Add("ProjectCode", "a.ProjectCode");
+                                        keyValues.Add("cFree1", "a.cFree1");
+                                        keyValues.Add("cFree2", "a.cFree2");
+                                        keyValues.Add("cFree3", "a.cFree3");
+                                        keyValues.Add("cFree4", "a.cFree4");
+                                        keyValues.Add("cFree5", "a.cFree5");
+                                        keyValues.Add("cFree6", "a.cFree6");
+                                        keyValues.Add("cFree7", "a.cFree7");
+                                        keyValues.Add("cFree8", "a.cFree8");
+                                        keyValues.Add("cFree9", "a.cFree9");
+                                        keyValues.Add("cFree10", "a.cFree10");
+                                        keyValues.Add("Colspan", "a.Colspan");
+                                        keyValues.Add("MTIME", "GETDATE()");
+                                        keyValues.Add("MUSER", "'job'");
+                                        keyValues.Add("MUSERName", "'job'");
+                                        keyValues.Add("WorkPoint", "'" + workcode + "'");
+                                        selsq = selsq + ICSHelper.InsertSQL("ICSExtension", keyValues) + @"#TempExtension a
                         LEFT JOIN ICSExtension b ON a.ProjectCode+'~'+a.cBatch+'~'+a.Version+'~'+a.Brand+'~'+a.cFree1+'~'+a.cFree2+'~'+a.cFree3+'~'+a.cFree4+'~'+a.cFree5+'~'+a.cFree6+'~'+a.cFree7+'~'+a.cFree8+'~'+a.cFree9+'~'+a.cFree10=b.Colspan  and a.WorkPoint=b.WorkPoint
                         WHERE b.Colspan IS NULL   ";
-                                    Dictionary<string, string> keyVa = new Dictionary<string, string>();
-                                    keyVa.Add("RCVCode", "a.RCVCode");
-                                    keyVa.Add("Sequence", "a.Sequence");
+                                        Dictionary<string, string> keyVa = new Dictionary<string, string>();
+                                        keyVa.Add("RCVCode", "a.RCVCode");
+                                        keyVa.Add("Sequence", "a.Sequence");
 
-                                    keyVa.Add("InvCode", "a.InvCode");
-                                    keyVa.Add("Quantity", "abs(a.Quantity)");
-                                    keyVa.Add("Amount", "a.Amount");
-                                    keyVa.Add("Status", "a.Status");
-                                    keyVa.Add("Type", "'2'");
-                                    keyVa.Add("WHCode", "a.WHCode");
-                                    keyVa.Add("CreatePerson", "a.CreatePerson");
-                                    keyVa.Add("CreateDateTime", "a.CreateDateTime");
+                                        keyVa.Add("InvCode", "a.InvCode");
+                                        keyVa.Add("Quantity", "abs(a.Quantity)");
+                                        keyVa.Add("Amount", "a.Amount");
+                                        keyVa.Add("Status", "a.Status");
+                                        keyVa.Add("Type", "'2'");
+                                        keyVa.Add("WHCode", "a.WHCode");
+                                        keyVa.Add("CreatePerson", "a.CreatePerson");
+                                        keyVa.Add("CreateDateTime", "a.CreateDateTime");
 
-                                    keyVa.Add("SourceCode", "a.SourceCode");
+                                        keyVa.Add("SourceCode", "a.SourceCode");
 
-                                    keyVa.Add("SourceSequence", "a.SourceSequence");
+                                        keyVa.Add("SourceSequence", "a.SourceSequence");
 
-                                    keyVa.Add("RCVDetailID", "a.RCVDetailID");
-                                    keyVa.Add("RCVID", "a.RCVID");
-                                    keyVa.Add("ExtensionID", "c.ID");
-                                    selsq = selsq + ICSHelper.UpdateSQL("b", keyVa) + @" #ICSDelive a
+                                        keyVa.Add("RCVDetailID", "a.RCVDetailID");
+                                        keyVa.Add("RCVID", "a.RCVID");
+                                        keyVa.Add("ExtensionID", "c.ID");
+                                        selsq = selsq + ICSHelper.UpdateSQL("b", keyVa) + @" #ICSDelive a
                             INNER JOIN ICSPurchaseReceive b ON a.RCVDetailID=b.RCVDetailID  and a.WorkPoint=b.WorkPoint
                              inner join ICSExtension c on a.Colspan=c.Colspan   and a.WorkPoint=c.WorkPoint
                             WHERE a.WorkPoint='" + workcode + "' and b.EATTRIBUTE2=0 ";
-                                    keyVa.Add("MUSER", "'job'");
-                                    keyVa.Add("MUSERName", "'job'");
-                                    keyVa.Add("WorkPoint", "'" + workcode + "'");
-                                    keyVa.Add("MTIME", "a.MTIME");
-                                    keyVa.Add("ID", "NEWID()");
-                                    keyVa.Add("RCVQuantity", "0");
-                                    selsq = selsq + ICSHelper.InsertSQL("ICSPurchaseReceive", keyVa) + @"  #ICSDelive a
+                                        keyVa.Add("MUSER", "'job'");
+                                        keyVa.Add("MUSERName", "'job'");
+                                        keyVa.Add("WorkPoint", "'" + workcode + "'");
+                                        keyVa.Add("MTIME", "a.MTIME");
+                                        keyVa.Add("ID", "NEWID()");
+                                        keyVa.Add("RCVQuantity", "0");
+                                        selsq = selsq + ICSHelper.InsertSQL("ICSPurchaseReceive", keyVa) + @"  #ICSDelive a
                             LEFT JOIN ICSPurchaseReceive b ON a.RCVDetailID=b.RCVDetailID  and a.WorkPoint=b.WorkPoint
                              inner join ICSExtension c on a.Colspan=c.Colspan   and a.WorkPoint=c.WorkPoint
                             WHERE b.RCVDetailID IS NULL  and a.WorkPoint='" + workcode + "' ";
 
-                                    selsq = selsq + @"DROP TABLE #ICSDelive ";
-                                    selsq = selsq + @"  DROP TABLE #TempExtension  update " + cescc + ".DBO.ICSDeliveryNoticeTList set isin=1 WHERE OrgCode='" + workcode + "' and ysid='" + ToSqlValue(code5) + "' ";
-                                    selsq = string.Format(selsq, workcode);
-                                    ICSHelper.ExecuteDate(constr, selsq);
+                                        selsq = selsq + @"DROP TABLE #ICSDelive ";
+                                        selsq = selsq + @"  DROP TABLE #TempExtension ";
+                                        selsq = selsq.Replace("{0}", workcode);
+                                        ICSHelper.ExecuteDate(constr, selsq);
+                                    }
+                                    ICSHelper.ExecuteDate(constr, " update " + cescc + ".DBO.ICSDeliveryNoticeTList set isin=1 WHERE OrgCode='" + workcode + "' and ysid='" + ToSqlValue(code5) + "' ");
                                 }
                             }
+                            else
+                            {
+                                selsq = " update " + cescc + ".DBO.ICSDeliveryNoticeTList set isin=1,MSG='" + ToSqlValue(supplierOName["message"].ToString()) + "' WHERE OrgCode='" + workcode + "' and ysid='" + ToSqlValue(code5) + "' ";
+                                ICSHelper.ExecuteDate(constr, selsq);
+                            }
+
+
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            selsq += " update " + cescc + ".DBO.ICSDeliveryNoticeTList set isin=1,MSG='" + ToSqlValue(supplierOName["message"].ToString()) + "' WHERE OrgCode='" + workcode + "' and ysid='" + ToSqlValue(code5) + "' ";
-                            ICSHelper.ExecuteDate(constr, selsq);
+                            log.Error(ex.ToString());
                         }
-
-
                     }
                 }
                 }

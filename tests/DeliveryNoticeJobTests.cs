@@ -1,5 +1,7 @@
+using System;
 using System.Data;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
 
@@ -75,6 +77,64 @@ namespace BrilaTro.FromERP.YS.Tests
             AssertStaged("ICSDeliveryNoticeTList", "YSID, Org, OrgCode, Vendor, CODE, ISIN", new[] { "R1|ORG6000|6000|V1|RK-R1|0" });
         }
 
+        private static IJob ListJob(string job)
+        {
+            return job == "ICSDeliveryNoticeList" ? (IJob)new ICSDeliveryNoticeList() : new ICSDeliveryNoticeTList();
+        }
+
+        private static string SyncTime(string job)
+        {
+            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
+        }
+
+        [Theory]
+        [InlineData("ICSDeliveryNoticeList", "到货单", "普通到货")]
+        [InlineData("ICSDeliveryNoticeTList", "采购入库", "普通入库")]
+        public void ListKeepsTheSyncTimeWhenYsRefusesATypeNameMatchesNoTypeOrTheDatabaseRefusesAPage(string job, string define1, string define2)
+        {
+            Reset(job, define1, "", Middle + ".DBO." + job, Middle + ".DBO." + job + "s");
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            Serve(new[] { Arrival("A1", "BT-DH1", "2026-02-01 00:00:00") }, new[] { Receipt("R1", "BT-RK1", "2026-02-01 00:00:00") });
+
+            RunWithWrongSecret(ListJob(job));
+
+            AssertStaged(job, "YSID", new string[0]);
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+
+            // The first type is staged, the second matches no enabled type.
+            Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define2=N'" + define2 + "', F_Define3=N'无此类型'");
+
+            Run(ListJob(job));
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+
+            // An id longer than the staging column.
+            Reset(job, define1, define2, Middle + ".DBO." + job, Middle + ".DBO." + job + "s");
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            string id = new string('9', 101);
+            Serve(new[] { Arrival(id, "BT-DH1", "2026-02-01 00:00:00") }, new[] { Receipt(id, "BT-RK1", "2026-02-01 00:00:00") });
+
+            Run(ListJob(job));
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+        }
+
+        [Theory]
+        [InlineData("ICSDeliveryNoticeList", "到货单", "普通到货", "A1|6000")]
+        [InlineData("ICSDeliveryNoticeTList", "采购入库", "普通入库", "R1|6000")]
+        public void ListSyncsTheNextPlantWhenAPlantHasNoOrganisation(string job, string define1, string define2, string staged)
+        {
+            Reset(job, define1, define2, Middle + ".DBO." + job, Middle + ".DBO." + job + "s");
+            Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('5000') INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('" + WorkPoint + "')");
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            Serve(new[] { Arrival("A1", "BT-DH1", "2026-02-01 00:00:00") }, new[] { Receipt("R1", "BT-RK1", "2026-02-01 00:00:00") });
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(ListJob(job));
+
+            AssertStaged(job, "YSID, OrgCode", new[] { staged }, job, before);
+        }
+
         [Fact]
         public void DeliveryNoticeNewWritesOneNoticePerArrivalLineAndMarksTheArrivalDone()
         {
@@ -106,6 +166,44 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSDeliveryNoticeList").Rows.Count);
             Assert.Equal(0, Rows(Main, "SELECT * FROM ICSDeliveryNotice").Rows.Count);
+        }
+
+        [Fact]
+        public void DeliveryNoticeNewGoesOnAfterAFailingArrivalAndLeavesAnArrivalWithAFailingLinePending()
+        {
+            Reset("ICSDeliveryNoticeNEW", tables: new[] { "ICSDeliveryNotice", Middle + ".DBO.ICSDeliveryNoticeList" });
+            foreach (string id in new[] { "A1", "A2", "A3" })
+                Exec(Middle, "INSERT INTO ICSDeliveryNoticeList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', '" + (id == "A1" ? "V9" : "V1") + "', 'DH-" + id + "', 0)");
+            JObject braces = Arrival("A2", "BT-DH1", "2026-02-01 00:00:00");
+            braces["arrivalOrders"][0]["batchno"] = "B{1}";
+            JObject badLine = Arrival("A3", "BT-DH1", "2026-02-01 00:00:00");
+            ((JObject)badLine["arrivalOrders"][1]).Remove("qty");
+            Serve(new[] { Arrival("A1", "BT-DH1", "2026-02-01 00:00:00"), braces, badLine }, new JObject[0]);
+
+            Run(new ICSDeliveryNoticeNEW());
+
+            // A1's vendor is unknown, A3's second line has no quantity.
+            Assert.Equal(new[] { "A1|0", "A2|1", "A3|0" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSDeliveryNoticeList ORDER BY YSID"));
+            Assert.Equal(new[] { "A2-1|B{1}", "A2-2|" }, Joined(Main, "SELECT n.DNDetailID, e.BatchCode FROM ICSDeliveryNotice n JOIN ICSExtension e ON e.ID = n.ExtensionID WHERE n.DNID='A2' ORDER BY n.DNDetailID"));
+        }
+
+        [Fact]
+        public void DeliveryNoticeTNewGoesOnAfterAFailingReceiptAndLeavesAReceiptWithAFailingLinePending()
+        {
+            Reset("ICSDeliveryNoticeTNEW", tables: new[] { "ICSPurchaseReceive", Middle + ".DBO.ICSDeliveryNoticeTList" });
+            foreach (string id in new[] { "R1", "R2", "R3", "R9" })
+                Exec(Middle, "INSERT INTO ICSDeliveryNoticeTList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', '" + (id == "R1" ? "V9" : "V1") + "', 'RK-" + id + "', 0)");
+            JObject braces = Receipt("R2", "BT-RK1", "2026-02-01 00:00:00");
+            braces["purInRecords"][0]["batchno"] = "B{1}";
+            JObject badLine = Receipt("R3", "BT-RK1", "2026-02-01 00:00:00");
+            ((JArray)badLine["purInRecords"]).Add(new JObject { ["id"] = "R3-2", ["lineno"] = new string('9', 51), ["qty"] = -1, ["subQty"] = -1, ["product_cCode"] = "M002" });
+            Serve(new JObject[0], new[] { Receipt("R1", "BT-RK1", "2026-02-01 00:00:00"), braces, badLine });
+
+            Run(new ICSDeliveryNoticeTNEW());
+
+            // R1's vendor is unknown, R3's second line has a sequence longer than its column, R9 is gone.
+            Assert.Equal(new[] { "R1|0", "R2|1", "R3|0" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSDeliveryNoticeTList ORDER BY YSID"));
+            Assert.Equal(new[] { "R2-1|B{1}" }, Joined(Main, "SELECT r.RCVDetailID, e.BatchCode FROM ICSPurchaseReceive r JOIN ICSExtension e ON e.ID = r.ExtensionID WHERE r.RCVID='R2'"));
         }
 
         [Fact]

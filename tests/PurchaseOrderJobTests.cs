@@ -51,6 +51,54 @@ namespace BrilaTro.FromERP.YS.Tests
             AssertStaged("ICSPOList", "YSID, Org, OrgCode, Vendor, CODE, ISIN", new[] { "PO1|ORG6000|6000|V1|CG-PO1|0", "PO2|ORG6000|6000|V1|CG-PO2|0" }, "ICSPOList", before);
         }
 
+        private static string SyncTime()
+        {
+            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSPOList" + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
+        }
+
+        [Fact]
+        public void PoListKeepsTheSyncTimeWhenYsRefusesATypeNameMatchesNoTypeOrTheDatabaseRefusesAPage()
+        {
+            Reset("ICSPOList", "采购订单", "", Middle + ".DBO.ICSPOList", Middle + ".DBO.ICSPOLists");
+            SeedSyncTime("ICSPOList", "2026-01-10 00:00:00");
+            Serve(Order("PO1", "2026-02-01 00:00:00"));
+
+            RunWithWrongSecret(new ICSPOList());
+
+            AssertStaged("ICSPOList", "YSID", new string[0]);
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+
+            // The first type is staged, the second matches no enabled type.
+            Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define2=N'普通采购', F_Define3=N'无此类型'");
+
+            Run(new ICSPOList());
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+
+            // An id longer than the staging column.
+            Reset("ICSPOList", "采购订单", "普通采购", Middle + ".DBO.ICSPOList", Middle + ".DBO.ICSPOLists");
+            SeedSyncTime("ICSPOList", "2026-01-10 00:00:00");
+            Serve(Order(new string('9', 101), "2026-02-01 00:00:00"));
+
+            Run(new ICSPOList());
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+        }
+
+        [Fact]
+        public void PoListSyncsTheNextPlantWhenAPlantHasNoOrganisation()
+        {
+            Reset("ICSPOList", "采购订单", "普通采购", Middle + ".DBO.ICSPOList", Middle + ".DBO.ICSPOLists");
+            Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('5000') INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('" + WorkPoint + "')");
+            SeedSyncTime("ICSPOList", "2026-01-10 00:00:00");
+            Serve(Order("PO1", "2026-02-01 00:00:00"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSPOList());
+
+            AssertStaged("ICSPOList", "YSID, OrgCode", new[] { "PO1|6000" }, "ICSPOList", before);
+        }
+
         [Fact]
         public void PoNewWritesOneRowPerOrderLineAndMarksTheOrderDone()
         {
@@ -78,6 +126,27 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSPOList").Rows.Count);
             Assert.Equal(0, Rows(Main, "SELECT * FROM ICSPurchaseOrder").Rows.Count);
+        }
+
+        [Fact]
+        public void PoNewGoesOnAfterAFailingOrderAndLeavesAnOrderWithAFailingLinePending()
+        {
+            Reset("ICSPONEW", tables: new[] { "ICSPurchaseOrder", Middle + ".DBO.ICSPOList" });
+            Exec(Main, "INSERT INTO ICSPurchaseOrder (ID, POID, PODetailID, WorkPoint) VALUES ('OLD', 'PO1', 'PO1-1', '6000')");
+            foreach (string id in new[] { "PO1", "PO2", "PO3", "PO9" })
+                Exec(Middle, "INSERT INTO ICSPOList (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', '" + (id == "PO1" ? "V9" : "V1") + "', 'CG-" + id + "', 0)");
+            JObject braces = Order("PO2", "2026-02-01 00:00:00");
+            braces["creator"] = "张{三}";
+            JObject badLine = Order("PO3", "2026-02-01 00:00:00");
+            badLine["purchaseOrders"][1]["qty"] = "x";
+            Serve(Order("PO1", "2026-02-01 00:00:00"), braces, badLine);
+
+            Run(new ICSPONEW());
+
+            // PO1's vendor is unknown, PO3's second line fails, PO9 is gone.
+            Assert.Equal(new[] { "PO1|0", "PO2|1", "PO3|0" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSPOList ORDER BY YSID"));
+            Assert.Equal(new[] { "OLD" }, Joined(Main, "SELECT ID FROM ICSPurchaseOrder WHERE POID='PO1'"));
+            Assert.Equal(new[] { "PO2-1|张{三}", "PO2-2|张{三}" }, Joined(Main, "SELECT PODetailID, CreatePerson FROM ICSPurchaseOrder WHERE POID='PO2' ORDER BY PODetailID"));
         }
     }
 }
