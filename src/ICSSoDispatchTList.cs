@@ -50,180 +50,92 @@ namespace BrilaTro.FromERP.YS
                 string JobClassName = this.GetType().Namespace;
                 foreach (DataRow drData in ICSHelper.GetERPDB(ICSERPconnectstring).Rows)
                 {
-                    string ERPDBFormat = ICSHelper.GetConfigString()["ERPDB"];
-                    string WorkPoint = drData["WorkPointCode"].ToString();
-                    string AccountClassName = this.GetType().Name + WorkPoint;
-                    //根据项目提示更改账套
-                    ERPDBFormat = string.Format(ERPDBFormat, WorkPoint);
-                    string URL = "";                      
-                    string TOKEN = "";
-                    TOKEN = YSHepler.GetToken();
-                    URL = YSHepler.GetSELECTURL();
-                    // Lower bound for this plant's incremental query. Row 0 must exist, or the
-                    // whole run for all later plants ends in the outer catch. The value must parse
-                    // with Convert.ToDateTime, because the filter below reformats it.
-                    string dat = ICSHelper.GetlastTime(ICSERPconnectstring, JobClassName, AccountClassName, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
-                    //取组织
-                    string ORG = "";
-                    YSHepler.ORG org = new YSHepler.ORG();
-                    org.includeDisabled = true;
-                    string[] OS = new string[] { WorkPoint };                   
-                    org.code = OS;
-                    string json = Newtonsoft.Json.JsonConvert.SerializeObject(org);
-                    JObject jo1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + TOKEN, json, "", "POST"));
-                    // When the org lookup fails, ORG stays empty and is still used as the
-                    // sales-org filter and as the Org column stored in the tracking table.
-                    if (jo1["code"].ToString() == "200")
+                    try
                     {
-                        ORG = jo1["data"][0]["orgId"].ToString();
-                    }
-                    json = "";
-                    string path = "";
-                    DataTable dt = ICSHelper.getYS(ICSERPconnectstring, this.GetType().Name);
-                    jo1= JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/transtype/tree?access_token=" + TOKEN, json, "", "POST"));
-                    if (jo1["code"].ToString() == "200")
-                    {
-                        foreach(JToken jt in jo1["data"])
+                        string ERPDBFormat = ICSHelper.GetConfigString()["ERPDB"];
+                        string WorkPoint = drData["WorkPointCode"].ToString();
+                        string AccountClassName = this.GetType().Name + WorkPoint;
+                        //根据项目提示更改账套
+                        ERPDBFormat = string.Format(ERPDBFormat, WorkPoint);
+                        string URL = "";                      
+                        string TOKEN = "";
+                        TOKEN = YSHepler.GetToken();
+                        URL = YSHepler.GetSELECTURL();
+                        // Lower bound for this plant's incremental query. Row 0 must exist, or this
+                        // plant is skipped. The value must parse
+                        // with Convert.ToDateTime, because the filter below reformats it.
+                        string dat = ICSHelper.GetlastTime(ICSERPconnectstring, JobClassName, AccountClassName, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
+                        //取组织
+                        string ORG = "";
+                        YSHepler.ORG org = new YSHepler.ORG();
+                        org.includeDisabled = true;
+                        string[] OS = new string[] { WorkPoint };                   
+                        org.code = OS;
+                        string json = Newtonsoft.Json.JsonConvert.SerializeObject(org);
+                        JObject jo1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + TOKEN, json, "", "POST"));
+                        // When the org lookup fails, the plant is skipped and its time stays.
+                        if (jo1["code"].ToString() == "200")
                         {
-                            if (jt["name"].ToString()=="销售服务")
+                            ORG = jo1["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(jo1.ToString());
+                        json = "";
+                        string path = "";
+                        DataTable dt = ICSHelper.getYS(ICSERPconnectstring, this.GetType().Name);
+                        jo1= JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/transtype/tree?access_token=" + TOKEN, json, "", "POST"));
+                        if (jo1["code"].ToString() == "200")
+                        {
+                            foreach(JToken jt in jo1["data"])
                             {
-                                foreach(JToken jts in jt["children"])
+                                if (jt["name"].ToString()=="销售服务")
                                 {
-                                    foreach (JToken jta in jts["children"])
+                                    foreach(JToken jts in jt["children"])
                                     {
-                                        // Only the first row of the config table names the
-                                        // transaction-type folder. If no child matches, path stays
-                                        // empty and the type lists below are queried with an empty
-                                        // path. If dt has no rows, this throws.
-                                        if (jta["name"].ToString() == dt.Rows[0]["F_Define1"].ToString())
+                                        foreach (JToken jta in jts["children"])
                                         {
-                                            path = jta["id"].ToString();
+                                            // Only the first row of the config table names the
+                                            // transaction-type folder. If no child matches, path stays
+                                            // empty and the type lists below are queried with an empty
+                                            // path.
+                                            if (dt.Rows.Count > 0 && jta["name"].ToString() == dt.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                path = jta["id"].ToString();
+                                            }
                                         }
                                     }
                                 }
                             }
                         }
-                    }
 
-                    List<string> pas = new List<string>();
-                    // Columns F_Define2 to F_Define4 of every config row are collected as
-                    // transaction-type names. Empty cells are skipped, and duplicates are kept, so
-                    // a duplicated name is fetched twice.
-                    foreach (DataRow dr in dt.Rows)
-                    {
-                        if (dr["F_Define2"].ToString() != "")
+                        List<string> pas = new List<string>();
+                        // Columns F_Define2 to F_Define4 of every config row are collected as
+                        // transaction-type names. Empty cells are skipped, and duplicates are kept, so
+                        // a duplicated name is fetched twice.
+                        foreach (DataRow dr in dt.Rows)
                         {
-                            pas.Add(dr["F_Define2"].ToString());
-                        }
-                        if (dr["F_Define3"].ToString() != "")
-                        {
-                            pas.Add(dr["F_Define3"].ToString());
-                        }
-                        if (dr["F_Define4"].ToString() != "")
-                        {
-                            pas.Add(dr["F_Define4"].ToString());
-                        }
-                    }
-                    //无指定单据
-                    if (pas.Count == 0)
-                    {
-                        DYS ysa = new DYS();
-                        List<DYSs> ysas = new List<DYSs>();
-                        List<DYSq> ysaq = new List<DYSq>();
-                        // 200 records per page; the paging loop relies on endPageIndex for the
-                        // count. With isSum and sorting by auditTime descending, the page contents
-                        // can shift if orders change during paging.
-                        ysa.pageSize = 200;
-                        ysa.pageIndex = 1;
-                        ysa.isSum = true;
-                        ysa.salesOrgId_name = ORG;
-                        ysa.saleReturnStatus = "CONFIRMSALERETURNORDER";
-                        DYSs sAs = new DYSs();
-                        sAs.field = "pubts";
-                        sAs.op = "gt";
-                        sAs.value1 = Convert.ToDateTime(dat).ToString("yyyy-MM-dd HH:mm:ss");
-                        ysas.Add(sAs);
-                        DYSq sAq = new DYSq();
-                        sAq.field = "auditTime";
-                        sAq.order = "desc";
-                        ysaq.Add(sAq);
-                        ysa.simpleVOs = ysas;
-                        ysa.queryOrders = ysaq;
-                        json = Newtonsoft.Json.JsonConvert.SerializeObject(ysa);
-                        JObject data1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/sd/vouchersalereturn/list?access_token=" + TOKEN, json, "", "POST"));
-                        if (data1["code"].ToString() == "200")
-                        {
-                            // Duplicates by id are dropped within one page (the first record wins)
-                            // before staging, so a page never stages the same order twice.
-                            // Duplicates across pages are not removed here; the MERGE matches them
-                            // to the existing tracking row instead.
-                            BulkInsertUsers(Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>((data1["data"]["recordList"].ToString())).GroupBy(p => p.id).Select(g => g.First()).ToList<InvLists>(), ORG, WorkPoint);
-                            // The staging table is cleared after every page so that the next
-                            // page's MERGE sees only its own rows. If this delete is skipped,
-                            // earlier pages are merged again on each call.
-                            string Inl = " delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
-                            ICSHelper.ExecuteDate(ICSERPconnectstring, Inl);
-                            // endPageIndex comes from the first response. Page 1 is already
-                            // processed, so later pages start at 2. A non-200 page is skipped
-                            // silently, and its orders are lost for this window.
-                            int eIP = Convert.ToInt32(data1["data"]["endPageIndex"].ToString());
-                            if (eIP > 1)
+                            if (dr["F_Define2"].ToString() != "")
                             {
-                                for (int ii = 2; ii <= eIP; ii++)
-                                {
-                                    ysa.pageIndex = ii;
-                                    json = Newtonsoft.Json.JsonConvert.SerializeObject(ysa);
-                                    data1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/sd/vouchersalereturn/list?access_token=" + TOKEN, json, "", "POST"));
-                                    if (data1["code"].ToString() == "200")
-                                    {
-                                        BulkInsertUsers(Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>((data1["data"]["recordList"].ToString())).GroupBy(p => p.id).Select(g => g.First()).ToList<InvLists>(), ORG, WorkPoint);
-                                        Inl = " delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
-                                        ICSHelper.ExecuteDate(ICSERPconnectstring, Inl);
-                                    }
-                                }
+                                pas.Add(dr["F_Define2"].ToString());
+                            }
+                            if (dr["F_Define3"].ToString() != "")
+                            {
+                                pas.Add(dr["F_Define3"].ToString());
+                            }
+                            if (dr["F_Define4"].ToString() != "")
+                            {
+                                pas.Add(dr["F_Define4"].ToString());
                             }
                         }
-                        //更新最后时间
-                        dat = "select '" + sysTim + "' MTIME into " + "  #TempSO " + "   delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
-                        dat = ICSHelper.Time(JobClassName, AccountClassName, WorkPoint, dat, "#TempSO");
-                        dat += "  DROP TABLE #TempSO ";
-                        // ICSHelper.Time's output is treated as a format string: {0} becomes the
-                        // plant code and {1} becomes the ERP database name. Any literal braces in
-                        // the SQL would break this.
-                        dat = string.Format(dat, WorkPoint, ERPDBFormat);
-                        ICSHelper.ExecuteDate(ICSERPconnectstring, dat);
-                    }
-                    else
-                    {
-                        foreach (string ST in pas)
+                        //无指定单据
+                        if (pas.Count == 0)
                         {
-                            string pas1 = "";
-                            YSHepler.Date dat1 = new YSHepler.Date();
-                            dat1.path = path;
-                            YSHepler.page page = new YSHepler.page();
-                            // The transaction-type list is read as a single page of 500; types
-                            // beyond that page are never matched.
-                            page.pageSize = 500;
-                            page.pageIndex = 1;
-                            dat1.page = page;
-                            json = Newtonsoft.Json.JsonConvert.SerializeObject(dat1);
-                            jo1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/transtype/list?access_token=" + TOKEN, json, "", "POST"));
-                            if (jo1["code"].ToString() == "200")
-                            {
-                                foreach (JToken jt in jo1["data"]["recordList"])
-                                {
-                                    // The last enabled type whose Chinese name matches wins. If
-                                    // none matches, pas1 stays empty, and the filter below is sent
-                                    // as transactionTypeId equal to an empty value.
-                                    if (jt["name"]["zh_CN"].ToString()== ST & jt["enable"].ToString() == "1")
-                                    {
-                                        pas1 = jt["id"].ToString();
-                                    }
-                                }
-                            }
                             DYS ysa = new DYS();
                             List<DYSs> ysas = new List<DYSs>();
                             List<DYSq> ysaq = new List<DYSq>();
+                            // 200 records per page; the paging loop relies on endPageIndex for the
+                            // count. With isSum and sorting by auditTime descending, the page contents
+                            // can shift if orders change during paging.
                             ysa.pageSize = 200;
                             ysa.pageIndex = 1;
                             ysa.isSum = true;
@@ -234,11 +146,6 @@ namespace BrilaTro.FromERP.YS
                             sAs.op = "gt";
                             sAs.value1 = Convert.ToDateTime(dat).ToString("yyyy-MM-dd HH:mm:ss");
                             ysas.Add(sAs);
-                            DYSs sAs1 = new DYSs();
-                            sAs1.field = "transactionTypeId";
-                            sAs1.op = "eq";
-                            sAs1.value1 = pas1;
-                            ysas.Add(sAs1);
                             DYSq sAq = new DYSq();
                             sAq.field = "auditTime";
                             sAq.order = "desc";
@@ -249,9 +156,18 @@ namespace BrilaTro.FromERP.YS
                             JObject data1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/sd/vouchersalereturn/list?access_token=" + TOKEN, json, "", "POST"));
                             if (data1["code"].ToString() == "200")
                             {
+                                // Duplicates by id are dropped within one page (the first record wins)
+                                // before staging, so a page never stages the same order twice.
+                                // Duplicates across pages are not removed here; the MERGE matches them
+                                // to the existing tracking row instead.
                                 BulkInsertUsers(Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>((data1["data"]["recordList"].ToString())).GroupBy(p => p.id).Select(g => g.First()).ToList<InvLists>(), ORG, WorkPoint);
+                                // The staging table is cleared after every page so that the next
+                                // page's MERGE sees only its own rows.
                                 string Inl = " delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
                                 ICSHelper.ExecuteDate(ICSERPconnectstring, Inl);
+                                // endPageIndex comes from the first response. Page 1 is already
+                                // processed, so later pages start at 2. A non-200 page throws, and
+                                // the plant's time stays.
                                 int eIP = Convert.ToInt32(data1["data"]["endPageIndex"].ToString());
                                 if (eIP > 1)
                                 {
@@ -266,8 +182,106 @@ namespace BrilaTro.FromERP.YS
                                             Inl = " delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
                                             ICSHelper.ExecuteDate(ICSERPconnectstring, Inl);
                                         }
+                                        else
+                                            throw new Exception(data1.ToString());
                                     }
                                 }
+                            }
+                            else
+                                throw new Exception(data1.ToString());
+                            //更新最后时间
+                            dat = "select '" + sysTim + "' MTIME into " + "  #TempSO " + "   delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
+                            dat = ICSHelper.Time(JobClassName, AccountClassName, WorkPoint, dat, "#TempSO");
+                            dat += "  DROP TABLE #TempSO ";
+                            // ICSHelper.Time's output is treated as a format string: {0} becomes the
+                            // plant code and {1} becomes the ERP database name. Any literal braces in
+                            // the SQL would break this.
+                            dat = string.Format(dat, WorkPoint, ERPDBFormat);
+                            ICSHelper.ExecuteDate(ICSERPconnectstring, dat);
+                        }
+                        else
+                        {
+                            foreach (string ST in pas)
+                            {
+                                string pas1 = "";
+                                YSHepler.Date dat1 = new YSHepler.Date();
+                                dat1.path = path;
+                                YSHepler.page page = new YSHepler.page();
+                                // The transaction-type list is read as a single page of 500; types
+                                // beyond that page are never matched.
+                                page.pageSize = 500;
+                                page.pageIndex = 1;
+                                dat1.page = page;
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(dat1);
+                                jo1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/transtype/list?access_token=" + TOKEN, json, "", "POST"));
+                                if (jo1["code"].ToString() == "200")
+                                {
+                                    foreach (JToken jt in jo1["data"]["recordList"])
+                                    {
+                                        // The last enabled type whose Chinese name matches wins. If
+                                        // none matches, the plant is skipped and its time stays.
+                                        if (jt["name"]["zh_CN"].ToString()== ST & jt["enable"].ToString() == "1")
+                                        {
+                                            pas1 = jt["id"].ToString();
+                                        }
+                                    }
+                                    if (pas1 == "")
+                                        throw new Exception("未找到交易类型：" + ST);
+                                }
+                                else
+                                    throw new Exception(jo1.ToString());
+                                DYS ysa = new DYS();
+                                List<DYSs> ysas = new List<DYSs>();
+                                List<DYSq> ysaq = new List<DYSq>();
+                                ysa.pageSize = 200;
+                                ysa.pageIndex = 1;
+                                ysa.isSum = true;
+                                ysa.salesOrgId_name = ORG;
+                                ysa.saleReturnStatus = "CONFIRMSALERETURNORDER";
+                                DYSs sAs = new DYSs();
+                                sAs.field = "pubts";
+                                sAs.op = "gt";
+                                sAs.value1 = Convert.ToDateTime(dat).ToString("yyyy-MM-dd HH:mm:ss");
+                                ysas.Add(sAs);
+                                DYSs sAs1 = new DYSs();
+                                sAs1.field = "transactionTypeId";
+                                sAs1.op = "eq";
+                                sAs1.value1 = pas1;
+                                ysas.Add(sAs1);
+                                DYSq sAq = new DYSq();
+                                sAq.field = "auditTime";
+                                sAq.order = "desc";
+                                ysaq.Add(sAq);
+                                ysa.simpleVOs = ysas;
+                                ysa.queryOrders = ysaq;
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(ysa);
+                                JObject data1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/sd/vouchersalereturn/list?access_token=" + TOKEN, json, "", "POST"));
+                                if (data1["code"].ToString() == "200")
+                                {
+                                    BulkInsertUsers(Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>((data1["data"]["recordList"].ToString())).GroupBy(p => p.id).Select(g => g.First()).ToList<InvLists>(), ORG, WorkPoint);
+                                    string Inl = " delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
+                                    ICSHelper.ExecuteDate(ICSERPconnectstring, Inl);
+                                    int eIP = Convert.ToInt32(data1["data"]["endPageIndex"].ToString());
+                                    if (eIP > 1)
+                                    {
+                                        for (int ii = 2; ii <= eIP; ii++)
+                                        {
+                                            ysa.pageIndex = ii;
+                                            json = Newtonsoft.Json.JsonConvert.SerializeObject(ysa);
+                                            data1 = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/sd/vouchersalereturn/list?access_token=" + TOKEN, json, "", "POST"));
+                                            if (data1["code"].ToString() == "200")
+                                            {
+                                                BulkInsertUsers(Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>((data1["data"]["recordList"].ToString())).GroupBy(p => p.id).Select(g => g.First()).ToList<InvLists>(), ORG, WorkPoint);
+                                                Inl = " delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
+                                                ICSHelper.ExecuteDate(ICSERPconnectstring, Inl);
+                                            }
+                                            else
+                                                throw new Exception(data1.ToString());
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(data1.ToString());
                             }
                             //更新最后时间
                             string timeSql = "select '" + sysTim + "' MTIME into " + "  #TempSO " + "   delete " + CESCConnectString + ".DBO.ICSSoDispatchTLists ";
@@ -276,6 +290,10 @@ namespace BrilaTro.FromERP.YS
                             timeSql = string.Format(timeSql, WorkPoint, ERPDBFormat);
                             ICSHelper.ExecuteDate(ICSERPconnectstring, timeSql);
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
                     }
                 }
             }
@@ -318,8 +336,7 @@ namespace BrilaTro.FromERP.YS
         }
         /// <summary>
         /// Stages one page of orders with ISIN = 0 and merges them into the tracking table. Errors
-        /// are only logged, so the caller goes on and clears staging as if the page had been
-        /// stored.
+        /// are logged and rethrown, so the caller does not advance the time.
         /// </summary>
         private static void BulkInsertUsers(List<InvLists> users,string ORG,string WorkPoint)
         {
@@ -344,6 +361,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSSoDispatchTLists", connection))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
                         // 配置表名
@@ -357,11 +376,10 @@ namespace BrilaTro.FromERP.YS
                         // 开始批量插入
                         bulkCopy.WriteToServer(dataTable);
                     }
-                    // Runs on the same connection right after the bulk copy, so it merges whatever
-                    // the staging table holds at that moment, including rows left by an earlier
-                    // failed call. Matching is on YSID plus Org. An order already tracked only has
-                    // ISIN reset to 0, so it is flagged again, and its stored code is not
-                    // refreshed.
+                    // Runs on the same connection right after the bulk copy, so it merges only
+                    // this page's rows (the staging table is emptied first). Matching is on YSID
+                    // plus Org. An order already tracked only has ISIN reset to 0, so it is
+                    // flagged again, and its stored code is not refreshed.
                     string mergeSql = @"
                         MERGE INTO ICSSoDispatchTList AS Target
                         USING ICSSoDispatchTLists AS Source
@@ -380,6 +398,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
             }       
         }
         #endregion

@@ -51,251 +51,270 @@ namespace BrilaTro.FromERP.YS
 
 				foreach (DataRow dr1 in ICSHelper.GetERPDB(connstr).Rows)
 				{
-
-					var ERPDB = ICSHelper.GetConfigString()["ERPDB"];
-
-					string WorkPointCode = dr1["WorkPointCode"].ToString();
-					string actionname = this.GetType().Name + WorkPointCode;
-					ERPDB = string.Format(ERPDB, WorkPointCode);
-					string url = "";
-
-					List<string> Datelist = new List<string>();
-
-					string access_token = "";
-
-					access_token = YSHepler.GetToken();
-					url = YSHepler.GetSELECTURL();
-					Dictionary<string, string> header = new Dictionary<string, string>();
-					// This is the lower bound of the createTime filter for this work point's
-					// action name.
-					string Time = ICSHelper.GetlastTime(connstr, Type, actionname, WorkPointCode, "", "#TempPO").Rows[0]["DateTime"].ToString();
-					string org = "";
-
-					YSHepler.ORG _org = new YSHepler.ORG();
-					_org.includeDisabled = true;
-					string[] CODEList = new string[] { WorkPointCode };
-					_org.code = CODEList;
-					string y = JsonConvert.SerializeObject(_org);
-					// The work point code is resolved to the ERP org ID. On a non-200 reply org
-					// stays empty and is sent that way in the list filter.
-					var j = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + access_token, y, "", "POST"));
-					if (j["code"].ToString() == "200")
-					{
-						org = j["data"][0]["orgId"].ToString();
-					}
-
-					string treeBody = "";
-					string purchaseTypeId = "";
-
-
-					DataTable dt1 = ICSHelper.getYS(connstr, this.GetType().Name);
-
-					// The transaction type tree is searched under the node named 采购供应, two levels
-					// down, for the name held in F_Define1 of the first configuration row. The
-					// last match wins.
-					j = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/tree?access_token=" + access_token, treeBody, "", "POST"));
-					if (j["code"].ToString() == "200")
+					try
 					{
 
-						foreach (var list in j["data"])
+						var ERPDB = ICSHelper.GetConfigString()["ERPDB"];
+
+						string WorkPointCode = dr1["WorkPointCode"].ToString();
+						string actionname = this.GetType().Name + WorkPointCode;
+						ERPDB = string.Format(ERPDB, WorkPointCode);
+						string url = "";
+
+						List<string> Datelist = new List<string>();
+
+						string access_token = "";
+
+						access_token = YSHepler.GetToken();
+						url = YSHepler.GetSELECTURL();
+						Dictionary<string, string> header = new Dictionary<string, string>();
+						// This is the lower bound of the createTime filter for this work point's
+						// action name.
+						string Time = ICSHelper.GetlastTime(connstr, Type, actionname, WorkPointCode, "", "#TempPO").Rows[0]["DateTime"].ToString();
+						string org = "";
+
+						YSHepler.ORG _org = new YSHepler.ORG();
+						_org.includeDisabled = true;
+						string[] CODEList = new string[] { WorkPointCode };
+						_org.code = CODEList;
+						string y = JsonConvert.SerializeObject(_org);
+						// The work point code is resolved to the ERP org ID. On a non-200 reply the
+						// work point is skipped and its window time stays.
+						var j = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + access_token, y, "", "POST"));
+						if (j["code"].ToString() == "200")
 						{
-							if (list["name"].ToString() == "采购供应")
+							org = j["data"][0]["orgId"].ToString();
+						}
+						else
+							throw new Exception(j.ToString());
+
+						string treeBody = "";
+						string purchaseTypeId = "";
+
+
+						DataTable dt1 = ICSHelper.getYS(connstr, this.GetType().Name);
+
+						// The transaction type tree is searched under the node named 采购供应, two levels
+						// down, for the name held in F_Define1 of the first configuration row. The
+						// last match wins.
+						j = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/tree?access_token=" + access_token, treeBody, "", "POST"));
+						if (j["code"].ToString() == "200")
+						{
+
+							foreach (var list in j["data"])
 							{
-								foreach (var list1 in list["children"])
+								if (list["name"].ToString() == "采购供应")
 								{
-									foreach (var list2 in list1["children"])
+									foreach (var list1 in list["children"])
 									{
-										if (list2["name"].ToString() == dt1.Rows[0]["F_Define1"].ToString())
+										foreach (var list2 in list1["children"])
 										{
-											purchaseTypeId = list2["id"].ToString();
+											if (dt1.Rows.Count > 0 && list2["name"].ToString() == dt1.Rows[0]["F_Define1"].ToString())
+											{
+												purchaseTypeId = list2["id"].ToString();
+											}
 										}
 									}
 								}
 							}
 						}
-					}
-					// F_Define2 to F_Define4 name business types. With none configured, one
-					// unfiltered query runs instead of one query per type.
-					List<string> business = new List<string>();
-					foreach (DataRow dr in dt1.Rows)
-					{
-						if (dr["F_Define2"].ToString() != "")
+						// F_Define2 to F_Define4 name business types. With none configured, one
+						// unfiltered query runs instead of one query per type.
+						List<string> business = new List<string>();
+						foreach (DataRow dr in dt1.Rows)
 						{
-							business.Add(dr["F_Define2"].ToString());
-						}
-						if (dr["F_Define3"].ToString() != "")
-						{
-							business.Add(dr["F_Define3"].ToString());
-						}
-						if (dr["F_Define4"].ToString() != "")
-						{
-							business.Add(dr["F_Define4"].ToString());
-						}
-					}
-					if (business.Count == 0)
-					{
-						DYS _dys = new DYS();
-						List<DYSs> _DYSs = new List<DYSs>();
-						_dys.pageSize = 500;
-						_dys.pageIndex = 1;
-						_dys.org_name = new List<string> { org };
-						_dys.status = "0";
-						// The "gt" operator makes the window exclusive, so a transfer created
-						// exactly at the stored time is not listed again.
-						_DYSs.Add(new DYSs { field = "createTime", op = "gt", value1 = Convert.ToDateTime(Time).ToString("yyyy-MM-dd HH:mm:ss") });
-				
-						_dys.simpleVOs = _DYSs;
-						string y2 = JsonConvert.SerializeObject(_dys);
-						var j2 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/storetransfer/list?access_token=" + access_token, y2, "", "POST"));
-
-						if (j2["code"].ToString() == "200")
-						{
-							List<InvLists> Invlistsss = new List<InvLists>();
-
-							// Duplicate IDs within one page are collapsed before staging, so each
-							// ID is merged at most once per page.
-							var distinctUsers = JsonConvert.DeserializeObject<List<InvLists>>(j2["data"]["recordList"].ToString())
-								   .GroupBy(p => p.id)
-								   .Select(g => g.First())
-								   .ToList();
-							BulkInsertUsers(distinctUsers, org, WorkPointCode);
-							// The staging table is emptied after each page's merge. Otherwise the
-							// next merge would replay rows already applied.
-							string aa = @" delete " + DataLink + ".DBO.ICSTransferZKLists ";
-							ICSHelper.ExecuteDate(connstr, aa);
-							// endPageIndex is the page count at 500 rows per page; pages 2 onward
-							// are fetched with the same filter.
-							int pageCount = Convert.ToInt32(j2["data"]["endPageIndex"].ToString());
-							if (pageCount > 1)
+							if (dr["F_Define2"].ToString() != "")
 							{
-								for (var i = 2; i <= pageCount; ++i)
-								{
-									_dys.pageIndex = i;
-									y2 = JsonConvert.SerializeObject(_dys);
-									j2 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/storetransfer/list?access_token=" + access_token, y2, "", "POST"));
-									if (j2["code"].ToString() == "200")
-									{
-
-										var distinctUsers1 = JsonConvert.DeserializeObject<List<InvLists>>(j2["data"]["recordList"].ToString())
-								   .GroupBy(p => p.id)
-								   .Select(g => g.First())
-								   .ToList();
-										BulkInsertUsers(distinctUsers1, org, WorkPointCode);
-										aa = @" delete " + DataLink + ".DBO.ICSTransferZKLists ";
-										ICSHelper.ExecuteDate(connstr, aa);
-									}
-								}
+								business.Add(dr["F_Define2"].ToString());
+							}
+							if (dr["F_Define3"].ToString() != "")
+							{
+								business.Add(dr["F_Define3"].ToString());
+							}
+							if (dr["F_Define4"].ToString() != "")
+							{
+								business.Add(dr["F_Define4"].ToString());
 							}
 						}
-
-						// The run's start time is recorded through ICSHelper.Time. Placeholder {0}
-						// receives the work point code and {1} the ERP database name.
-						string sqlData1 = "select '" + dateg + @"' MTIME into  #TempPick   delete " + DataLink + @".DBO.ICSTransferZKLists ";
-						sqlData1 = ICSHelper.Time(Type, actionname, WorkPointCode, sqlData1, "#TempPick");
-						sqlData1 += "  DROP TABLE #TempPick ";
-
-						sqlData1 = string.Format(sqlData1, WorkPointCode, ERPDB);
-						ICSHelper.ExecuteDate(connstr, sqlData1);
-					}
-					else {
-						foreach (var biness in business)
+						if (business.Count == 0)
 						{
-							string uuid = "";
-
-							DYSs aaaaa;
-							List<DYSs> simpleVOs;
-							List<string> orgList;
-							DYSs aaaa;
-							DYS _dys;
-							JObject j3;
-							string sqlData;
-							YSHepler.page _page = new YSHepler.page();
-							_page.pageSize = 500;
-							_page.pageIndex = 1;
-
-							YSHepler.Date dates = new YSHepler.Date();
-							dates.path = purchaseTypeId;
-							dates.page = _page;
-							y = JsonConvert.SerializeObject(dates);
-							j = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/list?access_token=" + access_token, y, "", "POST"));
-							if (j["code"].ToString() == "200")
-							{
-								foreach (var list in j["data"]["recordList"])
-								{
-									// Only enabled types whose Chinese name matches are taken, and
-									// the last match wins. With no match uuid stays empty and goes
-									// into the businesstype filter as is.
-									if (list["name"]["zh_CN"].ToString() == biness && list["enable"].ToString() == "1")
-									{
-										uuid = list["id"].ToString();
-									}
-								}
-							}
-							_dys = new DYS();
-
-							simpleVOs = new List<DYSs>();
+							DYS _dys = new DYS();
+							List<DYSs> _DYSs = new List<DYSs>();
 							_dys.pageSize = 500;
 							_dys.pageIndex = 1;
-							orgList = new List<string> { org };
-							_dys.org_name = orgList;
+							_dys.org_name = new List<string> { org };
 							_dys.status = "0";
-							aaaaa = new DYSs();
-							aaaaa.field = "createTime";
-							aaaaa.op = "gt";
-							aaaaa.value1 = Convert.ToDateTime(Time).ToString("yyyy-MM-dd HH:mm:ss");
-							simpleVOs.Add(aaaaa);
-							aaaa = new DYSs();
-							aaaa.field = "businesstype";
-							aaaa.op = "eq";
-							aaaa.value1 = uuid;
-							simpleVOs.Add(aaaa);
+							// The "gt" operator makes the window exclusive, so a transfer created
+							// exactly at the stored time is not listed again.
+							_DYSs.Add(new DYSs { field = "createTime", op = "gt", value1 = Convert.ToDateTime(Time).ToString("yyyy-MM-dd HH:mm:ss") });
+				
+							_dys.simpleVOs = _DYSs;
+							string y2 = JsonConvert.SerializeObject(_dys);
+							var j2 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/storetransfer/list?access_token=" + access_token, y2, "", "POST"));
 
-							_dys.simpleVOs = simpleVOs;
-							y = JsonConvert.SerializeObject(_dys);
-							j3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/storetransfer/list?access_token=" + access_token, y, "", "POST"));
-							if (j3["code"].ToString() == "200")
+							if (j2["code"].ToString() == "200")
 							{
 								List<InvLists> Invlistsss = new List<InvLists>();
 
-								var distinctUsers = JsonConvert.DeserializeObject<List<InvLists>>(j3["data"]["recordList"].ToString())
+								// Duplicate IDs within one page are collapsed before staging, so each
+								// ID is merged at most once per page.
+								var distinctUsers = JsonConvert.DeserializeObject<List<InvLists>>(j2["data"]["recordList"].ToString())
 									   .GroupBy(p => p.id)
 									   .Select(g => g.First())
 									   .ToList();
 								BulkInsertUsers(distinctUsers, org, WorkPointCode);
+								// The staging table is emptied after each page's merge.
 								string aa = @" delete " + DataLink + ".DBO.ICSTransferZKLists ";
 								ICSHelper.ExecuteDate(connstr, aa);
-
-								int pageCount = Convert.ToInt32(j3["data"]["endPageIndex"].ToString());
+								// endPageIndex is the page count at 500 rows per page; pages 2 onward
+								// are fetched with the same filter.
+								int pageCount = Convert.ToInt32(j2["data"]["endPageIndex"].ToString());
 								if (pageCount > 1)
 								{
 									for (var i = 2; i <= pageCount; ++i)
 									{
 										_dys.pageIndex = i;
-										y = JsonConvert.SerializeObject(_dys);
-										j3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/storetransfer/list?access_token=" + access_token, y, "", "POST"));
-										if (j3["code"].ToString() == "200")
+										y2 = JsonConvert.SerializeObject(_dys);
+										j2 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/storetransfer/list?access_token=" + access_token, y2, "", "POST"));
+										if (j2["code"].ToString() == "200")
 										{
-											var distinctUsers1 = JsonConvert.DeserializeObject<List<InvLists>>(j3["data"]["recordList"].ToString())
-								   .GroupBy(p => p.id)
-								   .Select(g => g.First())
-								   .ToList();
+
+											var distinctUsers1 = JsonConvert.DeserializeObject<List<InvLists>>(j2["data"]["recordList"].ToString())
+									   .GroupBy(p => p.id)
+									   .Select(g => g.First())
+									   .ToList();
 											BulkInsertUsers(distinctUsers1, org, WorkPointCode);
 											aa = @" delete " + DataLink + ".DBO.ICSTransferZKLists ";
 											ICSHelper.ExecuteDate(connstr, aa);
 										}
+										else
+											throw new Exception(j2.ToString());
 									}
 								}
 							}
+							else
+								throw new Exception(j2.ToString());
 
-							// The window time is recorded after every business type, and each type
-							// uses the same start time.
-							sqlData = "select '" + dateg + @"' MTIME into  #TempPick   delete " + DataLink + @".DBO.ICSTransferZKLists ";
+							// The run's start time is recorded through ICSHelper.Time. Placeholder {0}
+							// receives the work point code and {1} the ERP database name.
+							string sqlData1 = "select '" + dateg + @"' MTIME into  #TempPick   delete " + DataLink + @".DBO.ICSTransferZKLists ";
+							sqlData1 = ICSHelper.Time(Type, actionname, WorkPointCode, sqlData1, "#TempPick");
+							sqlData1 += "  DROP TABLE #TempPick ";
+
+							sqlData1 = string.Format(sqlData1, WorkPointCode, ERPDB);
+							ICSHelper.ExecuteDate(connstr, sqlData1);
+						}
+						else {
+							foreach (var biness in business)
+							{
+								string uuid = "";
+
+								DYSs aaaaa;
+								List<DYSs> simpleVOs;
+								List<string> orgList;
+								DYSs aaaa;
+								DYS _dys;
+								JObject j3;
+								YSHepler.page _page = new YSHepler.page();
+								_page.pageSize = 500;
+								_page.pageIndex = 1;
+
+								YSHepler.Date dates = new YSHepler.Date();
+								dates.path = purchaseTypeId;
+								dates.page = _page;
+								y = JsonConvert.SerializeObject(dates);
+								j = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/list?access_token=" + access_token, y, "", "POST"));
+								if (j["code"].ToString() == "200")
+								{
+									foreach (var list in j["data"]["recordList"])
+									{
+										// Only enabled types whose Chinese name matches are taken, and
+										// the last match wins. With no match the work point is skipped
+										// and its window time stays.
+										if (list["name"]["zh_CN"].ToString() == biness && list["enable"].ToString() == "1")
+										{
+											uuid = list["id"].ToString();
+										}
+									}
+									if (uuid == "")
+										throw new Exception("未找到交易类型：" + biness);
+								}
+								else
+									throw new Exception(j.ToString());
+								_dys = new DYS();
+
+								simpleVOs = new List<DYSs>();
+								_dys.pageSize = 500;
+								_dys.pageIndex = 1;
+								orgList = new List<string> { org };
+								_dys.org_name = orgList;
+								_dys.status = "0";
+								aaaaa = new DYSs();
+								aaaaa.field = "createTime";
+								aaaaa.op = "gt";
+								aaaaa.value1 = Convert.ToDateTime(Time).ToString("yyyy-MM-dd HH:mm:ss");
+								simpleVOs.Add(aaaaa);
+								aaaa = new DYSs();
+								aaaa.field = "businesstype";
+								aaaa.op = "eq";
+								aaaa.value1 = uuid;
+								simpleVOs.Add(aaaa);
+
+								_dys.simpleVOs = simpleVOs;
+								y = JsonConvert.SerializeObject(_dys);
+								j3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/storetransfer/list?access_token=" + access_token, y, "", "POST"));
+								if (j3["code"].ToString() == "200")
+								{
+									List<InvLists> Invlistsss = new List<InvLists>();
+
+									var distinctUsers = JsonConvert.DeserializeObject<List<InvLists>>(j3["data"]["recordList"].ToString())
+										   .GroupBy(p => p.id)
+										   .Select(g => g.First())
+										   .ToList();
+									BulkInsertUsers(distinctUsers, org, WorkPointCode);
+									string aa = @" delete " + DataLink + ".DBO.ICSTransferZKLists ";
+									ICSHelper.ExecuteDate(connstr, aa);
+
+									int pageCount = Convert.ToInt32(j3["data"]["endPageIndex"].ToString());
+									if (pageCount > 1)
+									{
+										for (var i = 2; i <= pageCount; ++i)
+										{
+											_dys.pageIndex = i;
+											y = JsonConvert.SerializeObject(_dys);
+											j3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/scm/storetransfer/list?access_token=" + access_token, y, "", "POST"));
+											if (j3["code"].ToString() == "200")
+											{
+												var distinctUsers1 = JsonConvert.DeserializeObject<List<InvLists>>(j3["data"]["recordList"].ToString())
+									   .GroupBy(p => p.id)
+									   .Select(g => g.First())
+									   .ToList();
+												BulkInsertUsers(distinctUsers1, org, WorkPointCode);
+												aa = @" delete " + DataLink + ".DBO.ICSTransferZKLists ";
+												ICSHelper.ExecuteDate(connstr, aa);
+											}
+											else
+												throw new Exception(j3.ToString());
+										}
+									}
+								}
+								else
+									throw new Exception(j3.ToString());
+							}
+
+							// The window time is recorded once, after all business types, with the
+							// same start time.
+							string sqlData = "select '" + dateg + @"' MTIME into  #TempPick   delete " + DataLink + @".DBO.ICSTransferZKLists ";
 							sqlData = ICSHelper.Time(Type, actionname, WorkPointCode, sqlData, "#TempPick");
 							sqlData += "  DROP TABLE #TempPick ";
 
 							sqlData = string.Format(sqlData, WorkPointCode, ERPDB);
 							ICSHelper.ExecuteDate(connstr, sqlData);
 						}
+					}
+					catch (Exception ex)
+					{
+						log.Error(ex.ToString());
 					}
 				}
 			}
@@ -331,6 +350,8 @@ namespace BrilaTro.FromERP.YS
 				using (SqlConnection connection = new SqlConnection(connectionString))
 				{
 					connection.Open();
+					using (SqlCommand clear = new SqlCommand("DELETE ICSTransferZKLists", connection))
+						clear.ExecuteNonQuery();
 
 					// 使用SqlBulkCopy批量导入
 					using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
@@ -361,9 +382,9 @@ namespace BrilaTro.FromERP.YS
 			}
 			catch (Exception ex)
 			{
-				// Errors are logged and swallowed, so the caller's paging goes on, and it still
-				// clears the staging table afterwards.
+				// Errors are logged and rethrown, so the caller does not record the window time.
 				log.Error(ex.ToString());
+				throw;
 			}
 		}
 		/// <summary>

@@ -37,10 +37,20 @@ namespace BrilaTro.FromERP.YS.Tests
             Ys(new JObject { [key] = new JArray(vouchers), ["digitalModel/merchant"] = JArray.Parse(@"[{ ""id"": ""C1"", ""belongOrgId"": ""ORG6000"", ""code"": ""CUS001"" }]") });
         }
 
-        private static void Pending(string job, string list, string id)
+        private static void Pending(string job, string list, params string[] ids)
         {
             Reset(job, tables: new[] { "ICSSDN", Middle + ".DBO." + list });
-            Exec(Middle, "INSERT INTO " + list + " (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'XS-" + id + "', 0)");
+            foreach (string id in ids)
+                Exec(Middle, "INSERT INTO " + list + " (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'XS-" + id + "', 0)");
+        }
+
+        // SD1/SR1: the customer lookup finds nothing; SD3/SR3: the second line's product code is longer than ICSSDN.InvCode.
+        private static void ServeOneFailingDocumentAndOneFailingLine(string key, string prefix, string lines, decimal qty)
+        {
+            JObject unknownCustomer = Voucher(prefix + "1", lines, Line(prefix + "1-1", 10, qty));
+            unknownCustomer["agentId"] = "C9";
+            Serve(key, unknownCustomer, Voucher(prefix + "2", lines, Line(prefix + "2-1", 10, qty)),
+                Voucher(prefix + "3", lines, Line(prefix + "3-1", 10, qty), Line(prefix + "3-2", 20, qty, "productCode", new string('M', 101))));
         }
 
         private static string[] Sdn()
@@ -81,6 +91,45 @@ namespace BrilaTro.FromERP.YS.Tests
         }
 
         [Fact]
+        public void SoDispatchNewGoesOnAfterAFailingDeliveryAndLeavesADeliveryWithAFailingLinePending()
+        {
+            Pending("ICSSoDispatchNEW", "ICSSoDispatchList", "SD1", "SD2", "SD3");
+            ServeOneFailingDocumentAndOneFailingLine("sd/voucherdelivery", "SD", "deliveryDetails", 5);
+
+            Run(new ICSSoDispatchNEW());
+
+            Assert.Equal(new[] { "SD1|0", "SD2|1", "SD3|0" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSSoDispatchList ORDER BY YSID"));
+            Assert.Equal(new[] { "SD2-1", "SD3-1" }, Joined(Main, "SELECT SDNDetailID FROM ICSSDN ORDER BY SDNDetailID"));
+        }
+
+        [Fact]
+        public void SoDispatchTListKeepsTheSyncTimeWhenACallATypeOrAPageFails()
+        {
+            JObject tooLong = Voucher("SR4", "saleReturnDetails");
+            tooLong["code"] = new string('X', 101);
+            // YS refuses every call (no type configured); the second configured type is unknown; the staging table refuses a code of 101 characters.
+            foreach (var (firstType, secondType, voucher, refused) in new[] { ("", "", Voucher("SR1", "saleReturnDetails"), true), ("普通退货", "未知退货", Voucher("SR1", "saleReturnDetails"), false), ("普通退货", "", tooLong, false) })
+            {
+                Reset("ICSSoDispatchTList", "销售退货", firstType, Middle + ".DBO.ICSSoDispatchTList", Middle + ".DBO.ICSSoDispatchTLists");
+                Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'" + secondType + "'");
+                SeedSyncTime("ICSSoDispatchTList", "2026-01-10 00:00:00");
+                Ys(new JObject
+                {
+                    ["digitalModel/transtype/tree"] = TransTypeTree("T0", "销售服务", "T00", "销售", "TT-SR", "销售退货"),
+                    ["digitalModel/transtype"] = new JArray(TransType("BT1", "TT-SR", "普通退货")),
+                    ["sd/vouchersalereturn"] = new JArray(voucher),
+                });
+
+                if (refused)
+                    RunWithWrongSecret(new ICSSoDispatchTList());
+                else
+                    Run(new ICSSoDispatchTList());
+
+                Assert.Equal(new DateTime(2026, 1, 10), Rows(Main, "SELECT DateTime FROM ICSERPTime").Rows[0][0]);
+            }
+        }
+
+        [Fact]
         public void SoDispatchTListStagesTheConfirmedReturnsOfTheTypeChangedSinceTheLastSync()
         {
             Reset("ICSSoDispatchTList", "销售退货", "普通退货", Middle + ".DBO.ICSSoDispatchTList", Middle + ".DBO.ICSSoDispatchTLists");
@@ -117,6 +166,18 @@ namespace BrilaTro.FromERP.YS.Tests
             }, Sdn());
             Assert.Equal("~B1~~~~~~~~~~~~", Rows(Main, "SELECT e.Colspan FROM ICSSDN s JOIN ICSExtension e ON e.ID=s.ExtensionID WHERE s.Sequence='10'").Rows[0][0]);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSSoDispatchTList WHERE YSID='SR1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void SoDispatchTNewGoesOnAfterAFailingReturnAndLeavesAReturnWithAFailingLinePending()
+        {
+            Pending("ICSSoDispatchTNEW", "ICSSoDispatchTList", "SR1", "SR2", "SR3");
+            ServeOneFailingDocumentAndOneFailingLine("sd/vouchersalereturn", "SR", "saleReturnDetails", -5);
+
+            Run(new ICSSoDispatchTNEW());
+
+            Assert.Equal(new[] { "SR1|0", "SR2|1", "SR3|0" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSSoDispatchTList ORDER BY YSID"));
+            Assert.Equal(new[] { "SR2-1", "SR3-1" }, Joined(Main, "SELECT SDNDetailID FROM ICSSDN ORDER BY SDNDetailID"));
         }
     }
 }

@@ -51,6 +51,28 @@ namespace BrilaTro.FromERP.YS.Tests
         }
 
         [Fact]
+        public void TransferListKeepsTheSyncTimeWhenACallATypeOrAPageFails()
+        {
+            JObject tooLong = Transfer("TR4", "2026-02-01 00:00:00", "BT-TR1");
+            tooLong["code"] = new string('X', 101);
+            // YS refuses every call (no type configured); the second configured type is unknown; the staging table refuses a code of 101 characters.
+            foreach (var (firstType, secondType, transfer, refused) in new[] { ("", "", Transfer("TR1", "2026-02-01 00:00:00", "BT-TR1"), true), ("直接调拨", "未知调拨", Transfer("TR1", "2026-02-01 00:00:00", "BT-TR1"), false), ("直接调拨", "", tooLong, false) })
+            {
+                Reset("ICSTransferZKList", "调拨订单", firstType, Middle + ".DBO.ICSTransferZKList", Middle + ".DBO.ICSTransferZKLists");
+                Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'" + secondType + "'");
+                SeedSyncTime("ICSTransferZKList", "2026-01-10 00:00:00");
+                Serve(transfer);
+
+                if (refused)
+                    RunWithWrongSecret(new ICSTransferZKList());
+                else
+                    Run(new ICSTransferZKList());
+
+                Assert.Equal(new DateTime(2026, 1, 10), Rows(Main, "SELECT DateTime FROM ICSERPTime").Rows[0][0]);
+            }
+        }
+
+        [Fact]
         public void TransferNewWritesOneRowPerLineWithBothWarehousesAndMarksTheTransferDone()
         {
             Reset("ICSTransferZKNEW", tables: new[] { "ICSTransfer", Middle + ".DBO.ICSTransferZKList" });
@@ -68,6 +90,25 @@ namespace BrilaTro.FromERP.YS.Tests
                 lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(17).Select(v => v is DateTime t ? t.ToString("yyyy-MM-dd HH:mm:ss") : v))));
             Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "' AND Colspan='" + new string('~', 13) + "'").Rows.Count);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSTransferZKList WHERE YSID='TR1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void TransferNewGoesOnAfterAFailingTransferAndLeavesATransferWithAFailingLinePending()
+        {
+            Reset("ICSTransferZKNEW", tables: new[] { "ICSTransfer", Middle + ".DBO.ICSTransferZKList" });
+            foreach (string id in new[] { "TR1", "TR2", "TR3" })
+                Exec(Middle, "INSERT INTO ICSTransferZKList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'DB-" + id + "', 0)");
+            // TR1: its out-warehouse is unknown; TR2: a memo with braces; TR3: the second line's product code is longer than ICSTransfer.InvCode.
+            JObject unknownWarehouse = Transfer("TR1", "2026-02-01 09:00:00", "BT-TR1"), braces = Transfer("TR2", "2026-02-01 09:00:00", "BT-TR1"), longLine = Transfer("TR3", "2026-02-01 09:00:00", "BT-TR1");
+            unknownWarehouse["outWarehouse"] = "WH9";
+            braces["details"][0]["memo"] = "{备注}";
+            longLine["details"][1]["product_cCode"] = new string('M', 101);
+            Serve(unknownWarehouse, braces, longLine);
+
+            Run(new ICSTransferZKNEW());
+
+            Assert.Equal(new[] { "TR1|0", "TR2|1", "TR3|0" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSTransferZKList ORDER BY YSID"));
+            Assert.Equal(new[] { "TR2-1|{备注}", "TR2-2|备注二", "TR3-1|备注一" }, Joined(Main, "SELECT TransferDetailID, Memo FROM ICSTransfer ORDER BY TransferDetailID"));
         }
 
         [Fact]
