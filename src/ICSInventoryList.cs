@@ -49,96 +49,107 @@ namespace BrilaTro.FromERP.YS
                 string conStr = ICSHelper.GetConnectString();
                 string Namespace = this.GetType().Namespace;
                 DataTable ERPDB = ICSHelper.GetERPDB(conStr);
-                // The try encloses the whole loop, so an exception for one plant ends the run for
-                // every plant after it.
+                // An exception for one plant is logged and skips only that plant, whose sync time
+                // then stays.
                 foreach (DataRow item in ERPDB.Rows)
                 {
-                    string sqlTemp = ICSHelper.GetConfigString()["ERPDB"];
-                    var WorkPoint = item["WorkPointCode"].ToString();
-                    // Each plant has its own sync-time row, keyed by this name. For WorkPoint
-                    // "6000" it is "ICSInventoryList6000". The read above and the update below
-                    // must use the same value.
-                    string Class = this.GetType().Name + WorkPoint;
-                    sqlTemp = string.Format(sqlTemp, WorkPoint);
-                    string tokenurl = "";
-                    string weburl = "";
-                    // weburl receives the access token and tokenurl the base address, and the
-                    // request URLs below use them that way.
-                    weburl = YSHepler.GetToken();
-                    tokenurl = YSHepler.GetSELECTURL();
-                    DYS dys = new DYS();
-                    // Taken before any page is fetched, so rows changed while the pages load fall
-                    // into the next run's window.
-                    string time = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                    // GetlastTime inserts a 2020-01-01 row when none exists, so Rows[0] is present
-                    // on the first run.
-                    string sqlq1 = ICSHelper.GetlastTime(conStr, Namespace, Class, WorkPoint, "", "#TempINV").Rows[0]["DateTime"].ToString();
-                    dys.pageSize = 500;
-                    dys.pageIndex = 1;
-                    dys.beginTime = Convert.ToDateTime(sqlq1).ToString("yyyy-MM-dd HH:mm:ss");
-                    dys.endTime = time;
-                    var createorgid = "";
-                    ORG ord = new ORG();
-                    ord.includeDisabled = true;
-                    string[] ss = { WorkPoint };
-                    ord.code = ss;
-                    var ordata = JsonConvert.SerializeObject(ord);
+                    try
+                    {
+                        string sqlTemp = ICSHelper.GetConfigString()["ERPDB"];
+                        var WorkPoint = item["WorkPointCode"].ToString();
+                        // Each plant has its own sync-time row, keyed by this name. For WorkPoint
+                        // "6000" it is "ICSInventoryList6000". The read above and the update below
+                        // must use the same value.
+                        string Class = this.GetType().Name + WorkPoint;
+                        sqlTemp = string.Format(sqlTemp, WorkPoint);
+                        string tokenurl = "";
+                        string weburl = "";
+                        // weburl receives the access token and tokenurl the base address, and the
+                        // request URLs below use them that way.
+                        weburl = YSHepler.GetToken();
+                        tokenurl = YSHepler.GetSELECTURL();
+                        DYS dys = new DYS();
+                        // Taken before any page is fetched, so rows changed while the pages load fall
+                        // into the next run's window.
+                        string time = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                        // GetlastTime inserts a 2020-01-01 row when none exists, so Rows[0] is present
+                        // on the first run.
+                        string sqlq1 = ICSHelper.GetlastTime(conStr, Namespace, Class, WorkPoint, "", "#TempINV").Rows[0]["DateTime"].ToString();
+                        dys.pageSize = 500;
+                        dys.pageIndex = 1;
+                        dys.beginTime = Convert.ToDateTime(sqlq1).ToString("yyyy-MM-dd HH:mm:ss");
+                        dys.endTime = time;
+                        var createorgid = "";
+                        ORG ord = new ORG();
+                        ord.includeDisabled = true;
+                        string[] ss = { WorkPoint };
+                        ord.code = ss;
+                        var ordata = JsonConvert.SerializeObject(ord);
 
-                    JObject jobjectQ1 = JObject.Parse(YSHepler.HttpPost(@tokenurl + "/yonbip/digitalModel/queryOrgFuncList" + "?access_token=" + weburl, ordata, "", "POST"));
-                    if (jobjectQ1["code"].ToString() == "200")
-                    {
-                        // Stays empty when the lookup returns another code, and the rows are then
-                        // stored with an empty Org.
-                        createorgid = jobjectQ1["data"][0]["orgId"].ToString();
-                    }
-                    var pqdata = JsonConvert.SerializeObject(dys);
-                    JObject jobject = JObject.Parse(YSHepler.HttpPost(@tokenurl + "/yonbip/digitalModel/product/integration/querylist" + "?access_token=" + weburl, pqdata, "", "POST"));
-                    if (jobject["code"].ToString() == "200")
-                    {
-                        // Duplicates by id are dropped within a page only, keeping the first. The
-                        // merge keys on YSID and Org, so an id that appears on two pages is
-                        // updated instead of inserted twice.
-                        BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jobject["data"]["recordList"].ToString()).GroupBy(p => p.id)
-                              .Select(g => g.First()).ToList(), createorgid, WorkPoint);
-                        // The staging table is emptied after every page so the next merge sees
-                        // only that page. CESC is used here as a database name and must name the
-                        // database that SysYSString writes the staging rows into.
-                        string strsqlt = " delete " + CESCStr + ".DBO.ICSInventoryLists ";
-                        ICSHelper.ExecuteDate(conStr, strsqlt);
-                        // endPageIndex is the page count. At 500 per page, 1,201 changed products
-                        // give 3 pages.
-                        int num = System.Convert.ToInt32(jobject["data"]["endPageIndex"].ToString());
-                        if (num > 1)
+                        JObject jobjectQ1 = JObject.Parse(YSHepler.HttpPost(@tokenurl + "/yonbip/digitalModel/queryOrgFuncList" + "?access_token=" + weburl, ordata, "", "POST"));
+                        if (jobjectQ1["code"].ToString() == "200")
                         {
-                            for (int numb = 2; numb <= num; numb++)
+                            createorgid = jobjectQ1["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(jobjectQ1.ToString());
+                        var pqdata = JsonConvert.SerializeObject(dys);
+                        JObject jobject = JObject.Parse(YSHepler.HttpPost(@tokenurl + "/yonbip/digitalModel/product/integration/querylist" + "?access_token=" + weburl, pqdata, "", "POST"));
+                        if (jobject["code"].ToString() == "200")
+                        {
+                            // Duplicates by id are dropped within a page only, keeping the first. The
+                            // merge keys on YSID and Org, so an id that appears on two pages is
+                            // updated instead of inserted twice.
+                            BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jobject["data"]["recordList"].ToString()).GroupBy(p => p.id)
+                                  .Select(g => g.First()).ToList(), createorgid, WorkPoint);
+                            // The staging table is emptied after every page so the next merge sees
+                            // only that page. CESC is used here as a database name and must name the
+                            // database that SysYSString writes the staging rows into.
+                            string strsqlt = " delete " + CESCStr + ".DBO.ICSInventoryLists ";
+                            ICSHelper.ExecuteDate(conStr, strsqlt);
+                            // endPageIndex is the page count. At 500 per page, 1,201 changed products
+                            // give 3 pages.
+                            int num = System.Convert.ToInt32(jobject["data"]["endPageIndex"].ToString());
+                            if (num > 1)
                             {
-                                dys.pageIndex = numb;
-                                pqdata = JsonConvert.SerializeObject(dys);
-                                jobject = JObject.Parse(YSHepler.HttpPost(@tokenurl + "/yonbip/digitalModel/product/integration/querylist" + "?access_token=" + weburl, pqdata, "", "POST"));
-                                // A page that returns another code is skipped, and the loop goes
-                                // on.
-                                if (jobject["code"].ToString() == "200")
+                                for (int numb = 2; numb <= num; numb++)
                                 {
-                                    BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jobject["data"]["recordList"].ToString()).GroupBy(p => p.id)
-                              .Select(g => g.First()).ToList(), createorgid, WorkPoint);
-                                    strsqlt = " delete " + CESCStr + ".DBO.ICSInventoryLists ";
-                                    ICSHelper.ExecuteDate(conStr, strsqlt);
+                                    dys.pageIndex = numb;
+                                    pqdata = JsonConvert.SerializeObject(dys);
+                                    jobject = JObject.Parse(YSHepler.HttpPost(@tokenurl + "/yonbip/digitalModel/product/integration/querylist" + "?access_token=" + weburl, pqdata, "", "POST"));
+                                    // A page that returns another code ends this plant without a
+                                    // time update.
+                                    if (jobject["code"].ToString() == "200")
+                                    {
+                                        BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jobject["data"]["recordList"].ToString()).GroupBy(p => p.id)
+                                  .Select(g => g.First()).ToList(), createorgid, WorkPoint);
+                                        strsqlt = " delete " + CESCStr + ".DBO.ICSInventoryLists ";
+                                        ICSHelper.ExecuteDate(conStr, strsqlt);
+                                    }
+                                    else
+                                        throw new Exception(jobject.ToString());
                                 }
                             }
+
                         }
+                        else
+                            throw new Exception(jobject.ToString());
+                        // #TempINV carries this run's start time as MTIME, and Time() stores it as the
+                        // new DateTime. This runs only when every page was loaded.
+                        string Sql = "select '" + time + "' MTIME into  #TempINV " +
+                                   "   delete " + CESCStr + ".DBO.ICSInventoryLists ";
+                        Sql = ICSHelper.Time(Namespace, Class, WorkPoint, Sql, "#TempINV");
+                        Sql += "  DROP TABLE #TempINV ";
+                        // The SQL is used as a format string again here, so a literal brace in it
+                        // would throw FormatException.
+                        Sql = string.Format(Sql, WorkPoint, sqlTemp);
 
+                        ICSHelper.ExecuteDate(conStr, Sql);
                     }
-                    // #TempINV carries this run's start time as MTIME, and Time() stores it as the
-                    // new DateTime. This runs whether or not any page was loaded.
-                    string Sql = "select '" + time + "' MTIME into  #TempINV " +
-                               "   delete " + CESCStr + ".DBO.ICSInventoryLists ";
-                    Sql = ICSHelper.Time(Namespace, Class, WorkPoint, Sql, "#TempINV");
-                    Sql += "  DROP TABLE #TempINV ";
-                    // The SQL is used as a format string again here, so a literal brace in it
-                    // would throw FormatException.
-                    Sql = string.Format(Sql, WorkPoint, sqlTemp);
-
-                    ICSHelper.ExecuteDate(conStr, Sql);
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
+                    }
                 }
             }
             catch (Exception ex)
@@ -175,8 +186,8 @@ namespace BrilaTro.FromERP.YS
         }
         /// <summary>
         /// Loads one page into the staging table over SysYSString, then merges it into
-        /// ICSInventoryList. Errors are logged and swallowed, so the caller still clears staging
-        /// and fetches the next page.
+        /// ICSInventoryList. Staging is emptied first. Errors are logged and rethrown, so the
+        /// caller skips the sync time update.
         /// </summary>
         private static void BulkInsertUsers(List<InvLists> users, string ORG, string WorkPoint)
         {
@@ -202,6 +213,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(YS))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSInventoryLists", connection))
+                        clear.ExecuteNonQuery();
 
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
@@ -240,6 +253,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
             }
 
 

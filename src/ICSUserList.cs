@@ -47,8 +47,8 @@ namespace BrilaTro.FromERP.YS
             return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
-        /// There is no try/catch here. Any exception ends the loop over plants and is logged only
-        /// by the Quartz entry point above.
+        /// An exception for one plant is logged and skips only that plant, whose sync time then
+        /// stays.
         /// </summary>
         public void Execute()
         {
@@ -61,100 +61,112 @@ namespace BrilaTro.FromERP.YS
             DataTable erpdb = ICSHelper.GetERPDB(connstr);
             foreach (DataRow dr in erpdb.Rows)
             {
-                string ERPCONNECTSTRING = ICSHelper.GetConfigString()["ERPDB"];
-                string WorkPoint = dr["WorkPointCode"].ToString();
-                string TableName = this.GetType().Name + WorkPoint;
-                ERPCONNECTSTRING = string.Format(ERPCONNECTSTRING, WorkPoint);
-
-                //获取AuthorizationKey
-                string URL = "";
-                String access_token = "";
-                List<String> headlist = new List<string>();
-                access_token = YSHepler.GetToken();
-                URL = YSHepler.GetSELECTURL();
-                Dictionary<String, String> Headdic = new Dictionary<string, string>();
-
-
-                string ORG = "";
-
-                ORG org =new ORG();
-                org.includeDisabled= true;
-                string[] code =new string[] { WorkPoint };
-                org.code = code;
-               string body= JsonConvert.SerializeObject(org); 
-                JObject Ojson = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + access_token,body, "", "POST"));
-                // If the org lookup does not return 200, ORG stays empty and is sent as orgVid. An
-                // empty "data" array makes the [0] index throw.
-                if (Ojson["code"].ToString() == "200")
+                try
                 {
-                    ORG = Ojson["data"][0]["orgId"].ToString();
-                }
-                ICSUserList.DYS DYS =new DYS();
-                List<ICSUserList.DYSs> listDYSs =new List<DYSs>();
-                // A failure here or in parsing lastTime aborts every later plant, because nothing
-                // in this method catches it.
-                string lastTime = ICSHelper.GetlastTime(connstr, ICSMODEL, TableName, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
-                DYS.pageSize = 500;
-                DYS.pageIndex = 1;
-                // The staff endpoint filters by orgVid, where the warehouse endpoint takes org.
-                DYS.orgVid = ORG;
-                DYS.enable = 1;
-                ICSUserList.simple DYSs = new simple();
-                // The time filter goes in the simple.pubts object, not in simpleVOs. simpleVOs
-                // stays null and is serialized as null.
-                DYSs.pubts = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss");
-                DYS.simple = DYSs;
-                string bodys = JsonConvert.SerializeObject(DYS);
-                JObject JsonObj = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/hrcloud/staff/listmdd?access_token=" + access_token, bodys, "", "POST"));
-                if (JsonObj["code"].ToString() == "200")
-                {
-                    List<InvLists> Users = new List<InvLists>();
-                    Users = Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>(JsonObj["data"]["recordList"].ToString());
+                    string ERPCONNECTSTRING = ICSHelper.GetConfigString()["ERPDB"];
+                    string WorkPoint = dr["WorkPointCode"].ToString();
+                    string TableName = this.GetType().Name + WorkPoint;
+                    ERPCONNECTSTRING = string.Format(ERPCONNECTSTRING, WorkPoint);
 
-                    // Keeps the first record per id, so the MERGE source has no duplicate YSID
-                    // from this page.
-                    Users = Users.GroupBy(p => p.id).Select(g => g.First()).ToList();
+                    //获取AuthorizationKey
+                    string URL = "";
+                    String access_token = "";
+                    List<String> headlist = new List<string>();
+                    access_token = YSHepler.GetToken();
+                    URL = YSHepler.GetSELECTURL();
+                    Dictionary<String, String> Headdic = new Dictionary<string, string>();
 
-                    BulkInsertUsers(Users, ORG, WorkPoint);
 
-                    // Staging must be emptied after each page's merge, or the next MERGE would
-                    // reprocess earlier pages as well.
-                    string SQLSTRING1 = " delete " + cescconnectstring + ".DBO.ICSUserLists ";
-                    ICSHelper.ExecuteDate(connstr, SQLSTRING1);
-                    // endPageIndex is the last page number. For example, 501 records at pageSize
-                    // 500 gives 2, so only page 2 is fetched in the loop.
-                    int PageSizeERP = Convert.ToInt32(JsonObj["data"]["endPageIndex"].ToString());
-                    if (PageSizeERP > 1)
+                    string ORG = "";
+
+                    ORG org =new ORG();
+                    org.includeDisabled= true;
+                    string[] code =new string[] { WorkPoint };
+                    org.code = code;
+                   string body= JsonConvert.SerializeObject(org); 
+                    JObject Ojson = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + access_token,body, "", "POST"));
+                    // A code other than 200, or an empty "data" array, ends this plant without a
+                    // time update.
+                    if (Ojson["code"].ToString() == "200")
                     {
-                        for (int i = 2; i <= PageSizeERP; i++)
+                        ORG = Ojson["data"][0]["orgId"].ToString();
+                    }
+                    else
+                        throw new Exception(Ojson.ToString());
+                    ICSUserList.DYS DYS =new DYS();
+                    List<ICSUserList.DYSs> listDYSs =new List<DYSs>();
+                    // A failure here or in parsing lastTime skips this plant.
+                    string lastTime = ICSHelper.GetlastTime(connstr, ICSMODEL, TableName, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
+                    DYS.pageSize = 500;
+                    DYS.pageIndex = 1;
+                    // The staff endpoint filters by orgVid, where the warehouse endpoint takes org.
+                    DYS.orgVid = ORG;
+                    DYS.enable = 1;
+                    ICSUserList.simple DYSs = new simple();
+                    // The time filter goes in the simple.pubts object, not in simpleVOs. simpleVOs
+                    // stays null and is serialized as null.
+                    DYSs.pubts = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss");
+                    DYS.simple = DYSs;
+                    string bodys = JsonConvert.SerializeObject(DYS);
+                    JObject JsonObj = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/hrcloud/staff/listmdd?access_token=" + access_token, bodys, "", "POST"));
+                    if (JsonObj["code"].ToString() == "200")
+                    {
+                        List<InvLists> Users = new List<InvLists>();
+                        Users = Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>(JsonObj["data"]["recordList"].ToString());
+
+                        // Keeps the first record per id, so the MERGE source has no duplicate YSID
+                        // from this page.
+                        Users = Users.GroupBy(p => p.id).Select(g => g.First()).ToList();
+
+                        BulkInsertUsers(Users, ORG, WorkPoint);
+
+                        // Staging is emptied after each page's merge, and BulkInsertUsers empties it
+                        // again first, so each MERGE sees only its own page.
+                        string SQLSTRING1 = " delete " + cescconnectstring + ".DBO.ICSUserLists ";
+                        ICSHelper.ExecuteDate(connstr, SQLSTRING1);
+                        // endPageIndex is the last page number. For example, 501 records at pageSize
+                        // 500 gives 2, so only page 2 is fetched in the loop.
+                        int PageSizeERP = Convert.ToInt32(JsonObj["data"]["endPageIndex"].ToString());
+                        if (PageSizeERP > 1)
                         {
-                            DYS.pageIndex = i;
-                             bodys = JsonConvert.SerializeObject(DYS);
-                            JsonObj = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/hrcloud/staff/listmdd?access_token=" + access_token, bodys, "", "POST"));
-                            // A page whose code is not 200 is skipped silently.
-                            if (JsonObj["code"].ToString() == "200")
+                            for (int i = 2; i <= PageSizeERP; i++)
                             {
-                                List<InvLists> Users1 = new List<InvLists>();
-                                Users1 = Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>(JsonObj["data"]["recordList"].ToString());
-                                Users1 = Users1.GroupBy(p => p.id).Select(g => g.First()).ToList();
-                                BulkInsertUsers(Users1, ORG, WorkPoint);
-                                SQLSTRING1 = " delete " + cescconnectstring + ".DBO.ICSUserLists ";
-                                ICSHelper.ExecuteDate(connstr, SQLSTRING1);
+                                DYS.pageIndex = i;
+                                 bodys = JsonConvert.SerializeObject(DYS);
+                                JsonObj = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/hrcloud/staff/listmdd?access_token=" + access_token, bodys, "", "POST"));
+                                // A page whose code is not 200 ends this plant without a time update.
+                                if (JsonObj["code"].ToString() == "200")
+                                {
+                                    List<InvLists> Users1 = new List<InvLists>();
+                                    Users1 = Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>(JsonObj["data"]["recordList"].ToString());
+                                    Users1 = Users1.GroupBy(p => p.id).Select(g => g.First()).ToList();
+                                    BulkInsertUsers(Users1, ORG, WorkPoint);
+                                    SQLSTRING1 = " delete " + cescconnectstring + ".DBO.ICSUserLists ";
+                                    ICSHelper.ExecuteDate(connstr, SQLSTRING1);
+                                }
+                                else
+                                    throw new Exception(JsonObj.ToString());
                             }
                         }
                     }
-                }
+                    else
+                        throw new Exception(JsonObj.ToString());
  
-                // This runs even when the first list request failed. The temp table carries
-                // CreateTime for ICSHelper.Time.
-                string StrSql = "select '" + CreateTime + "' MTIME into  #TempUser  ";
-                StrSql += " delete " + cescconnectstring + ".DBO.ICSUserLists ";
-                StrSql = ICSHelper.Time(ICSMODEL, TableName, WorkPoint, StrSql, "#TempUser");
-                StrSql += "  DROP TABLE #TempUser ";
-                // Fills {0} with the plant and {1} with the ERP connection string. A literal brace
-                // in the SQL would make the format throw.
-                StrSql = string.Format(StrSql, WorkPoint, ERPCONNECTSTRING);
-                ICSHelper.ExecuteDate(connstr, StrSql);
+                    // This runs only when every page was loaded. The temp table carries CreateTime
+                    // for ICSHelper.Time.
+                    string StrSql = "select '" + CreateTime + "' MTIME into  #TempUser  ";
+                    StrSql += " delete " + cescconnectstring + ".DBO.ICSUserLists ";
+                    StrSql = ICSHelper.Time(ICSMODEL, TableName, WorkPoint, StrSql, "#TempUser");
+                    StrSql += "  DROP TABLE #TempUser ";
+                    // Fills {0} with the plant and {1} with the ERP connection string. A literal brace
+                    // in the SQL would make the format throw.
+                    StrSql = string.Format(StrSql, WorkPoint, ERPCONNECTSTRING);
+                    ICSHelper.ExecuteDate(connstr, StrSql);
+                }
+                catch (Exception ex)
+                {
+                    log.Error(ex.ToString());
+                }
             }
         }
         public static string GuId()
@@ -172,8 +184,8 @@ namespace BrilaTro.FromERP.YS
         }
 
         /// <summary>
-        /// Loads one page into staging and merges it on YSID plus Org. Errors are logged and
-        /// swallowed, so the caller keeps paging.
+        /// Empties staging, loads one page into it and merges it on YSID plus Org. Errors are
+        /// logged and rethrown, so the caller skips the sync time update.
         /// </summary>
         private static void BulkInsertUsers( List<ICSUserList.InvLists> users, string ORG, string WorkPoint)
         {
@@ -201,6 +213,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(YScconString))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSUserLists", connection))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
                         // 设置目标表名
@@ -239,6 +253,7 @@ namespace BrilaTro.FromERP.YS
             catch(Exception ex)
             {
                  log.Error(ex.ToString());
+                 throw;
 
             }
 

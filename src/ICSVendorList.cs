@@ -41,8 +41,8 @@ namespace BrilaTro.FromERP.YS
             return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
-        /// Runs one sync over every plant. An uncaught exception stops the rest of the plants for
-        /// this run.
+        /// Runs one sync over every plant. An exception for one plant is logged and skips only
+        /// that plant, whose sync time then stays.
         /// </summary>
         public void Execute()
         {
@@ -57,106 +57,120 @@ namespace BrilaTro.FromERP.YS
                 DataTable Pconfig = ICSHelper.GetERPDB(CONN);
                 foreach (DataRow Row in Pconfig.Rows)
                 {
-                    string TptString = ICSHelper.GetConfigString()["ERPDB"];
-                    var Point = Row["WorkPointCode"].ToString();
-                    // The sync-time key is the class name plus the plant code, for example
-                    // "ICSVendorListP1".
-                    var ClassName = this.GetType().Name+ Point;//获取类名 
-
-                    TptString = string.Format(TptString, Point);
-                    List<string> DataList = new List<string>();
-
-                    var ACCESS_TOKEN = YSHepler.GetToken();
-
-                    var RESTFUL = YSHepler.GetSELECTURL();
-
-                    var Parameters = new Dictionary<string, string>();
-
-                    //组织ID
-                    string ORGID = "";
-
-                    //构造请求体
-                    ORG ORG = new ORG
+                    try
                     {
-                        includeDisabled = true,
-                        code = new string[] { Point }
-                    };
-                    string RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(ORG);
-                    var oREsult = JObject.Parse(
-                            YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + ACCESS_TOKEN,
-                            RequestUrl, "", "POST")
-                            );
-                    // Without code 200, ORGID stays empty. Here it is only stored with the rows,
-                    // because the supplier query itself carries no organisation filter.
-                    if (oREsult["code"].ToString() == "200")
-                    {
-                        ORGID = oREsult["data"][0]["orgId"].ToString();
-                    }
-                    // Row 0 must exist, or the run ends with an exception.
-                    var lastTime= ICSHelper.GetlastTime(CONN, NameSpace, ClassName, Point, "", "#TempVendor").Rows[0]["DateTime"].ToString();
-                    DYS Sub = new DYS    
-                    {
-                        pageSize = 500,
-                        pageIndex = 1,
-                        stopstatus = false
-                    };
-                    List<DYSs> dysses = new List<DYSs>()
-                    {
-                        new DYSs
+                        string TptString = ICSHelper.GetConfigString()["ERPDB"];
+                        var Point = Row["WorkPointCode"].ToString();
+                        // The sync-time key is the class name plus the plant code, for example
+                        // "ICSVendorListP1".
+                        var ClassName = this.GetType().Name+ Point;//获取类名 
+
+                        TptString = string.Format(TptString, Point);
+                        List<string> DataList = new List<string>();
+
+                        var ACCESS_TOKEN = YSHepler.GetToken();
+
+                        var RESTFUL = YSHepler.GetSELECTURL();
+
+                        var Parameters = new Dictionary<string, string>();
+
+                        //组织ID
+                        string ORGID = "";
+
+                        //构造请求体
+                        ORG ORG = new ORG
                         {
-                            // Only suppliers whose pubts is after the last sync time are
-                            // requested.
-                            pubts = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss")
+                            includeDisabled = true,
+                            code = new string[] { Point }
+                        };
+                        string RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(ORG);
+                        var oREsult = JObject.Parse(
+                                YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + ACCESS_TOKEN,
+                                RequestUrl, "", "POST")
+                                );
+                        // Without code 200 this plant ends without a time update. ORGID is only
+                        // stored with the rows, because the supplier query itself carries no
+                        // organisation filter.
+                        if (oREsult["code"].ToString() == "200")
+                        {
+                            ORGID = oREsult["data"][0]["orgId"].ToString();
                         }
-                    };
-                    Sub.simple = dysses[0];
-                    RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(Sub);
-                    var REsults = JObject.Parse(
-                                        YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/vendor/list?access_token=" + ACCESS_TOKEN,
-                                        RequestUrl, "", "POST")
-                                        );
-                    if (REsults["code"].ToString() == "200")
-                    {
-                        var Result = JsonConvert.DeserializeObject<List<InvLists>>(REsults["data"]["recordList"].ToString());
-                        // Duplicates by id are removed first, because MERGE fails when two source
-                        // rows hit the same target row.
-                        BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
-                        // Clears the staging table so the next page is merged on its own.
-                        string DelTemp = " delete " + TPSConnString + ".DBO.ICSVendorLists ";
-                        ICSHelper.ExecuteDate(CONN, DelTemp);
-                        int pageceshu = Convert.ToInt32(REsults["data"]["endPageIndex"].ToString());
-                        if (Convert.ToInt32(REsults["data"]["endPageIndex"].ToString()) > 1)
+                        else
+                            throw new Exception(oREsult.ToString());
+                        // Row 0 must exist, or this plant ends with an exception.
+                        var lastTime= ICSHelper.GetlastTime(CONN, NameSpace, ClassName, Point, "", "#TempVendor").Rows[0]["DateTime"].ToString();
+                        DYS Sub = new DYS    
                         {
-                            for (int i = 2; i <= pageceshu; i++)
+                            pageSize = 500,
+                            pageIndex = 1,
+                            stopstatus = false
+                        };
+                        List<DYSs> dysses = new List<DYSs>()
+                        {
+                            new DYSs
                             {
-                                Sub.pageIndex = i;
-                                RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(Sub);
-                                REsults = JObject.Parse(
-                                        YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/vendor/list?access_token=" + ACCESS_TOKEN,
-                                        RequestUrl, "", "POST")
-                                        );
-                                if (REsults["code"].ToString() == "200")
+                                // Only suppliers whose pubts is after the last sync time are
+                                // requested.
+                                pubts = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss")
+                            }
+                        };
+                        Sub.simple = dysses[0];
+                        RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(Sub);
+                        var REsults = JObject.Parse(
+                                            YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/vendor/list?access_token=" + ACCESS_TOKEN,
+                                            RequestUrl, "", "POST")
+                                            );
+                        if (REsults["code"].ToString() == "200")
+                        {
+                            var Result = JsonConvert.DeserializeObject<List<InvLists>>(REsults["data"]["recordList"].ToString());
+                            // Duplicates by id are removed first, because MERGE fails when two source
+                            // rows hit the same target row.
+                            BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
+                            // Clears the staging table so the next page is merged on its own.
+                            string DelTemp = " delete " + TPSConnString + ".DBO.ICSVendorLists ";
+                            ICSHelper.ExecuteDate(CONN, DelTemp);
+                            int pageceshu = Convert.ToInt32(REsults["data"]["endPageIndex"].ToString());
+                            if (Convert.ToInt32(REsults["data"]["endPageIndex"].ToString()) > 1)
+                            {
+                                for (int i = 2; i <= pageceshu; i++)
                                 {
-                                    Result = JsonConvert.DeserializeObject<List<InvLists>>(REsults["data"]["recordList"].ToString());
-                                    // On pages 2 and later the staging table is cleared before the
-                                    // bulk copy, and the rows from this page remain there after
-                                    // the merge.
-                                    DelTemp = " delete " + TPSConnString + ".DBO.ICSVendorLists ";
-                                    ICSHelper.ExecuteDate(CONN, DelTemp);
-                                    BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
+                                    Sub.pageIndex = i;
+                                    RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(Sub);
+                                    REsults = JObject.Parse(
+                                            YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/vendor/list?access_token=" + ACCESS_TOKEN,
+                                            RequestUrl, "", "POST")
+                                            );
+                                    if (REsults["code"].ToString() == "200")
+                                    {
+                                        Result = JsonConvert.DeserializeObject<List<InvLists>>(REsults["data"]["recordList"].ToString());
+                                        // On pages 2 and later the staging table is cleared before the
+                                        // bulk copy, and the rows from this page remain there after
+                                        // the merge.
+                                        DelTemp = " delete " + TPSConnString + ".DBO.ICSVendorLists ";
+                                        ICSHelper.ExecuteDate(CONN, DelTemp);
+                                        BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
+                                    }
+                                    else
+                                        throw new Exception(REsults.ToString());
                                 }
                             }
                         }
+                        else
+                            throw new Exception(REsults.ToString());
+                        // TempTime was taken before the ERP calls. It becomes the new cursor, and the
+                        // statement also clears the staging table.
+                        string SQLSTR_V = "select '" + TempTime + "' MTIME into  #TempVendor";
+                        SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSVendorLists ";
+                        SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempVendor");
+                        SQLSTR_V += "  DROP TABLE #TempVendor ";
+                        // "{0}" becomes the plant code and "{1}" the plant's ERPDB string.
+                        SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
+                        ICSHelper.ExecuteDate(CONN, SQLSTR_V);
                     }
-                    // TempTime was taken before the ERP calls. It becomes the new cursor, and the
-                    // statement also clears the staging table.
-                    string SQLSTR_V = "select '" + TempTime + "' MTIME into  #TempVendor";
-                    SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSVendorLists ";
-                    SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempVendor");
-                    SQLSTR_V += "  DROP TABLE #TempVendor ";
-                    // "{0}" becomes the plant code and "{1}" the plant's ERPDB string.
-                    SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
-                    ICSHelper.ExecuteDate(CONN, SQLSTR_V);
+                    catch (Exception err)
+                    {
+                        log.Error(err.ToString());
+                    }
                 }
             }
             catch (Exception err)
@@ -215,6 +229,8 @@ namespace BrilaTro.FromERP.YS
                 using (var sqlBulk = new SqlConnection(TPSYS))
                 {
                     sqlBulk.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSVendorLists", sqlBulk))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(sqlBulk))
                     {
                         bulkCopy.DestinationTableName = "ICSVendorLists";
@@ -246,8 +262,9 @@ namespace BrilaTro.FromERP.YS
             }
             catch (Exception err)
             {
-                // Failures are only logged, so the sync time is still advanced afterwards.
+                // Failures are logged and rethrown, so the sync time is not advanced.
                 log.Error(err.ToString());
+                throw;
             }
         }
         #endregion

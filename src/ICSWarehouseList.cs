@@ -45,8 +45,8 @@ namespace BrilaTro.FromERP.YS
         }
 
         /// <summary>
-        /// Processes plants one by one. An exception in one plant lands in the outer catch and
-        /// stops the remaining plants for this run.
+        /// Processes plants one by one. An exception in one plant is logged and skips only that
+        /// plant, whose sync time then stays.
         /// </summary>
         public void Execute()
         {
@@ -61,100 +61,111 @@ namespace BrilaTro.FromERP.YS
                 DataTable erpdb = ICSHelper.GetERPDB(connstr);
                 foreach (DataRow dr in erpdb.Rows)
                 {
-                    string ERPCONNECTSTRING = ICSHelper.GetConfigString()["ERPDB"];
-                    string WorkPoint = dr["WorkPointCode"].ToString();
-                    string TableName = this.GetType().Name + WorkPoint;
-                    // The configured ERPDB string is a template, and its {0} placeholder becomes
-                    // the plant code.
-                    ERPCONNECTSTRING = string.Format(ERPCONNECTSTRING, WorkPoint);
-                    string URL = "";
-                    String access_token = "";
-                    List<String> headlist = new List<string>();
-                    // The token and the gateway URL are fetched again for every plant, and each
-                    // fetch calls the gateway-address endpoint.
-                    access_token = YSHepler.GetToken();
-                    URL = YSHepler.GetSELECTURL();
-                    Dictionary<String, String> Headdic = new Dictionary<string, string>();
-                    string ORG = "";
-                    ORG org = new ORG();
-                    org.includeDisabled = true;
-                    string[] code = new string[] { WorkPoint };
-                    org.code = code;
-                    string body = JsonConvert.SerializeObject(org);
-                    JObject Ojson = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + access_token, body, "", "POST"));
-                    // If the org lookup does not return 200, ORG stays empty and the list request
-                    // goes out with an empty org. An empty "data" array makes the [0] index throw
-                    // instead.
-                    if (Ojson["code"].ToString() == "200")
+                    try
                     {
-                        ORG = Ojson["data"][0]["orgId"].ToString();
-                    }
-                    ICSWarehouseList.DYS DYS = new DYS();
-                    List<ICSWarehouseList.DYSs> listDYSs = new List<DYSs>();
-                    string lastTime = ICSHelper.GetlastTime(connstr, ICSMODEL, TableName, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
-                    DYS.pageSize = 500;
-                    DYS.pageIndex = 1;
-                    DYS.org = ORG;
-                    DYS.iUsed = "enable";
-                    ICSWarehouseList.DYSs DYSs = new DYSs();
-                    DYSs.field = "createTime";
-                    DYSs.op = "gt";
-                    // Reformats the stored time to the pattern the filter expects. "gt" is strict,
-                    // so a record created exactly at lastTime is not fetched.
-                    DYSs.value1 = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss");
-                    listDYSs.Add(DYSs);
-                    DYS.simpleVOs = listDYSs;
-                    string bodys = JsonConvert.SerializeObject(DYS);
-                    JObject JsonObj = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/warehouse/list?access_token=" + access_token, bodys, "", "POST"));
-                    if (JsonObj["code"].ToString() == "200")
-                    {
-                        List<InvLists> Users = new List<InvLists>();
-                        Users = Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>(JsonObj["data"]["recordList"].ToString());
-                        // Keeps the first record per id, so the MERGE source holds no duplicate
-                        // YSID within one page.
-                        Users = Users.GroupBy(p => p.id).Select(g => g.First()).ToList();
-                        BulkInsertUsers(Users, ORG, WorkPoint);
-                        // Staging is cleared after each page's merge. This order means the next
-                        // merge sees only the next page's rows, so the delete must stay after
-                        // BulkInsertUsers.
-                        string SQLSTRING1 = " delete "+ cescconnectstring + ".DBO.ICSWarehouseLists ";
-                        ICSHelper.ExecuteDate(connstr, SQLSTRING1);
-                        // endPageIndex is the last page number. For example, 1,200 records at
-                        // pageSize 500 gives 3, so pages 2 and 3 are fetched below.
-                        int PageSizeERP = Convert.ToInt32(JsonObj["data"]["endPageIndex"].ToString());
-                        if (PageSizeERP > 1)
+                        string ERPCONNECTSTRING = ICSHelper.GetConfigString()["ERPDB"];
+                        string WorkPoint = dr["WorkPointCode"].ToString();
+                        string TableName = this.GetType().Name + WorkPoint;
+                        // The configured ERPDB string is a template, and its {0} placeholder becomes
+                        // the plant code.
+                        ERPCONNECTSTRING = string.Format(ERPCONNECTSTRING, WorkPoint);
+                        string URL = "";
+                        String access_token = "";
+                        List<String> headlist = new List<string>();
+                        // The token and the gateway URL are fetched again for every plant, and each
+                        // fetch calls the gateway-address endpoint.
+                        access_token = YSHepler.GetToken();
+                        URL = YSHepler.GetSELECTURL();
+                        Dictionary<String, String> Headdic = new Dictionary<string, string>();
+                        string ORG = "";
+                        ORG org = new ORG();
+                        org.includeDisabled = true;
+                        string[] code = new string[] { WorkPoint };
+                        org.code = code;
+                        string body = JsonConvert.SerializeObject(org);
+                        JObject Ojson = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + access_token, body, "", "POST"));
+                        // A code other than 200, or an empty "data" array, ends this plant without a
+                        // time update.
+                        if (Ojson["code"].ToString() == "200")
                         {
-                            for (int i = 2; i <= PageSizeERP; i++)
+                            ORG = Ojson["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(Ojson.ToString());
+                        ICSWarehouseList.DYS DYS = new DYS();
+                        List<ICSWarehouseList.DYSs> listDYSs = new List<DYSs>();
+                        string lastTime = ICSHelper.GetlastTime(connstr, ICSMODEL, TableName, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
+                        DYS.pageSize = 500;
+                        DYS.pageIndex = 1;
+                        DYS.org = ORG;
+                        DYS.iUsed = "enable";
+                        ICSWarehouseList.DYSs DYSs = new DYSs();
+                        DYSs.field = "createTime";
+                        DYSs.op = "gt";
+                        // Reformats the stored time to the pattern the filter expects. "gt" is strict,
+                        // so a record created exactly at lastTime is not fetched.
+                        DYSs.value1 = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss");
+                        listDYSs.Add(DYSs);
+                        DYS.simpleVOs = listDYSs;
+                        string bodys = JsonConvert.SerializeObject(DYS);
+                        JObject JsonObj = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/warehouse/list?access_token=" + access_token, bodys, "", "POST"));
+                        if (JsonObj["code"].ToString() == "200")
+                        {
+                            List<InvLists> Users = new List<InvLists>();
+                            Users = Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>(JsonObj["data"]["recordList"].ToString());
+                            // Keeps the first record per id, so the MERGE source holds no duplicate
+                            // YSID within one page.
+                            Users = Users.GroupBy(p => p.id).Select(g => g.First()).ToList();
+                            BulkInsertUsers(Users, ORG, WorkPoint);
+                            // Staging is cleared after each page's merge, and BulkInsertUsers clears it
+                            // again first, so the next merge sees only the next page's rows.
+                            string SQLSTRING1 = " delete "+ cescconnectstring + ".DBO.ICSWarehouseLists ";
+                            ICSHelper.ExecuteDate(connstr, SQLSTRING1);
+                            // endPageIndex is the last page number. For example, 1,200 records at
+                            // pageSize 500 gives 3, so pages 2 and 3 are fetched below.
+                            int PageSizeERP = Convert.ToInt32(JsonObj["data"]["endPageIndex"].ToString());
+                            if (PageSizeERP > 1)
                             {
-                                DYS.pageIndex = i;
-                                bodys = JsonConvert.SerializeObject(DYS);
-                                JsonObj = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/warehouse/list?access_token=" + access_token, bodys, "", "POST"));
-
-                                // A page that does not return 200 is skipped with no log entry,
-                                // and the loop goes on to the next page.
-                                if (JsonObj["code"].ToString() == "200")
+                                for (int i = 2; i <= PageSizeERP; i++)
                                 {
-                                    List<InvLists> Users1 = new List<InvLists>();
-                                    Users1 = Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>(JsonObj["data"]["recordList"].ToString());
-                                    Users1 = Users1.GroupBy(p => p.id).Select(g => g.First()).ToList();
-                                    BulkInsertUsers(Users1, ORG, WorkPoint);
-                                    SQLSTRING1 = " delete " + cescconnectstring + ".DBO.ICSWarehouseLists ";
-                                    ICSHelper.ExecuteDate(connstr, SQLSTRING1);
+                                    DYS.pageIndex = i;
+                                    bodys = JsonConvert.SerializeObject(DYS);
+                                    JsonObj = JObject.Parse(YSHepler.HttpPost(URL + "/yonbip/digitalModel/warehouse/list?access_token=" + access_token, bodys, "", "POST"));
+
+                                    // A page that does not return 200 ends this plant without a time
+                                    // update.
+                                    if (JsonObj["code"].ToString() == "200")
+                                    {
+                                        List<InvLists> Users1 = new List<InvLists>();
+                                        Users1 = Newtonsoft.Json.JsonConvert.DeserializeObject<List<InvLists>>(JsonObj["data"]["recordList"].ToString());
+                                        Users1 = Users1.GroupBy(p => p.id).Select(g => g.First()).ToList();
+                                        BulkInsertUsers(Users1, ORG, WorkPoint);
+                                        SQLSTRING1 = " delete " + cescconnectstring + ".DBO.ICSWarehouseLists ";
+                                        ICSHelper.ExecuteDate(connstr, SQLSTRING1);
+                                    }
+                                    else
+                                        throw new Exception(JsonObj.ToString());
                                 }
                             }
                         }
-                    }
+                        else
+                            throw new Exception(JsonObj.ToString());
 
-                    // This block runs whether or not the list request returned 200. The temp table
-                    // carries CreateTime for ICSHelper.Time to use.
-                    string StrSql = "select '" + CreateTime + "' MTIME into  #TempWarehouse  ";
-                    StrSql += " delete " + cescconnectstring + ".DBO.ICSWarehouseLists ";
-                    StrSql = ICSHelper.Time(ICSMODEL, TableName, WorkPoint, StrSql, "#TempWarehouse");
-                    StrSql += "  DROP TABLE #TempWarehouse ";
-                    // Fills {0} with the plant and {1} with the ERP connection. Any literal braces
-                    // in the built SQL would make string.Format throw.
-                    StrSql = string.Format(StrSql, WorkPoint, ERPCONNECTSTRING);
-                    ICSHelper.ExecuteDate(connstr, StrSql);
+                        // This block runs only when every page was loaded. The temp table carries
+                        // CreateTime for ICSHelper.Time to use.
+                        string StrSql = "select '" + CreateTime + "' MTIME into  #TempWarehouse  ";
+                        StrSql += " delete " + cescconnectstring + ".DBO.ICSWarehouseLists ";
+                        StrSql = ICSHelper.Time(ICSMODEL, TableName, WorkPoint, StrSql, "#TempWarehouse");
+                        StrSql += "  DROP TABLE #TempWarehouse ";
+                        // Fills {0} with the plant and {1} with the ERP connection. Any literal braces
+                        // in the built SQL would make string.Format throw.
+                        StrSql = string.Format(StrSql, WorkPoint, ERPCONNECTSTRING);
+                        ICSHelper.ExecuteDate(connstr, StrSql);
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
+                    }
                 }
             }
             catch (Exception ex)
@@ -164,8 +175,8 @@ namespace BrilaTro.FromERP.YS
         }
 
         /// <summary>
-        /// Bulk-loads one page into staging and merges it into the target table. Errors are logged
-        /// and swallowed, so the caller still clears staging and goes on.
+        /// Empties staging, bulk-loads one page into it and merges it into the target table. Errors
+        /// are logged and rethrown, so the caller skips the sync time update.
         /// </summary>
         private static void BulkInsertUsers(List<ICSWarehouseList.InvLists> users, string ORG, string WorkPoint)
         {
@@ -192,6 +203,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(YScconString))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSWarehouseLists", connection))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
                         // 设置目标表名
@@ -230,6 +243,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
 
             }
 

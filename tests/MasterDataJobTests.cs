@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
 
@@ -21,6 +22,22 @@ namespace BrilaTro.FromERP.YS.Tests
             for (int i = 0; i < more.Length; i += 2)
                 doc[(string)more[i]] = JToken.FromObject(more[i + 1]);
             return doc;
+        }
+
+        private static readonly IJob[] Lists = { new ICSVendorList(), new ICSInventoryList(), new ICSWarehouseList(), new ICSUserList() };
+
+        // One record that each of the four list calls answers, served to all of them.
+        private static JObject EveryList(string id, string code)
+        {
+            JObject doc = Doc(id, code, "name", "张三", "createOrgId", OrgId, "org", OrgId, "orgVid", OrgId, "iUsed", "enable", "enable", 1,
+                "pubts", "2026-02-01 00:00:00", "createTime", "2026-02-01 00:00:00");
+            return new JObject { ["digitalModel/vendor"] = new JArray(doc), ["digitalModel/product/integration"] = new JArray(doc),
+                ["digitalModel/warehouse"] = new JArray(doc), ["hrcloud/staff"] = new JArray(doc) };
+        }
+
+        private static void AssertSyncTime(string job, string time)
+        {
+            Assert.Equal(DateTime.Parse(time), (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0]);
         }
 
         [Fact]
@@ -87,6 +104,57 @@ namespace BrilaTro.FromERP.YS.Tests
             Run(new ICSUserList());
 
             AssertStaged("ICSUserList", "YSID, Org, OrgCode, CODE, NAME, ISIN", new[] { "U1|ORG6000|6000|E001|张三|0", "U2|ORG6000|6000|E002|李四|0" }, "ICSUserList", before);
+        }
+
+        [Fact]
+        public void ListJobsKeepTheSyncTimeWhenTheOrgLookupIsRefused()
+        {
+            foreach (IJob job in Lists)
+            {
+                string name = job.GetType().Name;
+                Synced(name, "2026-01-10 00:00:00");
+                Ys(EveryList("X1", "C001"));
+
+                RunWithWrongSecret(job);
+
+                AssertStaged(name, "YSID", new string[0]);
+                AssertSyncTime(name, "2026-01-10 00:00:00");
+            }
+        }
+
+        [Fact]
+        public void ListJobsKeepTheSyncTimeWhenTheDatabaseRefusesThePage()
+        {
+            foreach (IJob job in Lists)
+            {
+                string name = job.GetType().Name;
+                Synced(name, "2026-01-10 00:00:00");
+                Ys(EveryList("X1", new string('C', 101))); // the staging tables' CODE is nvarchar(100)
+
+                Run(job);
+
+                AssertStaged(name, "YSID", new string[0]);
+                AssertSyncTime(name, "2026-01-10 00:00:00");
+            }
+        }
+
+        [Fact]
+        public void ListJobsSyncTheNextPlantWhenAPlantHasNoOrg()
+        {
+            foreach (IJob job in Lists)
+            {
+                string name = job.GetType().Name;
+                Synced(name, "2026-01-10 00:00:00");
+                // 5000 comes first and the org lookup answers it with no data.
+                Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode, WorkPointName) VALUES ('5000', N'无组织工厂') "
+                    + "INSERT INTO Sys_WorkPoint (WorkPointCode, WorkPointName) VALUES ('" + WorkPoint + "', N'测试工厂')");
+                Ys(EveryList("X1", "C001"));
+                DateTime before = DateTime.Now.AddSeconds(-1);
+
+                Run(job);
+
+                AssertStaged(name, "YSID, OrgCode", new[] { "X1|6000" }, name, before);
+            }
         }
     }
 }
