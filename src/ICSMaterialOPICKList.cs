@@ -53,189 +53,94 @@ namespace BrilaTro.FromERP.YS
                 // JobName, so every plant keeps its own last run time.
                 foreach (DataRow dr in ERPDB.Rows)
                 {
-                    string Sql = ICSHelper.GetConfigString()["ERPDB"];
-                    string WorkPoint = dr["WorkPointCode"].ToString();
-                    string JobName = this.GetType().Name + WorkPoint;
-                    Sql = string.Format(Sql, WorkPoint);
-                    string requestBody = "";
-                    string url = "";
-                    List<string> org = new List<string>();
-                    #region 获取access_token
-                    string token = YSHepler.GetToken();
-                    url = YSHepler.GetSELECTURL();
-                    #endregion
-                    Dictionary<string, string> headers = new Dictionary<string, string>();
-                    // This expects at least one row from GetlastTime. Its DateTime is used below
-                    // as the lower bound of the pubts filter, which is exclusive ("gt").
-                    string lastime = ICSHelper.GetlastTime(ConString, Space, JobName, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
-                    string ORG = "";
-
-                    #region 获取OrgCode code*
-                    YSHepler.ORG RG = new YSHepler.ORG();
-                    RG.includeDisabled = true;
-                    string[] code = { WorkPoint };
-                    RG.code = code;
-                    string a = JsonConvert.SerializeObject(RG);
-                    var result = YSHepler.HttpPost(url + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, a, "", "POST");
-                    JObject json = JObject.Parse(result);
-                    // If the org query does not return code 200, ORG stays "" and the list queries
-                    // below are sent with an empty orgId.
-                    if (json["code"].ToString() == "200")
+                    try
                     {
-                        // Only the first org returned for this plant code is used.
-                        ORG = json["data"][0]["orgId"].ToString();
-                    }
-                    #endregion
-                    requestBody = "";
-                    string DID = "";
-                    DataTable ys = ICSHelper.getYS(ConString, this.GetType().Name);
-                    result = YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/tree?access_token=" + token, requestBody, "", "POST");
-                    json = JObject.Parse(result);
-                    if (json["code"].ToString() == "200")
-                    {
+                        string Sql = ICSHelper.GetConfigString()["ERPDB"];
+                        string WorkPoint = dr["WorkPointCode"].ToString();
+                        string JobName = this.GetType().Name + WorkPoint;
+                        Sql = string.Format(Sql, WorkPoint);
+                        string requestBody = "";
+                        string url = "";
+                        List<string> org = new List<string>();
+                        #region 获取access_token
+                        string token = YSHepler.GetToken();
+                        url = YSHepler.GetSELECTURL();
+                        #endregion
+                        Dictionary<string, string> headers = new Dictionary<string, string>();
+                        // This expects at least one row from GetlastTime. Its DateTime is used below
+                        // as the lower bound of the pubts filter, which is exclusive ("gt").
+                        string lastime = ICSHelper.GetlastTime(ConString, Space, JobName, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
+                        string ORG = "";
 
-                        foreach (var data in json["data"])
+                        #region 获取OrgCode code*
+                        YSHepler.ORG RG = new YSHepler.ORG();
+                        RG.includeDisabled = true;
+                        string[] code = { WorkPoint };
+                        RG.code = code;
+                        string a = JsonConvert.SerializeObject(RG);
+                        var result = YSHepler.HttpPost(url + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, a, "", "POST");
+                        JObject json = JObject.Parse(result);
+                        // If the org query does not return code 200, the plant is skipped and its run
+                        // time stays.
+                        if (json["code"].ToString() == "200")
                         {
-                            if (data["name"].ToString() == "采购供应")
-                            {
-                                foreach (var data1 in data["children"])
-                                {
-                                    foreach (var data2 in data1["children"])
-                                    {
-                                        // Only the first config row's F_Define1 picks the
-                                        // transaction type tree node. If several nodes match, the
-                                        // last one seen wins. If none matches, DID stays "".
-                                        if (data2["name"].ToString() == ys.Rows[0]["F_Define1"].ToString())
-                                        {
-                                            DID = data2["id"].ToString();
+                            // Only the first org returned for this plant code is used.
+                            ORG = json["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(json.ToString());
+                        #endregion
+                        requestBody = "";
+                        string DID = "";
+                        DataTable ys = ICSHelper.getYS(ConString, this.GetType().Name);
+                        result = YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/tree?access_token=" + token, requestBody, "", "POST");
+                        json = JObject.Parse(result);
+                        if (json["code"].ToString() == "200")
+                        {
 
+                            foreach (var data in json["data"])
+                            {
+                                if (data["name"].ToString() == "采购供应")
+                                {
+                                    foreach (var data1 in data["children"])
+                                    {
+                                        foreach (var data2 in data1["children"])
+                                        {
+                                            // Only the first config row's F_Define1 picks the
+                                            // transaction type tree node. If several nodes match, the
+                                            // last one seen wins. If none matches, DID stays "".
+                                            if (ys.Rows.Count > 0 && data2["name"].ToString() == ys.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                DID = data2["id"].ToString();
+
+                                            }
                                         }
                                     }
                                 }
                             }
                         }
-                    }
-                    // Transaction type names are gathered from F_Define2 to F_Define4 of every
-                    // config row, and blanks are skipped. An empty list means no type filter is
-                    // applied, and all changed requests for the org are fetched.
-                    List<string> SOURCE = new List<string>();
-                    foreach (DataRow i in ys.Rows)
-                    {
-                        if (i["F_Define2"].ToString() != "")
+                        // Transaction type names are gathered from F_Define2 to F_Define4 of every
+                        // config row, and blanks are skipped. An empty list means no type filter is
+                        // applied, and all changed requests for the org are fetched.
+                        List<string> SOURCE = new List<string>();
+                        foreach (DataRow i in ys.Rows)
                         {
-                            SOURCE.Add(i["F_Define2"].ToString());
-                        }
-                        if (i["F_Define3"].ToString() != "")
-                        {
-                            SOURCE.Add(i["F_Define3"].ToString());
-                        }
-                        if (i["F_Define4"].ToString() != "")
-                        {
-                            SOURCE.Add(i["F_Define4"].ToString());
-                        }
-                    }
-                    if (SOURCE.Count == 0)
-                    {
-                        #region 查询无下游业务流程单据接口
-                        DYS Data = new DYS();
-                        List<DYSs> query = new List<DYSs>();
-                        Data.pageSize = 500;
-                        Data.pageIndex = 1;
-                        Data.status = "1";
-                        Data.orgId = ORG;
-                        DYSs Update = new DYSs();
-                        Update.field = "pubts";
-                        Update.op = "gt";
-                        // lastime is reformatted as "yyyy-MM-dd HH:mm:ss". If it cannot be parsed
-                        // as a date, Convert.ToDateTime throws and the rest of this run is
-                        // skipped.
-                        Update.value1 = Convert.ToDateTime(lastime).ToString("yyyy-MM-dd HH:mm:ss");
-                        query.Add(Update);
-                        Data.simpleVOs = query;
-                        requestBody = JsonConvert.SerializeObject(Data);
-                        result = YSHepler.HttpPost(url + "/yonbip/scm/pickingrequisition/list?access_token=" + token, requestBody, "", "POST");
-                        json = JObject.Parse(result);
-                        if (json["code"].ToString() == "200")
-                        {
-                            List<InvLists> users = new List<InvLists>();
-                            var listNode = JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString());
-                            // Duplicate ids within one page are collapsed, keeping the first. This
-                            // stops the merge from meeting the same YSID twice from one source
-                            // batch.
-                            BulkInsertUsers(listNode.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORG, WorkPoint);
-                            // The staging table is emptied after each page's merge. This way the
-                            // next page's merge sees only that page's rows.
-                            String sqla = " delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
-                            ICSHelper.ExecuteDate(ConString, sqla);
-                            // endPageIndex is the last page number. Page 1 is already handled, so
-                            // pages 2 to pag are fetched with the same filter. For example, 1,230
-                            // records at 500 per page gives pag = 3, so pages 2 and 3 are fetched.
-                            int pag = Convert.ToInt32(json["data"]["endPageIndex"].ToString());
-                            if (pag > 1)
+                            if (i["F_Define2"].ToString() != "")
                             {
-                                for (int i = 2; i <= pag; i++)
-                                {
-                                    Data.pageIndex = i;
-                                    requestBody = JsonConvert.SerializeObject(Data);
-                                    result = YSHepler.HttpPost(url + "/yonbip/scm/pickingrequisition/list?access_token=" + token, requestBody, "", "POST");
-                                    json = JObject.Parse(result);
-                                    // A page that does not return 200 is skipped without retrying,
-                                    // and the loop goes on to the next page.
-                                    if (json["code"].ToString() == "200")
-                                    {
-                                        var user = new List<InvLists>();
-                                        var listNode1 = JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString());
-                                        BulkInsertUsers(listNode1.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORG, WorkPoint);
-                                        sqla = " delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
-                                        ICSHelper.ExecuteDate(ConString, sqla);
-                                    }
-                                }
+                                SOURCE.Add(i["F_Define2"].ToString());
+                            }
+                            if (i["F_Define3"].ToString() != "")
+                            {
+                                SOURCE.Add(i["F_Define3"].ToString());
+                            }
+                            if (i["F_Define4"].ToString() != "")
+                            {
+                                SOURCE.Add(i["F_Define4"].ToString());
                             }
                         }
-                        // #TempPick holds the run time that ICSHelper.Time writes back for this
-                        // job and plant. In string.Format, {0} is the plant code and {1} is the
-                        // ERPDB config SQL. The time is recorded even when the fetch returned no
-                        // 200.
-                        string sql = "select '" + DateTim + "' MTIME into  #TempPick   delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
-                        sql = ICSHelper.Time(Space, JobName, WorkPoint, sql, "#TempPick");//修改更新时间
-                        sql = sql + "  DROP TABLE #TempPick ";
-                        sql = string.Format(sql, WorkPoint, Sql);
-                        ICSHelper.ExecuteDate(ConString, sql);
-                        #endregion
-                    }
-                    else
-                    {
-                        // One list query is made per configured transaction type name. Each pass
-                        // records the run time again, using the same DateTim.
-                        foreach (var pp in SOURCE)
+                        if (SOURCE.Count == 0)
                         {
-                            string DIDd = "";
-                            #region 获取单据ID
-                            YSHepler.Date Data1 = new YSHepler.Date();
-                            Data1.path = DID;
-                            YSHepler.page pge = new YSHepler.page();
-                            pge.pageSize = 500;
-                            pge.pageIndex = 1;
-                            Data1.page = pge;
-                            requestBody = JsonConvert.SerializeObject(Data1);
-                            result = YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/list?access_token=" + token, requestBody, "", "POST");
-                            json = JObject.Parse(result);
-
-                            if (json["code"].ToString() == "200")
-                            {
-                                foreach (var data in json["data"]["recordList"])
-                                {
-                                    // Only enabled types whose zh_CN name equals the configured
-                                    // name count, and the last match wins. If none matches, DIDd
-                                    // is "" and the query filters on transTypeId = "".
-                                    if (data["name"]["zh_CN"].ToString() == pp && data["enable"].ToString() == "1")
-                                    {
-                                        DIDd = data["id"].ToString();
-                                    }
-                                }
-                            }
-                            #endregion
-                            #region 获取领料单单据
+                            #region 查询无下游业务流程单据接口
                             DYS Data = new DYS();
                             List<DYSs> query = new List<DYSs>();
                             Data.pageSize = 500;
@@ -245,26 +150,30 @@ namespace BrilaTro.FromERP.YS
                             DYSs Update = new DYSs();
                             Update.field = "pubts";
                             Update.op = "gt";
+                            // lastime is reformatted as "yyyy-MM-dd HH:mm:ss". If it cannot be parsed
+                            // as a date, Convert.ToDateTime throws and the rest of this plant is
+                            // skipped.
                             Update.value1 = Convert.ToDateTime(lastime).ToString("yyyy-MM-dd HH:mm:ss");
                             query.Add(Update);
-                            DYSs trantype = new DYSs();
-                            trantype.field = "transTypeId";
-                            trantype.op = "eq";
-                            trantype.value1 = DIDd;
-                            // The second filter narrows the changed requests to this one
-                            // transaction type. Both filters must hold.
-                            query.Add(trantype);
                             Data.simpleVOs = query;
                             requestBody = JsonConvert.SerializeObject(Data);
                             result = YSHepler.HttpPost(url + "/yonbip/scm/pickingrequisition/list?access_token=" + token, requestBody, "", "POST");
                             json = JObject.Parse(result);
                             if (json["code"].ToString() == "200")
                             {
-                                var users = new List<InvLists>();
+                                List<InvLists> users = new List<InvLists>();
                                 var listNode = JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString());
+                                // Duplicate ids within one page are collapsed, keeping the first. This
+                                // stops the merge from meeting the same YSID twice from one source
+                                // batch.
                                 BulkInsertUsers(listNode.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORG, WorkPoint);
-                                String sqlb = " delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
-                                ICSHelper.ExecuteDate(ConString, sqlb);
+                                // The staging table is emptied after each page's merge. This way the
+                                // next page's merge sees only that page's rows.
+                                String sqla = " delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
+                                ICSHelper.ExecuteDate(ConString, sqla);
+                                // endPageIndex is the last page number. Page 1 is already handled, so
+                                // pages 2 to pag are fetched with the same filter. For example, 1,230
+                                // records at 500 per page gives pag = 3, so pages 2 and 3 are fetched.
                                 int pag = Convert.ToInt32(json["data"]["endPageIndex"].ToString());
                                 if (pag > 1)
                                 {
@@ -274,24 +183,136 @@ namespace BrilaTro.FromERP.YS
                                         requestBody = JsonConvert.SerializeObject(Data);
                                         result = YSHepler.HttpPost(url + "/yonbip/scm/pickingrequisition/list?access_token=" + token, requestBody, "", "POST");
                                         json = JObject.Parse(result);
+                                        // A page that does not return 200 skips the rest of this plant,
+                                        // and its run time stays.
                                         if (json["code"].ToString() == "200")
                                         {
                                             var user = new List<InvLists>();
                                             var listNode1 = JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString());
                                             BulkInsertUsers(listNode1.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORG, WorkPoint);
-                                            sqlb = " delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
-                                            ICSHelper.ExecuteDate(ConString, sqlb);
+                                            sqla = " delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
+                                            ICSHelper.ExecuteDate(ConString, sqla);
                                         }
+                                        else
+                                            throw new Exception(json.ToString());
                                     }
                                 }
                             }
+                            else
+                                throw new Exception(json.ToString());
+                            // #TempPick holds the run time that ICSHelper.Time writes back for this
+                            // job and plant. In string.Format, {0} is the plant code and {1} is the
+                            // ERPDB config SQL. The time is recorded only when every page returned
+                            // 200.
+                            string sql = "select '" + DateTim + "' MTIME into  #TempPick   delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
+                            sql = ICSHelper.Time(Space, JobName, WorkPoint, sql, "#TempPick");//修改更新时间
+                            sql = sql + "  DROP TABLE #TempPick ";
+                            sql = string.Format(sql, WorkPoint, Sql);
+                            ICSHelper.ExecuteDate(ConString, sql);
                             #endregion
+                        }
+                        else
+                        {
+                            // One list query is made per configured transaction type name. The run
+                            // time is recorded once, after all of them.
+                            foreach (var pp in SOURCE)
+                            {
+                                string DIDd = "";
+                                #region 获取单据ID
+                                YSHepler.Date Data1 = new YSHepler.Date();
+                                Data1.path = DID;
+                                YSHepler.page pge = new YSHepler.page();
+                                pge.pageSize = 500;
+                                pge.pageIndex = 1;
+                                Data1.page = pge;
+                                requestBody = JsonConvert.SerializeObject(Data1);
+                                result = YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/list?access_token=" + token, requestBody, "", "POST");
+                                json = JObject.Parse(result);
+
+                                if (json["code"].ToString() == "200")
+                                {
+                                    foreach (var data in json["data"]["recordList"])
+                                    {
+                                        // Only enabled types whose zh_CN name equals the configured
+                                        // name count, and the last match wins. If none matches, the
+                                        // plant is skipped and its run time stays.
+                                        if (data["name"]["zh_CN"].ToString() == pp && data["enable"].ToString() == "1")
+                                        {
+                                            DIDd = data["id"].ToString();
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(json.ToString());
+                                if (DIDd == "")
+                                    throw new Exception("未找到交易类型：" + pp);
+                                #endregion
+                                #region 获取领料单单据
+                                DYS Data = new DYS();
+                                List<DYSs> query = new List<DYSs>();
+                                Data.pageSize = 500;
+                                Data.pageIndex = 1;
+                                Data.status = "1";
+                                Data.orgId = ORG;
+                                DYSs Update = new DYSs();
+                                Update.field = "pubts";
+                                Update.op = "gt";
+                                Update.value1 = Convert.ToDateTime(lastime).ToString("yyyy-MM-dd HH:mm:ss");
+                                query.Add(Update);
+                                DYSs trantype = new DYSs();
+                                trantype.field = "transTypeId";
+                                trantype.op = "eq";
+                                trantype.value1 = DIDd;
+                                // The second filter narrows the changed requests to this one
+                                // transaction type. Both filters must hold.
+                                query.Add(trantype);
+                                Data.simpleVOs = query;
+                                requestBody = JsonConvert.SerializeObject(Data);
+                                result = YSHepler.HttpPost(url + "/yonbip/scm/pickingrequisition/list?access_token=" + token, requestBody, "", "POST");
+                                json = JObject.Parse(result);
+                                if (json["code"].ToString() == "200")
+                                {
+                                    var users = new List<InvLists>();
+                                    var listNode = JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString());
+                                    BulkInsertUsers(listNode.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORG, WorkPoint);
+                                    String sqlb = " delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
+                                    ICSHelper.ExecuteDate(ConString, sqlb);
+                                    int pag = Convert.ToInt32(json["data"]["endPageIndex"].ToString());
+                                    if (pag > 1)
+                                    {
+                                        for (int i = 2; i <= pag; i++)
+                                        {
+                                            Data.pageIndex = i;
+                                            requestBody = JsonConvert.SerializeObject(Data);
+                                            result = YSHepler.HttpPost(url + "/yonbip/scm/pickingrequisition/list?access_token=" + token, requestBody, "", "POST");
+                                            json = JObject.Parse(result);
+                                            if (json["code"].ToString() == "200")
+                                            {
+                                                var user = new List<InvLists>();
+                                                var listNode1 = JsonConvert.DeserializeObject<List<InvLists>>(json["data"]["recordList"].ToString());
+                                                BulkInsertUsers(listNode1.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORG, WorkPoint);
+                                                sqlb = " delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
+                                                ICSHelper.ExecuteDate(ConString, sqlb);
+                                            }
+                                            else
+                                                throw new Exception(json.ToString());
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(json.ToString());
+                                #endregion
+                            }
                             string sql = "select '" + DateTim + "' MTIME into  #TempPick   delete " + YSString + ".DBO.ICSMaterialOPICKLists ";
                             sql = ICSHelper.Time(Space, JobName, WorkPoint, sql, "#TempPick");//修改更新时间
                             sql = sql + "  DROP TABLE #TempPick ";
                             sql = string.Format(sql, WorkPoint, Sql);
                             ICSHelper.ExecuteDate(ConString, sql);
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
                     }
                 }
             }
@@ -304,8 +325,8 @@ namespace BrilaTro.FromERP.YS
 
         /// <summary>
         /// Stages one batch of request ids and codes, then merges them into ICSMaterialOPICKList.
-        /// Errors are logged and swallowed, so the caller still goes on to clear the staging table
-        /// and record the run time.
+        /// The staging table is emptied first. Errors are logged and rethrown, so the caller skips
+        /// the plant and its run time stays.
         /// </summary>
         private static void BulkInsertUsers(List<InvLists> users, string ORG, string WorkPoint)
         {
@@ -327,6 +348,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(YSString))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSMaterialOPICKLists", connection))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
                         // The staging table is ICSMaterialOPICKLists (plural). The target of the
@@ -363,6 +386,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
             }
         }
         /// <summary>

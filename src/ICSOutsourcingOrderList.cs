@@ -46,8 +46,8 @@ namespace BrilaTro.FromERP.YS
 
         /// <summary>
         /// Per plant: resolve organisation and business types, pull changed orders page by page,
-        /// merge each page locally and record the sync time. Any exception ends the whole run,
-        /// including the remaining plants.
+        /// merge each page locally and record the sync time. An exception skips that plant and
+        /// keeps its sync time; the remaining plants still run.
         /// </summary>
         public void Execute()
         {
@@ -60,219 +60,104 @@ namespace BrilaTro.FromERP.YS
                 DataTable dts = ICSHelper.GetERPDB(Response);
                 foreach (DataRow dr in dts.Rows)
                 {
-                    string datasql = ICSHelper.GetConfigString()["ERPDB"];
-                    string WorkPoint = dr["WorkPointCode"].ToString();
-                    string ID = this.GetType().Name + WorkPoint;
-                    datasql = String.Format(datasql, WorkPoint);
-
-
-
-                    string url = "";
-                    string token = "";
-
-                    token = YSHepler.GetToken();
-                    url = YSHepler.GetSELECTURL();
-
-                    // Row 0 of the stored last-run time is the lower bound of the modification
-                    // window; a missing row throws and skips every later plant, because the catch
-                    // is outside the plant loop.
-                    string lm = ICSHelper.GetlastTime(Response, this.GetType().Namespace, ID, WorkPoint, "", "#TempINV").Rows[0]["DateTime"].ToString();
-
-                    string timestamp, url1, strs;
-                    string orgid;
-
-                    string FDefine1;//存储TYPEID
-
-                    // Taken once per plant and reused as the upper bound of the window and as the
-                    // new sync time, so consecutive runs leave no gap between windows.
-                    timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-
-                    url1 = "";
-                    orgid = "";
-                    YSHepler.ORG BOM1 = new YSHepler.ORG();
-                    BOM1.includeDisabled = true;
-                    string[] arr1 = {
-                                WorkPoint
-                            };
-                    BOM1.code = arr1;
-                    strs = JsonConvert.SerializeObject(BOM1);
-                    // The plant code is looked up as an organisation code, disabled ones included;
-                    // if the call fails, orgid stays empty and the order query goes out with no
-                    // organisation.
-                    JObject jo1 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, strs, "", "POST"));
-                    if (jo1["code"].ToString() == "200")
+                    try
                     {
-                        orgid = jo1["data"][0]["orgId"].ToString();
-                    }
+                        string datasql = ICSHelper.GetConfigString()["ERPDB"];
+                        string WorkPoint = dr["WorkPointCode"].ToString();
+                        string ID = this.GetType().Name + WorkPoint;
+                        datasql = String.Format(datasql, WorkPoint);
 
-                    strs = "";
-                    FDefine1 = "";
-                    DataTable FDefine1dt = ICSHelper.getYS(Response, this.GetType().Name);
 
-                    JObject jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/tree?access_token=" + token, strs, "", "POST"));
-                    if (jo["code"].ToString() == "200")
-                    {
-                        foreach (JToken sss in jo["data"])
+
+                        string url = "";
+                        string token = "";
+
+                        token = YSHepler.GetToken();
+                        url = YSHepler.GetSELECTURL();
+
+                        // Row 0 of the stored last-run time is the lower bound of the modification
+                        // window; a missing row throws and skips this plant.
+                        string lm = ICSHelper.GetlastTime(Response, this.GetType().Namespace, ID, WorkPoint, "", "#TempINV").Rows[0]["DateTime"].ToString();
+
+                        string timestamp, url1, strs;
+                        string orgid;
+
+                        string FDefine1;//存储TYPEID
+
+                        // Taken once per plant and reused as the upper bound of the window and as the
+                        // new sync time, so consecutive runs leave no gap between windows.
+                        timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+
+                        url1 = "";
+                        orgid = "";
+                        YSHepler.ORG BOM1 = new YSHepler.ORG();
+                        BOM1.includeDisabled = true;
+                        string[] arr1 = {
+                                    WorkPoint
+                                };
+                        BOM1.code = arr1;
+                        strs = JsonConvert.SerializeObject(BOM1);
+                        // The plant code is looked up as an organisation code, disabled ones included;
+                        // if the call fails, the plant is skipped and its sync time stays.
+                        JObject jo1 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, strs, "", "POST"));
+                        if (jo1["code"].ToString() == "200")
                         {
-                            if (sss["name"].ToString() == "生产制造")
+                            orgid = jo1["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(jo1.ToString());
+
+                        strs = "";
+                        FDefine1 = "";
+                        DataTable FDefine1dt = ICSHelper.getYS(Response, this.GetType().Name);
+
+                        JObject jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/tree?access_token=" + token, strs, "", "POST"));
+                        if (jo["code"].ToString() == "200")
+                        {
+                            foreach (JToken sss in jo["data"])
                             {
-                                foreach (JToken sss1 in sss["children"])
+                                if (sss["name"].ToString() == "生产制造")
                                 {
-                                    foreach (JToken sss2 in sss1["children"])
+                                    foreach (JToken sss1 in sss["children"])
                                     {
-                                        // Only row 0's F_Define1 names the transaction-type group;
-                                        // the last matching child wins, and FDefine1 stays empty
-                                        // when none matches.
-                                        if (sss2["name"].ToString() == FDefine1dt.Rows[0]["F_Define1"].ToString())
+                                        foreach (JToken sss2 in sss1["children"])
                                         {
-                                            FDefine1 = sss2["id"].ToString();
+                                            // Only row 0's F_Define1 names the transaction-type group;
+                                            // the last matching child wins, and FDefine1 stays empty
+                                            // when none matches.
+                                            if (FDefine1dt.Rows.Count > 0 && sss2["name"].ToString() == FDefine1dt.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                FDefine1 = sss2["id"].ToString();
+                                            }
                                         }
                                     }
                                 }
                             }
                         }
-                    }
 
-                    // Business-type names from F_Define2..4 of every config row; blank cells are
-                    // skipped, and when none remain one unfiltered query runs instead.
-                    List<string> datedr = new List<string>();
-                    foreach (DataRow sss2 in FDefine1dt.Rows)
-                    {
-                        if (sss2["F_Define2"].ToString() != "")
+                        // Business-type names from F_Define2..4 of every config row; blank cells are
+                        // skipped, and when none remain one unfiltered query runs instead.
+                        List<string> datedr = new List<string>();
+                        foreach (DataRow sss2 in FDefine1dt.Rows)
                         {
-                            datedr.Add(sss2["F_Define2"].ToString());
-                        }
-                        if (sss2["F_Define3"].ToString() != "")
-                        {
-                            datedr.Add(sss2["F_Define3"].ToString());
-                        }
-                        if (sss2["F_Define4"].ToString() != "")
-                        {
-                            datedr.Add(sss2["F_Define4"].ToString());
-                        }
-                    }
-
-                    // Without configured business types, all changed orders for the organisation
-                    // are pulled in one paged query.
-                    if (datedr.Count == 0)
-                    {
-                        #region MyRegion
-
-                        DYS BOM = new DYS();
-
-                        List<DYSs> dys = new List<DYSs>();
-                        List<DYSq> DYSQ = new List<DYSq>();
-
-                        BOM.pageSize = 500;
-                        BOM.pageIndex = 1;
-                        BOM.isSum = true;//子表是否查询
-                        BOM.status = "1";
-                        BOM.orgId = orgid;//组织
-                        simple simple = new simple();
-                        simple.open_pubts_begin = Convert.ToDateTime(lm).ToString("yyyy-MM-dd HH:mm:ss");
-                        simple.open_pubts_end = timestamp;
-                        BOM.simple = simple;
-
-                        DYSq order = new DYSq();
-                        order.field = "modifyTime";//最后修改时间
-                        order.order = "desc";
-                        DYSQ.Add(order);
-                        BOM.simpleVOs = dys;
-                        BOM.queryOrders = DYSQ;
-
-                        string strsss = JsonConvert.SerializeObject(BOM);
-                        JObject jo3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/mfg/subcontractorder/list?access_token=" + token, strsss, "", "POST"));
-                        if (jo3["code"].ToString() == "200")
-                        {
-                            // The list call filters only on modification time between the last
-                            // sync time and this run's start, so a changed order is picked up
-                            // again; duplicate ids within a page are dropped, keeping the first,
-                            // before staging.
-                            BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jo3["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), orgid, WorkPoint);
-
-                            // The staging table holds only the current page: BulkInsertUsers has
-                            // already merged it into ICSOutsourcingOrderList, so it is emptied
-                            // before the next page is staged. If BulkInsertUsers failed and
-                            // logged, the page's rows are lost here.
-                            string sql1 = " delete " + ConnectStrings + ".DBO.ICSOutsourcingOrderLists ";
-                            BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sql1);
-
-                            //查询页数
-                            int endPageIndex = Convert.ToInt32(jo3["data"]["endPageIndex"].ToString());
-
-                            //当页数大于1继续循环
-                            if (endPageIndex > 1)
+                            if (sss2["F_Define2"].ToString() != "")
                             {
-                                // Pages 2..endPageIndex are fetched with the same filter; a failed
-                                // page is skipped silently and the loop continues.
-                                for (int i = 2; i <= endPageIndex; i++)
-                                {
-                                    BOM.pageIndex = i;
-                                    strsss = JsonConvert.SerializeObject(BOM);
-                                    jo3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/mfg/subcontractorder/list?access_token=" + token, strsss, "", "POST"));
-                                    if (jo3["code"].ToString() == "200")
-                                    {
-                                        BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jo3["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), orgid, WorkPoint);
-                                        sql1 = " delete " + ConnectStrings + ".DBO.ICSOutsourcingOrderLists ";
-                                        BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sql1);
-                                    }
-                                }
-
+                                datedr.Add(sss2["F_Define2"].ToString());
                             }
-
+                            if (sss2["F_Define3"].ToString() != "")
+                            {
+                                datedr.Add(sss2["F_Define3"].ToString());
+                            }
+                            if (sss2["F_Define4"].ToString() != "")
+                            {
+                                datedr.Add(sss2["F_Define4"].ToString());
+                            }
                         }
 
-                        // Any rows left in the staging table are removed in the same batch that
-                        // records the sync time.
-                        string sqlss = "select '" + timestamp + "' MTIME into  #TempPOWW   " +
-                                      "delete " + ConnectStrings + ".DBO.ICSOutsourcingOrderLists ";
-
-                        // The sync time recorded for this plant is the timestamp taken before the
-                        // query, not the finish time, so orders modified during the run fall
-                        // inside the next window. If the list call failed, the time still advances
-                        // and those changes are skipped.
-                        sqlss = ICSHelper.Time(this.GetType().Namespace, ID, WorkPoint, sqlss, "#TempPOWW");
-
-                        sqlss = sqlss + "  DROP TABLE #TempPOWW ";
-
-                        // The batch is formatted with the plant code as {0} and the plant's
-                        // database name as {1}; any other literal braces in the batch would make
-                        // String.Format throw.
-                        sqlss = String.Format(sqlss, WorkPoint, datasql);
-                        BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sqlss);
-
-                        #endregion
-                    }
-                    else
-                    {
-                        // One query per business type, each recording the sync time again; a later
-                        // type's failure cannot undo an earlier type's recorded time.
-                        foreach (string dds in datedr)
+                        // Without configured business types, all changed orders for the organisation
+                        // are pulled in one paged query.
+                        if (datedr.Count == 0)
                         {
-                            string id = "";
-
-                            YSHepler.Date typesid = new YSHepler.Date();
-                            typesid.path = FDefine1;
-                            YSHepler.page bn1 = new YSHepler.page();
-                            bn1.pageSize = 500;
-                            bn1.pageIndex = 1;
-                            typesid.page = bn1;
-                            strs = JsonConvert.SerializeObject(typesid);
-                            jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/list?access_token=" + token, strs, "", "POST"));
-                            if (jo["code"].ToString() == "200")
-                            {
-                                foreach (JToken sss1 in jo["data"]["recordList"])
-                                {
-                                    // Only an enabled type whose Chinese name matches is taken; if
-                                    // none matches, id stays empty and the filter becomes bustype
-                                    // equal to an empty value.
-                                    if (sss1["name"]["zh_CN"].ToString() == dds && sss1["enable"].ToString() == "1")
-                                    {
-                                        id = sss1["id"].ToString();
-                                    }
-                                }
-                            }
-
                             #region MyRegion
 
                             DYS BOM = new DYS();
@@ -290,12 +175,6 @@ namespace BrilaTro.FromERP.YS
                             simple.open_pubts_end = timestamp;
                             BOM.simple = simple;
 
-                            DYSs DYSss = new DYSs();//业务类型
-                            DYSss.field = "bustype";
-                            DYSss.op = "eq";
-                            DYSss.value1 = id;
-                            dys.Add(DYSss);
-
                             DYSq order = new DYSq();
                             order.field = "modifyTime";//最后修改时间
                             order.order = "desc";
@@ -307,7 +186,16 @@ namespace BrilaTro.FromERP.YS
                             JObject jo3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/mfg/subcontractorder/list?access_token=" + token, strsss, "", "POST"));
                             if (jo3["code"].ToString() == "200")
                             {
+                                // The list call filters only on modification time between the last
+                                // sync time and this run's start, so a changed order is picked up
+                                // again; duplicate ids within a page are dropped, keeping the first,
+                                // before staging.
                                 BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jo3["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), orgid, WorkPoint);
+
+                                // The staging table holds only the current page: BulkInsertUsers has
+                                // already merged it into ICSOutsourcingOrderList, so it is emptied
+                                // before the next page is staged. If BulkInsertUsers fails, it
+                                // rethrows and the plant's sync time stays.
                                 string sql1 = " delete " + ConnectStrings + ".DBO.ICSOutsourcingOrderLists ";
                                 BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sql1);
 
@@ -317,6 +205,8 @@ namespace BrilaTro.FromERP.YS
                                 //当页数大于1继续循环
                                 if (endPageIndex > 1)
                                 {
+                                    // Pages 2..endPageIndex are fetched with the same filter; a failed
+                                    // page skips the rest of this plant and its sync time stays.
                                     for (int i = 2; i <= endPageIndex; i++)
                                     {
                                         BOM.pageIndex = i;
@@ -328,10 +218,135 @@ namespace BrilaTro.FromERP.YS
                                             sql1 = " delete " + ConnectStrings + ".DBO.ICSOutsourcingOrderLists ";
                                             BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sql1);
                                         }
+                                        else
+                                            throw new Exception(jo3.ToString());
                                     }
 
                                 }
 
+                            }
+                            else
+                                throw new Exception(jo3.ToString());
+
+                            // Any rows left in the staging table are removed in the same batch that
+                            // records the sync time.
+                            string sqlss = "select '" + timestamp + "' MTIME into  #TempPOWW   " +
+                                          "delete " + ConnectStrings + ".DBO.ICSOutsourcingOrderLists ";
+
+                            // The sync time recorded for this plant is the timestamp taken before the
+                            // query, not the finish time, so orders modified during the run fall
+                            // inside the next window. It is only reached when every page was merged.
+                            sqlss = ICSHelper.Time(this.GetType().Namespace, ID, WorkPoint, sqlss, "#TempPOWW");
+
+                            sqlss = sqlss + "  DROP TABLE #TempPOWW ";
+
+                            // The batch is formatted with the plant code as {0} and the plant's
+                            // database name as {1}; any other literal braces in the batch would make
+                            // String.Format throw.
+                            sqlss = String.Format(sqlss, WorkPoint, datasql);
+                            BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sqlss);
+
+                            #endregion
+                        }
+                        else
+                        {
+                            // One query per business type; the sync time is recorded once, after all
+                            // types succeeded.
+                            foreach (string dds in datedr)
+                            {
+                                string id = "";
+
+                                YSHepler.Date typesid = new YSHepler.Date();
+                                typesid.path = FDefine1;
+                                YSHepler.page bn1 = new YSHepler.page();
+                                bn1.pageSize = 500;
+                                bn1.pageIndex = 1;
+                                typesid.page = bn1;
+                                strs = JsonConvert.SerializeObject(typesid);
+                                jo = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/digitalModel/transtype/list?access_token=" + token, strs, "", "POST"));
+                                if (jo["code"].ToString() == "200")
+                                {
+                                    foreach (JToken sss1 in jo["data"]["recordList"])
+                                    {
+                                        // Only an enabled type whose Chinese name matches is taken; if
+                                        // none matches, the plant is skipped and its sync time stays.
+                                        if (sss1["name"]["zh_CN"].ToString() == dds && sss1["enable"].ToString() == "1")
+                                        {
+                                            id = sss1["id"].ToString();
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(jo.ToString());
+                                if (id == "")
+                                    throw new Exception("未找到交易类型：" + dds);
+
+                                #region MyRegion
+
+                                DYS BOM = new DYS();
+
+                                List<DYSs> dys = new List<DYSs>();
+                                List<DYSq> DYSQ = new List<DYSq>();
+
+                                BOM.pageSize = 500;
+                                BOM.pageIndex = 1;
+                                BOM.isSum = true;//子表是否查询
+                                BOM.status = "1";
+                                BOM.orgId = orgid;//组织
+                                simple simple = new simple();
+                                simple.open_pubts_begin = Convert.ToDateTime(lm).ToString("yyyy-MM-dd HH:mm:ss");
+                                simple.open_pubts_end = timestamp;
+                                BOM.simple = simple;
+
+                                DYSs DYSss = new DYSs();//业务类型
+                                DYSss.field = "bustype";
+                                DYSss.op = "eq";
+                                DYSss.value1 = id;
+                                dys.Add(DYSss);
+
+                                DYSq order = new DYSq();
+                                order.field = "modifyTime";//最后修改时间
+                                order.order = "desc";
+                                DYSQ.Add(order);
+                                BOM.simpleVOs = dys;
+                                BOM.queryOrders = DYSQ;
+
+                                string strsss = JsonConvert.SerializeObject(BOM);
+                                JObject jo3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/mfg/subcontractorder/list?access_token=" + token, strsss, "", "POST"));
+                                if (jo3["code"].ToString() == "200")
+                                {
+                                    BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jo3["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), orgid, WorkPoint);
+                                    string sql1 = " delete " + ConnectStrings + ".DBO.ICSOutsourcingOrderLists ";
+                                    BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sql1);
+
+                                    //查询页数
+                                    int endPageIndex = Convert.ToInt32(jo3["data"]["endPageIndex"].ToString());
+
+                                    //当页数大于1继续循环
+                                    if (endPageIndex > 1)
+                                    {
+                                        for (int i = 2; i <= endPageIndex; i++)
+                                        {
+                                            BOM.pageIndex = i;
+                                            strsss = JsonConvert.SerializeObject(BOM);
+                                            jo3 = JObject.Parse(YSHepler.HttpPost(url + "/yonbip/mfg/subcontractorder/list?access_token=" + token, strsss, "", "POST"));
+                                            if (jo3["code"].ToString() == "200")
+                                            {
+                                                BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(jo3["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), orgid, WorkPoint);
+                                                sql1 = " delete " + ConnectStrings + ".DBO.ICSOutsourcingOrderLists ";
+                                                BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sql1);
+                                            }
+                                            else
+                                                throw new Exception(jo3.ToString());
+                                        }
+
+                                    }
+
+                                }
+                                else
+                                    throw new Exception(jo3.ToString());
+
+                                #endregion
                             }
 
                             string sqlss = "select '" + timestamp + "' MTIME into  #TempPOWW   " +
@@ -343,9 +358,11 @@ namespace BrilaTro.FromERP.YS
 
                             sqlss = String.Format(sqlss, WorkPoint, datasql);
                             BrilaTro.FromERP.YS.ICSHelper.ExecuteDate(Response, sqlss);
-
-                            #endregion
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
                     }
                 }
 
@@ -359,7 +376,8 @@ namespace BrilaTro.FromERP.YS
         /// <summary>
         /// Stages one page of order ids and codes into ICSOutsourcingOrderLists, then merges them
         /// into ICSOutsourcingOrderList keyed on YSID and Org. Existing orders are reset to ISIN 0
-        /// so they are imported again; new ones are inserted with ISIN 0. Errors are only logged.
+        /// so they are imported again; new ones are inserted with ISIN 0. The staging table is
+        /// emptied first. Errors are logged and rethrown, so the plant's sync time stays.
         /// </summary>
         private static void BulkInsertUsers(List<InvLists> users, string ORG, string WorkPoint)
         {
@@ -380,6 +398,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(ConnectStrings))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSOutsourcingOrderLists", connection))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
                         bulkCopy.DestinationTableName = "ICSOutsourcingOrderLists";
@@ -390,8 +410,8 @@ namespace BrilaTro.FromERP.YS
                         bulkCopy.ColumnMappings.Add("ISIN", "ISIN");
                         bulkCopy.WriteToServer(dt);
                     }
-                    // The merge reads the whole staging table, not just this page, so the caller
-                    // must empty it between pages or earlier rows are merged again.
+                    // The merge reads the whole staging table, which was emptied above, so it
+                    // sees only this page.
                     using (SqlCommand command = new SqlCommand(@"
                         MERGE INTO ICSOutsourcingOrderList AS Target
                         USING ICSOutsourcingOrderLists AS Source
@@ -410,6 +430,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
 
@@ -40,10 +41,27 @@ namespace BrilaTro.FromERP.YS.Tests
             });
         }
 
-        private static void Queue(string table, string id)
+        private static void Queue(string table, params string[] ids)
         {
-            Exec(Middle, "DELETE ICSMaterialOPICKList DELETE ICSMaterialOPICKTList INSERT INTO " + table
-                + " (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'WWLL-" + id + "', 0)");
+            Exec(Middle, "DELETE ICSMaterialOPICKList DELETE ICSMaterialOPICKTList");
+            foreach (string id in ids)
+                Exec(Middle, "INSERT INTO " + table + " (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'WWLL-" + id + "', 0)");
+        }
+
+        private static IJob ListJob(string job)
+        {
+            return job == "ICSMaterialOPICKList" ? (IJob)new ICSMaterialOPICKList() : new ICSMaterialOPICKTList();
+        }
+
+        private static void ResetList(string job, string type)
+        {
+            Reset(job, "委外领料申请", type, Middle + ".DBO.ICSMaterialOPICKList", Middle + ".DBO.ICSMaterialOPICKLists",
+                Middle + ".DBO.ICSMaterialOPICKTList", Middle + ".DBO.ICSMaterialOPICKTLists");
+        }
+
+        private static string SyncTime(string job)
+        {
+            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
         }
 
         [Fact]
@@ -74,6 +92,70 @@ namespace BrilaTro.FromERP.YS.Tests
             AssertStaged("ICSMaterialOPICKList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "OPKT1|ORG6000|6000|WWLL-OPKT1|0" });
         }
 
+        [Theory]
+        [InlineData("ICSMaterialOPICKList", "委外领料")]
+        [InlineData("ICSMaterialOPICKTList", "委外退料")]
+        public void ListKeepsTheSyncTimeWhenYsRefusesATypeNameMatchesNoTypeOrTheDatabaseRefusesAPage(string job, string type)
+        {
+            ResetList(job, type);
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            Serve(Requisition("OPK1", "BT-OPK", "2026-02-01 00:00:00"), Requisition("OPKT1", "BT-OPKT", "2026-02-01 00:00:00"));
+
+            RunWithWrongSecret(ListJob(job));
+
+            AssertStaged(job, "YSID", new string[0]);
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+
+            // The first type is staged, the second matches no enabled type.
+            Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'无此类型'");
+
+            Run(ListJob(job));
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+
+            // An id longer than the staging column.
+            ResetList(job, type);
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            string id = new string('9', 101);
+            Serve(Requisition(id, "BT-OPK", "2026-02-01 00:00:00"), Requisition(id, "BT-OPKT", "2026-02-01 00:00:00"));
+
+            Run(ListJob(job));
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+        }
+
+        [Theory]
+        [InlineData("ICSMaterialOPICKList", "委外领料", "OPK1|6000")]
+        [InlineData("ICSMaterialOPICKTList", "委外退料", "OPKT1|6000")]
+        public void ListSyncsTheNextPlantWhenAPlantHasNoOrganisation(string job, string type, string staged)
+        {
+            ResetList(job, type);
+            Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('5000') INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('" + WorkPoint + "')");
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            Serve(Requisition("OPK1", "BT-OPK", "2026-02-01 00:00:00"), Requisition("OPKT1", "BT-OPKT", "2026-02-01 00:00:00"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(ListJob(job));
+
+            AssertStaged(job, "YSID, OrgCode", new[] { staged }, job, before);
+        }
+
+        [Theory]
+        [InlineData("ICSMaterialOPICKList")]
+        [InlineData("ICSMaterialOPICKTList")]
+        public void ListStagesEveryTypeWhenNoTypeIsConfigured(string job)
+        {
+            ResetList(job, "");
+            Exec(Main, "DELETE Sys_SRM_ItemsDetail");
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            Serve(Requisition("OPK1", "BT-OPK", "2026-02-01 00:00:00"), Requisition("OPKT1", "BT-OPKT", "2026-02-01 00:00:00"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(ListJob(job));
+
+            AssertStaged(job, "YSID", new[] { "OPK1", "OPKT1" }, job, before);
+        }
+
         [Fact]
         public void OPickNewWritesEveryLineIntoOApply()
         {
@@ -101,6 +183,40 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Assert.Empty(Joined(Middle, "SELECT * FROM ICSMaterialOPICKList"));
             Assert.Empty(Joined(Main, "SELECT * FROM ICSOApply"));
+        }
+
+        [Fact]
+        public void OPickNewGoesOnAfterAFailingRequisitionAndLeavesARequisitionWithAFailingLinePending()
+        {
+            Reset("ICSMaterialOPICKNEW", tables: new[] { "ICSOApply" });
+            Queue("ICSMaterialOPICKList", "OPK1", "OPK9", "OPK2");
+            JObject badLine = Line("OPK1-2", 20, 2.5m, "M002");
+            badLine["lineno"] = new string('9', 51);
+            Serve(Requisition("OPK1", "BT-OPK", "2026-02-01 00:00:00", Line("OPK1-1", 10, 5, "M001"), badLine),
+                Requisition("OPK2", "BT-OPK", "2026-02-01 00:00:00", Line("OPK2-1", 10, 5, "M{1}")));
+
+            Run(new ICSMaterialOPICKNEW());
+
+            // OPK1's second line has a sequence longer than its column, OPK9 is gone.
+            Assert.Equal(new[] { "OPK1|0", "OPK2|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMaterialOPICKList ORDER BY YSID"));
+            Assert.Equal(new[] { "OPK1-1|M001", "OPK2-1|M{1}" }, Joined(Main, "SELECT ApplyDetailID, InvCode FROM ICSOApply ORDER BY ApplyDetailID"));
+        }
+
+        [Fact]
+        public void OPickTNewGoesOnAfterAFailingRequisitionAndLeavesARequisitionWithAFailingLinePending()
+        {
+            Reset("ICSMaterialOPICKTNEW", tables: new[] { "ICSOApplyNeg", "ICSOApplyNegDetail" });
+            Queue("ICSMaterialOPICKTList", "OPKT1", "OPKT2");
+            JObject badLine = Line("OPKT1-2", 20, -2.5m, "M002");
+            badLine["lineno"] = new string('9', 51);
+            Serve(Requisition("OPKT1", "BT-OPKT", "2026-02-01 00:00:00", Line("OPKT1-1", 10, -5, "M001"), badLine),
+                Requisition("OPKT2", "BT-OPKT", "2026-02-01 00:00:00", Line("OPKT2-1", 10, -5, "M{1}")));
+
+            Run(new ICSMaterialOPICKTNEW());
+
+            // OPKT1's second line has a sequence longer than its column.
+            Assert.Equal(new[] { "OPKT1|0", "OPKT2|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMaterialOPICKTList ORDER BY YSID"));
+            Assert.Equal(new[] { "OPKT1-1|M001", "OPKT2-1|M{1}" }, Joined(Main, "SELECT ID, InvCode FROM ICSOApplyNegDetail ORDER BY ID"));
         }
 
         [Fact]

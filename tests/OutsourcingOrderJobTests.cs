@@ -46,11 +46,22 @@ namespace BrilaTro.FromERP.YS.Tests
             });
         }
 
-        private static void Pending(string id)
+        private static void Pending(params string[] ids)
         {
             Reset("ICSOutsourcingOrderNEW", tables: new[] { "ICSOutsourcingOrder", "ICSOOPick", "ICSWarehouse", Middle + ".DBO.ICSOutsourcingOrderList" });
             Exec(Main, "INSERT INTO ICSWarehouse (ID, WarehouseCode, WarehouseName, ERPID, WorkPoint) VALUES ('1', 'WH01', N'原料仓', 'W1', '6000')");
-            Exec(Middle, "INSERT INTO ICSOutsourcingOrderList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'WW-" + id + "', 0)");
+            foreach (string id in ids)
+                Exec(Middle, "INSERT INTO ICSOutsourcingOrderList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'WW-" + id + "', 0)");
+        }
+
+        private static void ResetList()
+        {
+            Reset("ICSOutsourcingOrderList", "委外订单", "标准委外", Middle + ".DBO.ICSOutsourcingOrderList", Middle + ".DBO.ICSOutsourcingOrderLists");
+        }
+
+        private static string SyncTime()
+        {
+            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSOutsourcingOrderList" + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
         }
 
         [Fact]
@@ -67,6 +78,77 @@ namespace BrilaTro.FromERP.YS.Tests
 
             AssertStaged("ICSOutsourcingOrderList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "OO1|ORG6000|6000|WW-OO1|0", "OO2|ORG6000|6000|WW-OO2|0" },
                 "ICSOutsourcingOrderList", before);
+        }
+
+        [Fact]
+        public void OutsourcingOrderListKeepsTheSyncTimeWhenYsRefusesATypeNameMatchesNoTypeOrTheDatabaseRefusesAPage()
+        {
+            ResetList();
+            SeedSyncTime("ICSOutsourcingOrderList", "2026-01-10 00:00:00");
+            Serve(Order("OO1", "OT1", "2026-02-01 00:00:00"));
+
+            RunWithWrongSecret(new ICSOutsourcingOrderList());
+
+            AssertStaged("ICSOutsourcingOrderList", "YSID", new string[0]);
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+
+            // The first type is staged, the second matches no enabled type.
+            Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'无此类型'");
+
+            Run(new ICSOutsourcingOrderList());
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+
+            // An id longer than the staging column.
+            ResetList();
+            SeedSyncTime("ICSOutsourcingOrderList", "2026-01-10 00:00:00");
+            Serve(Order(new string('9', 101), "OT1", "2026-02-01 00:00:00"));
+
+            Run(new ICSOutsourcingOrderList());
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+        }
+
+        [Fact]
+        public void OutsourcingOrderListSyncsTheNextPlantWhenAPlantHasNoOrganisation()
+        {
+            ResetList();
+            Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('5000') INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('" + WorkPoint + "')");
+            SeedSyncTime("ICSOutsourcingOrderList", "2026-01-10 00:00:00");
+            Serve(Order("OO1", "OT1", "2026-02-01 00:00:00"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSOutsourcingOrderList());
+
+            AssertStaged("ICSOutsourcingOrderList", "YSID, OrgCode", new[] { "OO1|6000" }, "ICSOutsourcingOrderList", before);
+        }
+
+        [Fact]
+        public void OutsourcingOrderListStagesEveryTypeWhenNoTypeIsConfigured()
+        {
+            ResetList();
+            Exec(Main, "DELETE Sys_SRM_ItemsDetail");
+            SeedSyncTime("ICSOutsourcingOrderList", "2026-01-10 00:00:00");
+            Serve(Order("OO1", "OT1", "2026-02-01 00:00:00"), Order("OO4", "OT2", "2026-02-03 00:00:00"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSOutsourcingOrderList());
+
+            AssertStaged("ICSOutsourcingOrderList", "YSID", new[] { "OO1", "OO4" }, "ICSOutsourcingOrderList", before);
+        }
+
+        [Fact]
+        public void OutsourcingOrderNewGoesOnAfterAFailingOrder()
+        {
+            Pending("OO1", "OO2");
+            JObject unknownVendor = Order("OO1", "OT1", "2026-02-01 00:00:00");
+            unknownVendor["orderSubcontract"]["subcontractVendorId"] = "V9";
+            Serve(unknownVendor, Order("OO2", "OT1", "2026-02-01 00:00:00"));
+
+            Run(new ICSOutsourcingOrderNEW());
+
+            Assert.Equal(new[] { "OO1|0", "OO2|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSOutsourcingOrderList ORDER BY YSID"));
+            Assert.Equal(new[] { "OO2-1", "OO2-2" }, Joined(Main, "SELECT OODetailID FROM ICSOutsourcingOrder ORDER BY OODetailID"));
         }
 
         [Fact]
