@@ -42,8 +42,8 @@ namespace BrilaTro.FromERP.YS
         }
 
         /// <summary>
-        /// The whole plant loop sits inside one try. An exception for one plant is logged and skips
-        /// every plant after it in this run.
+        /// Each plant runs in its own try. An exception for one plant is logged, keeps that plant's
+        /// sync time and the run goes on with the next plant.
         /// </summary>
         public void Execute()
         {
@@ -66,207 +66,103 @@ namespace BrilaTro.FromERP.YS
 
                 foreach (DataRow dt in ICSHelper.GetERPDB(Connstring).Rows)
                 {
-                    string ERPDB = ICSHelper.GetConfigString()["ERPDB"];
-                    string WorkPoint = dt["WorkPointCode"].ToString();//工厂满足一个更新
-                    string String = this.GetType().Name + WorkPoint;
-                    // The ERPDB setting is a format string whose {0} receives the plant code.
-                    ERPDB = string.Format(ERPDB, WorkPoint);
-
-                    string SynUrl = "";
-                    string access_token = "";
-
-                    access_token = YSHepler.GetToken();
-                    SynUrl = YSHepler.GetSELECTURL();
-
-
-
-                    // This expects at least one row with a DateTime value; Convert.ToDateTime
-                    // below fails on an empty one.
-                    String time1 = ICSHelper.GetlastTime(Connstring, FuncName, String, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
-
-                    String OrgId = "";
-                    YSHepler.ORG ORG = new YSHepler.ORG();
-                    ORG.includeDisabled = true;
-                    string[] args1 = { WorkPoint };
-                    ORG.code = args1;
-                    string jsonparam = JsonConvert.SerializeObject(ORG);
-                    JObject getjson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/digitalModel/queryOrgFuncList?access_token={access_token}", jsonparam, "", "POST"));
-
-                    // If the org lookup is not 200, OrgId stays empty and the receipt queries go
-                    // out with an empty org_id.
-                    if (getjson["code"].ToString() == "200")
+                    try
                     {
+                        string ERPDB = ICSHelper.GetConfigString()["ERPDB"];
+                        string WorkPoint = dt["WorkPointCode"].ToString();//工厂满足一个更新
+                        string String = this.GetType().Name + WorkPoint;
+                        // The ERPDB setting is a format string whose {0} receives the plant code.
+                        ERPDB = string.Format(ERPDB, WorkPoint);
 
-                        OrgId = getjson["data"][0]["orgId"].ToString();
+                        string SynUrl = "";
+                        string access_token = "";
 
-                    }
+                        access_token = YSHepler.GetToken();
+                        SynUrl = YSHepler.GetSELECTURL();
 
-                    jsonparam = "";
 
-                    string TransIdset = "";
-                    // The F_Define1..4 columns come from this table, read by job class name.
-                    DataTable ysSQLSZ =  ICSHelper.getYS(Connstring, this.GetType().Name);
-                    getjson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/digitalModel/transtype/tree?access_token={access_token}", jsonparam, "", "POST"));
-                    if (getjson["code"].ToString() == "200")
-                    {
 
-                        foreach (var item in getjson["data"])
+                        // This expects at least one row with a DateTime value; Convert.ToDateTime
+                        // below fails on an empty one.
+                        String time1 = ICSHelper.GetlastTime(Connstring, FuncName, String, WorkPoint, "", "#TempPO").Rows[0]["DateTime"].ToString();
+
+                        String OrgId = "";
+                        YSHepler.ORG ORG = new YSHepler.ORG();
+                        ORG.includeDisabled = true;
+                        string[] args1 = { WorkPoint };
+                        ORG.code = args1;
+                        string jsonparam = JsonConvert.SerializeObject(ORG);
+                        JObject getjson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/digitalModel/queryOrgFuncList?access_token={access_token}", jsonparam, "", "POST"));
+
+                        // If the org lookup is not 200, this plant is skipped and its time is kept.
+                        if (getjson["code"].ToString() == "200")
                         {
 
-                            // Only transaction types under this top-level node are searched, two
-                            // levels deep. If several match F_Define1, the last one wins.
-                            // TransIdset stays empty when none match.
-                            if (item["name"].ToString() == "采购供应")
+                            OrgId = getjson["data"][0]["orgId"].ToString();
+
+                        }
+                        else
+                            throw new Exception(getjson.ToString());
+
+                        jsonparam = "";
+
+                        string TransIdset = "";
+                        // The F_Define1..4 columns come from this table, read by job class name.
+                        DataTable ysSQLSZ =  ICSHelper.getYS(Connstring, this.GetType().Name);
+                        getjson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/digitalModel/transtype/tree?access_token={access_token}", jsonparam, "", "POST"));
+                        if (getjson["code"].ToString() == "200")
+                        {
+
+                            foreach (var item in getjson["data"])
                             {
-                                foreach (var item1 in item["children"])
+
+                                // Only transaction types under this top-level node are searched, two
+                                // levels deep. If several match F_Define1, the last one wins.
+                                // TransIdset stays empty when none match.
+                                if (item["name"].ToString() == "采购供应")
                                 {
-                                    foreach (var item2 in item1["children"])
+                                    foreach (var item1 in item["children"])
                                     {
-                                        // The first row's F_Define1 is used. This is read only
-                                        // when the node above exists.
-                                        if(item2["name"].ToString() == ysSQLSZ.Rows[0]["F_Define1"].ToString())
+                                        foreach (var item2 in item1["children"])
                                         {
-                                            TransIdset = item2["id"].ToString();
+                                            // The first row's F_Define1 is used, if there is a row.
+                                            if(ysSQLSZ.Rows.Count > 0 && item2["name"].ToString() == ysSQLSZ.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                TransIdset = item2["id"].ToString();
+                                            }
+
                                         }
 
                                     }
-
-                                }
-                            }                        
-                        }
-
-                    }
-
-                    // Each non-empty F_Define2..4 value across all rows becomes one query pass.
-                    // Duplicates are not removed, so a repeated name is fetched twice.
-                    List<string> Conditionlis = new List<string>();
-                    foreach (DataRow day in ysSQLSZ.Rows)
-                    {
-                        if(day["F_Define2"].ToString() != "")
-                        {
-                            Conditionlis.Add(day["F_Define2"].ToString());
-                        }
-                        if (day["F_Define3"].ToString() != "")
-                        {
-                            Conditionlis.Add(day["F_Define3"].ToString());
-                        }
-                        if (day["F_Define4"].ToString() != "")
-                        {
-                            Conditionlis.Add(day["F_Define4"].ToString());
-                        }
-
-                    }
-
-                    // With no type names configured, all receipts with status 0 are fetched
-                    // without a bustype filter.
-                    if(Conditionlis.Count == 0)
-                    {
-                        DYS dYS = new DYS();
-                        List<DYSs> DYSs = new List<DYSs>();
-                        dYS.pageSize = 500;
-                        dYS.pageIndex = 1;
-                        dYS.org_id = OrgId;
-                        DYSs Q1 = new DYSs();
-                        Q1.field = "pubts";
-                        Q1.op = "gt";
-                        // The filter is strictly greater than the last sync time. Example: a last
-                        // time of 2000-01-01 10:00:00 excludes a receipt stamped exactly 10:00:00.
-                        Q1.value1 = Convert.ToDateTime(time1).ToString("yyyy-MM-dd HH:mm:ss");
-                        DYSs.Add(Q1);
-                        DYSs Q2 = new DYSs();
-                        Q2.field = "status";
-                        Q2.op = "eq";
-                        Q2.value1 = "0";
-                        DYSs.Add(Q2);
-                        dYS.simpleVOs = DYSs;
-                        string YSDataStr = JsonConvert.SerializeObject(dYS);
-                        JObject YSDatajson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/scm/othinrecord/list?access_token={access_token}", YSDataStr, "", "POST"));
-                        if (YSDatajson["code"].ToString() == "200")
-                        {
-
-                            // Duplicates by id are dropped only within this page; the first record
-                            // per id is kept. BulkInsertUsers stages and merges the page before
-                            // the delete below.
-                            BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(YSDatajson["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), OrgId, WorkPoint);
-                            // The staging table is emptied after every page, so it holds one page
-                            // at a time and the merge never sees an earlier page again.
-                            string Detele = @" delete " + ICSdb + ".DBO.ICSOtherInLists ";
-                            ICSHelper.ExecuteDate(Connstring, Detele);
-
-
-
-                            // The page count comes from the first response only. Example:
-                            // endPageIndex 3 at pageSize 500 means pages 2 and 3 are requested
-                            // next, for up to 1500 records.
-                            int End = Convert.ToInt32(YSDatajson["data"]["endPageIndex"].ToString());
-                            if (End > 1)
-                            {
-                                for (int i = 2; i <= End; i++)
-                                {
-                                    dYS.pageIndex = i;
-                                    YSDataStr = JsonConvert.SerializeObject(dYS);
-                                    YSDatajson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/scm/othinrecord/list?access_token={access_token}", YSDataStr, "", "POST"));
-                                    // A page that does not return 200 is skipped without retry,
-                                    // but the sync time is still recorded below.
-                                    if (YSDatajson["code"].ToString() == "200")
-                                    {
-
-                                        BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(YSDatajson["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), OrgId, WorkPoint);
-                                        Detele = @" delete " + ICSdb + ".DBO.ICSOtherInLists ";
-                                        ICSHelper.ExecuteDate(Connstring, Detele);
-
-                                    }
-                                }
-
+                                }                        
                             }
 
                         }
 
-                        // The time is stored even if the first query failed, so the next run
-                        // starts from this run's start time.
-                        string timestr2 = @"select '" + Synchronized + @"' MTIME into  #TempPickIN   delete " + ICSdb + ".DBO.ICSOtherInLists ";
-                        timestr2 = ICSHelper.Time(FuncName, String, WorkPoint, timestr2, "#TempPickIN");
-                        timestr2 += @"  DROP TABLE #TempPickIN ";
-                        // {0} and {1} in the SQL built by ICSHelper.Time are filled with the plant
-                        // code and the formatted ERPDB.
-                        timestr2 = string.Format(timestr2, WorkPoint, ERPDB);
-                        ICSHelper.ExecuteDate(Connstring, timestr2);
-                    }
-                    else
-                    {
-                        foreach (String dt1 in Conditionlis)
+                        // Each non-empty F_Define2..4 value across all rows becomes one query pass.
+                        // Duplicates are not removed, so a repeated name is fetched twice.
+                        List<string> Conditionlis = new List<string>();
+                        foreach (DataRow day in ysSQLSZ.Rows)
                         {
-                            string IdStr1 = "";
-
-
-
-                            YSHepler.Date _Date = new YSHepler.Date();
-                            _Date.path = TransIdset;
-                            YSHepler.page page = new YSHepler.page();
-                            page.pageSize = 500;
-                            page.pageIndex = 1;
-                            _Date.page = page;
-                            jsonparam = JsonConvert.SerializeObject(_Date);
-                            // Only the first 500 transaction types under TransIdset are read. A
-                            // type name beyond them is never matched.
-                            getjson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/digitalModel/transtype/list?access_token={access_token}", jsonparam, "", "POST"));
-                            if (getjson["code"].ToString() == "200")
+                            if(day["F_Define2"].ToString() != "")
                             {
-
-                                foreach (var item in getjson["data"]["recordList"])
-                                {
-
-                                    // A match needs the Chinese name equal to the configured value
-                                    // and enable equal to "1". With no match, IdStr1 stays empty
-                                    // and the query filters on an empty bustype.
-                                    if (item["name"]["zh_CN"].ToString() == dt1 & item["enable"].ToString() == "1")
-                                    {
-                                        IdStr1 = item["id"].ToString();
-                                    }
-
-                                }
+                                Conditionlis.Add(day["F_Define2"].ToString());
+                            }
+                            if (day["F_Define3"].ToString() != "")
+                            {
+                                Conditionlis.Add(day["F_Define3"].ToString());
+                            }
+                            if (day["F_Define4"].ToString() != "")
+                            {
+                                Conditionlis.Add(day["F_Define4"].ToString());
                             }
 
+                        }
+
+                        // With no type names configured, all receipts with status 0 are fetched
+                        // without a bustype filter.
+                        if(Conditionlis.Count == 0)
+                        {
                             DYS dYS = new DYS();
                             List<DYSs> DYSs = new List<DYSs>();
                             dYS.pageSize = 500;
@@ -275,6 +171,8 @@ namespace BrilaTro.FromERP.YS
                             DYSs Q1 = new DYSs();
                             Q1.field = "pubts";
                             Q1.op = "gt";
+                            // The filter is strictly greater than the last sync time. Example: a last
+                            // time of 2000-01-01 10:00:00 excludes a receipt stamped exactly 10:00:00.
                             Q1.value1 = Convert.ToDateTime(time1).ToString("yyyy-MM-dd HH:mm:ss");
                             DYSs.Add(Q1);
                             DYSs Q2 = new DYSs();
@@ -282,23 +180,26 @@ namespace BrilaTro.FromERP.YS
                             Q2.op = "eq";
                             Q2.value1 = "0";
                             DYSs.Add(Q2);
-                            DYSs Q3 = new DYSs();
-                            Q3.field = "bustype";
-                            Q3.op = "eq";
-                            Q3.value1 = IdStr1;
-                            DYSs.Add(Q3);
                             dYS.simpleVOs = DYSs;
                             string YSDataStr = JsonConvert.SerializeObject(dYS);
                             JObject YSDatajson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/scm/othinrecord/list?access_token={access_token}", YSDataStr, "", "POST"));
                             if (YSDatajson["code"].ToString() == "200")
                             {
 
+                                // Duplicates by id are dropped only within this page; the first record
+                                // per id is kept. BulkInsertUsers stages and merges the page before
+                                // the delete below.
                                 BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(YSDatajson["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), OrgId, WorkPoint);
+                                // The staging table is emptied after every page, so it holds one page
+                                // at a time and the merge never sees an earlier page again.
                                 string Detele = @" delete " + ICSdb + ".DBO.ICSOtherInLists ";
                                 ICSHelper.ExecuteDate(Connstring, Detele);
 
 
 
+                                // The page count comes from the first response only. Example:
+                                // endPageIndex 3 at pageSize 500 means pages 2 and 3 are requested
+                                // next, for up to 1500 records.
                                 int End = Convert.ToInt32(YSDatajson["data"]["endPageIndex"].ToString());
                                 if (End > 1)
                                 {
@@ -307,6 +208,8 @@ namespace BrilaTro.FromERP.YS
                                         dYS.pageIndex = i;
                                         YSDataStr = JsonConvert.SerializeObject(dYS);
                                         YSDatajson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/scm/othinrecord/list?access_token={access_token}", YSDataStr, "", "POST"));
+                                        // A page that does not return 200 throws, so the sync time
+                                        // below is not recorded.
                                         if (YSDatajson["code"].ToString() == "200")
                                         {
 
@@ -315,23 +218,138 @@ namespace BrilaTro.FromERP.YS
                                             ICSHelper.ExecuteDate(Connstring, Detele);
 
                                         }
+                                        else
+                                            throw new Exception(YSDatajson.ToString());
                                     }
 
                                 }
 
                             }
+                            else
+                                throw new Exception(YSDatajson.ToString());
 
-                            // The sync time is written once per type name, always with the same
-                            // Synchronized value.
+                            // The time is stored only when every page was read, so the next run
+                            // starts from this run's start time.
+                            string timestr2 = @"select '" + Synchronized + @"' MTIME into  #TempPickIN   delete " + ICSdb + ".DBO.ICSOtherInLists ";
+                            timestr2 = ICSHelper.Time(FuncName, String, WorkPoint, timestr2, "#TempPickIN");
+                            timestr2 += @"  DROP TABLE #TempPickIN ";
+                            // {0} and {1} in the SQL built by ICSHelper.Time are filled with the plant
+                            // code and the formatted ERPDB.
+                            timestr2 = string.Format(timestr2, WorkPoint, ERPDB);
+                            ICSHelper.ExecuteDate(Connstring, timestr2);
+                        }
+                        else
+                        {
+                            foreach (String dt1 in Conditionlis)
+                            {
+                                string IdStr1 = "";
+
+
+
+                                YSHepler.Date _Date = new YSHepler.Date();
+                                _Date.path = TransIdset;
+                                YSHepler.page page = new YSHepler.page();
+                                page.pageSize = 500;
+                                page.pageIndex = 1;
+                                _Date.page = page;
+                                jsonparam = JsonConvert.SerializeObject(_Date);
+                                // Only the first 500 transaction types under TransIdset are read. A
+                                // type name beyond them is never matched.
+                                getjson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/digitalModel/transtype/list?access_token={access_token}", jsonparam, "", "POST"));
+                                if (getjson["code"].ToString() == "200")
+                                {
+
+                                    foreach (var item in getjson["data"]["recordList"])
+                                    {
+
+                                        // A match needs the Chinese name equal to the configured value
+                                        // and enable equal to "1". With no match, the plant is skipped
+                                        // below and its time is kept.
+                                        if (item["name"]["zh_CN"].ToString() == dt1 & item["enable"].ToString() == "1")
+                                        {
+                                            IdStr1 = item["id"].ToString();
+                                        }
+
+                                    }
+                                }
+                                else
+                                    throw new Exception(getjson.ToString());
+                                if (IdStr1 == "")
+                                    throw new Exception("未找到交易类型：" + dt1);
+
+                                DYS dYS = new DYS();
+                                List<DYSs> DYSs = new List<DYSs>();
+                                dYS.pageSize = 500;
+                                dYS.pageIndex = 1;
+                                dYS.org_id = OrgId;
+                                DYSs Q1 = new DYSs();
+                                Q1.field = "pubts";
+                                Q1.op = "gt";
+                                Q1.value1 = Convert.ToDateTime(time1).ToString("yyyy-MM-dd HH:mm:ss");
+                                DYSs.Add(Q1);
+                                DYSs Q2 = new DYSs();
+                                Q2.field = "status";
+                                Q2.op = "eq";
+                                Q2.value1 = "0";
+                                DYSs.Add(Q2);
+                                DYSs Q3 = new DYSs();
+                                Q3.field = "bustype";
+                                Q3.op = "eq";
+                                Q3.value1 = IdStr1;
+                                DYSs.Add(Q3);
+                                dYS.simpleVOs = DYSs;
+                                string YSDataStr = JsonConvert.SerializeObject(dYS);
+                                JObject YSDatajson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/scm/othinrecord/list?access_token={access_token}", YSDataStr, "", "POST"));
+                                if (YSDatajson["code"].ToString() == "200")
+                                {
+
+                                    BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(YSDatajson["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), OrgId, WorkPoint);
+                                    string Detele = @" delete " + ICSdb + ".DBO.ICSOtherInLists ";
+                                    ICSHelper.ExecuteDate(Connstring, Detele);
+
+
+
+                                    int End = Convert.ToInt32(YSDatajson["data"]["endPageIndex"].ToString());
+                                    if (End > 1)
+                                    {
+                                        for (int i = 2; i <= End; i++)
+                                        {
+                                            dYS.pageIndex = i;
+                                            YSDataStr = JsonConvert.SerializeObject(dYS);
+                                            YSDatajson = JObject.Parse(YSHepler.HttpPost($"{SynUrl}/yonbip/scm/othinrecord/list?access_token={access_token}", YSDataStr, "", "POST"));
+                                            if (YSDatajson["code"].ToString() == "200")
+                                            {
+
+                                                BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(YSDatajson["data"]["recordList"].ToString()).GroupBy(p => p.id).Select(g => g.First()).ToList(), OrgId, WorkPoint);
+                                                Detele = @" delete " + ICSdb + ".DBO.ICSOtherInLists ";
+                                                ICSHelper.ExecuteDate(Connstring, Detele);
+
+                                            }
+                                            else
+                                                throw new Exception(YSDatajson.ToString());
+                                        }
+
+                                    }
+
+                                }
+                                else
+                                    throw new Exception(YSDatajson.ToString());
+
+                            }
+                            // The sync time is written once, after every type name was read.
                             string timestr2 = @"select '" + Synchronized + @"' MTIME into  #TempPickIN   delete " + ICSdb + ".DBO.ICSOtherInLists ";
                             timestr2 = ICSHelper.Time(FuncName, String, WorkPoint, timestr2, "#TempPickIN");
                             timestr2 += @"  DROP TABLE #TempPickIN ";
                             timestr2 = string.Format(timestr2, WorkPoint, ERPDB);
                             ICSHelper.ExecuteDate(Connstring, timestr2);
                         }
-                    }
 
                     
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
+                    }
                 }
             }
             catch (Exception e)
@@ -374,8 +392,8 @@ namespace BrilaTro.FromERP.YS
 
         /// <summary>
         /// Stages one batch in ICSOtherInLists on the ysdbstring connection, then merges it into
-        /// ICSOtherInList. Errors are logged and swallowed, so the caller still deletes staging and
-        /// continues. An empty list still runs the merge against whatever staging holds.
+        /// ICSOtherInList. Staging is emptied first. Errors are logged and rethrown, so the caller
+        /// keeps the plant's sync time.
         /// </summary>
         private static void BulkInsertUsers(List<InvLists> users, string ORG, string WorkPoint)
         {
@@ -399,6 +417,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(ysdbstring))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSOtherInLists", connection))
+                        clear.ExecuteNonQuery();
 
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
@@ -443,6 +463,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
             }
         }
     }

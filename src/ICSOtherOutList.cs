@@ -45,8 +45,8 @@ namespace BrilaTro.FromERP.YS
             return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
-        /// Runs one sync over every plant. Any exception not caught in BulkInsertUsers ends the
-        /// whole run, and plants after the failing one are not processed.
+        /// Runs one sync over every plant. An exception for one plant is logged, keeps that plant's
+        /// sync time and the run goes on with the next plant.
         /// </summary>
         public void Execute()
         {
@@ -63,305 +63,326 @@ namespace BrilaTro.FromERP.YS
                 DataTable Pconfig = ICSHelper.GetERPDB(CONN);
                 foreach (DataRow Row in Pconfig.Rows)
                 {
-                    string TptString = ICSHelper.GetConfigString()["ERPDB"];
-                    // The plant code drives three things: the ERP organisation lookup, the "{0}"
-                    // placeholder in the ERPDB setting, and the key of this job's sync-time
-                    // record.
-                    var Point = Row["WorkPointCode"].ToString();
-                    // The sync time is stored per class and plant. For plant "P1" the key is
-                    // "ICSOtherOutListP1", so each plant keeps its own cursor.
-                    var ClassName = this.GetType().Name+ Point;//获取类名 
-
-                    TptString = string.Format(TptString, Point);
-                    List<string> DataList = new List<string>();
-
-                    var ACCESS_TOKEN = YSHepler.GetToken();
-
-                    var RESTFUL = YSHepler.GetSELECTURL();
-
-                    var Parameters = new Dictionary<string, string>();
-
-                    // Reads the last successful sync time for this class and plant. Row 0 must
-                    // exist, or the run stops with an exception.
-                    var ERPTitel = ICSHelper.GetlastTime(CONN, NameSpace, ClassName, Point, "", "#TempPO");
-                    var lastTime = ERPTitel.Rows[0]["DateTime"].ToString();
-                    //组织ID
-                    string ORGID = "";
-
-                    //构造请求体
-                    YSHepler.ORG ORG = new YSHepler.ORG
+                    try
                     {
-                        includeDisabled = true,
-                        code = new string[] { Point }
-                    };
-                    string RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(ORG);
-                    var oREsult = JObject.Parse(
+                        string TptString = ICSHelper.GetConfigString()["ERPDB"];
+                        // The plant code drives three things: the ERP organisation lookup, the "{0}"
+                        // placeholder in the ERPDB setting, and the key of this job's sync-time
+                        // record.
+                        var Point = Row["WorkPointCode"].ToString();
+                        // The sync time is stored per class and plant. For plant "P1" the key is
+                        // "ICSOtherOutListP1", so each plant keeps its own cursor.
+                        var ClassName = this.GetType().Name+ Point;//获取类名 
 
-                            YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + ACCESS_TOKEN,
-                            RequestUrl, "", "POST")
-                            );
-                    // If the organisation lookup does not return code 200, ORGID stays empty and
-                    // the list queries go out with an empty org_id.
-                    if (oREsult["code"].ToString() == "200")
-                    {
-                        ORGID = oREsult["data"][0]["orgId"].ToString();
-                    }
-                    RequestUrl = string.Empty;
-                    var TYPEID = string.Empty;
-                    
-                    // Configuration rows for this job. F_Define1 names the transaction-type
-                    // branch, and F_Define2 to F_Define4 name the business types to fetch. Row 0
-                    // must exist.
-                    var Data = ICSHelper.getYS(CONN, this.GetType().Name);
-                    var TREE = JObject.Parse(
-                            YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/transtype/tree?access_token=" + ACCESS_TOKEN,
-                            RequestUrl, "", "POST")
-                            );
-                    
-                    if (TREE["code"].ToString() == "200")
-                    {
-                        foreach (var Result in TREE["data"])
-                        {
-                            // Only the children of the "采购供应" node are searched, two levels deep.
-                            // If several nodes match, the last one wins.
-                            if (Result["name"].ToString() == "采购供应")
-                            {
-                           
+                        TptString = string.Format(TptString, Point);
+                        List<string> DataList = new List<string>();
 
-                                foreach (var single in Result["children"])
-                                {
-                                    foreach (var childrensingle in single["children"])
-                                    {
-                                        if (childrensingle["name"].ToString() == Data.Rows[0]["F_Define1"].ToString())
-                                        {
-                                            TYPEID = childrensingle["id"].ToString();
-                                        }
-                                    }
-                                }
+                        var ACCESS_TOKEN = YSHepler.GetToken();
 
-                            }
-                        }
-                    }
+                        var RESTFUL = YSHepler.GetSELECTURL();
 
-                    // Collects every non-empty business-type name from all configuration rows.
-                    // Duplicates are kept, so the same type would be queried twice.
-                    var State = new List<string>();
-                    foreach (DataRow yea in Data.Rows)
-                    {
-                        if (yea["F_Define2"].ToString() != "")
+                        var Parameters = new Dictionary<string, string>();
+
+                        // Reads the last successful sync time for this class and plant. Row 0 must
+                        // exist, or this plant stops with an exception.
+                        var ERPTitel = ICSHelper.GetlastTime(CONN, NameSpace, ClassName, Point, "", "#TempPO");
+                        var lastTime = ERPTitel.Rows[0]["DateTime"].ToString();
+                        //组织ID
+                        string ORGID = "";
+
+                        //构造请求体
+                        YSHepler.ORG ORG = new YSHepler.ORG
                         {
-                            
-                            State.Add(yea["F_Define2"].ToString());
-                        }
-                        if (yea["F_Define3"].ToString() != "")
-                        {
-                          
-                            State.Add(yea["F_Define3"].ToString());
-                        }
-                        if (yea["F_Define4"].ToString() != "")
-                        {
-                            
-                            State.Add(yea["F_Define4"].ToString());
-                        }
-                    }
-                    // With no business types configured, one query covers all other-outbound
-                    // documents of the organisation. Otherwise one query runs per type.
-                    if (State.Count == 0)
-                    {
-                        DYS re = new DYS
-                        {
-                            pageSize = 500,
-                            pageIndex = 1,
-                            org_id = ORGID
+                            includeDisabled = true,
+                            code = new string[] { Point }
                         };
-                        List<DYSs> reT = new List<DYSs>(){new DYSs
-                        {
-                            // Documents published strictly after the last sync time and with
-                            // status 0 are fetched. Status 0 is treated as unaudited, so audited
-                            // documents are never pulled.
-                            field = "pubts",
-                           op= "gt",
-                            value1 = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss"),
-                        },
-                            new DYSs {
-                            field= "status",
-                            op= "eq",
-                            value1= "0"
-                            },
-                        };
-                        re.simpleVOs = reT;
-                        RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(re);
-                        oREsult = JObject.Parse(
-                                YSHepler.HttpPost(RESTFUL + "/yonbip/scm/othoutrecord/list?access_token=" + ACCESS_TOKEN,
+                        string RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(ORG);
+                        var oREsult = JObject.Parse(
+
+                                YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + ACCESS_TOKEN,
                                 RequestUrl, "", "POST")
                                 );
+                        // If the organisation lookup does not return code 200, this plant is skipped
+                        // and its sync time is kept.
                         if (oREsult["code"].ToString() == "200")
                         {
-                            // Only the id and code fields are read from each record. Other fields
-                            // in the response are ignored.
-                            var Result = JsonConvert.DeserializeObject<List<InvLists>>(oREsult["data"]["recordList"].ToString());
-                            // Duplicates by id are removed before the bulk copy, because MERGE
-                            // fails when two source rows match the same target row.
-                            BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
-                            // Clears the staging table after each page, so the next page's MERGE
-                            // sees only its own rows.
-                            string DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                            ICSHelper.ExecuteDate(CONN, DelTemp);
-                            // endPageIndex is the last page number. Page 1 has already been
-                            // handled, so the loop fetches pages 2 through endPageIndex. For
-                            // example, 1,200 records at 500 per page give endPageIndex 3, and the
-                            // loop fetches pages 2 and 3.
-                            int pageceshu = Convert.ToInt32(oREsult["data"]["endPageIndex"].ToString());
-                            if (Convert.ToInt32(oREsult["data"]["endPageIndex"].ToString()) > 1)
-                            {
-                                for (int i = 2; i <= pageceshu; i++)
-                                {
-                                    re.pageIndex = i;
-                                    RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(re);
-                                    oREsult = JObject.Parse(
-                                        YSHepler.HttpPost(RESTFUL + "/yonbip/scm/othoutrecord/list?access_token=" + ACCESS_TOKEN,
-                                        RequestUrl, "", "POST")
-                                        );
-                                    // A page that fails is skipped without a retry. The sync time
-                                    // is still advanced below, so that page's records are not
-                                    // requested again by time.
-                                    if (oREsult["code"].ToString() == "200")
-                                    {
-                                        Result = JsonConvert.DeserializeObject<List<InvLists>>(oREsult["data"]["recordList"].ToString());
-                                        BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
-                                        DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                                        ICSHelper.ExecuteDate(CONN, DelTemp);
-                                    }
-                                }
-                            }
+                            ORGID = oREsult["data"][0]["orgId"].ToString();
                         }
-                        // TempTime was taken before any ERP call. Storing it as the new cursor
-                        // means documents changed during this run are fetched again next time
-                        // rather than lost.
-                        string SQLSTR_V = "select '" + TempTime + "' MTIME into  #TempPick";
-                        SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                        SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempPick");
-                        SQLSTR_V += "  DROP TABLE #TempPick ";
-                        // "{0}" becomes the plant code and "{1}" the plant's ERPDB string in the
-                        // SQL built by ICSHelper.Time.
-                        SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
-                        ICSHelper.ExecuteDate(CONN, SQLSTR_V);
-                    }
-                    // Each business type triggers its own paged query and its own sync-time
-                    // update, all from the same lastTime and TempTime.
-                    foreach (string FOR in State)
-                    {
-                        // If no enabled transaction type has this name, Code stays empty and the
-                        // bustype filter compares against an empty value.
-                        var Code = "";
-                        YSHepler.Date Date = new YSHepler.Date()
-                        {
-                            path = TYPEID,
-                        };
-                        YSHepler.page page = new YSHepler.page()
-                        {
-                            pageSize = 500,
-                            pageIndex = 1,
-                        };
-                        Date.page = page;
-                        RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(Date);
-                        TREE = JObject.Parse(
-                                YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/transtype/list?access_token=" + ACCESS_TOKEN,
+                        else
+                            throw new Exception(oREsult.ToString());
+                        RequestUrl = string.Empty;
+                        var TYPEID = string.Empty;
+                    
+                        // Configuration rows for this job. F_Define1 names the transaction-type
+                        // branch, and F_Define2 to F_Define4 name the business types to fetch.
+                        var Data = ICSHelper.getYS(CONN, this.GetType().Name);
+                        var TREE = JObject.Parse(
+                                YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/transtype/tree?access_token=" + ACCESS_TOKEN,
                                 RequestUrl, "", "POST")
                                 );
+                    
                         if (TREE["code"].ToString() == "200")
                         {
-                            foreach (var Result in TREE["data"]["recordList"])
+                            foreach (var Result in TREE["data"])
                             {
-                                // Matched on the Chinese name and the enable flag "1". If several
-                                // records match, the last one wins.
-                                if (Result["name"]["zh_CN"].ToString() == FOR && Result["enable"].ToString() == "1")
+                                // Only the children of the "采购供应" node are searched, two levels deep.
+                                // If several nodes match, the last one wins.
+                                if (Result["name"].ToString() == "采购供应")
                                 {
-                                    Code = Result["id"].ToString();
+                           
+
+                                    foreach (var single in Result["children"])
+                                    {
+                                        foreach (var childrensingle in single["children"])
+                                        {
+                                            if (Data.Rows.Count > 0 && childrensingle["name"].ToString() == Data.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                TYPEID = childrensingle["id"].ToString();
+                                            }
+                                        }
+                                    }
+
                                 }
                             }
-
                         }
-                        var dys = new DYS()
-                        {
-                            pageSize = 500,
-                            pageIndex = 1,
-                            org_id = ORGID,
-                        };
-                        var Collect = new List<DYSs>() {
-                            new DYSs
-                        {
-                            field = "pubts",
-                            op = "gt",
-                            value1 = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss"),
-                        },
-                        new DYSs
-                        {
-                            field = "status",
-                            op = "eq",
-                            value1 = "0",
-                        },
-                         new DYSs
-                        {
-                            field= "bustype",
-                            op= "eq",
-                            value1= Code
 
-                        }
-                        };
-                        dys.simpleVOs = Collect;
-                        RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(dys);
-                        var OREsults = JObject.Parse(
-                                YSHepler.HttpPost(RESTFUL + "/yonbip/scm/othoutrecord/list?access_token=" + ACCESS_TOKEN,
-                                RequestUrl, "", "POST")
-                                );
-                        if (OREsults["code"].ToString() == "200")
+                        // Collects every non-empty business-type name from all configuration rows.
+                        // Duplicates are kept, so the same type would be queried twice.
+                        var State = new List<string>();
+                        foreach (DataRow yea in Data.Rows)
                         {
-                            var Result = JsonConvert.DeserializeObject<List<InvLists>>(OREsults["data"]["recordList"].ToString());
-                            // Same per-page pattern as above: remove duplicates, bulk copy, merge,
-                            // then clear the staging table.
-                            BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
-                            string DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                            ICSHelper.ExecuteDate(CONN, DelTemp);
-                            // Same paging rule: page 1 is already done, and the loop covers pages
-                            // 2 through endPageIndex.
-                            int pageceshu = Convert.ToInt32(OREsults["data"]["endPageIndex"].ToString());
-                            if (Convert.ToInt32(OREsults["data"]["endPageIndex"].ToString()) > 1)
+                            if (yea["F_Define2"].ToString() != "")
                             {
-                                for (int i = 2; i <= pageceshu; i++)
+                            
+                                State.Add(yea["F_Define2"].ToString());
+                            }
+                            if (yea["F_Define3"].ToString() != "")
+                            {
+                          
+                                State.Add(yea["F_Define3"].ToString());
+                            }
+                            if (yea["F_Define4"].ToString() != "")
+                            {
+                            
+                                State.Add(yea["F_Define4"].ToString());
+                            }
+                        }
+                        // With no business types configured, one query covers all other-outbound
+                        // documents of the organisation. Otherwise one query runs per type.
+                        if (State.Count == 0)
+                        {
+                            DYS re = new DYS
+                            {
+                                pageSize = 500,
+                                pageIndex = 1,
+                                org_id = ORGID
+                            };
+                            List<DYSs> reT = new List<DYSs>(){new DYSs
+                            {
+                                // Documents published strictly after the last sync time and with
+                                // status 0 are fetched. Status 0 is treated as unaudited, so audited
+                                // documents are never pulled.
+                                field = "pubts",
+                               op= "gt",
+                                value1 = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss"),
+                            },
+                                new DYSs {
+                                field= "status",
+                                op= "eq",
+                                value1= "0"
+                                },
+                            };
+                            re.simpleVOs = reT;
+                            RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(re);
+                            oREsult = JObject.Parse(
+                                    YSHepler.HttpPost(RESTFUL + "/yonbip/scm/othoutrecord/list?access_token=" + ACCESS_TOKEN,
+                                    RequestUrl, "", "POST")
+                                    );
+                            if (oREsult["code"].ToString() == "200")
+                            {
+                                // Only the id and code fields are read from each record. Other fields
+                                // in the response are ignored.
+                                var Result = JsonConvert.DeserializeObject<List<InvLists>>(oREsult["data"]["recordList"].ToString());
+                                // Duplicates by id are removed before the bulk copy, because MERGE
+                                // fails when two source rows match the same target row.
+                                BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
+                                // Clears the staging table after each page, so the next page's MERGE
+                                // sees only its own rows.
+                                string DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
+                                ICSHelper.ExecuteDate(CONN, DelTemp);
+                                // endPageIndex is the last page number. Page 1 has already been
+                                // handled, so the loop fetches pages 2 through endPageIndex. For
+                                // example, 1,200 records at 500 per page give endPageIndex 3, and the
+                                // loop fetches pages 2 and 3.
+                                int pageceshu = Convert.ToInt32(oREsult["data"]["endPageIndex"].ToString());
+                                if (Convert.ToInt32(oREsult["data"]["endPageIndex"].ToString()) > 1)
                                 {
-                                    dys.pageIndex = i;
-                                    RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(dys);
-                                    OREsults = JObject.Parse(
-                                        YSHepler.HttpPost(RESTFUL + "/yonbip/scm/othoutrecord/list?access_token=" + ACCESS_TOKEN,
-                                        RequestUrl, "", "POST")
-                                        );
-                                    if (OREsults["code"].ToString() == "200")
+                                    for (int i = 2; i <= pageceshu; i++)
                                     {
-                                        Result = JsonConvert.DeserializeObject<List<InvLists>>(OREsults["data"]["recordList"].ToString());
-                                        BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
-                                        DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                                        ICSHelper.ExecuteDate(CONN, DelTemp);
+                                        re.pageIndex = i;
+                                        RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(re);
+                                        oREsult = JObject.Parse(
+                                            YSHepler.HttpPost(RESTFUL + "/yonbip/scm/othoutrecord/list?access_token=" + ACCESS_TOKEN,
+                                            RequestUrl, "", "POST")
+                                            );
+                                        // A page that fails throws, so the sync time below is not
+                                        // advanced and that page's records are requested again.
+                                        if (oREsult["code"].ToString() == "200")
+                                        {
+                                            Result = JsonConvert.DeserializeObject<List<InvLists>>(oREsult["data"]["recordList"].ToString());
+                                            BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
+                                            DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
+                                            ICSHelper.ExecuteDate(CONN, DelTemp);
+                                        }
+                                        else
+                                            throw new Exception(oREsult.ToString());
                                     }
                                 }
                             }
+                            else
+                                throw new Exception(oREsult.ToString());
+                            // TempTime was taken before any ERP call. Storing it as the new cursor
+                            // means documents changed during this run are fetched again next time
+                            // rather than lost.
+                            string SQLSTR_V = "select '" + TempTime + "' MTIME into  #TempPick";
+                            SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
+                            SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempPick");
+                            SQLSTR_V += "  DROP TABLE #TempPick ";
+                            // "{0}" becomes the plant code and "{1}" the plant's ERPDB string in the
+                            // SQL built by ICSHelper.Time.
+                            SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
+                            ICSHelper.ExecuteDate(CONN, SQLSTR_V);
                         }
-                        // The cursor is written once per business type. Every write stores the
-                        // same TempTime.
-                        var SQLSTR_V = "select '" + TempTime + "' MTIME into  #TempPick";
-                        SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
-                        SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempPick");
-                        SQLSTR_V += "  DROP TABLE #TempPick ";
-                        SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
-                        ICSHelper.ExecuteDate(CONN, SQLSTR_V);
+                        // Each business type triggers its own paged query, all from the same lastTime.
+                        // The sync time is updated once, after all types.
+                        foreach (string FOR in State)
+                        {
+                            // If no enabled transaction type has this name, Code stays empty and the
+                            // plant is skipped with its sync time kept.
+                            var Code = "";
+                            YSHepler.Date Date = new YSHepler.Date()
+                            {
+                                path = TYPEID,
+                            };
+                            YSHepler.page page = new YSHepler.page()
+                            {
+                                pageSize = 500,
+                                pageIndex = 1,
+                            };
+                            Date.page = page;
+                            RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(Date);
+                            TREE = JObject.Parse(
+                                    YSHepler.HttpPost(RESTFUL + "/yonbip/digitalModel/transtype/list?access_token=" + ACCESS_TOKEN,
+                                    RequestUrl, "", "POST")
+                                    );
+                            if (TREE["code"].ToString() == "200")
+                            {
+                                foreach (var Result in TREE["data"]["recordList"])
+                                {
+                                    // Matched on the Chinese name and the enable flag "1". If several
+                                    // records match, the last one wins.
+                                    if (Result["name"]["zh_CN"].ToString() == FOR && Result["enable"].ToString() == "1")
+                                    {
+                                        Code = Result["id"].ToString();
+                                    }
+                                }
+
+                            }
+                            else
+                                throw new Exception(TREE.ToString());
+                            if (Code == "")
+                                throw new Exception("未找到交易类型：" + FOR);
+                            var dys = new DYS()
+                            {
+                                pageSize = 500,
+                                pageIndex = 1,
+                                org_id = ORGID,
+                            };
+                            var Collect = new List<DYSs>() {
+                                new DYSs
+                            {
+                                field = "pubts",
+                                op = "gt",
+                                value1 = Convert.ToDateTime(lastTime).ToString("yyyy-MM-dd HH:mm:ss"),
+                            },
+                            new DYSs
+                            {
+                                field = "status",
+                                op = "eq",
+                                value1 = "0",
+                            },
+                             new DYSs
+                            {
+                                field= "bustype",
+                                op= "eq",
+                                value1= Code
+
+                            }
+                            };
+                            dys.simpleVOs = Collect;
+                            RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(dys);
+                            var OREsults = JObject.Parse(
+                                    YSHepler.HttpPost(RESTFUL + "/yonbip/scm/othoutrecord/list?access_token=" + ACCESS_TOKEN,
+                                    RequestUrl, "", "POST")
+                                    );
+                            if (OREsults["code"].ToString() == "200")
+                            {
+                                var Result = JsonConvert.DeserializeObject<List<InvLists>>(OREsults["data"]["recordList"].ToString());
+                                // Same per-page pattern as above: remove duplicates, bulk copy, merge,
+                                // then clear the staging table.
+                                BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
+                                string DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
+                                ICSHelper.ExecuteDate(CONN, DelTemp);
+                                // Same paging rule: page 1 is already done, and the loop covers pages
+                                // 2 through endPageIndex.
+                                int pageceshu = Convert.ToInt32(OREsults["data"]["endPageIndex"].ToString());
+                                if (Convert.ToInt32(OREsults["data"]["endPageIndex"].ToString()) > 1)
+                                {
+                                    for (int i = 2; i <= pageceshu; i++)
+                                    {
+                                        dys.pageIndex = i;
+                                        RequestUrl = Newtonsoft.Json.JsonConvert.SerializeObject(dys);
+                                        OREsults = JObject.Parse(
+                                            YSHepler.HttpPost(RESTFUL + "/yonbip/scm/othoutrecord/list?access_token=" + ACCESS_TOKEN,
+                                            RequestUrl, "", "POST")
+                                            );
+                                        if (OREsults["code"].ToString() == "200")
+                                        {
+                                            Result = JsonConvert.DeserializeObject<List<InvLists>>(OREsults["data"]["recordList"].ToString());
+                                            BulkInsertUsers(Result.GroupBy(p => p.id).Select(g => g.First()).ToList(), ORGID, Point);
+                                            DelTemp = " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
+                                            ICSHelper.ExecuteDate(CONN, DelTemp);
+                                        }
+                                        else
+                                            throw new Exception(OREsults.ToString());
+                                    }
+                                }
+                            }
+                            else
+                                throw new Exception(OREsults.ToString());
+
+                        }
+                        // The cursor is written once, after every business type was read.
+                        if (State.Count > 0)
+                        {
+                            var SQLSTR_V = "select '" + TempTime + "' MTIME into  #TempPick";
+                            SQLSTR_V += " delete " + TPSConnString + ".DBO.ICSOtherOutLists ";
+                            SQLSTR_V = ICSHelper.Time(NameSpace, ClassName, Point, SQLSTR_V, "#TempPick");
+                            SQLSTR_V += "  DROP TABLE #TempPick ";
+                            SQLSTR_V = string.Format(SQLSTR_V, Point, TptString);
+                            ICSHelper.ExecuteDate(CONN, SQLSTR_V);
+                        }
+
+
+
+
+
 
                     }
-
-
-
-
-
-
+                    catch (Exception err)
+                    {
+                        log.Error(err.ToString());
+                    }
                 }
             }
             catch (Exception err)
@@ -417,6 +438,8 @@ namespace BrilaTro.FromERP.YS
                 using (var sqlBulk = new SqlConnection(TPSYS))
                 {
                     sqlBulk.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSOtherOutLists", sqlBulk))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(sqlBulk))
                     {
                         bulkCopy.DestinationTableName = "ICSOtherOutLists";
@@ -451,9 +474,9 @@ namespace BrilaTro.FromERP.YS
             }
             catch (Exception err)
             {
-                // Failures are only logged, so the caller goes on to clear the staging table and
-                // later advances the sync time anyway.
+                // Failures are logged and rethrown, so the caller keeps the sync time.
                 log.Error(err.ToString());
+                throw;
             }
         }
         #endregion

@@ -87,183 +87,189 @@ namespace BrilaTro.FromERP.YS
                     {
                         foreach (DataRow dtt in dtList.Rows)
                         {
-
-                            string DelWherein = "";
-                            string ysID = dtt["YSID"].ToString();
-                            string Org1 = dtt["Org"].ToString();
-                            // Waits 300 ms before each detail request to slow the rate of calls to
-                            // the ERP.
-                            Thread.Sleep(300);
-                            JObject oInv = JObject.Parse(YSHepler.PostByTokenGet(url + "/yonbip/scm/othoutrecord/detail?access_token=" + token + "&id=" + ysID, headers, "")); //获取其他出库详情
-                            // A code other than "200" goes to the else branch, which stores the
-                            // message and still sets isin=1, so that receipt is not retried.
-                            if (oInv["code"].ToString() == "200") //请求返回成功
+                            try
                             {
-                                if (oInv["data"]["_emptyResult"] != null) //无数据，删除对应数据
+
+                                string DelWherein = "";
+                                string ysID = dtt["YSID"].ToString();
+                                string Org1 = dtt["Org"].ToString();
+                                // Waits 300 ms before each detail request to slow the rate of calls to
+                                // the ERP.
+                                Thread.Sleep(300);
+                                JObject oInv = JObject.Parse(YSHepler.PostByTokenGet(url + "/yonbip/scm/othoutrecord/detail?access_token=" + token + "&id=" + ysID, headers, "")); //获取其他出库详情
+                                // A code other than "200" goes to the else branch, which stores the
+                                // message and still sets isin=1, so that receipt is not retried.
+                                if (oInv["code"].ToString() == "200") //请求返回成功
                                 {
-                                    // strSql still holds the SELECT for the pending list, so this
-                                    // batch runs that SELECT again before the DELETE.
-                                    strSql = strSql + " DELETE " + DBW_NAME + ".DBO.ICSOtherOutList  WHERE OrgCode='" + Org + "' and ysid='" + SqlText(ysID) + "' ";
-                                    ICSHelper.ExecuteDate(streConn, strSql);
+                                    if (oInv["data"]["_emptyResult"] != null) //无数据，删除对应数据
+                                    {
+                                        strSql = " DELETE " + DBW_NAME + ".DBO.ICSOtherOutList  WHERE OrgCode='" + Org + "' and ysid='" + SqlText(ysID) + "' ";
+                                        ICSHelper.ExecuteDate(streConn, strSql);
+                                    }
+                                    else
+                                    {
+                                        JArray array = (JArray)oInv["data"]["othOutRecords"];
+                                        foreach (var item in array)
+                                        {
+                                            JObject jdata = (JObject)item;
+                                            string WHCode = "";
+
+                                            // The warehouse lookup is made again for every line,
+                                            // because it sits inside the line loop even though it
+                                            // depends only on the header.
+                                            if (oInv["data"]["warehouse"] != null)
+                                            {
+                                                JObject oWarehouse = JObject.Parse(YSHepler.PostByTokenGet(url + "/yonbip/digitalModel/warehouse/detail?access_token=" + token + "&id=" + oInv["data"]["warehouse"].ToString(), headers, ""));
+                                                WHCode = SqlText(oWarehouse["data"]["code"].ToString());
+                                            }
+
+                                            string VOUCHCODE = oInv["data"]?["code"] != null ? SqlText(oInv["data"]["code"].ToString()) : "";   //单据编码
+                                            string VOUCHCODEDETAIL = jdata["lineno"] != null ? SqlText(jdata["lineno"].ToString()) : "";   //单据行号
+                                            // SqlNumber turns unparsable text into "0", so the
+                                            // quantity can be placed bare in the SQL. For example
+                                            // "1e2" becomes 100 and "abc" becomes 0.
+                                            string quantity = jdata["qty"] != null ? SqlNumber(jdata["qty"].ToString()) : "0";     //       实发数量
+                                            string installnum = jdata["subQty"] != null ? SqlNumber(jdata["subQty"].ToString()) : "0";   //  计价数量
+                                            string InvCode = jdata["product_cCode"] != null ? SqlText(jdata["product_cCode"].ToString()) : ""; //物料编码
+
+                                            string Person = oInv["data"]?["creator"] != null ? SqlText(oInv["data"]["creator"].ToString()) : "";  //  创建人
+                                            string EXIST = oInv["data"]?["createTime"] != null ? SqlText(oInv["data"]["createTime"].ToString()) : "";  // 创建时间 
+                                            string EID = oInv["data"][ "id"] != null ? SqlText(oInv["data"]["id"].ToString()) : "";//单据主表ID
+                                            string DID = jdata["id"] != null ? SqlText(jdata["id"].ToString()) : "";//单据子表ID
+                                            string OutID = jdata["sourceid"] != null ? SqlText(jdata["sourceid"].ToString()) : "";// 应用源单主表
+                                            string OutDetailID = jdata["sourceautoid"] != null ? SqlText(jdata["sourceautoid"].ToString()) : "";//应用源单子表
+
+
+                                            // Builds a one-row temp table for the current line.
+                                            // Quantity is stored as its absolute value, and the sign
+                                            // is kept in EATTRIBUTE2 and type: '1' when the quantity
+                                            // is greater than 0, '2' when it is 0 or less. For
+                                            // example, -5 is stored as Quantity 5 with type '2'.
+                                            strSql = @"   SELECT '" + DID + @"' AS OutDetailID,'" + EID + @"' AS OutID,'" + OutID + @"' as TransferID,'" + OutDetailID + @"' as TransferDetailID,
+                                            '" + VOUCHCODE + @"' AS OutCode,'" + EXIST + @"' AS VoucherDate,'" + WHCode + @"' AS cWhCode,'"
+                                                                       + VOUCHCODEDETAIL + @"' AS Sequence,
+                                            '" + InvCode + @"' AS InvCode,CASE WHEN " + quantity + @">=0 THEN " + quantity + @" ELSE -(" + quantity + @") END AS Quantity,
+                                            0 AS iFQuantity," + installnum + @" as Amount,'1' AS Status,'" + Person + @"' as CreatePerson,'"
+                                                                + EXIST + @"' as CreateDateTime,
+                                            '出' AS TransType,
+                                            '" + EXIST + @"' AS MTIME,
+                                            '' ProjectCode,'' cBatch,'' version ,'' brand,'' as cFree1,'' as cFree2,'' as cFree3,'' as cFree4,'' as cFree5,'' as cFree6,'' as cFree7,
+                                            '' as cFree8,'' as cFree9,'' as cFree10,CAST('' AS NVARCHAR(500)) as Colspan
+                                            ,'" + Org + @"' WorkPoint,(case when " + quantity + @">0 then '1' else '2' end) EATTRIBUTE2,(case when " + quantity + @">0 then '1' else '2' end) type INTO #TempPick
+                                    ";
+
+                                            // Colspan joins fourteen attribute fields with '~'. All of
+                                            // them are empty here, so Colspan is thirteen tildes.
+                                            strSql = strSql + @"
+                                    update #TempPick set Colspan=isNULL(ProjectCode,'')+'~'+isNULL(cBatch,'')+'~'+isNULL(Version,'')+'~'+isNULL(Brand,'')+'~'+isNULL(cFree1,'')+'~'+isnull(cFree2,'')+'~'+isnull(cFree3,'')+'~'+isnull(cFree4,'')+'~'+isnull(cFree5,'')+'~'+isnull(cFree6,'')+'~'+isnull(cFree7,'')+'~'+isnull(cFree8,'')+'~'+isnull(cFree9,'')+'~'+isnull(cFree10,'')
+                                    select distinct
+                                    Colspan,ProjectCode,cFree1,cFree2,cFree3,cFree4,cFree5,cFree6,cFree7,cFree8,cFree9,cFree10,WorkPoint,cBatch,version ,brand
+                                    INTO #TempExtension
+                                    from  #TempPick
+                                            IF NOT EXISTS(SELECT * FROM #TempPick)
+                                            RETURN
+                                    ";
+
+                                            // Adds the attribute combination to ICSExtension only if
+                                            // this site does not have it yet. The UPDATE and INSERT
+                                            // below inner-join on it, so this step must run first or
+                                            // the line is dropped.
+                                            Dictionary<string, string> dics = new Dictionary<string, string>();
+                                            dics.Add("ID", "NEWID()");
+                                            dics.Add("BatchCode", "a.cBatch");
+                                            dics.Add("version", "a.version");
+                                            dics.Add("brand", "a.brand");
+                                            dics.Add("ProjectCode", "a.ProjectCode");
+                                            dics.Add("cFree1", "a.cFree1");
+                                            dics.Add("cFree2", "a.cFree2");
+                                            dics.Add("cFree3", "a.cFree3");
+                                            dics.Add("cFree4", "a.cFree4");
+                                            dics.Add("cFree5", "a.cFree5");
+                                            dics.Add("cFree6", "a.cFree6");
+                                            dics.Add("cFree7", "a.cFree7");
+                                            dics.Add("cFree8", "a.cFree8");
+                                            dics.Add("cFree9", "a.cFree9");
+                                            dics.Add("cFree10", "a.cFree10");
+                                            dics.Add("Colspan", "a.Colspan");
+                                            dics.Add("MTIME", "GETDATE()");
+                                            dics.Add("MUSER", "'job'");
+                                            dics.Add("MUSERName", "'job'");
+                                            dics.Add("WorkPoint", "'" + Org + "'");
+                                            strSql = strSql + ICSHelper.InsertSQL("ICSExtension", (Dictionary<string, string>)dics) +
+                                           @"#TempExtension a
+                            LEFT JOIN ICSExtension b ON a.ProjectCode+'~'+a.cBatch+'~'+a.Version+'~'+a.Brand+'~'+a.cFree1+'~'+a.cFree2+'~'+a.cFree3+'~'+a.cFree4+'~'+a.cFree5+'~'+a.cFree6+'~'+a.cFree7+'~'+a.cFree8+'~'+a.cFree9+'~'+a.cFree10=b.Colspan and a.WorkPoint=b.WorkPoint
+                            WHERE b.Colspan IS NULL   ";
+
+                                            // Updates an existing ICSOtherOut row that matches on
+                                            // OutDetailID and site. OutDetailID holds the ERP line id.
+                                            Dictionary<string, string> dic = new Dictionary<string, string>();
+                                            dic.Add("EATTRIBUTE2", "a.EATTRIBUTE2");
+                                            dic.Add("OutCode", "a.OutCode");
+                                            dic.Add("WHCode", "a.cWhCode");
+                                            dic.Add("Sequence", "a.Sequence");
+                                            dic.Add("InvCode", "a.InvCode");
+                                            dic.Add("Quantity", "a.Quantity");
+                                            dic.Add("Amount", "a.Amount");
+                                            dic.Add("Status", "a.Status");
+                                            dic.Add("CreatePerson", "a.CreatePerson");
+                                            dic.Add("CreateDateTime", "a.CreateDateTime");
+                                            dic.Add("OutID", "a.OutID");
+                                            dic.Add("OutDetailID", "a.OutDetailID");
+                                            dic.Add("TransferID", "a.TransferID");
+                                            dic.Add("type", "a.type");
+                                            dic.Add("TransferDetailID", "a.TransferDetailID");
+                                            dic.Add("ExtensionID", "c.ID");
+                                            dic.Add("MUSER", "'job'");
+                                            dic.Add("MUSERName", "'job'");
+                                            dic.Add("WorkPoint", "'" + Org + "'");
+                                            dic.Add("MTIME", "a.MTIME");
+                                            strSql = strSql + ICSHelper.UpdateSQL("ICSOtherOut", (Dictionary<string, string>)dic) +
+                                             @" #TempPick a
+                                INNER JOIN ICSOtherOut b ON a.OutDetailID=b.OutDetailID and a.WorkPoint=b.WorkPoint
+                                 inner join ICSExtension c on a.Colspan=c.Colspan  and a.WorkPoint=c.WorkPoint
+                                WHERE a.WorkPoint='" + Org + "' ";
+
+                                            // The same column map, plus ID and OutQuantity, inserts
+                                            // the line when no row matched. The update must run before
+                                            // the insert or a new line would be written twice.
+                                            dic.Add("ID", "NEWID()");
+                                            dic.Add("OutQuantity", "0");
+                                            strSql = strSql + ICSHelper.InsertSQL("ICSOtherOut", (Dictionary<string, string>)dic) +
+                                            @"  #TempPick a
+                                LEFT JOIN ICSOtherOut b ON a.OutDetailID=b.OutDetailID and a.WorkPoint=b.WorkPoint
+                                inner join ICSExtension c on a.Colspan=c.Colspan  and a.WorkPoint=c.WorkPoint
+                                WHERE b.OutID IS NULL and a.WorkPoint='" + Org + @"' 
+                                ";
+
+
+                                            strSql = strSql + @" DROP TABLE #TempPick ";
+                                            strSql = strSql + @" DROP TABLE #TempExtension  ";
+                                            DelWherein = string.Format(DelWherein, Org);
+                                            strSql = strSql + DelWherein;
+
+
+                                            // Runs one batch per line: temp table, extension, update,
+                                            // insert and drop. Each batch creates #TempPick and
+                                            // #TempExtension again, so the drops must stay in it.
+                                            ICSHelper.ExecuteDate(streConn, strSql);
+
+                                        }
+                                        // All lines of a receipt share the same list row, so isin=1
+                                        // is set once, after every line was written.
+                                        ICSHelper.ExecuteDate(streConn, " update " + DBW_NAME + ".DBO.ICSOtherOutList set isin=1 WHERE OrgCode='" + Org + "' and ysid='" + SqlText(ysID) + "' ");
+                                    }
                                 }
                                 else
                                 {
-                                    JArray array = (JArray)oInv["data"]["othOutRecords"];
-                                    foreach (var item in array)
-                                    {
-                                        JObject jdata = (JObject)item;
-                                        string WHCode = "";
-
-                                        // The warehouse lookup is made again for every line,
-                                        // because it sits inside the line loop even though it
-                                        // depends only on the header.
-                                        if (oInv["data"]["warehouse"] != null)
-                                        {
-                                            JObject oWarehouse = JObject.Parse(YSHepler.PostByTokenGet(url + "/yonbip/digitalModel/warehouse/detail?access_token=" + token + "&id=" + oInv["data"]["warehouse"].ToString(), headers, ""));
-                                            WHCode = SqlText(oWarehouse["data"]["code"].ToString());
-                                        }
-
-                                        string VOUCHCODE = oInv["data"]?["code"] != null ? SqlText(oInv["data"]["code"].ToString()) : "";   //单据编码
-                                        string VOUCHCODEDETAIL = jdata["lineno"] != null ? SqlText(jdata["lineno"].ToString()) : "";   //单据行号
-                                        // SqlNumber turns unparsable text into "0", so the
-                                        // quantity can be placed bare in the SQL. For example
-                                        // "1e2" becomes 100 and "abc" becomes 0.
-                                        string quantity = jdata["qty"] != null ? SqlNumber(jdata["qty"].ToString()) : "0";     //       实发数量
-                                        string installnum = jdata["subQty"] != null ? SqlNumber(jdata["subQty"].ToString()) : "0";   //  计价数量
-                                        string InvCode = jdata["product_cCode"] != null ? SqlText(jdata["product_cCode"].ToString()) : ""; //物料编码
-
-                                        string Person = oInv["data"]?["creator"] != null ? SqlText(oInv["data"]["creator"].ToString()) : "";  //  创建人
-                                        string EXIST = oInv["data"]?["createTime"] != null ? SqlText(oInv["data"]["createTime"].ToString()) : "";  // 创建时间 
-                                        string EID = oInv["data"][ "id"] != null ? SqlText(oInv["data"]["id"].ToString()) : "";//单据主表ID
-                                        string DID = jdata["id"] != null ? SqlText(jdata["id"].ToString()) : "";//单据子表ID
-                                        string OutID = jdata["sourceid"] != null ? SqlText(jdata["sourceid"].ToString()) : "";// 应用源单主表
-                                        string OutDetailID = jdata["sourceautoid"] != null ? SqlText(jdata["sourceautoid"].ToString()) : "";//应用源单子表
-
-
-                                        // Builds a one-row temp table for the current line.
-                                        // Quantity is stored as its absolute value, and the sign
-                                        // is kept in EATTRIBUTE2 and type: '1' when the quantity
-                                        // is greater than 0, '2' when it is 0 or less. For
-                                        // example, -5 is stored as Quantity 5 with type '2'.
-                                        strSql = @"   SELECT '" + DID + @"' AS OutDetailID,'" + EID + @"' AS OutID,'" + OutID + @"' as TransferID,'" + OutDetailID + @"' as TransferDetailID,
-                                        '" + VOUCHCODE + @"' AS OutCode,'" + EXIST + @"' AS VoucherDate,'" + WHCode + @"' AS cWhCode,'"
-                                                                   + VOUCHCODEDETAIL + @"' AS Sequence,
-                                        '" + InvCode + @"' AS InvCode,CASE WHEN " + quantity + @">=0 THEN " + quantity + @" ELSE -(" + quantity + @") END AS Quantity,
-                                        0 AS iFQuantity," + installnum + @" as Amount,'1' AS Status,'" + Person + @"' as CreatePerson,'"
-                                                            + EXIST + @"' as CreateDateTime,
-                                        '出' AS TransType,
-                                        '" + EXIST + @"' AS MTIME,
-                                        '' ProjectCode,'' cBatch,'' version ,'' brand,'' as cFree1,'' as cFree2,'' as cFree3,'' as cFree4,'' as cFree5,'' as cFree6,'' as cFree7,
-                                        '' as cFree8,'' as cFree9,'' as cFree10,CAST('' AS NVARCHAR(500)) as Colspan
-                                        ,'" + Org + @"' WorkPoint,(case when " + quantity + @">0 then '1' else '2' end) EATTRIBUTE2,(case when " + quantity + @">0 then '1' else '2' end) type INTO #TempPick
-                                ";
-
-                                        // Colspan joins fourteen attribute fields with '~'. All of
-                                        // them are empty here, so Colspan is thirteen tildes.
-                                        strSql = strSql + @"
-                                update #TempPick set Colspan=isNULL(ProjectCode,'')+'~'+isNULL(cBatch,'')+'~'+isNULL(Version,'')+'~'+isNULL(Brand,'')+'~'+isNULL(cFree1,'')+'~'+isnull(cFree2,'')+'~'+isnull(cFree3,'')+'~'+isnull(cFree4,'')+'~'+isnull(cFree5,'')+'~'+isnull(cFree6,'')+'~'+isnull(cFree7,'')+'~'+isnull(cFree8,'')+'~'+isnull(cFree9,'')+'~'+isnull(cFree10,'')
-                                select distinct
-                                Colspan,ProjectCode,cFree1,cFree2,cFree3,cFree4,cFree5,cFree6,cFree7,cFree8,cFree9,cFree10,WorkPoint,cBatch,version ,brand
-                                INTO #TempExtension
-                                from  #TempPick
-                                        IF NOT EXISTS(SELECT * FROM #TempPick)
-                                        RETURN
-                                ";
-
-                                        // Adds the attribute combination to ICSExtension only if
-                                        // this site does not have it yet. The UPDATE and INSERT
-                                        // below inner-join on it, so this step must run first or
-                                        // the line is dropped.
-                                        Dictionary<string, string> dics = new Dictionary<string, string>();
-                                        dics.Add("ID", "NEWID()");
-                                        dics.Add("BatchCode", "a.cBatch");
-                                        dics.Add("version", "a.version");
-                                        dics.Add("brand", "a.brand");
-                                        dics.Add("ProjectCode", "a.ProjectCode");
-                                        dics.Add("cFree1", "a.cFree1");
-                                        dics.Add("cFree2", "a.cFree2");
-                                        dics.Add("cFree3", "a.cFree3");
-                                        dics.Add("cFree4", "a.cFree4");
-                                        dics.Add("cFree5", "a.cFree5");
-                                        dics.Add("cFree6", "a.cFree6");
-                                        dics.Add("cFree7", "a.cFree7");
-                                        dics.Add("cFree8", "a.cFree8");
-                                        dics.Add("cFree9", "a.cFree9");
-                                        dics.Add("cFree10", "a.cFree10");
-                                        dics.Add("Colspan", "a.Colspan");
-                                        dics.Add("MTIME", "GETDATE()");
-                                        dics.Add("MUSER", "'job'");
-                                        dics.Add("MUSERName", "'job'");
-                                        dics.Add("WorkPoint", "'" + Org + "'");
-                                        strSql = strSql + ICSHelper.InsertSQL("ICSExtension", (Dictionary<string, string>)dics) +
-                                       @"#TempExtension a
-                        LEFT JOIN ICSExtension b ON a.ProjectCode+'~'+a.cBatch+'~'+a.Version+'~'+a.Brand+'~'+a.cFree1+'~'+a.cFree2+'~'+a.cFree3+'~'+a.cFree4+'~'+a.cFree5+'~'+a.cFree6+'~'+a.cFree7+'~'+a.cFree8+'~'+a.cFree9+'~'+a.cFree10=b.Colspan and a.WorkPoint=b.WorkPoint
-                        WHERE b.Colspan IS NULL   ";
-
-                                        // Updates an existing ICSOtherOut row that matches on
-                                        // OutDetailID and site. OutDetailID holds the ERP line id.
-                                        Dictionary<string, string> dic = new Dictionary<string, string>();
-                                        dic.Add("EATTRIBUTE2", "a.EATTRIBUTE2");
-                                        dic.Add("OutCode", "a.OutCode");
-                                        dic.Add("WHCode", "a.cWhCode");
-                                        dic.Add("Sequence", "a.Sequence");
-                                        dic.Add("InvCode", "a.InvCode");
-                                        dic.Add("Quantity", "a.Quantity");
-                                        dic.Add("Amount", "a.Amount");
-                                        dic.Add("Status", "a.Status");
-                                        dic.Add("CreatePerson", "a.CreatePerson");
-                                        dic.Add("CreateDateTime", "a.CreateDateTime");
-                                        dic.Add("OutID", "a.OutID");
-                                        dic.Add("OutDetailID", "a.OutDetailID");
-                                        dic.Add("TransferID", "a.TransferID");
-                                        dic.Add("type", "a.type");
-                                        dic.Add("TransferDetailID", "a.TransferDetailID");
-                                        dic.Add("ExtensionID", "c.ID");
-                                        dic.Add("MUSER", "'job'");
-                                        dic.Add("MUSERName", "'job'");
-                                        dic.Add("WorkPoint", "'" + Org + "'");
-                                        dic.Add("MTIME", "a.MTIME");
-                                        strSql = strSql + ICSHelper.UpdateSQL("ICSOtherOut", (Dictionary<string, string>)dic) +
-                                         @" #TempPick a
-                            INNER JOIN ICSOtherOut b ON a.OutDetailID=b.OutDetailID and a.WorkPoint=b.WorkPoint
-                             inner join ICSExtension c on a.Colspan=c.Colspan  and a.WorkPoint=c.WorkPoint
-                            WHERE a.WorkPoint='" + Org + "' ";
-
-                                        // The same column map, plus ID and OutQuantity, inserts
-                                        // the line when no row matched. The update must run before
-                                        // the insert or a new line would be written twice.
-                                        dic.Add("ID", "NEWID()");
-                                        dic.Add("OutQuantity", "0");
-                                        strSql = strSql + ICSHelper.InsertSQL("ICSOtherOut", (Dictionary<string, string>)dic) +
-                                        @"  #TempPick a
-                            LEFT JOIN ICSOtherOut b ON a.OutDetailID=b.OutDetailID and a.WorkPoint=b.WorkPoint
-                            inner join ICSExtension c on a.Colspan=c.Colspan  and a.WorkPoint=c.WorkPoint
-                            WHERE b.OutID IS NULL and a.WorkPoint='" + Org + @"' 
-                            ";
-
-
-                                        strSql = strSql + @" DROP TABLE #TempPick ";
-                                        // All lines of a receipt share the same list row, so
-                                        // isin=1 is already set once the first line runs.
-                                        strSql = strSql + @" DROP TABLE #TempExtension  " + " update " + DBW_NAME + ".DBO.ICSOtherOutList set isin=1 WHERE OrgCode='" + Org + "' and ysid='" + SqlText(ysID) + "' ";
-                                        DelWherein = string.Format(DelWherein, Org);
-                                        strSql = strSql + DelWherein;
-
-
-                                        // Runs one batch per line: temp table, extension, update,
-                                        // insert, drop and mark done. Each batch creates #TempPick
-                                        // and #TempExtension again, so the drops must stay in it.
-                                        ICSHelper.ExecuteDate(streConn, strSql);
-
-                                    }
+                                    // Escapes the ERP message before it is stored in MSG, and the
+                                    // receipt is still marked isin=1.
+                                    strSql = " update " + DBW_NAME + ".DBO.ICSOtherOutList set isin=1,MSG='" + SqlText(oInv["message"].ToString()) + "' WHERE OrgCode='" + Org + "' and ysid='" + SqlText(ysID) + "' ";
+                                    ICSHelper.ExecuteDate(streConn, strSql);
                                 }
                             }
-                            else
+                            catch (Exception Exp)
                             {
-                                // Escapes the ERP message before it is stored in MSG, and the
-                                // receipt is still marked isin=1.
-                                strSql = strSql + " update " + DBW_NAME + ".DBO.ICSOtherOutList set isin=1,MSG='" + SqlText(oInv["message"].ToString()) + "' WHERE OrgCode='" + Org + "' and ysid='" + SqlText(ysID) + "' ";
-                                ICSHelper.ExecuteDate(streConn, strSql);
+                                log.Error(Exp.ToString());
                             }
                         }
                     }

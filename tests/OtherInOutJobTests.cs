@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
 
@@ -118,6 +119,85 @@ namespace BrilaTro.FromERP.YS.Tests
                 Joined(lines, 14));
             Assert.Equal(new[] { "|" + new string('~', 13) + "|6000" }, Joined(Main, "SELECT BatchCode, Colspan, WorkPoint FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "'"));
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSOtherOutList WHERE YSID='OO1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void OtherListsKeepTheSyncTimeOfAFailingPlantAndGoOnWithTheNext()
+        {
+            AssertListKeepsTheSyncTimeOfAFailingPlant(new ICSOtherInList(), "其他入库", "普通其他入库", "BT-OI1");
+            AssertListKeepsTheSyncTimeOfAFailingPlant(new ICSOtherOutList(), "其他出库", "普通其他出库", "BT-OO1");
+        }
+
+        // Without settings rows: a refused org lookup keeps the seeded sync time, an answered one stages the record. With
+        // a second configured type name that no enabled type has, or a record whose id is longer than the staging
+        // column, the run keeps the seeded sync time. A plant without an organisation before the work point does not
+        // stop it.
+        private static void AssertListKeepsTheSyncTimeOfAFailingPlant(IJob job, string branch, string type, string bustype)
+        {
+            string name = job.GetType().Name;
+            JObject[] records = { Record("R1", "2026-02-01 00:00:00", bustype) };
+            JObject[] tooLong = { Record(new string('R', 101), "2026-02-01 00:00:00", bustype) };
+
+            Reset(name, branch, type, Middle + ".DBO." + name, Middle + ".DBO." + name + "s");
+            SeedSyncTime(name, "2026-01-10 00:00:00");
+            Exec(Main, "DELETE Sys_SRM_ItemsDetail");
+            Serve(records, records);
+            RunWithWrongSecret(job);
+            AssertStaged(name, "YSID", new string[0]);
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(name));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+            Run(job);
+            AssertStaged(name, "YSID", new[] { "R1" }, name, before);
+
+            Reset(name, branch, type, Middle + ".DBO." + name, Middle + ".DBO." + name + "s");
+            SeedSyncTime(name, "2026-01-10 00:00:00");
+            Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'没有的类型'");
+            Run(job);
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(name));
+
+            Reset(name, branch, type, Middle + ".DBO." + name, Middle + ".DBO." + name + "s");
+            SeedSyncTime(name, "2026-01-10 00:00:00");
+            Serve(tooLong, tooLong);
+            Run(job);
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(name));
+
+            Reset(name, branch, type, Middle + ".DBO." + name, Middle + ".DBO." + name + "s");
+            SeedSyncTime(name, "2026-01-10 00:00:00");
+            Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode, WorkPointName) VALUES ('5000', N'无组织工厂'), ('" + WorkPoint + "', N'测试工厂')");
+            Serve(records, records);
+            before = DateTime.Now.AddSeconds(-1);
+            Run(job);
+            AssertStaged(name, "YSID", new[] { "R1" }, name, before);
+        }
+
+        private static DateTime SyncTime(string job)
+        {
+            return (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0];
+        }
+
+        [Fact]
+        public void OtherNewJobsGoOnAfterADocumentWhoseSecondLineFailsAndLeaveItPending()
+        {
+            AssertNewGoesOnAfterAFailingDocument(new ICSOtherInNEW(), "In", "othInRecords");
+            AssertNewGoesOnAfterAFailingDocument(new ICSOtherOutNEW(), "Out", "othOutRecords");
+        }
+
+        // A: its second line's material code is longer than the column; B: no longer in YS; C: fine.
+        private static void AssertNewGoesOnAfterAFailingDocument(IJob job, string kind, string lines)
+        {
+            string list = "ICSOther" + kind + "List";
+            Reset(job.GetType().Name, tables: new[] { "ICSOther" + kind, Middle + ".DBO." + list });
+            Exec(Middle, "INSERT INTO " + list + " (YSID, Org, OrgCode, CODE, ISIN) VALUES ('A', '" + OrgId + "', '6000', 'QT-A', 0), "
+                + "('B', '" + OrgId + "', '6000', 'QT-B', 0), ('C', '" + OrgId + "', '6000', 'QT-C', 0)");
+            JObject a = Detail("A", lines);
+            a[lines][1]["product_cCode"] = new string('M', 101);
+            JObject[] docs = { a, Detail("C", lines) };
+            Serve(kind == "In" ? docs : new JObject[0], kind == "In" ? new JObject[0] : docs);
+
+            Run(job);
+
+            Assert.Equal(new[] { "A|0", "C|1" }, Joined(Middle, "SELECT YSID, ISIN FROM " + list + " ORDER BY YSID"));
+            Assert.Equal(new[] { "A-1", "C-1", "C-2" }, Joined(Main, "SELECT " + kind + "DetailID FROM ICSOther" + kind + " ORDER BY " + kind + "DetailID"));
         }
     }
 }
