@@ -44,8 +44,8 @@ namespace BrilaTro.FromERP.YS
             return System.Threading.Tasks.Task.CompletedTask;
         }
         /// <summary>
-        /// Runs one sync pass for every plant returned by GetERPDB. An exception anywhere is caught
-        /// outside the plant loop, so it also skips all plants after the one that failed.
+        /// Runs one sync pass for every plant returned by GetERPDB. A plant that fails is logged
+        /// and skipped without a new sync time; the plants after it still run.
         /// </summary>
         public void Execute()
         {
@@ -65,248 +65,116 @@ namespace BrilaTro.FromERP.YS
                 DataTable ICSERPDB = ICSHelper.GetERPDB(ICSConnectString);
                 foreach (DataRow IDERP in ICSERPDB.Rows)
                 {
-                    #region 参数
-                    string tok = "";
-                    string YSURL = "";
-                    string YSDB = ICSHelper.GetConfigString()["ERPDB"];
-                    string WorkPoint = IDERP["WorkPointCode"].ToString();
-                    // The sync-time key is per job and per plant, so each plant keeps its own
-                    // watermark.
-                    string scode = this.GetType().Name + WorkPoint;
-                    // The configured ERPDB value is a format string whose {0} is the plant code.
-                    YSDB = string.Format(YSDB, WorkPoint);
-                    #endregion
-
-                    #region 连接云平台
-
-                    List<string> list = new List<string>();
-                    tok = YSHepler.GetToken();
-                    YSURL = YSHepler.GetSELECTURL();
-                    Dictionary<string, string> json = new Dictionary<string, string>();
-                    #endregion
-                    // Rows[0] must exist. The stored time becomes the lower bound of the pubts
-                    // "gt" filter below.
-                    string lasttime = ICSHelper.GetlastTime(ICSConnectString, Typename, scode, WorkPoint, "", "#ICSDelive").Rows[0]["DateTime"].ToString();
-
-                    //查询组织树
-                    #region 组织树及模块树（获取所属组织ID及生产制造模块树ID）
-                    string ORG = "";
-                    YSHepler.ORG ORGjson = new YSHepler.ORG();
-                    ORGjson.includeDisabled = true;
-                    string[] ORGcode = new string[] { WorkPoint };
-                    ORGjson.code = ORGcode;
-                    string datass = JsonConvert.SerializeObject(ORGjson);
-                    JObject GetORGs = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + tok, datass, "", "POST"));
-                    // If the org lookup fails, ORG stays empty and the orgId filter below compares
-                    // against an empty string.
-                    if (GetORGs["code"].ToString() == "200")
+                    try
                     {
-                        // Only the first org returned for this plant code is used.
-                        ORG = GetORGs["data"][0]["orgId"].ToString();
-                    }
+                        #region 参数
+                        string tok = "";
+                        string YSURL = "";
+                        string YSDB = ICSHelper.GetConfigString()["ERPDB"];
+                        string WorkPoint = IDERP["WorkPointCode"].ToString();
+                        // The sync-time key is per job and per plant, so each plant keeps its own
+                        // watermark.
+                        string scode = this.GetType().Name + WorkPoint;
+                        // The configured ERPDB value is a format string whose {0} is the plant code.
+                        YSDB = string.Format(YSDB, WorkPoint);
+                        #endregion
 
+                        #region 连接云平台
 
-                    datass = "";
+                        List<string> list = new List<string>();
+                        tok = YSHepler.GetToken();
+                        YSURL = YSHepler.GetSELECTURL();
+                        Dictionary<string, string> json = new Dictionary<string, string>();
+                        #endregion
+                        // Rows[0] must exist. The stored time becomes the lower bound of the pubts
+                        // "gt" filter below.
+                        string lasttime = ICSHelper.GetlastTime(ICSConnectString, Typename, scode, WorkPoint, "", "#ICSDelive").Rows[0]["DateTime"].ToString();
 
-                    string Transtype = "";
-                    // Config rows for this job: F_Define1 on the first row names the document type
-                    // category, and F_Define2 to F_Define4 on any row name individual document
-                    // types.
-                    DataTable DceliveryNotice = ICSHelper.getYS(ICSConnectString, this.GetType().Name);
-                    JObject gettranstype = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/digitalModel/transtype/tree?access_token=" + tok, datass, "", "POST"));
-                    if (gettranstype["code"].ToString() == "200")//获取成功
-                    {
-                        foreach (JToken jT in gettranstype["data"])
+                        //查询组织树
+                        #region 组织树及模块树（获取所属组织ID及生产制造模块树ID）
+                        string ORG = "";
+                        YSHepler.ORG ORGjson = new YSHepler.ORG();
+                        ORGjson.includeDisabled = true;
+                        string[] ORGcode = new string[] { WorkPoint };
+                        ORGjson.code = ORGcode;
+                        string datass = JsonConvert.SerializeObject(ORGjson);
+                        JObject GetORGs = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + tok, datass, "", "POST"));
+                        // If the org lookup fails, the plant is skipped and keeps its sync time.
+                        if (GetORGs["code"].ToString() == "200")
                         {
-                            if (jT["name"].ToString() == "生产制造")
-                            {
-                                foreach (JToken jC in jT["children"])
-                                {
+                            // Only the first org returned for this plant code is used.
+                            ORG = GetORGs["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(GetORGs.ToString());
 
-                                    foreach (JToken jCS in jC["children"])
+
+                        datass = "";
+
+                        string Transtype = "";
+                        // Config rows for this job: F_Define1 on the first row names the document type
+                        // category, and F_Define2 to F_Define4 on any row name individual document
+                        // types.
+                        DataTable DceliveryNotice = ICSHelper.getYS(ICSConnectString, this.GetType().Name);
+                        JObject gettranstype = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/digitalModel/transtype/tree?access_token=" + tok, datass, "", "POST"));
+                        if (gettranstype["code"].ToString() == "200")//获取成功
+                        {
+                            foreach (JToken jT in gettranstype["data"])
+                            {
+                                if (jT["name"].ToString() == "生产制造")
+                                {
+                                    foreach (JToken jC in jT["children"])
                                     {
-                                        // Rows[0] is required here. If several tree nodes share
-                                        // the name, the last one wins.
-                                        if (jCS["name"].ToString() == DceliveryNotice.Rows[0]["F_Define1"].ToString())
+
+                                        foreach (JToken jCS in jC["children"])
                                         {
-                                            Transtype = jCS["id"].ToString();
+                                            // Without a config row no node matches. If several tree
+                                            // nodes share the name, the last one wins.
+                                            if (DceliveryNotice.Rows.Count > 0 && jCS["name"].ToString() == DceliveryNotice.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                Transtype = jCS["id"].ToString();
+                                            }
                                         }
                                     }
                                 }
                             }
                         }
-                    }
 
-                    #endregion
-
-                    #region 拼接参数
-
-                    // Empty values are skipped. With no names at all, the job syncs every type
-                    // instead of looping per type.
-                    List<string> fields = new List<string>();
-                    foreach (DataRow dr in DceliveryNotice.Rows)
-                    {
-                        if (dr["F_Define2"].ToString() != "")
-                        {
-                            fields.Add(dr["F_Define2"].ToString());
-                        }
-                        if (dr["F_Define3"].ToString() != "")
-                        {
-                            fields.Add(dr["F_Define3"].ToString());
-                        }
-                        if (dr["F_Define4"].ToString() != "")
-                        {
-                            fields.Add(dr["F_Define4"].ToString());
-                        }
-                    }
-                    #endregion
-
-
-                    // Unfiltered path: one paged query over all document types for this org.
-                    if (fields.Count == 0)
-                    {
-                        #region 查询表体
-                        DYS jsonDYS = new DYS();
-                        List<DYSs> jsonDYSs = new List<DYSs>();
-                        List<DYSq> jsonDYSq = new List<DYSq>();  //条件
-
-                        // Pages are 200 records. Page 1 is fetched first because its endPageIndex
-                        // says how many pages follow.
-                        jsonDYS.pageSize = 200;
-                        jsonDYS.pageIndex = 1;
-                        jsonDYS.isSum = true;
-
-                        DYSs jsonDYSt = new DYSs();
-                        jsonDYSt.field = "pubts";
-                        jsonDYSt.op = "gt";
-                        // "gt" is strict, so a record whose pubts equals the stored time exactly
-                        // is not fetched again.
-                        jsonDYSt.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
-                        jsonDYSs.Add(jsonDYSt);
-
-                        DYSs jsonDYSt2 = new DYSs();
-                        jsonDYSt2.field = "status";
-                        jsonDYSt2.op = "eq";
-                        // Only documents with status 1 are synced.
-                        jsonDYSt2.value1 = "1";
-                        jsonDYSs.Add(jsonDYSt2);
-
-                        DYSs jsonDYSt4 = new DYSs();
-                        jsonDYSt4.field = "orgId";
-                        jsonDYSt4.op = "eq";
-                        jsonDYSt4.value1 = ORG;
-                        jsonDYSs.Add(jsonDYSt4);
-
-                        DYSq dYSq = new DYSq();
-                        dYSq.field = "modifyTime";
-                        dYSq.order = "desc";
-                        jsonDYSq.Add(dYSq);
-                        jsonDYS.simpleVOs = jsonDYSs;
-                        jsonDYS.queryOrders = jsonDYSq;
-                        string datas = JsonConvert.SerializeObject(jsonDYS);
-                        JObject dataJsons = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/mfg/arriveorder/list?access_token=" + tok, datas, "", "POST"));
-                        if (dataJsons["code"].ToString() == "200")//获取成功
-                        {
-                            List<InvLists> invLists = new List<InvLists>();
-                            JToken DeliveryNoticeLists = dataJsons["data"]["recordList"];
-                            // Duplicate ids within a page are reduced to the first one. Otherwise
-                            // the MERGE would find several source rows matching one target row and
-                            // fail.
-                            BulkInsertUsers(
-                            JsonConvert.DeserializeObject<List<InvLists>>(DeliveryNoticeLists.ToString())
-                            .GroupBy(p => p.id)
-                            .Select(g => g.First())
-                            .ToList(),
-                            ORG,
-                            WorkPoint
-                            );
-                            // The staging table is cleared after every page. Each page is merged
-                            // on its own, and the next page does not re-merge earlier rows.
-                            string createorder = " delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
-                            ICSHelper.ExecuteDate(ICSConnectString, createorder);
-                            // endPageIndex is the last page number. For example, 450 records at
-                            // 200 per page give 3, so pages 2 and 3 are fetched in the loop.
-                            int Number = Convert.ToInt32(dataJsons["data"]["endPageIndex"].ToString());
-                            if (Number > 1) //分页
-                            {
-                                for (int i = 2; i <= Number; i++)
-                                {
-                                    jsonDYS.pageIndex = i;
-                                    datas = JsonConvert.SerializeObject(jsonDYS);
-                                    dataJsons = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/mfg/arriveorder/list?access_token=" + tok, datas, "", "POST"));
-                                    // A page that does not return code 200 is skipped silently,
-                                    // and the run still records its sync time.
-                                    if (dataJsons["code"].ToString() == "200")//获取成功
-                                    {
-                                        invLists = new List<InvLists>();
-                                        DeliveryNoticeLists = dataJsons["data"]["recordList"];
-                                        BulkInsertUsers(
-                                        JsonConvert.DeserializeObject<List<InvLists>>(DeliveryNoticeLists.ToString())
-                                        .GroupBy(p => p.id)
-                                        .Select(g => g.First())
-                                        .ToList(),
-                                         ORG,
-                                        WorkPoint
-                                        );
-
-                                        createorder = " delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
-                                        ICSHelper.ExecuteDate(ICSConnectString, createorder);
-                                    }
-                                }
-                            }
-
-                        }
-                        // Records the run time as this plant's new watermark, via a temp table
-                        // that ICSHelper.Time reads from. It also clears the staging table again.
-                        // This runs even if the list query failed.
-                        string Time = "select '" + time + "' MTIME into  #ICSDelive   delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
-                        Time = ICSHelper.Time(Typename, scode, WorkPoint, Time, "#ICSDelive");
-                        // The temp table is dropped in the same batch, so the next plant can
-                        // create #ICSDelive again.
-                        Time += "  DROP TABLE #ICSDelive ";
-                        // Placeholders in the built SQL are filled last: {0} is the plant code and
-                        // {1} is the plant's ERP database name.
-                        Time = string.Format(Time, WorkPoint, YSDB);
-                        ICSHelper.ExecuteDate(ICSConnectString, Time);
                         #endregion
-                    }
-                    else
-                    {
-                        #region 查找指定单据类型
-                        // Filtered path: one full paged sync per configured document type name,
-                        // each with its own query.
-                        foreach (var field in fields)
-                        {
-                            string search = "";
-                            YSHepler.Date DVend = new YSHepler.Date();
-                            DVend.path = Transtype;
-                            YSHepler.page DVpage = new YSHepler.page();
-                            // Only the first 500 document types under the category are searched
-                            // for the name.
-                            DVpage.pageSize = 500;
-                            DVpage.pageIndex = 1;
-                            DVend.page = DVpage;
-                            datass = JsonConvert.SerializeObject(DVend);
-                            gettranstype = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/digitalModel/transtype/list?access_token=" + tok, datass, "", "POST"));
-                            if (gettranstype["code"].ToString() == "200")//获取成功
-                            {
-                                foreach (JToken jC in gettranstype["data"]["recordList"])
-                                {
-                                    // Matches on the zh_CN name and requires the type to be
-                                    // enabled. If nothing matches, search stays empty and
-                                    // transTypeId is filtered against an empty string.
-                                    if (jC["name"]["zh_CN"].ToString() == field & jC["enable"].ToString() == "1")
-                                    {
-                                        search = jC["id"].ToString();
-                                    }
-                                }
-                            }
-                            #region 表体查询
 
+                        #region 拼接参数
+
+                        // Empty values are skipped. With no names at all, the job syncs every type
+                        // instead of looping per type.
+                        List<string> fields = new List<string>();
+                        foreach (DataRow dr in DceliveryNotice.Rows)
+                        {
+                            if (dr["F_Define2"].ToString() != "")
+                            {
+                                fields.Add(dr["F_Define2"].ToString());
+                            }
+                            if (dr["F_Define3"].ToString() != "")
+                            {
+                                fields.Add(dr["F_Define3"].ToString());
+                            }
+                            if (dr["F_Define4"].ToString() != "")
+                            {
+                                fields.Add(dr["F_Define4"].ToString());
+                            }
+                        }
+                        #endregion
+
+
+                        // Unfiltered path: one paged query over all document types for this org.
+                        if (fields.Count == 0)
+                        {
+                            #region 查询表体
                             DYS jsonDYS = new DYS();
                             List<DYSs> jsonDYSs = new List<DYSs>();
                             List<DYSq> jsonDYSq = new List<DYSq>();  //条件
 
+                            // Pages are 200 records. Page 1 is fetched first because its endPageIndex
+                            // says how many pages follow.
                             jsonDYS.pageSize = 200;
                             jsonDYS.pageIndex = 1;
                             jsonDYS.isSum = true;
@@ -314,12 +182,15 @@ namespace BrilaTro.FromERP.YS
                             DYSs jsonDYSt = new DYSs();
                             jsonDYSt.field = "pubts";
                             jsonDYSt.op = "gt";
+                            // "gt" is strict, so a record whose pubts equals the stored time exactly
+                            // is not fetched again.
                             jsonDYSt.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
                             jsonDYSs.Add(jsonDYSt);
 
                             DYSs jsonDYSt2 = new DYSs();
                             jsonDYSt2.field = "status";
                             jsonDYSt2.op = "eq";
+                            // Only documents with status 1 are synced.
                             jsonDYSt2.value1 = "1";
                             jsonDYSs.Add(jsonDYSt2);
 
@@ -328,14 +199,6 @@ namespace BrilaTro.FromERP.YS
                             jsonDYSt4.op = "eq";
                             jsonDYSt4.value1 = ORG;
                             jsonDYSs.Add(jsonDYSt4);
-
-                            DYSs jsonDYSt5 = new DYSs();
-                            jsonDYSt5.field = "transTypeId";
-                            jsonDYSt5.op = "eq";
-                            // This condition is the only difference from the unfiltered query
-                            // above.
-                            jsonDYSt5.value1 = search;
-                            jsonDYSs.Add(jsonDYSt5);
 
                             DYSq dYSq = new DYSq();
                             dYSq.field = "modifyTime";
@@ -349,6 +212,9 @@ namespace BrilaTro.FromERP.YS
                             {
                                 List<InvLists> invLists = new List<InvLists>();
                                 JToken DeliveryNoticeLists = dataJsons["data"]["recordList"];
+                                // Duplicate ids within a page are reduced to the first one. Otherwise
+                                // the MERGE would find several source rows matching one target row and
+                                // fail.
                                 BulkInsertUsers(
                                 JsonConvert.DeserializeObject<List<InvLists>>(DeliveryNoticeLists.ToString())
                                 .GroupBy(p => p.id)
@@ -357,9 +223,12 @@ namespace BrilaTro.FromERP.YS
                                 ORG,
                                 WorkPoint
                                 );
-
+                                // The staging table is cleared after every page. Each page is merged
+                                // on its own, and the next page does not re-merge earlier rows.
                                 string createorder = " delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
                                 ICSHelper.ExecuteDate(ICSConnectString, createorder);
+                                // endPageIndex is the last page number. For example, 450 records at
+                                // 200 per page give 3, so pages 2 and 3 are fetched in the loop.
                                 int Number = Convert.ToInt32(dataJsons["data"]["endPageIndex"].ToString());
                                 if (Number > 1) //分页
                                 {
@@ -368,6 +237,8 @@ namespace BrilaTro.FromERP.YS
                                         jsonDYS.pageIndex = i;
                                         datas = JsonConvert.SerializeObject(jsonDYS);
                                         dataJsons = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/mfg/arriveorder/list?access_token=" + tok, datas, "", "POST"));
+                                        // A page that does not return code 200 stops this plant
+                                        // before its sync time is recorded.
                                         if (dataJsons["code"].ToString() == "200")//获取成功
                                         {
                                             invLists = new List<InvLists>();
@@ -377,34 +248,183 @@ namespace BrilaTro.FromERP.YS
                                             .GroupBy(p => p.id)
                                             .Select(g => g.First())
                                             .ToList(),
-                                            ORG,
+                                             ORG,
                                             WorkPoint
                                             );
 
                                             createorder = " delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
                                             ICSHelper.ExecuteDate(ICSConnectString, createorder);
                                         }
+                                        else
+                                            throw new Exception(dataJsons.ToString());
                                     }
                                 }
 
                             }
-                            // The watermark is written after each document type, but every write
-                            // stores the same run time. Every type is therefore queried from the
-                            // same lasttime read at the start of this plant.
+                            else
+                                throw new Exception(dataJsons.ToString());
+                            // Records the run time as this plant's new watermark, via a temp table
+                            // that ICSHelper.Time reads from. It also clears the staging table again.
+                            // This runs only after every page was merged.
+                            string Time = "select '" + time + "' MTIME into  #ICSDelive   delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
+                            Time = ICSHelper.Time(Typename, scode, WorkPoint, Time, "#ICSDelive");
+                            // The temp table is dropped in the same batch, so the next plant can
+                            // create #ICSDelive again.
+                            Time += "  DROP TABLE #ICSDelive ";
+                            // Placeholders in the built SQL are filled last: {0} is the plant code and
+                            // {1} is the plant's ERP database name.
+                            Time = string.Format(Time, WorkPoint, YSDB);
+                            ICSHelper.ExecuteDate(ICSConnectString, Time);
+                            #endregion
+                        }
+                        else
+                        {
+                            #region 查找指定单据类型
+                            // Filtered path: one full paged sync per configured document type name,
+                            // each with its own query.
+                            foreach (var field in fields)
+                            {
+                                string search = "";
+                                YSHepler.Date DVend = new YSHepler.Date();
+                                DVend.path = Transtype;
+                                YSHepler.page DVpage = new YSHepler.page();
+                                // Only the first 500 document types under the category are searched
+                                // for the name.
+                                DVpage.pageSize = 500;
+                                DVpage.pageIndex = 1;
+                                DVend.page = DVpage;
+                                datass = JsonConvert.SerializeObject(DVend);
+                                gettranstype = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/digitalModel/transtype/list?access_token=" + tok, datass, "", "POST"));
+                                if (gettranstype["code"].ToString() == "200")//获取成功
+                                {
+                                    foreach (JToken jC in gettranstype["data"]["recordList"])
+                                    {
+                                        // Matches on the zh_CN name and requires the type to be
+                                        // enabled. If nothing matches, the plant is skipped and keeps
+                                        // its sync time.
+                                        if (jC["name"]["zh_CN"].ToString() == field & jC["enable"].ToString() == "1")
+                                        {
+                                            search = jC["id"].ToString();
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(gettranstype.ToString());
+                                if (search == "")
+                                    throw new Exception("未找到交易类型：" + field);
+                                #region 表体查询
+
+                                DYS jsonDYS = new DYS();
+                                List<DYSs> jsonDYSs = new List<DYSs>();
+                                List<DYSq> jsonDYSq = new List<DYSq>();  //条件
+
+                                jsonDYS.pageSize = 200;
+                                jsonDYS.pageIndex = 1;
+                                jsonDYS.isSum = true;
+
+                                DYSs jsonDYSt = new DYSs();
+                                jsonDYSt.field = "pubts";
+                                jsonDYSt.op = "gt";
+                                jsonDYSt.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
+                                jsonDYSs.Add(jsonDYSt);
+
+                                DYSs jsonDYSt2 = new DYSs();
+                                jsonDYSt2.field = "status";
+                                jsonDYSt2.op = "eq";
+                                jsonDYSt2.value1 = "1";
+                                jsonDYSs.Add(jsonDYSt2);
+
+                                DYSs jsonDYSt4 = new DYSs();
+                                jsonDYSt4.field = "orgId";
+                                jsonDYSt4.op = "eq";
+                                jsonDYSt4.value1 = ORG;
+                                jsonDYSs.Add(jsonDYSt4);
+
+                                DYSs jsonDYSt5 = new DYSs();
+                                jsonDYSt5.field = "transTypeId";
+                                jsonDYSt5.op = "eq";
+                                // This condition is the only difference from the unfiltered query
+                                // above.
+                                jsonDYSt5.value1 = search;
+                                jsonDYSs.Add(jsonDYSt5);
+
+                                DYSq dYSq = new DYSq();
+                                dYSq.field = "modifyTime";
+                                dYSq.order = "desc";
+                                jsonDYSq.Add(dYSq);
+                                jsonDYS.simpleVOs = jsonDYSs;
+                                jsonDYS.queryOrders = jsonDYSq;
+                                string datas = JsonConvert.SerializeObject(jsonDYS);
+                                JObject dataJsons = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/mfg/arriveorder/list?access_token=" + tok, datas, "", "POST"));
+                                if (dataJsons["code"].ToString() == "200")//获取成功
+                                {
+                                    List<InvLists> invLists = new List<InvLists>();
+                                    JToken DeliveryNoticeLists = dataJsons["data"]["recordList"];
+                                    BulkInsertUsers(
+                                    JsonConvert.DeserializeObject<List<InvLists>>(DeliveryNoticeLists.ToString())
+                                    .GroupBy(p => p.id)
+                                    .Select(g => g.First())
+                                    .ToList(),
+                                    ORG,
+                                    WorkPoint
+                                    );
+
+                                    string createorder = " delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
+                                    ICSHelper.ExecuteDate(ICSConnectString, createorder);
+                                    int Number = Convert.ToInt32(dataJsons["data"]["endPageIndex"].ToString());
+                                    if (Number > 1) //分页
+                                    {
+                                        for (int i = 2; i <= Number; i++)
+                                        {
+                                            jsonDYS.pageIndex = i;
+                                            datas = JsonConvert.SerializeObject(jsonDYS);
+                                            dataJsons = JObject.Parse(YSHepler.HttpPost(YSURL + "/yonbip/mfg/arriveorder/list?access_token=" + tok, datas, "", "POST"));
+                                            if (dataJsons["code"].ToString() == "200")//获取成功
+                                            {
+                                                invLists = new List<InvLists>();
+                                                DeliveryNoticeLists = dataJsons["data"]["recordList"];
+                                                BulkInsertUsers(
+                                                JsonConvert.DeserializeObject<List<InvLists>>(DeliveryNoticeLists.ToString())
+                                                .GroupBy(p => p.id)
+                                                .Select(g => g.First())
+                                                .ToList(),
+                                                ORG,
+                                                WorkPoint
+                                                );
+
+                                                createorder = " delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
+                                                ICSHelper.ExecuteDate(ICSConnectString, createorder);
+                                            }
+                                            else
+                                                throw new Exception(dataJsons.ToString());
+                                        }
+                                    }
+
+                                }
+                                else
+                                    throw new Exception(dataJsons.ToString());
+                            #endregion
+                            }
+                            // The watermark is written once, after every document type succeeded.
+                            // Every type is queried from the same lasttime read at the start of this
+                            // plant.
                             string Time = "select '" + time + "' MTIME into  #ICSDelive   delete " + ICSDB + ".DBO.ICSODeliveryNoticeLists ";
                             Time = ICSHelper.Time(Typename, scode, WorkPoint, Time, "#ICSDelive");
                             Time += "  DROP TABLE #ICSDelive ";
                             Time = string.Format(Time, WorkPoint, YSDB);
                             ICSHelper.ExecuteDate(ICSConnectString, Time);
-                        #endregion
-                        }
-                        #endregion
+                            #endregion
                         
+                        }
+
+
+
+
                     }
-
-
-
-
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
+                    }
                 }
 
 
@@ -418,9 +438,8 @@ namespace BrilaTro.FromERP.YS
         }
 
         /// <summary>
-        /// Stages one page of notices and merges them into ICSODeliveryNoticeList. Errors are
-        /// logged and swallowed, so the caller goes on to clear staging and record the sync time
-        /// anyway.
+        /// Stages one page of notices and merges them into ICSODeliveryNoticeList, starting from an
+        /// empty staging table. Errors are logged and rethrown, so the caller records no sync time.
         /// </summary>
         private static void BulkInsertUsers(List<InvLists> users, string ORG, string WorkPoint)
         {
@@ -445,9 +464,10 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(ICSConnectString))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSODeliveryNoticeLists", connection))
+                        clear.ExecuteNonQuery();
                     // The bulk copy and the MERGE share one open connection. The MERGE therefore
-                    // sees exactly the rows just written, plus any rows still left in the staging
-                    // table.
+                    // sees exactly the rows just written.
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
                         // 设置目标数据库表名
@@ -484,6 +504,7 @@ namespace BrilaTro.FromERP.YS
             {
 
                 log.Error(ex.ToString());
+                throw;
             }
         }
 

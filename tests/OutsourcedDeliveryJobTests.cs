@@ -1,4 +1,6 @@
+using System;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
 
@@ -24,13 +26,18 @@ namespace BrilaTro.FromERP.YS.Tests
 
         private static void Serve(params JObject[] arrivals)
         {
-            Ys(new JObject
+            Ys(Documents(arrivals));
+        }
+
+        private static JObject Documents(params JObject[] arrivals)
+        {
+            return new JObject
             {
                 ["digitalModel/transtype/tree"] = TransTypeTree("T1", "生产制造", "T10", "委外", "TT-WW", "委外到货"),
                 ["digitalModel/transtype"] = new JArray(TransType("BT-WWDH", "TT-WW", "普通委外到货"), TransType("BT-WWTH", "TT-WW", "委外退货")),
                 ["mfg/arriveorder"] = new JArray(arrivals),
                 ["digitalModel/vendor"] = JArray.Parse(@"[{ ""id"": ""V1"", ""code"": ""VEN001"" }]"),
-            });
+            };
         }
 
         private const string Lines = "SELECT n.ODNCode, n.Sequence, n.ODNType, n.VenCode, n.InvCode, n.Quantity, n.Amount, n.UnitPrice, n.Currency, n.Status, n.ODNID, n.ODNDetailID, "
@@ -99,6 +106,98 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSODeliveryNoticeTList").Rows.Count);
             Assert.Equal(0, Rows(Main, "SELECT * FROM ICSODeliveryNotice").Rows.Count);
+        }
+
+        [Fact]
+        public void ODeliveryNoticeListsKeepTheSyncTimeWhenTheOrgLookupATypeOrAPageFails()
+        {
+            KeepsTheSyncTime(new ICSODeliveryNoticeList(), "普通委外到货", "1", "BT-WWDH");
+            KeepsTheSyncTime(new ICSODeliveryNoticeTList(), "委外退货", "0", "BT-WWTH");
+        }
+
+        // The YS calls refused (no type configured), a second configured type that matches no enabled type, an id longer than the staging column.
+        private static void KeepsTheSyncTime(IJob job, string type, string status, string typeId)
+        {
+            string list = job.GetType().Name;
+            string[] tables = { Middle + ".DBO." + list, Middle + ".DBO." + list + "s" };
+            Serve(Arrival("OA1", "WW-1", status, typeId, "2026-02-01 00:00:00"));
+            Reset(list, tables: tables);
+            SeedSyncTime(list, "2026-01-01");
+            RunWithWrongSecret(job);
+            AssertSyncTimeKept(list, new string[0]);
+
+            Reset(list, "委外到货", type, tables);
+            Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3 = N'委外返工'");
+            SeedSyncTime(list, "2026-01-01");
+            Run(job);
+            AssertSyncTimeKept(list, new[] { "OA1" });
+
+            Reset(list, "委外到货", type, tables);
+            SeedSyncTime(list, "2026-01-01");
+            Serve(Arrival(new string('9', 101), "WW-1", status, typeId, "2026-02-01 00:00:00"));
+            Run(job);
+            AssertSyncTimeKept(list, new string[0]);
+        }
+
+        [Fact]
+        public void ODeliveryNoticeListsStageTheNextWorkPointWithoutConfigurationWhenOneHasNoOrganisation()
+        {
+            StagesTheNextWorkPoint(new ICSODeliveryNoticeList(), "1");
+            StagesTheNextWorkPoint(new ICSODeliveryNoticeTList(), "0");
+        }
+
+        // No configuration row; work point 6000 has no organisation in YS, 7000 has one.
+        private static void StagesTheNextWorkPoint(IJob job, string status)
+        {
+            string list = job.GetType().Name;
+            Reset(list, tables: new[] { Middle + ".DBO." + list, Middle + ".DBO." + list + "s" });
+            Exec(Main, "DELETE Sys_SRM_ItemsDetail INSERT INTO Sys_WorkPoint (WorkPointCode, WorkPointName) VALUES ('7000', N'第二工厂')");
+            SeedSyncTime(list, "2026-01-01");
+            JObject arrival = Arrival("OA7", "WW-7", status, "BT-WWDH", "2026-02-01 00:00:00");
+            arrival["orgId"] = "ORG7000";
+            JObject documents = Documents(arrival);
+            documents["digitalModel/queryOrgFuncList"] = new JArray(new JObject { ["orgId"] = "ORG7000", ["code"] = "7000" });
+            Ys(documents);
+
+            Run(job);
+
+            AssertSyncTimeKept(list, new[] { "OA7" });
+        }
+
+        private static void AssertSyncTimeKept(string list, string[] staged)
+        {
+            AssertStaged(list, "YSID", staged);
+            Assert.Equal(new DateTime(2026, 1, 1), (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + list + WorkPoint + "'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void ODeliveryNoticeNewJobsGoOnAfterAFailingArrivalAndLeaveAPartlyWrittenOnePending()
+        {
+            GoesOnAfterAFailingArrival(new ICSODeliveryNoticeNEW(), "ICSODeliveryNoticeList", "WWDH", "1");
+            GoesOnAfterAFailingArrival(new ICSODeliveryNoticeTNEW(), "ICSODeliveryNoticeTList", "WWTH", "0");
+        }
+
+        // OA1's vendor is unknown, OA2 has a batch with braces and a line without quantities, OA3's second line has a
+        // material code longer than InvCode, OA4 is no longer there.
+        private static void GoesOnAfterAFailingArrival(IJob job, string list, string code, string status)
+        {
+            Reset(job.GetType().Name, tables: new[] { "ICSODeliveryNotice", Middle + ".DBO." + list });
+            foreach (string arrival in new[] { "OA1|V9", "OA2|V1", "OA3|V1", "OA4|V1" })
+                Exec(Middle, "INSERT INTO " + list + " (YSID, Org, OrgCode, Vendor, CODE, ISIN) VALUES ('" + arrival.Split('|')[0] + "', '" + OrgId + "', '6000', '"
+                    + arrival.Split('|')[1] + "', '" + code + "', 0)");
+            JObject braces = Arrival("OA2", code + "-2", status, "", "2026-02-01 00:00:00");
+            braces["osmArriveOrderProduct"][0]["batchNo"] = "B{1}";
+            ((JArray)braces["osmArriveOrderProduct"]).Add(new JObject { ["id"] = "OA2-2", ["lineNo"] = 20, ["materialCode"] = "M002", ["oriUnitPrice"] = 2.5 });
+            JObject longLine = Arrival("OA3", code + "-3", status, "", "2026-02-01 00:00:00");
+            ((JArray)longLine["osmArriveOrderProduct"]).Add(new JObject { ["id"] = "OA3-2", ["lineNo"] = 20, ["arriveQuantity"] = 1, ["arriveSubQuantity"] = 1,
+                ["materialCode"] = new string('M', 101) });
+            Serve(Arrival("OA1", code + "-1", status, "", "2026-02-01 00:00:00"), braces, longLine);
+
+            Run(job);
+
+            Assert.Equal(new[] { "OA2-1|6.000000|6.000000|B{1}", "OA2-2|0.000000|0.000000|", "OA3-1|6.000000|6.000000|B01" },
+                Joined(Main, "SELECT n.ODNDetailID, n.Quantity, n.Amount, e.BatchCode FROM ICSODeliveryNotice n JOIN ICSExtension e ON e.ID = n.ExtensionID ORDER BY n.ODNDetailID"));
+            Assert.Equal(new[] { "OA1|0", "OA2|1", "OA3|0" }, Joined(Middle, "SELECT YSID, ISIN FROM " + list + " ORDER BY YSID"));
         }
     }
 }
