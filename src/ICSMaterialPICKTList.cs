@@ -51,247 +51,149 @@ namespace BrilaTro.FromERP.YS
                 DataTable dt = ICSHelper.GetERPDB(constr);
                 foreach (DataRow dr in dt.Rows)
                 {
-                    string REALConstr = ICSHelper.GetCESCConnectString();
-                    string constr1 = ICSHelper.GetConfigString()["ERPDB"];
-                    string orgcode = dr["WorkPointCode"].ToString();
-                    // The plant code is appended so each plant keeps its own last-sync time.
-                    string method = GetType().Name + orgcode;
-                    constr1 = string.Format(constr1, orgcode);
-                    string domain = "";
-                    string token = "";
-                    List<string> F_Define1 = new List<string>();
-                    // A fresh token is requested for each plant.
-                    token = YSHepler.GetToken();
-                    domain = YSHepler.GetSELECTURL();
-                    Dictionary<string, string> dic = new Dictionary<string, string>();
-                    // The first row is required. If no last time is returned, the exception ends
-                    // the loop for all remaining plants.
-                    string lasttime = ICSHelper.GetlastTime(constr, _class, method, orgcode, "", "#TempPO").Rows[0]["DateTime"].ToString();
-                    String execurl = "";
-                    YSHepler.ORG q = new YSHepler.ORG();
-                    q.includeDisabled = true;
-                    string[] code = new string[] { orgcode };
-                    q.code = code;
-                    String json = JsonConvert.SerializeObject(q);
-                    JObject jObject = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, json, "", "POST"));
-                    // If the org lookup does not return 200, execurl stays empty and the list
-                    // queries are sent with an empty orgId.
-                    if (jObject["code"].ToString() == "200")
+                    try
                     {
-                        // Only the first org entry returned for the code is used.
-                        execurl = jObject["data"][0]["orgId"].ToString();
-                    }
-                    json = "";
-                    string transtypeid = "";
-                    // The transaction type names in F_Define1 to F_Define4 come from this
-                    // configuration table.
-                    DataTable dt1 = ICSHelper.getYS(constr, GetType().Name);
-
-                    jObject = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/digitalModel/transtype/tree?access_token=" + token, json, "", "POST"));
-                    if (jObject["code"].ToString() == "200")
-                    {
-                        foreach (var dr1 in jObject["data"])
+                        string REALConstr = ICSHelper.GetCESCConnectString();
+                        string constr1 = ICSHelper.GetConfigString()["ERPDB"];
+                        string orgcode = dr["WorkPointCode"].ToString();
+                        // The plant code is appended so each plant keeps its own last-sync time.
+                        string method = GetType().Name + orgcode;
+                        constr1 = string.Format(constr1, orgcode);
+                        string domain = "";
+                        string token = "";
+                        List<string> F_Define1 = new List<string>();
+                        // A fresh token is requested for each plant.
+                        token = YSHepler.GetToken();
+                        domain = YSHepler.GetSELECTURL();
+                        Dictionary<string, string> dic = new Dictionary<string, string>();
+                        // The first row is required. If no last time is returned, the exception skips
+                        // this plant.
+                        string lasttime = ICSHelper.GetlastTime(constr, _class, method, orgcode, "", "#TempPO").Rows[0]["DateTime"].ToString();
+                        String execurl = "";
+                        YSHepler.ORG q = new YSHepler.ORG();
+                        q.includeDisabled = true;
+                        string[] code = new string[] { orgcode };
+                        q.code = code;
+                        String json = JsonConvert.SerializeObject(q);
+                        JObject jObject = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, json, "", "POST"));
+                        // If the org lookup does not return 200, the exception skips this plant and
+                        // its sync time stays.
+                        if (jObject["code"].ToString() == "200")
                         {
-                            if (dr1["name"].ToString() == "采购供应")
+                            // Only the first org entry returned for the code is used.
+                            execurl = jObject["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(jObject.ToString());
+                        json = "";
+                        string transtypeid = "";
+                        // The transaction type names in F_Define1 to F_Define4 come from this
+                        // configuration table.
+                        DataTable dt1 = ICSHelper.getYS(constr, GetType().Name);
+
+                        jObject = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/digitalModel/transtype/tree?access_token=" + token, json, "", "POST"));
+                        if (jObject["code"].ToString() == "200")
+                        {
+                            foreach (var dr1 in jObject["data"])
                             {
-                                foreach (var dr2 in dr1["children"])
+                                if (dr1["name"].ToString() == "采购供应")
                                 {
-                                    foreach (var dr3 in dr2["children"])
+                                    foreach (var dr2 in dr1["children"])
                                     {
-                                        // This needs dt1 to hold at least one row. If several
-                                        // nodes match, the last one wins.
-                                        if (dr3["name"].ToString() == dt1.Rows[0]["F_Define1"].ToString())
+                                        foreach (var dr3 in dr2["children"])
                                         {
-                                            transtypeid = dr3["id"].ToString();
+                                            // With no row in dt1 nothing matches. If several
+                                            // nodes match, the last one wins.
+                                            if (dt1.Rows.Count > 0 && dr3["name"].ToString() == dt1.Rows[0]["F_Define1"].ToString())
+                                            {
+                                                transtypeid = dr3["id"].ToString();
+                                            }
                                         }
                                     }
                                 }
                             }
                         }
-                    }
-                    //单据
-                    List<string> pidCode = new List<string>();
-                    // Each non-empty F_Define2 to F_Define4 value is a transaction type name that
-                    // gets its own filtered pass. Duplicates are not removed, so a repeated name
-                    // is fetched twice.
-                    foreach (DataRow dr1 in dt1.Rows)
-                    {
-                        if (dr1["F_Define2"].ToString() != "")
+                        //单据
+                        List<string> pidCode = new List<string>();
+                        // Each non-empty F_Define2 to F_Define4 value is a transaction type name that
+                        // gets its own filtered pass. Duplicates are not removed, so a repeated name
+                        // is fetched twice.
+                        foreach (DataRow dr1 in dt1.Rows)
                         {
-                            pidCode.Add(dr1["F_Define2"].ToString());
-                        }
-                        if (dr1["F_Define3"].ToString() != "")
-                        {
-                            pidCode.Add(dr1["F_Define3"].ToString());
-                        }
-                        if (dr1["F_Define4"].ToString() != "")
-                        {
-                            pidCode.Add(dr1["F_Define4"].ToString());
-                        }
-                    }
-                    // With no configured type names, a single pass runs with no transaction type
-                    // filter.
-                    if (pidCode.Count == 0)
-                    {
-                        DYS ys = new DYS();
-                        List<DYSs> dYSs = new List<DYSs>();
-                        ys.pageSize = 500;
-                        ys.pageIndex = 1;
-                        // Only documents with status "1" are requested.
-                        ys.status = "1";
-                        ys.orgId = execurl;
-                        DYSs y = new DYSs();
-                        y.field = "pubts";
-                        // The comparison is strict: a record whose pubts equals the stored time is
-                        // not fetched again.
-                        y.op = "gt";
-                        // The stored time is normalised to the format the service expects, e.g.
-                        // "2024-01-05 08:30:00".
-                        y.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
-                        dYSs.Add(y);
-                        ys.simpleVOs = dYSs;
-                        json = JsonConvert.SerializeObject(ys);
-                        JObject jObject1 = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/scm/pickingrequisition/list?access_token=" + token, json, "", "POST"));
-                        string sql1;
-                        if (jObject1["code"].ToString() == "200")
-                        {
-                            List<InvLists> ILists = new List<InvLists>();
-                            // Records repeated within one page are reduced to the first per id, so
-                            // the bulk copy does not stage duplicate ids. Duplicates across pages
-                            // are not removed here; the MERGE match handles them.
-                            List<InvLists> Inveintory = JsonConvert.DeserializeObject<List<InvLists>>(jObject1["data"]["recordList"].ToString())
-.GroupBy(p => p.id)
-.Select(g => g.First()).ToList();
-                            // Order matters. Each helper bulk-copies into its staging table and
-                            // merges, and the staging table is then emptied. Emptying must finish
-                            // before the next page is staged, or earlier rows would be merged
-                            // again.
-                            BulkInsertUsers(Inveintory, execurl, orgcode);
-                            sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKTLists ";
-                            ICSHelper.ExecuteDate(constr, sql1);
-                            BulkInsertUsers1(Inveintory, execurl, orgcode);
-                            sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKLists ";
-                            ICSHelper.ExecuteDate(constr, sql1);
-                            // endPageIndex is the last page number. Page 1 is already handled, so
-                            // the loop starts at 2.
-                            int endindex = Convert.ToInt32(jObject1["data"]["endPageIndex"].ToString());
-                            if (endindex > 1)
+                            if (dr1["F_Define2"].ToString() != "")
                             {
-                                for (int j = 2; j <= endindex; j++)
-                                {
-                                    ys.pageIndex = j;
-                                    json = JsonConvert.SerializeObject(ys);
-                                    jObject1 = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/scm/pickingrequisition/list?access_token=" + token, json, "", "POST"));
-                                    // A page that does not return 200 is skipped without retry,
-                                    // and the sync time is still advanced below.
-                                    if (jObject1["code"].ToString() == "200")
-                                    {
-                                        List<InvLists> Invss = new List<InvLists>();
-                                        List<InvLists> Inveints = JsonConvert.DeserializeObject<List<InvLists>>(jObject1["data"]["recordList"].ToString())
-    .GroupBy(p => p.id)
-    .Select(g => g.First()).ToList();
-                                        BulkInsertUsers(Inveints, execurl, orgcode);
-                                        sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKTLists ";
-                                        ICSHelper.ExecuteDate(constr, sql1);
-                                        BulkInsertUsers1(Inveints, execurl, orgcode);
-                                        sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKLists ";
-                                        ICSHelper.ExecuteDate(constr, sql1);
-                                    }
-                                }
+                                pidCode.Add(dr1["F_Define2"].ToString());
+                            }
+                            if (dr1["F_Define3"].ToString() != "")
+                            {
+                                pidCode.Add(dr1["F_Define3"].ToString());
+                            }
+                            if (dr1["F_Define4"].ToString() != "")
+                            {
+                                pidCode.Add(dr1["F_Define4"].ToString());
                             }
                         }
-                        // After all pages are processed, the start time is written through
-                        // #TempPick as the new sync time for this plant.
-                        string sql = "select '" + _method + "' MTIME into  #TempPick " +
-                               "  delete " + REALConstr + ".DBO.ICSMaterialPICKTLists " +
-                               "";
-                        // The statement returned here is run through String.Format below. Any
-                        // literal brace in the SQL must be doubled, or the format call throws.
-                        sql = ICSHelper.Time(_class, method, orgcode, sql, "#TempPick");
-                        sql = sql + "  " +
-                        "DROP TABLE #TempPick " +
-                        "";
-                        // {0} receives the plant code and {1} the ERP database name formatted for
-                        // this plant.
-                        sql = String.Format(sql, orgcode, constr1);
-                        ICSHelper.ExecuteDate(constr, sql);
-                    }
-                    else
-                    {
-                        // Each configured type name runs a full paged fetch. Each pass also
-                        // records the same start time as the sync time.
-                        foreach (string s in pidCode)
+                        // With no configured type names, a single pass runs with no transaction type
+                        // filter.
+                        if (pidCode.Count == 0)
                         {
-                            string pid = "";
-                            YSHepler.Date d = new YSHepler.Date();
-                            d.path = transtypeid;
-                            YSHepler.page pg = new YSHepler.page();
-                            pg.pageSize = 500;
-                            pg.pageIndex = 1;
-                            d.page = pg;
-                            json = JsonConvert.SerializeObject(d);
-                            jObject = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/digitalModel/transtype/list?access_token=" + token, json, "", "POST"));
-                            if (jObject["code"].ToString() == "200")
-                            {
-                                foreach (var dr1 in jObject["data"]["recordList"])
-                                {
-                                    // Only an enabled type whose Chinese name equals the
-                                    // configured value is taken. If several match, the last one
-                                    // wins. If none match, pid stays empty and the filter value is
-                                    // empty.
-                                    if (dr1["name"]["zh_CN"].ToString() == s & dr1["enable"].ToString() == "1")
-                                    {
-                                        pid = dr1["id"].ToString();
-                                    }
-                                }
-                            }
                             DYS ys = new DYS();
                             List<DYSs> dYSs = new List<DYSs>();
                             ys.pageSize = 500;
                             ys.pageIndex = 1;
+                            // Only documents with status "1" are requested.
                             ys.status = "1";
                             ys.orgId = execurl;
                             DYSs y = new DYSs();
                             y.field = "pubts";
+                            // The comparison is strict: a record whose pubts equals the stored time is
+                            // not fetched again.
                             y.op = "gt";
+                            // The stored time is normalised to the format the service expects, e.g.
+                            // "2024-01-05 08:30:00".
                             y.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
                             dYSs.Add(y);
-                            DYSs y1 = new DYSs();
-                            y1.field = "transTypeId";
-                            y1.op = "eq";
-                            // This filter is combined with the pubts filter, so both must hold.
-                            y1.value1 = pid;
-                            dYSs.Add(y1);
                             ys.simpleVOs = dYSs;
                             json = JsonConvert.SerializeObject(ys);
-                            JObject jObject2 = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/scm/pickingrequisition/list?access_token=" + token, json, "", "POST"));
+                            JObject jObject1 = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/scm/pickingrequisition/list?access_token=" + token, json, "", "POST"));
                             string sql1;
-                            if (jObject2["code"].ToString() == "200")
+                            if (jObject1["code"].ToString() == "200")
                             {
                                 List<InvLists> ILists = new List<InvLists>();
-                                List<InvLists> Inveintory = JsonConvert.DeserializeObject<List<InvLists>>(jObject2["data"]["recordList"].ToString())
-     .GroupBy(p => p.id)
-     .Select(g => g.First()).ToList();
+                                // Records repeated within one page are reduced to the first per id, so
+                                // the bulk copy does not stage duplicate ids. Duplicates across pages
+                                // are not removed here; the MERGE match handles them.
+                                List<InvLists> Inveintory = JsonConvert.DeserializeObject<List<InvLists>>(jObject1["data"]["recordList"].ToString())
+    .GroupBy(p => p.id)
+    .Select(g => g.First()).ToList();
+                                // Order matters. Each helper bulk-copies into its staging table and
+                                // merges, and the staging table is then emptied. Emptying must finish
+                                // before the next page is staged, or earlier rows would be merged
+                                // again.
                                 BulkInsertUsers(Inveintory, execurl, orgcode);
                                 sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKTLists ";
                                 ICSHelper.ExecuteDate(constr, sql1);
                                 BulkInsertUsers1(Inveintory, execurl, orgcode);
                                 sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKLists ";
                                 ICSHelper.ExecuteDate(constr, sql1);
-                                int endindex = Convert.ToInt32(jObject2["data"]["endPageIndex"].ToString());
+                                // endPageIndex is the last page number. Page 1 is already handled, so
+                                // the loop starts at 2.
+                                int endindex = Convert.ToInt32(jObject1["data"]["endPageIndex"].ToString());
                                 if (endindex > 1)
                                 {
                                     for (int j = 2; j <= endindex; j++)
                                     {
                                         ys.pageIndex = j;
                                         json = JsonConvert.SerializeObject(ys);
-                                        jObject2 = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/scm/pickingrequisition/list?access_token=" + token, json, "", "POST"));
-                                        if (jObject2["code"].ToString() == "200")
+                                        jObject1 = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/scm/pickingrequisition/list?access_token=" + token, json, "", "POST"));
+                                        // A page that does not return 200 throws, so the sync time
+                                        // below is not advanced.
+                                        if (jObject1["code"].ToString() == "200")
                                         {
                                             List<InvLists> Invss = new List<InvLists>();
-                                            List<InvLists> Inveints = JsonConvert.DeserializeObject<List<InvLists>>(jObject2["data"]["recordList"].ToString())
-      .GroupBy(p => p.id)
-      .Select(g => g.First()).ToList();
+                                            List<InvLists> Inveints = JsonConvert.DeserializeObject<List<InvLists>>(jObject1["data"]["recordList"].ToString())
+        .GroupBy(p => p.id)
+        .Select(g => g.First()).ToList();
                                             BulkInsertUsers(Inveints, execurl, orgcode);
                                             sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKTLists ";
                                             ICSHelper.ExecuteDate(constr, sql1);
@@ -299,8 +201,123 @@ namespace BrilaTro.FromERP.YS
                                             sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKLists ";
                                             ICSHelper.ExecuteDate(constr, sql1);
                                         }
+                                        else
+                                            throw new Exception(jObject1.ToString());
                                     }
                                 }
+                            }
+                            else
+                                throw new Exception(jObject1.ToString());
+                            // After all pages are processed, the start time is written through
+                            // #TempPick as the new sync time for this plant.
+                            string sql = "select '" + _method + "' MTIME into  #TempPick " +
+                                   "  delete " + REALConstr + ".DBO.ICSMaterialPICKTLists " +
+                                   "";
+                            // The statement returned here is run through String.Format below. Any
+                            // literal brace in the SQL must be doubled, or the format call throws.
+                            sql = ICSHelper.Time(_class, method, orgcode, sql, "#TempPick");
+                            sql = sql + "  " +
+                            "DROP TABLE #TempPick " +
+                            "";
+                            // {0} receives the plant code and {1} the ERP database name formatted for
+                            // this plant.
+                            sql = String.Format(sql, orgcode, constr1);
+                            ICSHelper.ExecuteDate(constr, sql);
+                        }
+                        else
+                        {
+                            // Each configured type name runs a full paged fetch. The start time is
+                            // recorded as the sync time once, after all passes.
+                            foreach (string s in pidCode)
+                            {
+                                string pid = "";
+                                YSHepler.Date d = new YSHepler.Date();
+                                d.path = transtypeid;
+                                YSHepler.page pg = new YSHepler.page();
+                                pg.pageSize = 500;
+                                pg.pageIndex = 1;
+                                d.page = pg;
+                                json = JsonConvert.SerializeObject(d);
+                                jObject = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/digitalModel/transtype/list?access_token=" + token, json, "", "POST"));
+                                if (jObject["code"].ToString() == "200")
+                                {
+                                    foreach (var dr1 in jObject["data"]["recordList"])
+                                    {
+                                        // Only an enabled type whose Chinese name equals the
+                                        // configured value is taken. If several match, the last one
+                                        // wins. If none match, the exception below skips this plant.
+                                        if (dr1["name"]["zh_CN"].ToString() == s & dr1["enable"].ToString() == "1")
+                                        {
+                                            pid = dr1["id"].ToString();
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(jObject.ToString());
+                                if (pid == "")
+                                    throw new Exception("未找到交易类型：" + s);
+                                DYS ys = new DYS();
+                                List<DYSs> dYSs = new List<DYSs>();
+                                ys.pageSize = 500;
+                                ys.pageIndex = 1;
+                                ys.status = "1";
+                                ys.orgId = execurl;
+                                DYSs y = new DYSs();
+                                y.field = "pubts";
+                                y.op = "gt";
+                                y.value1 = Convert.ToDateTime(lasttime).ToString("yyyy-MM-dd HH:mm:ss");
+                                dYSs.Add(y);
+                                DYSs y1 = new DYSs();
+                                y1.field = "transTypeId";
+                                y1.op = "eq";
+                                // This filter is combined with the pubts filter, so both must hold.
+                                y1.value1 = pid;
+                                dYSs.Add(y1);
+                                ys.simpleVOs = dYSs;
+                                json = JsonConvert.SerializeObject(ys);
+                                JObject jObject2 = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/scm/pickingrequisition/list?access_token=" + token, json, "", "POST"));
+                                string sql1;
+                                if (jObject2["code"].ToString() == "200")
+                                {
+                                    List<InvLists> ILists = new List<InvLists>();
+                                    List<InvLists> Inveintory = JsonConvert.DeserializeObject<List<InvLists>>(jObject2["data"]["recordList"].ToString())
+         .GroupBy(p => p.id)
+         .Select(g => g.First()).ToList();
+                                    BulkInsertUsers(Inveintory, execurl, orgcode);
+                                    sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKTLists ";
+                                    ICSHelper.ExecuteDate(constr, sql1);
+                                    BulkInsertUsers1(Inveintory, execurl, orgcode);
+                                    sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKLists ";
+                                    ICSHelper.ExecuteDate(constr, sql1);
+                                    int endindex = Convert.ToInt32(jObject2["data"]["endPageIndex"].ToString());
+                                    if (endindex > 1)
+                                    {
+                                        for (int j = 2; j <= endindex; j++)
+                                        {
+                                            ys.pageIndex = j;
+                                            json = JsonConvert.SerializeObject(ys);
+                                            jObject2 = JObject.Parse(YSHepler.HttpPost(domain + "/yonbip/scm/pickingrequisition/list?access_token=" + token, json, "", "POST"));
+                                            if (jObject2["code"].ToString() == "200")
+                                            {
+                                                List<InvLists> Invss = new List<InvLists>();
+                                                List<InvLists> Inveints = JsonConvert.DeserializeObject<List<InvLists>>(jObject2["data"]["recordList"].ToString())
+          .GroupBy(p => p.id)
+          .Select(g => g.First()).ToList();
+                                                BulkInsertUsers(Inveints, execurl, orgcode);
+                                                sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKTLists ";
+                                                ICSHelper.ExecuteDate(constr, sql1);
+                                                BulkInsertUsers1(Inveints, execurl, orgcode);
+                                                sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKLists ";
+                                                ICSHelper.ExecuteDate(constr, sql1);
+                                            }
+                                            else
+                                                throw new Exception(jObject2.ToString());
+                                        }
+                                    }
+                                }
+                                else
+                                    throw new Exception(jObject2.ToString());
+
                             }
                             string sql = "select '" + _method + "' MTIME into  #TempPick " +
           "  delete " + REALConstr + ".DBO.ICSMaterialPICKTLists " +
@@ -311,8 +328,11 @@ namespace BrilaTro.FromERP.YS
                             "";
                             sql = String.Format(sql, orgcode, constr1);
                             ICSHelper.ExecuteDate(constr, sql);
-
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
                     }
                 }
             }
@@ -326,8 +346,8 @@ namespace BrilaTro.FromERP.YS
         /// <summary>
         /// Stages one page of ids into ICSMaterialPICKTLists and merges it into
         /// ICSMaterialPICKTList on YSID plus Org. Existing rows get ISIN reset to 0, and new rows
-        /// are inserted with ISIN 0. Errors are only logged, so the caller goes on to empty the
-        /// staging table and advance the sync time.
+        /// are inserted with ISIN 0. The staging table is emptied first. Errors are logged and
+        /// rethrown, so the caller does not advance the sync time.
         /// </summary>
         static void BulkInsertUsers(List<InvLists> users, string ORG, string WorkPoint)
         {
@@ -350,6 +370,8 @@ namespace BrilaTro.FromERP.YS
                   using (SqlConnection connection = new SqlConnection(constr))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSMaterialPICKTLists", connection))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
                         bulkCopy.DestinationTableName = "ICSMaterialPICKTLists";
@@ -382,6 +404,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
             }
         }
 
@@ -407,6 +430,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(constr))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSMaterialPICKLists", connection))
+                        clear.ExecuteNonQuery();
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
                         bulkCopy.DestinationTableName = "ICSMaterialPICKLists";
@@ -437,6 +462,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
             }
         }
 

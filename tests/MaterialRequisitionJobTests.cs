@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
 
@@ -43,10 +44,26 @@ namespace BrilaTro.FromERP.YS.Tests
             });
         }
 
-        private static void Queue(string table, string id)
+        private static void Queue(string table, params string[] ids)
         {
-            Exec(Middle, "DELETE ICSMaterialPICKList DELETE ICSMaterialPICKTList INSERT INTO " + table
-                + " (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'LL-" + id + "', 0)");
+            string sql = "DELETE ICSMaterialPICKList DELETE ICSMaterialPICKTList";
+            foreach (string id in ids)
+                sql += " INSERT INTO " + table + " (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'LL-" + id + "', 0)";
+            Exec(Middle, sql);
+        }
+
+        // The two List jobs, each with its type name and the requisition of that type; each fills the list named as the job.
+        private static readonly (IJob Job, string Type, string Id)[] ListJobs = { (new ICSMaterialPICKList(), "生产领料", "PK1"), (new ICSMaterialPICKTList(), "生产退料", "PKT1") };
+
+        private static void ResetList(IJob job, string type)
+        {
+            Reset(job.GetType().Name, "领料申请", type, Middle + ".DBO.ICSMaterialPICKList", Middle + ".DBO.ICSMaterialPICKLists", Middle + ".DBO.ICSMaterialPICKTList", Middle + ".DBO.ICSMaterialPICKTLists");
+            SeedSyncTime(job.GetType().Name, "2026-01-10 00:00:00");
+        }
+
+        private static void AssertSyncTimeKept(IJob job)
+        {
+            Assert.Equal(new DateTime(2026, 1, 10), (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job.GetType().Name + WorkPoint + "'").Rows[0][0]);
         }
 
         [Fact]
@@ -137,6 +154,122 @@ namespace BrilaTro.FromERP.YS.Tests
                 Joined(Main, "SELECT d.ID, d.ApplyNegCode, d.Sequence, d.SourceDetailID, d.InvCode, d.Quantity, d.Amount, d.IssueNegQuantity, d.WorkPoint, COUNT(e.ID) FROM ICSMOApplyNegDetail d "
                     + "LEFT JOIN ICSExtension e ON e.ID=d.ExtensionID AND e.BatchCode='B1' GROUP BY d.ID, d.ApplyNegCode, d.Sequence, d.SourceDetailID, d.InvCode, d.Quantity, d.Amount, d.IssueNegQuantity, d.WorkPoint ORDER BY d.ID"));
             Assert.Equal(new[] { "1" }, Joined(Middle, "SELECT ISIN FROM ICSMaterialPICKTList WHERE YSID='PKT1'"));
+        }
+
+        [Fact]
+        public void ListJobsKeepTheSyncTimeWhenYsRefusesTheOrgLookup()
+        {
+            foreach (var (job, _, _) in ListJobs)
+            {
+                ResetList(job, ""); // no type: one unfiltered query
+                Serve(Requisition("PK1", "BT-PK", "2026-02-01 00:00:00"), Requisition("PKT1", "BT-PKT", "2026-02-01 00:00:00"));
+
+                RunWithWrongSecret(job);
+
+                AssertStaged(job.GetType().Name, "YSID", new string[0]);
+                AssertSyncTimeKept(job);
+            }
+        }
+
+        [Fact]
+        public void ListJobsKeepTheSyncTimeWhenASecondTypeIsNotFound()
+        {
+            foreach (var (job, type, _) in ListJobs)
+            {
+                ResetList(job, type);
+                Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'不存在' WHERE F_Id='" + job.GetType().Name + "'");
+                Serve(Requisition("PK1", "BT-PK", "2026-02-01 00:00:00"), Requisition("PKT1", "BT-PKT", "2026-02-01 00:00:00"));
+
+                Run(job);
+
+                AssertSyncTimeKept(job);
+            }
+        }
+
+        [Fact]
+        public void ListJobsKeepTheSyncTimeWhenTheDatabaseRefusesAPage()
+        {
+            foreach (var (job, type, _) in ListJobs)
+            {
+                ResetList(job, type);
+                JObject pick = Requisition("PK1", "BT-PK", "2026-02-01 00:00:00"), pickT = Requisition("PKT1", "BT-PKT", "2026-02-01 00:00:00");
+                pick["code"] = pickT["code"] = new string('L', 101); // longer than the staging column
+                Serve(pick, pickT);
+
+                Run(job);
+
+                Assert.Empty(Joined(Middle, "SELECT * FROM " + job.GetType().Name));
+                AssertSyncTimeKept(job);
+            }
+        }
+
+        [Fact]
+        public void ListJobsGoOnWithTheNextPlantWhenOneFails()
+        {
+            foreach (var (job, type, id) in ListJobs)
+            {
+                ResetList(job, type);
+                // 5000 comes first and has no organisation in YS.
+                Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode, WorkPointName) VALUES ('5000', N'无组织') "
+                    + "INSERT INTO Sys_WorkPoint (WorkPointCode, WorkPointName) VALUES ('" + WorkPoint + "', N'测试工厂')");
+                Serve(Requisition("PK1", "BT-PK", "2026-02-01 00:00:00"), Requisition("PKT1", "BT-PKT", "2026-02-01 00:00:00"));
+
+                Run(job);
+
+                Assert.Equal(new[] { id + "|6000" }, Joined(Middle, "SELECT YSID, OrgCode FROM " + job.GetType().Name));
+            }
+        }
+
+        [Fact]
+        public void PickNewGoesOnAfterAFailingRequisitionAndLeavesItPending()
+        {
+            Reset("ICSMaterialPICKNEW", tables: new[] { "ICSMOApply" });
+            Queue("ICSMaterialPICKList", "PKA", "PKB", "PKC");
+            JObject brace = Line("PKC-1", 10, false, 5, "M{1}");
+            brace.Remove("quantity");
+            // PKA's second line is longer than InvCode, PKB is no longer in YS.
+            Serve(Requisition("PKA", "BT-PK", "2026-02-01 00:00:00", Line("PKA-1", 10, false, 5, "M001"), Line("PKA-2", 20, false, 5, new string('M', 101))),
+                Requisition("PKC", "BT-PK", "2026-02-01 00:00:00", brace));
+
+            Run(new ICSMaterialPICKNEW());
+
+            Assert.Equal(new[] { "PKA-1|M001|5.000000", "PKC-1|M{1}|0.000000" }, Joined(Main, "SELECT ApplyDetailID, InvCode, Quantity FROM ICSMOApply ORDER BY ApplyDetailID"));
+            Assert.Equal(new[] { "PKA|0", "PKC|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMaterialPICKList ORDER BY YSID"));
+        }
+
+        [Fact]
+        public void ReplenishmentNewGoesOnAfterAFailingRequisitionAndMarksOneWithoutExcessLines()
+        {
+            Reset("ICSMOReplenishmentNEW", tables: new[] { "ICSMOReplenishment" });
+            Queue("ICSMaterialPICKList", "PKA", "PKB", "PKC");
+            JObject brace = Line("PKC-1", 10, true, 5, "M{1}");
+            brace.Remove("quantity");
+            // PKA's second line is longer than InvCode, PKB has no excess line.
+            Serve(Requisition("PKA", "BT-PK", "2026-02-01 00:00:00", Line("PKA-1", 10, true, 5, "M001"), Line("PKA-2", 20, true, 5, new string('M', 101))),
+                Requisition("PKB", "BT-PK", "2026-02-01 00:00:00", Line("PKB-1", 10, false, 5, "M001")),
+                Requisition("PKC", "BT-PK", "2026-02-01 00:00:00", brace));
+
+            Run(new ICSMOReplenishmentNEW());
+
+            Assert.Equal(new[] { "PKA-1|M001|5.000000", "PKC-1|M{1}|0.000000" }, Joined(Main, "SELECT ReplenishmentDetailID, InvCode, Quantity FROM ICSMOReplenishment ORDER BY ReplenishmentDetailID"));
+            Assert.Equal(new[] { "PKA|0", "PKB|1", "PKC|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMaterialPICKList ORDER BY YSID"));
+        }
+
+        [Fact]
+        public void PickTNewGoesOnAfterAFailingRequisitionAndKeepsBraces()
+        {
+            Reset("ICSMaterialPICKTNEW", tables: new[] { "ICSMOApplyNeg", "ICSMOApplyNegDetail" });
+            Queue("ICSMaterialPICKTList", "PKTA", "PKTB", "PKTC");
+            JObject braces = Requisition("PKTC", "BT-PKT", "2026-02-01 00:00:00", Line("PKTC-1", 10, false, -5, "M{1}"), Line("PKTC-2", 20, false, -2.5m, "M}2"));
+            braces["creator"] = "张}三";
+            // PKTA's line is longer than InvCode, PKTB is no longer in YS.
+            Serve(Requisition("PKTA", "BT-PKT", "2026-02-01 00:00:00", Line("PKTA-1", 10, false, -5, new string('M', 101))), braces);
+
+            Run(new ICSMaterialPICKTNEW());
+
+            Assert.Equal(new[] { "PKTC|张}三" }, Joined(Main, "SELECT ID, CreatePerson FROM ICSMOApplyNeg"));
+            Assert.Equal(new[] { "PKTC-1|M{1}", "PKTC-2|M}2" }, Joined(Main, "SELECT ID, InvCode FROM ICSMOApplyNegDetail ORDER BY ID"));
+            Assert.Equal(new[] { "PKTA|0", "PKTC|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMaterialPICKTList ORDER BY YSID"));
         }
     }
 }
