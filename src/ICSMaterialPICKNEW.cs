@@ -174,13 +174,11 @@ namespace BrilaTro.FromERP.YS
             inner join ICSExtension c on a.Colspan=c.Colspan   and a.WorkPoint=c.WorkPoint
                                 WHERE b.ID IS NULL and a.WorkPoint='" + OrgCode + @"' ";
                                                 //修改关联表
-                                                shuju += @" DROP TABLE #TempPick   DROP TABLE #TempExtension ";
+                                                shuju += @" DROP TABLE #TempPick   DROP TABLE #TempExtension  update " + CESC + ".DBO.ICSMaterialPICKList set isin=1 WHERE OrgCode='" + OrgCode + "' and ysid='" + YSID + "' ";
                                                 shuju = shuju.Replace("{0}", OrgCode);
                                                 ICSHelper.ExecuteDate(ConnectionString, shuju);
                                             }
                                         }
-                                        shuju = @" update " + CESC + ".DBO.ICSMaterialPICKList set isin=1 WHERE OrgCode='" + OrgCode + "' and ysid='" + YSID + "' ";
-                                        ICSHelper.ExecuteDate(ConnectionString, shuju);
                                     }
 
                                 }

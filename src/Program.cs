@@ -181,13 +181,11 @@ namespace BrilaTro.FromERP.YS
                                 LEFT JOIN ICSMOReplenishment b ON a.ReplenishmentDetailID=b.ReplenishmentDetailID  and a.WorkPoint=b.WorkPoint
             inner join ICSExtension c on a.Colspan=c.Colspan   and a.WorkPoint=c.WorkPoint
                                 WHERE b.ID IS NULL and a.WorkPoint='" + workcode + @"' ";
-                                        sql += @" DROP TABLE #TempPick   DROP TABLE #TempExtension ";
+                                        sql += @" DROP TABLE #TempPick   DROP TABLE #TempExtension  update " + CESCDB + ".DBO.ICSMaterialPICKList set isin=1 WHERE OrgCode='" + workcode + "' and ysid='" + SqlText(YSID) + "' ";
                                         sql = sql.Replace("{0}", workcode);
                                         ICSHelper.ExecuteDate(ConnectString, sql);
                                     }
                                 }
-                                sql = @" update " + CESCDB + ".DBO.ICSMaterialPICKList set isin=1 WHERE OrgCode='" + workcode + "' and ysid='" + SqlText(YSID) + "' ";
-                                ICSHelper.ExecuteDate(ConnectString, sql);
 
 
 

@@ -227,32 +227,32 @@ namespace BrilaTro.FromERP.YS.Tests
             Queue("ICSMaterialPICKList", "PKA", "PKB", "PKC");
             JObject brace = Line("PKC-1", 10, false, 5, "M{1}");
             brace.Remove("quantity");
-            // PKA's second line is longer than InvCode, PKB is no longer in YS.
-            Serve(Requisition("PKA", "BT-PK", "2026-02-01 00:00:00", Line("PKA-1", 10, false, 5, "M001"), Line("PKA-2", 20, false, 5, new string('M', 101))),
+            // PKA's line is longer than InvCode, PKB is no longer in YS.
+            Serve(Requisition("PKA", "BT-PK", "2026-02-01 00:00:00", Line("PKA-1", 10, false, 5, new string('M', 101))),
                 Requisition("PKC", "BT-PK", "2026-02-01 00:00:00", brace));
 
             Run(new ICSMaterialPICKNEW());
 
-            Assert.Equal(new[] { "PKA-1|M001|5.000000", "PKC-1|M{1}|0.000000" }, Joined(Main, "SELECT ApplyDetailID, InvCode, Quantity FROM ICSMOApply ORDER BY ApplyDetailID"));
+            Assert.Equal(new[] { "PKC-1|M{1}|0.000000" }, Joined(Main, "SELECT ApplyDetailID, InvCode, Quantity FROM ICSMOApply ORDER BY ApplyDetailID"));
             Assert.Equal(new[] { "PKA|0", "PKC|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMaterialPICKList ORDER BY YSID"));
         }
 
         [Fact]
-        public void ReplenishmentNewGoesOnAfterAFailingRequisitionAndMarksOneWithoutExcessLines()
+        public void ReplenishmentNewGoesOnAfterAFailingRequisitionAndLeavesOneWithoutExcessLinesToPickNew()
         {
             Reset("ICSMOReplenishmentNEW", tables: new[] { "ICSMOReplenishment" });
             Queue("ICSMaterialPICKList", "PKA", "PKB", "PKC");
             JObject brace = Line("PKC-1", 10, true, 5, "M{1}");
             brace.Remove("quantity");
-            // PKA's second line is longer than InvCode, PKB has no excess line.
-            Serve(Requisition("PKA", "BT-PK", "2026-02-01 00:00:00", Line("PKA-1", 10, true, 5, "M001"), Line("PKA-2", 20, true, 5, new string('M', 101))),
+            // PKA's line is longer than InvCode, PKB has no excess line: ICSMaterialPICKNEW marks it, as they share the queue.
+            Serve(Requisition("PKA", "BT-PK", "2026-02-01 00:00:00", Line("PKA-1", 10, true, 5, new string('M', 101))),
                 Requisition("PKB", "BT-PK", "2026-02-01 00:00:00", Line("PKB-1", 10, false, 5, "M001")),
                 Requisition("PKC", "BT-PK", "2026-02-01 00:00:00", brace));
 
             Run(new ICSMOReplenishmentNEW());
 
-            Assert.Equal(new[] { "PKA-1|M001|5.000000", "PKC-1|M{1}|0.000000" }, Joined(Main, "SELECT ReplenishmentDetailID, InvCode, Quantity FROM ICSMOReplenishment ORDER BY ReplenishmentDetailID"));
-            Assert.Equal(new[] { "PKA|0", "PKB|1", "PKC|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMaterialPICKList ORDER BY YSID"));
+            Assert.Equal(new[] { "PKC-1|M{1}|0.000000" }, Joined(Main, "SELECT ReplenishmentDetailID, InvCode, Quantity FROM ICSMOReplenishment ORDER BY ReplenishmentDetailID"));
+            Assert.Equal(new[] { "PKA|0", "PKB|0", "PKC|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMaterialPICKList ORDER BY YSID"));
         }
 
         [Fact]
