@@ -49,7 +49,7 @@ namespace BrilaTro.FromERP.YS
         #endregion
         /// <summary>
         /// Per plant: one filtered query, paged, merged, then the watermark advances. An exception
-        /// stops the remaining plants and is only logged.
+        /// skips that plant, keeps its watermark and is only logged.
         /// </summary>
         public void Execute()
         {
@@ -64,115 +64,128 @@ namespace BrilaTro.FromERP.YS
                 string MTIME = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 foreach (DataRow m in ICSHelper.GetERPDB(connStr).Rows)
                 {
-                    string SQL = ICSHelper.GetConfigString()["ERPDB"];
-                    string ORG = m["WorkPointCode"].ToString();
-                    // The watermark key is class name plus plant code, independent of the other
-                    // job's key.
-                    string gg = GetType().Name + ORG;
-                    SQL = string.Format(SQL, ORG);
-                    string token = "";
-                    string getUrl = "";
-                    List<string> Codes = new List<string>();
-                    token = YSHepler.GetToken();
-                    getUrl = YSHepler.GetSELECTURL();
-                    Dictionary<string, string> Resl = new Dictionary<string, string>();
-                    string FinanceOrgID = "";
-                    ORG body = new ORG();
-                    body.includeDisabled = true;
-                    body.code = new string[] { ORG };
-                    var Jbody = JsonConvert.SerializeObject(body);
-                    // If the lookup does not return code 200, FinanceOrgID stays empty and is
-                    // still used as the org filter.
-                    JObject resultjson = JObject.Parse(YSHepler.HttpPost(getUrl + $"/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, Jbody));
-                    if (resultjson["code"].ToString() == "200")//请求访问正常
+                    try
                     {
-                        FinanceOrgID = resultjson["data"][0]["orgId"].ToString();
-                    }
-                    DYS body1 = new DYS();
-                    List<DYSs> bodyss1 = new List<DYSs>();
-                    // This job filters on creation time, not audit time. The bound is strictly
-                    // greater than the stored watermark.
-                    string LastTime1 = ICSHelper.GetlastTime(connStr, ss, gg, ORG, "", "#TempPO").Rows[0]["DateTime"].ToString();
-
-                    body1.pageSize = 500;
-                    body1.pageIndex = 1;
-                    bodyss1.Add(new DYSs()
-                    {
-                        field = "createTime",
-
-                        op = "gt",
-                        value1 = Convert.ToDateTime(LastTime1).ToString("yyyy-MM-dd HH:mm:ss")
-                    });
-                    bodyss1.Add(new DYSs()
-                    {
-                        field = "org",
-
-                        op = "eq",
-                        value1 = FinanceOrgID
-                    });
-                    bodyss1.Add(new DYSs()
-                    {
-                        field = "status",
-
-                        op = "eq",
-                        value1 = "0"
-                    });
-                    // The filter values are passed through unchanged. All four conditions go in
-                    // one request.
-                    bodyss1.Add(new DYSs()
-                    {
-                        field = "materOuts.materialReqType",
-
-                        op = "eq",
-                        value1 = "1"
-                    });
-                    body1.simpleVOs = bodyss1;
-                    var Jbody1 = JsonConvert.SerializeObject(body1);
-                    JObject resultjson1 = JObject.Parse(YSHepler.HttpPost(getUrl + $"/yonbip/scm/materialout/list?access_token=" + token, Jbody1));
-                    if (resultjson1["code"].ToString() == "200")//请求访问正常
-                    {
-                        List<InvLists> Materials = new List<InvLists>();
-                        // Duplicate ids within a page are reduced to the first record before
-                        // staging.
-                        BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(resultjson1["data"]["recordList"].ToString())
-                .GroupBy(p => p.id)  // 按照 ID 分组
-                .Select(g => g.First())  // 获取每组中的第一个记录
-                .ToList(), FinanceOrgID, ORG);//批量insert 数据
-                        // Staging must be emptied after each page. Otherwise the next merge would
-                        // reapply these rows.
-                        string sql3 = $" delete {CESCconn}.DBO.ICSMOIssueLists ";
-                        ICSHelper.ExecuteDate(connStr, sql3);
-                        // Pages 2 through endPageIndex are fetched after page 1. For example, 501
-                        // records give an endPageIndex of 2, which means one more request.
-                        int num1 = Convert.ToInt32(resultjson1["data"]["endPageIndex"].ToString());
-                        if (num1 > 1)
+                        string SQL = ICSHelper.GetConfigString()["ERPDB"];
+                        string ORG = m["WorkPointCode"].ToString();
+                        // The watermark key is class name plus plant code, independent of the other
+                        // job's key.
+                        string gg = GetType().Name + ORG;
+                        SQL = string.Format(SQL, ORG);
+                        string token = "";
+                        string getUrl = "";
+                        List<string> Codes = new List<string>();
+                        token = YSHepler.GetToken();
+                        getUrl = YSHepler.GetSELECTURL();
+                        Dictionary<string, string> Resl = new Dictionary<string, string>();
+                        string FinanceOrgID = "";
+                        ORG body = new ORG();
+                        body.includeDisabled = true;
+                        body.code = new string[] { ORG };
+                        var Jbody = JsonConvert.SerializeObject(body);
+                        // If the lookup does not return code 200, the plant is skipped and its
+                        // watermark stays.
+                        JObject resultjson = JObject.Parse(YSHepler.HttpPost(getUrl + $"/yonbip/digitalModel/queryOrgFuncList?access_token=" + token, Jbody));
+                        if (resultjson["code"].ToString() == "200")//请求访问正常
                         {
-                            for (int i = 2; i <= num1; i++)
+                            FinanceOrgID = resultjson["data"][0]["orgId"].ToString();
+                        }
+                        else
+                            throw new Exception(resultjson.ToString());
+                        DYS body1 = new DYS();
+                        List<DYSs> bodyss1 = new List<DYSs>();
+                        // This job filters on creation time, not audit time. The bound is strictly
+                        // greater than the stored watermark.
+                        string LastTime1 = ICSHelper.GetlastTime(connStr, ss, gg, ORG, "", "#TempPO").Rows[0]["DateTime"].ToString();
+
+                        body1.pageSize = 500;
+                        body1.pageIndex = 1;
+                        bodyss1.Add(new DYSs()
+                        {
+                            field = "createTime",
+
+                            op = "gt",
+                            value1 = Convert.ToDateTime(LastTime1).ToString("yyyy-MM-dd HH:mm:ss")
+                        });
+                        bodyss1.Add(new DYSs()
+                        {
+                            field = "org",
+
+                            op = "eq",
+                            value1 = FinanceOrgID
+                        });
+                        bodyss1.Add(new DYSs()
+                        {
+                            field = "status",
+
+                            op = "eq",
+                            value1 = "0"
+                        });
+                        // The filter values are passed through unchanged. All four conditions go in
+                        // one request.
+                        bodyss1.Add(new DYSs()
+                        {
+                            field = "materOuts.materialReqType",
+
+                            op = "eq",
+                            value1 = "1"
+                        });
+                        body1.simpleVOs = bodyss1;
+                        var Jbody1 = JsonConvert.SerializeObject(body1);
+                        JObject resultjson1 = JObject.Parse(YSHepler.HttpPost(getUrl + $"/yonbip/scm/materialout/list?access_token=" + token, Jbody1));
+                        if (resultjson1["code"].ToString() == "200")//请求访问正常
+                        {
+                            List<InvLists> Materials = new List<InvLists>();
+                            // Duplicate ids within a page are reduced to the first record before
+                            // staging.
+                            BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(resultjson1["data"]["recordList"].ToString())
+                    .GroupBy(p => p.id)  // 按照 ID 分组
+                    .Select(g => g.First())  // 获取每组中的第一个记录
+                    .ToList(), FinanceOrgID, ORG);//批量insert 数据
+                            // Staging must be emptied after each page. Otherwise the next merge would
+                            // reapply these rows.
+                            string sql3 = $" delete {CESCconn}.DBO.ICSMOIssueLists ";
+                            ICSHelper.ExecuteDate(connStr, sql3);
+                            // Pages 2 through endPageIndex are fetched after page 1. For example, 501
+                            // records give an endPageIndex of 2, which means one more request.
+                            int num1 = Convert.ToInt32(resultjson1["data"]["endPageIndex"].ToString());
+                            if (num1 > 1)
                             {
-                                body1.pageIndex = i;
-                                Jbody1 = JsonConvert.SerializeObject(body1);
-                                resultjson1 = JObject.Parse(YSHepler.HttpPost(getUrl + $"/yonbip/scm/materialout/list?access_token=" + token, Jbody1));
-                                if (resultjson1["code"].ToString() == "200")//请求访问正常
+                                for (int i = 2; i <= num1; i++)
                                 {
-                                    List<InvLists> Materials1 = new List<InvLists>();
-                                    BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(resultjson1["data"]["recordList"].ToString())
-                .GroupBy(p => p.id)  // 按照 ID 分组
-                .Select(g => g.First())  // 获取每组中的第一个记录
-                .ToList(), FinanceOrgID, ORG);//批量insert 数据
-                                    sql3 = $" delete {CESCconn}.DBO.ICSMOIssueLists ";
-                                    ICSHelper.ExecuteDate(connStr, sql3);
+                                    body1.pageIndex = i;
+                                    Jbody1 = JsonConvert.SerializeObject(body1);
+                                    resultjson1 = JObject.Parse(YSHepler.HttpPost(getUrl + $"/yonbip/scm/materialout/list?access_token=" + token, Jbody1));
+                                    if (resultjson1["code"].ToString() == "200")//请求访问正常
+                                    {
+                                        List<InvLists> Materials1 = new List<InvLists>();
+                                        BulkInsertUsers(JsonConvert.DeserializeObject<List<InvLists>>(resultjson1["data"]["recordList"].ToString())
+                    .GroupBy(p => p.id)  // 按照 ID 分组
+                    .Select(g => g.First())  // 获取每组中的第一个记录
+                    .ToList(), FinanceOrgID, ORG);//批量insert 数据
+                                        sql3 = $" delete {CESCconn}.DBO.ICSMOIssueLists ";
+                                        ICSHelper.ExecuteDate(connStr, sql3);
+                                    }
+                                    else
+                                        throw new Exception(resultjson1.ToString());
                                 }
                             }
                         }
+                        else
+                            throw new Exception(resultjson1.ToString());
+                        string datetimelist, SQLSTR;
+                        // MTIME is already embedded, so string.Format supplies only {0} as the plant
+                        // and {1} as the ERPDB string.
+                        datetimelist = $"select '{MTIME}' MTIME into  #TempRd   delete {CESCconn}.DBO.ICSMOIssueLists ";
+                        datetimelist = ICSHelper.Time(ss, gg, ORG, datetimelist, "#TempRd");
+                        datetimelist += "  DROP TABLE #TempRd ";
+                        SQLSTR = string.Format(datetimelist, ORG, SQL);
+                        ICSHelper.ExecuteDate(connStr, SQLSTR);
                     }
-                    string datetimelist, SQLSTR;
-                    // MTIME is already embedded, so string.Format supplies only {0} as the plant
-                    // and {1} as the ERPDB string.
-                    datetimelist = $"select '{MTIME}' MTIME into  #TempRd   delete {CESCconn}.DBO.ICSMOIssueLists ";
-                    datetimelist = ICSHelper.Time(ss, gg, ORG, datetimelist, "#TempRd");
-                    datetimelist += "  DROP TABLE #TempRd ";
-                    SQLSTR = string.Format(datetimelist, ORG, SQL);
-                    ICSHelper.ExecuteDate(connStr, SQLSTR);
+                    catch (Exception ex)
+                    {
+                        log.Error(ex.ToString());
+                    }
                 }
             }
             catch (Exception ex)
@@ -206,6 +219,8 @@ namespace BrilaTro.FromERP.YS
                 using (SqlConnection connection = new SqlConnection(CESCconn))
                 {
                     connection.Open();
+                    using (SqlCommand clear = new SqlCommand("DELETE ICSMOIssueLists", connection))
+                        clear.ExecuteNonQuery();
 
                     // 执行 SqlBulkCopy
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
@@ -228,6 +243,7 @@ namespace BrilaTro.FromERP.YS
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
+                throw;
             }
         }
         #region 定义接口入参

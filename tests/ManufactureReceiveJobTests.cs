@@ -48,6 +48,54 @@ namespace BrilaTro.FromERP.YS.Tests
                 "ICSManufactureReceiveList", before);
         }
 
+        private static string SyncTime()
+        {
+            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSManufactureReceiveList" + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
+        }
+
+        [Fact]
+        public void ManufactureReceiveListKeepsTheSyncTimeWhenYsRefusesATypeNameMatchesNoTypeOrTheDatabaseRefusesAPage()
+        {
+            Reset("ICSManufactureReceiveList", "完工报告", "普通完工", Middle + ".DBO.ICSManufactureReceiveList", Middle + ".DBO.ICSManufactureReceiveLists");
+            SeedSyncTime("ICSManufactureReceiveList", "2026-01-10 00:00:00");
+            Serve(Report("MR1", "2026-02-01 00:00:00", "BT-MR1"));
+
+            RunWithWrongSecret(new ICSManufactureReceiveList());
+
+            AssertStaged("ICSManufactureReceiveList", "YSID", new string[0]);
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+
+            // The first type is staged, the second matches no enabled type.
+            Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'无此类型'");
+
+            Run(new ICSManufactureReceiveList());
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+
+            // An id longer than the staging column.
+            Reset("ICSManufactureReceiveList", "完工报告", "普通完工", Middle + ".DBO.ICSManufactureReceiveList", Middle + ".DBO.ICSManufactureReceiveLists");
+            SeedSyncTime("ICSManufactureReceiveList", "2026-01-10 00:00:00");
+            Serve(Report(new string('9', 101), "2026-02-01 00:00:00", "BT-MR1"));
+
+            Run(new ICSManufactureReceiveList());
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+        }
+
+        [Fact]
+        public void ManufactureReceiveListSyncsTheNextPlantWhenAPlantHasNoOrganisation()
+        {
+            Reset("ICSManufactureReceiveList", "完工报告", "普通完工", Middle + ".DBO.ICSManufactureReceiveList", Middle + ".DBO.ICSManufactureReceiveLists");
+            Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('5000') INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('" + WorkPoint + "')");
+            SeedSyncTime("ICSManufactureReceiveList", "2026-01-10 00:00:00");
+            Serve(Report("MR1", "2026-02-01 00:00:00", "BT-MR1"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSManufactureReceiveList());
+
+            AssertStaged("ICSManufactureReceiveList", "YSID, OrgCode", new[] { "MR1|6000" }, "ICSManufactureReceiveList", before);
+        }
+
         [Fact]
         public void ManufactureReceiveNewWritesOneRowPerLineAndMarksTheReportDone()
         {
@@ -64,6 +112,25 @@ namespace BrilaTro.FromERP.YS.Tests
                 Joined(lines, 14));
             Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "' AND Colspan='" + new string('~', 13) + "'").Rows.Count);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSManufactureReceiveList WHERE YSID='MR1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void ManufactureReceiveNewGoesOnAfterAFailingReportAndLeavesAReportWithAFailingLinePending()
+        {
+            Reset("ICSManufactureReceiveNEW", tables: new[] { "ICSManufactureReceive", Middle + ".DBO.ICSManufactureReceiveList" });
+            foreach (string id in new[] { "MR1", "MR9", "MR2" })
+                Exec(Middle, "INSERT INTO ICSManufactureReceiveList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'WG-" + id + "', 0)");
+            JObject badLine = Report("MR1", "2026-02-01 10:00:00", "BT-MR1");
+            badLine["finishedReportDetail"][1]["lineNo"] = new string('9', 51);
+            JObject braces = Report("MR2", "2026-02-01 10:00:00", "BT-MR1");
+            braces["creator"] = "张{三}";
+            Serve(badLine, braces);
+
+            Run(new ICSManufactureReceiveNEW());
+
+            // MR1's second line has a sequence longer than its column, MR9 is gone.
+            Assert.Equal(new[] { "MR1|0", "MR2|1" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSManufactureReceiveList ORDER BY YSID"));
+            Assert.Equal(new[] { "MR2-1|张{三}", "MR2-2|张{三}" }, Joined(Main, "SELECT RCVDetailID, CreatePerson FROM ICSManufactureReceive WHERE RCVID='MR2' ORDER BY RCVDetailID"));
         }
 
         [Fact]

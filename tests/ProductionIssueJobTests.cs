@@ -44,6 +44,45 @@ namespace BrilaTro.FromERP.YS.Tests
             AssertStaged("ICSMOIssueList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "MI1|ORG6000|6000|SCLL-MI1|0" }, "ICSMOIssueList", before);
         }
 
+        private static string SyncTime()
+        {
+            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSMOIssueList" + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
+        }
+
+        [Fact]
+        public void MoIssueListKeepsTheSyncTimeWhenYsOrTheDatabaseRefusesAPage()
+        {
+            Reset("ICSMOIssueList", tables: new[] { Middle + ".DBO.ICSMOIssueList", Middle + ".DBO.ICSMOIssueLists" });
+            SeedSyncTime("ICSMOIssueList", "2026-01-10 00:00:00");
+            Ys(new JObject { ["scm/materialout"] = new JArray(Issue("MI1", "2026-02-01 00:00:00")) });
+
+            RunWithWrongSecret(new ICSMOIssueList());
+
+            AssertStaged("ICSMOIssueList", "YSID", new string[0]);
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+
+            // An id longer than the staging column.
+            Ys(new JObject { ["scm/materialout"] = new JArray(Issue(new string('9', 101), "2026-02-01 00:00:00")) });
+
+            Run(new ICSMOIssueList());
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+        }
+
+        [Fact]
+        public void MoIssueListSyncsTheNextPlantWhenAPlantHasNoOrganisation()
+        {
+            Reset("ICSMOIssueList", tables: new[] { Middle + ".DBO.ICSMOIssueList", Middle + ".DBO.ICSMOIssueLists" });
+            Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('5000') INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('" + WorkPoint + "')");
+            SeedSyncTime("ICSMOIssueList", "2026-01-10 00:00:00");
+            Ys(new JObject { ["scm/materialout"] = new JArray(Issue("MI1", "2026-02-01 00:00:00")) });
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(new ICSMOIssueList());
+
+            AssertStaged("ICSMOIssueList", "YSID, OrgCode", new[] { "MI1|6000" }, "ICSMOIssueList", before);
+        }
+
         [Fact]
         public void MoIssueNewWritesOneRowPerLineWithTheWarehouseCodeAndMarksTheIssueDone()
         {
@@ -61,6 +100,27 @@ namespace BrilaTro.FromERP.YS.Tests
             }, lines.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Take(18).Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss") : v))));
             Assert.Equal(1, Rows(Main, "SELECT * FROM ICSExtension WHERE ID='" + lines.Rows[0]["ExtensionID"] + "' AND WorkPoint='6000'").Rows.Count);
             Assert.Equal(1, (int)Rows(Middle, "SELECT ISIN FROM ICSMOIssueList WHERE YSID='MI1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void MoIssueNewGoesOnAfterAFailingIssueAndLeavesAnIssueWithAFailingLinePending()
+        {
+            Reset("ICSMOIssueNEW", tables: new[] { "ICSMOIssue", Middle + ".DBO.ICSMOIssueList" });
+            foreach (string id in new[] { "MI1", "MI2", "MI3" })
+                Exec(Middle, "INSERT INTO ICSMOIssueList (YSID, Org, OrgCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', 'SCLL-" + id + "', 0)");
+            JObject unknownWarehouse = Issue("MI1", "2026-02-01 09:00:00");
+            unknownWarehouse["warehouse"] = "W9";
+            JObject braces = Issue("MI2", "2026-02-01 09:00:00");
+            braces["creator"] = "张{三}";
+            JObject badLine = Issue("MI3", "2026-02-01 09:00:00");
+            badLine["materOuts"][1]["qty"] = "x";
+            Ys(new JObject { ["scm/materialout"] = new JArray(unknownWarehouse, braces, badLine), ["digitalModel/warehouse"] = JArray.Parse(@"[{ ""id"": ""W1"", ""code"": ""WH01"" }]") });
+
+            Run(new ICSMOIssueNEW());
+
+            // MI1's warehouse is unknown, MI3's second line has no number as quantity.
+            Assert.Equal(new[] { "MI1|0", "MI2|1", "MI3|0" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMOIssueList ORDER BY YSID"));
+            Assert.Equal(new[] { "MI2-1|张{三}", "MI2-2|张{三}" }, Joined(Main, "SELECT IssueDetailID, CreatePerson FROM ICSMOIssue WHERE IssueID='MI2' ORDER BY IssueDetailID"));
         }
 
         [Fact]

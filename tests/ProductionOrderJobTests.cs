@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 using static BrilaTro.FromERP.YS.Tests.StandIns;
 
@@ -75,6 +76,63 @@ namespace BrilaTro.FromERP.YS.Tests
             RunList(new ICSMokList(), "5", new[] { "MO1|ORG6000|6000|SC-MO1|D1|0", "MO2|ORG6000|6000|SC-MO2|D1|0" });
         }
 
+        private static IJob ListJob(string job)
+        {
+            return job == "ICSMoList" ? (IJob)new ICSMoList() : new ICSMokList();
+        }
+
+        private static string SyncTime(string job)
+        {
+            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
+        }
+
+        [Theory]
+        [InlineData("ICSMoList", "1")]
+        [InlineData("ICSMokList", "5")]
+        public void ListKeepsTheSyncTimeWhenYsRefusesATypeNameMatchesNoTypeOrTheDatabaseRefusesAPage(string job, string status)
+        {
+            Reset(job, "生产订单", "标准生产", Middle + ".DBO.ICSMoList", Middle + ".DBO.ICSMoLists");
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            Serve(Order("MO1", status, "MT1", "2026-02-01 00:00:00"));
+
+            RunWithWrongSecret(ListJob(job));
+
+            AssertStaged("ICSMoList", "YSID", new string[0]);
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+
+            // The first type is staged, the second matches no enabled type.
+            Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'无此类型'");
+
+            Run(ListJob(job));
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+
+            // An id longer than the staging column.
+            Reset(job, "生产订单", "标准生产", Middle + ".DBO.ICSMoList", Middle + ".DBO.ICSMoLists");
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            Serve(Order(new string('9', 101), status, "MT1", "2026-02-01 00:00:00"));
+
+            Run(ListJob(job));
+
+            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+        }
+
+        [Theory]
+        [InlineData("ICSMoList", "1")]
+        [InlineData("ICSMokList", "5")]
+        public void ListSyncsTheNextPlantWhenAPlantHasNoOrganisation(string job, string status)
+        {
+            Reset(job, "生产订单", "标准生产", Middle + ".DBO.ICSMoList", Middle + ".DBO.ICSMoLists");
+            Exec(Main, "DELETE Sys_WorkPoint INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('5000') INSERT INTO Sys_WorkPoint (WorkPointCode) VALUES ('" + WorkPoint + "')");
+            SeedSyncTime(job, "2026-01-10 00:00:00");
+            Serve(Order("MO1", status, "MT1", "2026-02-01 00:00:00"));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Run(ListJob(job));
+
+            AssertStaged("ICSMoList", "YSID, OrgCode", new[] { "MO1|6000" }, job, before);
+        }
+
         [Fact]
         public void MoNewWritesProductAndMaterialLinesWithTheDepartmentCodeAndMarksTheOrderDone()
         {
@@ -108,6 +166,29 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Assert.Equal(0, Rows(Middle, "SELECT * FROM ICSMoList").Rows.Count);
             Assert.Equal(0, Rows(Main, "SELECT * FROM ICSMO").Rows.Count);
+        }
+
+        [Fact]
+        public void MoNewGoesOnAfterAFailingOrderKeepsBracesAndMarksAnOrderWithoutProductLinesDone()
+        {
+            Reset("ICSMoNEW", tables: new[] { "ICSMO", "icsMOPick", Middle + ".DBO.ICSMoList" });
+            foreach (string id in new[] { "MO1", "MO2", "MO3", "MO4", "MO9" })
+                Exec(Middle, "INSERT INTO ICSMoList (YSID, Org, OrgCode, DepCode, CODE, ISIN) VALUES ('" + id + "', '" + OrgId + "', '6000', '" + (id == "MO1" ? "D9" : "D1") + "', 'SC-" + id + "', 0)");
+            JObject braces = Order("MO2", "1", "MT1", "2026-02-01 00:00:00");
+            braces["creator"] = "张{三}";
+            braces["orderProduct"][0]["orderMaterial"][0]["productCode"] = "M{1}";
+            JObject noLines = Order("MO3", "1", "MT1", "2026-02-01 00:00:00");
+            noLines["orderProduct"] = new JArray();
+            JObject badLine = Order("MO4", "1", "MT1", "2026-02-01 00:00:00");
+            badLine["orderProduct"][1]["lineNo"] = new string('9', 51);
+            Serve(Order("MO1", "1", "MT1", "2026-02-01 00:00:00"), braces, noLines, badLine);
+
+            Run(new ICSMoNEW());
+
+            // MO1's department is unknown, MO4's second line has a sequence longer than its column, MO9 is gone.
+            Assert.Equal(new[] { "MO1|0", "MO2|1", "MO3|1", "MO4|0" }, Joined(Middle, "SELECT YSID, ISIN FROM ICSMoList ORDER BY YSID"));
+            Assert.Equal(new[] { "MO2-1|张{三}", "MO2-2|张{三}" }, Joined(Main, "SELECT MODetailID, CreatePerson FROM ICSMO ORDER BY MODetailID"));
+            Assert.Equal(new[] { "MO2-1-1|M{1}", "MO2-1-2|M002" }, Joined(Main, "SELECT PickID, InvCode FROM icsMOPick ORDER BY PickID"));
         }
 
         private static string Text(object value)
