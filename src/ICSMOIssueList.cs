@@ -142,8 +142,8 @@ namespace BrilaTro.FromERP.YS
                     .GroupBy(p => p.id)  // 按照 ID 分组
                     .Select(g => g.First())  // 获取每组中的第一个记录
                     .ToList(), FinanceOrgID, ORG);//批量insert 数据
-                            // Staging must be emptied after each page. Otherwise the next merge would
-                            // reapply these rows.
+                            // Staging is emptied after each page (the bulk insert also empties it
+                            // before it copies).
                             string sql3 = $" delete {CESCconn}.DBO.ICSMOIssueLists ";
                             ICSHelper.ExecuteDate(connStr, sql3);
                             // Pages 2 through endPageIndex are fetched after page 1. For example, 501

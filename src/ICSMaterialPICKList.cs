@@ -182,8 +182,8 @@ namespace BrilaTro.FromERP.YS
                         .GroupBy(p => p.id)  // 按照 ID 分组
                         .Select(g => g.First())  // 获取每组中的第一个记录
                         .ToList(), FinanceOrgID, ORG);//批量insert 数据
-                                // The staging table must be emptied after each page's merge. Otherwise
-                                // the next page's merge would reapply the previous page's rows.
+                                // The staging table is emptied after each page's merge (the bulk insert
+                                // also empties it before it copies).
                                 string sql3 = $" delete {CESCconn}.DBO.ICSMaterialPICKLists ";
                                 ICSHelper.ExecuteDate(connStr, sql3);
                                 // endPageIndex is the last page number. Page 1 has already been

@@ -166,10 +166,8 @@ namespace BrilaTro.FromERP.YS
                                 List<InvLists> Inveintory = JsonConvert.DeserializeObject<List<InvLists>>(jObject1["data"]["recordList"].ToString())
     .GroupBy(p => p.id)
     .Select(g => g.First()).ToList();
-                                // Order matters. Each helper bulk-copies into its staging table and
-                                // merges, and the staging table is then emptied. Emptying must finish
-                                // before the next page is staged, or earlier rows would be merged
-                                // again.
+                                // Each helper empties its staging table, bulk-copies into it and
+                                // merges, and the staging table is then emptied.
                                 BulkInsertUsers(Inveintory, execurl, orgcode);
                                 sql1 = " delete " + REALConstr + ".DBO.ICSMaterialPICKTLists ";
                                 ICSHelper.ExecuteDate(constr, sql1);
