@@ -180,8 +180,6 @@ namespace BrilaTro.FromERP.YS
                                     }
                                 }
                             }
-                            else
-                                throw new Exception(jsonObj.ToString());
                             DYS sa = new DYS();
                             sa.pageSize = 500;
                             sa.pageIndex = 1;
