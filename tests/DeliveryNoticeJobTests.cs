@@ -82,11 +82,6 @@ namespace BrilaTro.FromERP.YS.Tests
             return job == "ICSDeliveryNoticeList" ? (IJob)new ICSDeliveryNoticeList() : new ICSDeliveryNoticeTList();
         }
 
-        private static string SyncTime(string job)
-        {
-            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
-        }
-
         [Theory]
         [InlineData("ICSDeliveryNoticeList", "到货单", "普通到货")]
         [InlineData("ICSDeliveryNoticeTList", "采购入库", "普通入库")]
@@ -99,14 +94,14 @@ namespace BrilaTro.FromERP.YS.Tests
             RunWithWrongSecret(ListJob(job));
 
             AssertStaged(job, "YSID", new string[0]);
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
 
             // The first type is staged, the second matches no enabled type.
             Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define2=N'" + define2 + "', F_Define3=N'无此类型'");
 
             Run(ListJob(job));
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
 
             // An id longer than the staging column.
             Reset(job, define1, define2, Middle + ".DBO." + job, Middle + ".DBO." + job + "s");
@@ -116,7 +111,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(ListJob(job));
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
         }
 
         [Theory]

@@ -48,11 +48,6 @@ namespace BrilaTro.FromERP.YS.Tests
                 "ICSManufactureReceiveList", before);
         }
 
-        private static string SyncTime()
-        {
-            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSManufactureReceiveList" + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
-        }
-
         [Fact]
         public void ManufactureReceiveListKeepsTheSyncTimeWhenYsRefusesATypeNameMatchesNoTypeOrTheDatabaseRefusesAPage()
         {
@@ -63,14 +58,14 @@ namespace BrilaTro.FromERP.YS.Tests
             RunWithWrongSecret(new ICSManufactureReceiveList());
 
             AssertStaged("ICSManufactureReceiveList", "YSID", new string[0]);
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSManufactureReceiveList"));
 
             // The first type is staged, the second matches no enabled type.
             Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'无此类型'");
 
             Run(new ICSManufactureReceiveList());
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSManufactureReceiveList"));
 
             // An id longer than the staging column.
             Reset("ICSManufactureReceiveList", "完工报告", "普通完工", Middle + ".DBO.ICSManufactureReceiveList", Middle + ".DBO.ICSManufactureReceiveLists");
@@ -79,7 +74,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSManufactureReceiveList());
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSManufactureReceiveList"));
         }
 
         [Fact]

@@ -35,11 +35,6 @@ namespace BrilaTro.FromERP.YS.Tests
                 ["digitalModel/warehouse"] = new JArray(doc), ["hrcloud/staff"] = new JArray(doc) };
         }
 
-        private static void AssertSyncTime(string job, string time)
-        {
-            Assert.Equal(DateTime.Parse(time), (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0]);
-        }
-
         [Fact]
         public void VendorListStagesTheVendorsChangedSinceTheLastSync()
         {
@@ -118,7 +113,7 @@ namespace BrilaTro.FromERP.YS.Tests
                 RunWithWrongSecret(job);
 
                 AssertStaged(name, "YSID", new string[0]);
-                AssertSyncTime(name, "2026-01-10 00:00:00");
+                Assert.Equal(new DateTime(2026, 1, 10), SyncTime(name));
             }
         }
 
@@ -134,7 +129,7 @@ namespace BrilaTro.FromERP.YS.Tests
                 Run(job);
 
                 AssertStaged(name, "YSID", new string[0]);
-                AssertSyncTime(name, "2026-01-10 00:00:00");
+                Assert.Equal(new DateTime(2026, 1, 10), SyncTime(name));
             }
         }
 

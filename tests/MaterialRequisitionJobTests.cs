@@ -63,7 +63,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
         private static void AssertSyncTimeKept(IJob job)
         {
-            Assert.Equal(new DateTime(2026, 1, 10), (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job.GetType().Name + WorkPoint + "'").Rows[0][0]);
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job.GetType().Name));
         }
 
         [Fact]

@@ -170,11 +170,6 @@ namespace BrilaTro.FromERP.YS.Tests
             AssertStaged(name, "YSID", new[] { "R1" }, name, before);
         }
 
-        private static DateTime SyncTime(string job)
-        {
-            return (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0];
-        }
-
         [Fact]
         public void OtherNewJobsGoOnAfterADocumentWhoseSecondLineFailsAndLeaveItPending()
         {

@@ -167,7 +167,7 @@ namespace BrilaTro.FromERP.YS.Tests
         private static void AssertSyncTimeKept(string list, string[] staged)
         {
             AssertStaged(list, "YSID", staged);
-            Assert.Equal(new DateTime(2026, 1, 1), (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + list + WorkPoint + "'").Rows[0][0]);
+            Assert.Equal(new DateTime(2026, 1, 1), SyncTime(list));
         }
 
         [Fact]

@@ -59,11 +59,6 @@ namespace BrilaTro.FromERP.YS.Tests
                 Middle + ".DBO.ICSMaterialOPICKTList", Middle + ".DBO.ICSMaterialOPICKTLists");
         }
 
-        private static string SyncTime(string job)
-        {
-            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
-        }
-
         [Fact]
         public void OPickListStagesTheRequisitionsOfItsTypeChangedSinceTheLastSync()
         {
@@ -104,14 +99,14 @@ namespace BrilaTro.FromERP.YS.Tests
             RunWithWrongSecret(ListJob(job));
 
             AssertStaged(job, "YSID", new string[0]);
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
 
             // The first type is staged, the second matches no enabled type.
             Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'无此类型'");
 
             Run(ListJob(job));
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
 
             // An id longer than the staging column.
             ResetList(job, type);
@@ -121,7 +116,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(ListJob(job));
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
         }
 
         [Theory]

@@ -59,11 +59,6 @@ namespace BrilaTro.FromERP.YS.Tests
             Reset("ICSOutsourcingOrderList", "委外订单", "标准委外", Middle + ".DBO.ICSOutsourcingOrderList", Middle + ".DBO.ICSOutsourcingOrderLists");
         }
 
-        private static string SyncTime()
-        {
-            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSOutsourcingOrderList" + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
-        }
-
         [Fact]
         public void OutsourcingOrderListStagesTheOrdersOfItsTypeChangedSinceTheLastSync()
         {
@@ -90,14 +85,14 @@ namespace BrilaTro.FromERP.YS.Tests
             RunWithWrongSecret(new ICSOutsourcingOrderList());
 
             AssertStaged("ICSOutsourcingOrderList", "YSID", new string[0]);
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSOutsourcingOrderList"));
 
             // The first type is staged, the second matches no enabled type.
             Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'无此类型'");
 
             Run(new ICSOutsourcingOrderList());
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSOutsourcingOrderList"));
 
             // An id longer than the staging column.
             ResetList();
@@ -106,7 +101,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSOutsourcingOrderList());
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSOutsourcingOrderList"));
         }
 
         [Fact]

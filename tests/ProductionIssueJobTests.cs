@@ -44,11 +44,6 @@ namespace BrilaTro.FromERP.YS.Tests
             AssertStaged("ICSMOIssueList", "YSID, Org, OrgCode, CODE, ISIN", new[] { "MI1|ORG6000|6000|SCLL-MI1|0" }, "ICSMOIssueList", before);
         }
 
-        private static string SyncTime()
-        {
-            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSMOIssueList" + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
-        }
-
         [Fact]
         public void MoIssueListKeepsTheSyncTimeWhenYsOrTheDatabaseRefusesAPage()
         {
@@ -59,14 +54,14 @@ namespace BrilaTro.FromERP.YS.Tests
             RunWithWrongSecret(new ICSMOIssueList());
 
             AssertStaged("ICSMOIssueList", "YSID", new string[0]);
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSMOIssueList"));
 
             // An id longer than the staging column.
             Ys(new JObject { ["scm/materialout"] = new JArray(Issue(new string('9', 101), "2026-02-01 00:00:00")) });
 
             Run(new ICSMOIssueList());
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSMOIssueList"));
         }
 
         [Fact]

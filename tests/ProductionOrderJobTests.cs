@@ -81,11 +81,6 @@ namespace BrilaTro.FromERP.YS.Tests
             return job == "ICSMoList" ? (IJob)new ICSMoList() : new ICSMokList();
         }
 
-        private static string SyncTime(string job)
-        {
-            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
-        }
-
         [Theory]
         [InlineData("ICSMoList", "1")]
         [InlineData("ICSMokList", "5")]
@@ -98,14 +93,14 @@ namespace BrilaTro.FromERP.YS.Tests
             RunWithWrongSecret(ListJob(job));
 
             AssertStaged("ICSMoList", "YSID", new string[0]);
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
 
             // The first type is staged, the second matches no enabled type.
             Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define3=N'无此类型'");
 
             Run(ListJob(job));
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
 
             // An id longer than the staging column.
             Reset(job, "生产订单", "标准生产", Middle + ".DBO.ICSMoList", Middle + ".DBO.ICSMoLists");
@@ -114,7 +109,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(ListJob(job));
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime(job));
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime(job));
         }
 
         [Theory]

@@ -51,11 +51,6 @@ namespace BrilaTro.FromERP.YS.Tests
             AssertStaged("ICSPOList", "YSID, Org, OrgCode, Vendor, CODE, ISIN", new[] { "PO1|ORG6000|6000|V1|CG-PO1|0", "PO2|ORG6000|6000|V1|CG-PO2|0" }, "ICSPOList", before);
         }
 
-        private static string SyncTime()
-        {
-            return ((DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='ICSPOList" + WorkPoint + "'").Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
-        }
-
         [Fact]
         public void PoListKeepsTheSyncTimeWhenYsRefusesATypeNameMatchesNoTypeOrTheDatabaseRefusesAPage()
         {
@@ -66,14 +61,14 @@ namespace BrilaTro.FromERP.YS.Tests
             RunWithWrongSecret(new ICSPOList());
 
             AssertStaged("ICSPOList", "YSID", new string[0]);
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSPOList"));
 
             // The first type is staged, the second matches no enabled type.
             Exec(Main, "UPDATE Sys_SRM_ItemsDetail SET F_Define2=N'普通采购', F_Define3=N'无此类型'");
 
             Run(new ICSPOList());
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSPOList"));
 
             // An id longer than the staging column.
             Reset("ICSPOList", "采购订单", "普通采购", Middle + ".DBO.ICSPOList", Middle + ".DBO.ICSPOLists");
@@ -82,7 +77,7 @@ namespace BrilaTro.FromERP.YS.Tests
 
             Run(new ICSPOList());
 
-            Assert.Equal("2026-01-10 00:00:00", SyncTime());
+            Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSPOList"));
         }
 
         [Fact]

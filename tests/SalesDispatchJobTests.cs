@@ -125,7 +125,7 @@ namespace BrilaTro.FromERP.YS.Tests
                 else
                     Run(new ICSSoDispatchTList());
 
-                Assert.Equal(new DateTime(2026, 1, 10), Rows(Main, "SELECT DateTime FROM ICSERPTime").Rows[0][0]);
+                Assert.Equal(new DateTime(2026, 1, 10), SyncTime("ICSSoDispatchTList"));
             }
         }
 

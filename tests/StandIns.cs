@@ -155,6 +155,12 @@ namespace BrilaTro.FromERP.YS.Tests
             Exec(Main, "INSERT INTO ICSERPTime (Namespace, Class, WorkPoint, DateTime) VALUES ('BrilaTro.FromERP.YS', '" + job + WorkPoint + "', '" + WorkPoint + "', '" + time + "')");
         }
 
+        /// <summary>The ICSERPTime DateTime of a List job at the work point.</summary>
+        public static DateTime SyncTime(string job)
+        {
+            return (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + job + WorkPoint + "'").Rows[0][0];
+        }
+
         /// <summary>Checks what a List job staged: the columns of the list's rows (by YSID, joined by "|") and that its staging table (the list's name and "s") is empty.</summary>
         public static void AssertStaged(string list, string columns, string[] expected)
         {
@@ -166,7 +172,7 @@ namespace BrilaTro.FromERP.YS.Tests
         public static void AssertStaged(string list, string columns, string[] expected, string syncClass, DateTime before)
         {
             AssertStaged(list, columns, expected);
-            DateTime synced = (DateTime)Rows(Main, "SELECT DateTime FROM ICSERPTime WHERE Class='" + syncClass + WorkPoint + "'").Rows[0][0];
+            DateTime synced = SyncTime(syncClass);
             Assert.True(synced >= before, synced.ToString("s"));
         }
 
